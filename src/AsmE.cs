@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
-using LnxLib7;
 using System.Runtime.CompilerServices;
 
 

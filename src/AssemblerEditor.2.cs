@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
 using Microsoft.Win32;
-using LnxLib;
 using LordeNo.LnxDialogs;
 using LordeNo.SaveDialogs;
 

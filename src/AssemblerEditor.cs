@@ -62,19 +62,19 @@ namespace LordeNo
                 CheckExternalFileChange();
 
                 // Set progress bar
-                if ((NorvinoCompiler.ProgressBar >= 0) && (NorvinoCompiler.ProgressBar <= 100) && (ProgressBar.Maximum >= NorvinoCompiler.ProgressBar))
+                if ((LnxCompiler.ProgressBar >= 0) && (LnxCompiler.ProgressBar <= 100) && (ProgressBar.Maximum >= LnxCompiler.ProgressBar))
                 {
                     // A Value outside Minimum..Maximum throws, and the catch at the end would then
                     // skip the rest of this tick. Only 0..100 within Maximum is applied.
-                    ProgressBar.Value = NorvinoCompiler.ProgressBar;
+                    ProgressBar.Value = LnxCompiler.ProgressBar;
                 }
 
                 // Set messages
-                StatusLabel.Text = NorvinoCompiler.InfoText_1;
+                StatusLabel.Text = LnxCompiler.InfoText_1;
 
-                if (NorvinoCompiler.InfoText_2 != "")
+                if (LnxCompiler.InfoText_2 != "")
                 {
-                    StatusLabel_Line.Text = NorvinoCompiler.InfoText_2;
+                    StatusLabel_Line.Text = LnxCompiler.InfoText_2;
                 }
                 else
                 {
@@ -82,10 +82,10 @@ namespace LordeNo
                 }
 
                 // Show errors
-                if (NorvinoCompiler.ErrorsListReady == true)
+                if (LnxCompiler.ErrorsListReady == true)
                 {
                     // Cleared first so that one finished result fills the list only once.
-                    NorvinoCompiler.ErrorsListReady = false;
+                    LnxCompiler.ErrorsListReady = false;
                     Error_listView.Items.Clear();
                     ERT.ClearErrors();
 
@@ -95,11 +95,11 @@ namespace LordeNo
                     // until the list is rebuilt. Entries with an empty Description are skipped, so
                     // the shown numbers can have gaps. Counting down lists the highest index
                     // first.
-                    for (int cc = NorvinoCompiler.Chyby.Length - 1; cc >= 0; cc--)
+                    for (int cc = LnxCompiler.Chyby.Length - 1; cc >= 0; cc--)
                     {
-                        if (NorvinoCompiler.Chyby[cc].Description != "")
+                        if (LnxCompiler.Chyby[cc].Description != "")
                         {
-                            ErrorDef ch = NorvinoCompiler.Chyby[cc];
+                            ErrorDef ch = LnxCompiler.Chyby[cc];
                             ListViewItem wha;
                             wha = new ListViewItem();
                             wha.ForeColor = Color.Black;
@@ -126,17 +126,17 @@ namespace LordeNo
                     }
                     ShowLabels();
                     ERT.Refresh();
-                    pictureBox_text.Refresh();
+                    PicBox.Refresh();
                 }
 
                 // Set list of Region
-                if (RegionRefresh == true && NorvinoCompiler.Progress == false)
+                if (RegionRefresh == true && LnxCompiler.Progress == false)
                 {
                     RegionlistBox.Items.Clear();
                     // Sorts the compiler's own array in place by name. This runs only while no
                     // compile is in progress.
-                    Array.Sort(NorvinoCompiler.RegionAsm, delegate (ErrorDef S1, ErrorDef S2) { return S1.Description.CompareTo(S2.Description); });
-                    foreach (ErrorDef u in NorvinoCompiler.RegionAsm)
+                    Array.Sort(LnxCompiler.RegionAsm, delegate (ErrorDef S1, ErrorDef S2) { return S1.Description.CompareTo(S2.Description); });
+                    foreach (ErrorDef u in LnxCompiler.RegionAsm)
                     {
                         RegionlistBox.Items.Add(u.Description);
                     }
@@ -144,15 +144,15 @@ namespace LordeNo
                 }
 
                 // Auto check assembler
-                if (autoCheckToolStripMenuItem.Checked == true && NorvinoCompiler.EditedCode != ERT.Text)
+                if (autoCheckToolStripMenuItem.Checked == true && LnxCompiler.EditedCode != ERT.Text)
                 {
                     // Every edit resets the countdown to 15 and asks a running compile to stop.
                     // The compile below starts only once the text has stayed unchanged for a
                     // while.
                     RefreshTimeZa = 15;
-                    NorvinoCompiler.EditedCode = ERT.Text;
+                    LnxCompiler.EditedCode = ERT.Text;
                     RefreshCompiler = true;
-                    NorvinoCompiler.StopCompiler = true;
+                    LnxCompiler.StopCompiler = true;
                 }
 
                 // Refresh opened module
@@ -161,40 +161,40 @@ namespace LordeNo
                 // 13 ticks after the last edit. It starts only once, because the counter then
                 // stays at 0. If CompilerEnable is false in that one tick, the compile is skipped
                 // and RefreshCompiler stays set until the next edit restarts the countdown.
-                if (RefreshTimeZa == 1 && RefreshCompiler == true && NorvinoCompiler.CompilerEnable == true)
+                if (RefreshTimeZa == 1 && RefreshCompiler == true && LnxCompiler.CompilerEnable == true)
                 {
-                    NorvinoCompiler.CompilerStop();
+                    LnxCompiler.CompilerStop();
                     RefreshCompiler = false;
                     // Build is set before CompilerStart so that this run also builds. An empty
                     // source is never compiled.
-                    if (autoBuildToolStripMenuItem.Checked) NorvinoCompiler.Build = true;
-                    if (NorvinoCompiler.EditedCode != "")
-                        NorvinoCompiler.CompilerStart();
+                    if (autoBuildToolStripMenuItem.Checked) LnxCompiler.Build = true;
+                    if (LnxCompiler.EditedCode != "")
+                        LnxCompiler.CompilerStart();
                 }
 
                 // Source-view thumbnail
-                if (NorvinoCompiler.SourceChecker_image != null &&
-                    System.Threading.Monitor.TryEnter(NorvinoCompiler.SourceChecker_image))
+                if (LnxCompiler.SourceChecker_image != null &&
+                    System.Threading.Monitor.TryEnter(LnxCompiler.SourceChecker_image))
                 {
                     // Reached only when TryEnter got the lock, so the UI thread never waits on the
                     // checker and simply tries again next tick. When the box height has changed,
                     // only the new height is passed on and the stale image is not shown, so the
                     // checker can render at the right size first.
-                    if (pictureBox_SourcePrev.Height != NorvinoCompiler.SourceChecker_image_Heigth)
+                    if (pictureBox_SourcePrev.Height != LnxCompiler.SourceChecker_image_Heigth)
                     {
                         // pretodze vyska obrazku, nema smyst resampling
-                        NorvinoCompiler.SourceChecker_image_Heigth = pictureBox_SourcePrev.Height;
+                        LnxCompiler.SourceChecker_image_Heigth = pictureBox_SourcePrev.Height;
                     }
                     else
                     {
                         try
                         {
-                            if (NorvinoCompiler.SourceChecker_image != null)
+                            if (LnxCompiler.SourceChecker_image != null)
                             {
                                 // The PictureBox gets its own clone, so it never holds the object
                                 // the checker draws into. The previous image is disposed only
                                 // after it has been swapped out.
-                                Image cloned = (Image)NorvinoCompiler.SourceChecker_image.Clone();
+                                Image cloned = (Image)LnxCompiler.SourceChecker_image.Clone();
                                 Image toDispose = pictureBox_SourcePrev.Image;
                                 pictureBox_SourcePrev.Image = cloned;
                                 if (toDispose != null) toDispose.Dispose();
@@ -208,29 +208,29 @@ namespace LordeNo
                     // Exit reads the field again, so SourceChecker_image must not be replaced
                     // while the lock is held. Otherwise Exit would be called on a different object
                     // than the one TryEnter locked.
-                    System.Threading.Monitor.Exit(NorvinoCompiler.SourceChecker_image);
+                    System.Threading.Monitor.Exit(LnxCompiler.SourceChecker_image);
                 }
 
                 // Scrollbar value
-                NorvinoCompiler.CursorPosX = vScrollBar_text.Value / 16;
-                if (LastCursorPosX != NorvinoCompiler.CursorPosX)
+                LnxCompiler.CursorPosX = vScrollBar_text.Value / 16;
+                if (LastCursorPosX != LnxCompiler.CursorPosX)
                 {
-                    LastCursorPosX = NorvinoCompiler.CursorPosX;
-                    NorvinoCompiler.SourceChecker_Refresh = true;
+                    LastCursorPosX = LnxCompiler.CursorPosX;
+                    LnxCompiler.SourceChecker_Refresh = true;
                 }
 
                 // Nahled velikost
-                if (LastNahledH != pictureBox_text.Height) // preje zda se zmenila velikost okna
+                if (LastNahledH != PicBox.Height) // preje zda se zmenila velikost okna
                 {
-                    LastNahledH = pictureBox_text.Height; // podivat se zda se zmenila velikost okna, pokud se zmenila prekreslit
-                    NorvinoCompiler.RadkuVokne = pictureBox_text.Height / 16;
-                    NorvinoCompiler.SourceChecker_Refresh = true;
+                    LastNahledH = PicBox.Height; // podivat se zda se zmenila velikost okna, pokud se zmenila prekreslit
+                    LnxCompiler.RadkuVokne = PicBox.Height / 16;
+                    LnxCompiler.SourceChecker_Refresh = true;
                 }
-                if (NorvinoCompiler.SourceChecker_TXT != ERT.Text)
+                if (LnxCompiler.SourceChecker_TXT != ERT.Text)
                 {
-                    NorvinoCompiler.RadkuVokne = pictureBox_text.Height / 16;
-                    NorvinoCompiler.SourceChecker_TXT = ERT.Text;
-                    NorvinoCompiler.SourceChecker_Refresh = true;
+                    LnxCompiler.RadkuVokne = PicBox.Height / 16;
+                    LnxCompiler.SourceChecker_TXT = ERT.Text;
+                    LnxCompiler.SourceChecker_Refresh = true;
                 }
             }
             catch
@@ -243,10 +243,10 @@ namespace LordeNo
         {
             int cou = 0;
             LabelListBox.Items.Clear();
-            if (NorvinoCompiler.Labels.Length < 0) return;
+            if (LnxCompiler.Labels.Length < 0) return;
 
             // Sorted on a copy so that the compiler's Labels array keeps its order.
-            NavestiDef[] jj = (NavestiDef[])NorvinoCompiler.Labels.Clone();
+            NavestiDef[] jj = (NavestiDef[])LnxCompiler.Labels.Clone();
             if (sortByValueToolStripMenuItem.Checked)
             {
                 Array.Sort(jj, delegate (NavestiDef S1, NavestiDef S2) { return S1.Name.CompareTo(S2.Name); });
@@ -351,13 +351,13 @@ namespace LordeNo
         {
             try
             {
-                if (NorvinoCompiler.Chyby.Length == 0) return;
+                if (LnxCompiler.Chyby.Length == 0) return;
                 ListViewItem ss = Error_listView.SelectedItems[0];
                 // The item text is the Chyby index written by timer1_Tick. With nothing selected,
                 // SelectedItems[0] throws and the catch ends the handler.
-                string moduleName = NorvinoCompiler.Chyby[Convert.ToInt32(ss.Text)].Module;
+                string moduleName = LnxCompiler.Chyby[Convert.ToInt32(ss.Text)].Module;
                 if (moduleName == "") { return; }
-                if (moduleName != NorvinoCompiler.EditedModule)
+                if (moduleName != LnxCompiler.EditedModule)
                 {
                     // If the module cannot be opened, the cursor is not moved inside whatever
                     // module is open now.
@@ -368,7 +368,7 @@ namespace LordeNo
                 }
                 // Line is 1-based in Chyby. Both -1 (no line) and 0 give a negative value and stop
                 // here.
-                int cislo_radku = NorvinoCompiler.Chyby[Convert.ToInt32(ss.Text)].Line - 1;
+                int cislo_radku = LnxCompiler.Chyby[Convert.ToInt32(ss.Text)].Line - 1;
 
                 if (cislo_radku < 0) return;
                 ERT.LineFocusMiddle(cislo_radku);
@@ -385,18 +385,18 @@ namespace LordeNo
 
         private void newProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            NorvinoCompiler.InfoText_1 = "";
-            NorvinoCompiler.CompilerStop();
+            LnxCompiler.InfoText_1 = "";
+            LnxCompiler.CompilerStop();
             // The compiler stays disabled while the project is swapped. It is enabled again at the
             // end, also when the dialog is cancelled.
-            NorvinoCompiler.CompilerEnable = false;
+            LnxCompiler.CompilerEnable = false;
             ProjectName = "";
             CloseEditedModule();
             EditDisable();
             ClearWindows();
-            if (Directory.Exists(NorvinoCompiler.ProjectPath) == false) NorvinoCompiler.ProjectPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\";
+            if (Directory.Exists(LnxCompiler.ProjectPath) == false) LnxCompiler.ProjectPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\";
             SaveFileDialog dlg = new SaveFileDialog();
-            dlg.InitialDirectory = NorvinoCompiler.ProjectPath;
+            dlg.InitialDirectory = LnxCompiler.ProjectPath;
             dlg.Title = "Create Project";
             dlg.FileName = "";
             dlg.Filter = "LordeNo assembler Project|";
@@ -405,7 +405,7 @@ namespace LordeNo
                 // The chosen file name becomes the project folder. ProjectPath keeps a trailing
                 // backslash because file paths are built by appending names to it, as in
                 // ProjectPath + "settings.cfg".
-                NorvinoCompiler.ProjectPath = dlg.FileName + @"\";
+                LnxCompiler.ProjectPath = dlg.FileName + @"\";
                 Directory.CreateDirectory(dlg.FileName);
                 Properties.Settings.Default.AsmProjectPath = dlg.FileName + @"\";
                 CreateAndEditNewModule("main.asm");
@@ -420,20 +420,20 @@ namespace LordeNo
                 SettingsProject_New();
                 ERT.UndoReset();
             }
-            NorvinoCompiler.CompilerEnable = true;
+            LnxCompiler.CompilerEnable = true;
         }
 
         private void openProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            NorvinoCompiler.InfoText_1 = "";
-            NorvinoCompiler.CompilerStop();
-            NorvinoCompiler.CompilerEnable = false;
+            LnxCompiler.InfoText_1 = "";
+            LnxCompiler.CompilerStop();
+            LnxCompiler.CompilerEnable = false;
             CloseEditedModule();
             ClearWindows();
             ProjectName = "";
-            if (Directory.Exists(NorvinoCompiler.ProjectPath) == false) NorvinoCompiler.ProjectPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\";
+            if (Directory.Exists(LnxCompiler.ProjectPath) == false) LnxCompiler.ProjectPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\";
             OpenFileDialog dlg = new OpenFileDialog();
-            dlg.InitialDirectory = NorvinoCompiler.ProjectPath;
+            dlg.InitialDirectory = LnxCompiler.ProjectPath;
             dlg.Title = "Open Project";
             dlg.FileName = "";
             dlg.Filter = "LordeNo assembler Project|main.asm";
@@ -441,9 +441,9 @@ namespace LordeNo
             {
                 // Drops the 8 characters of "main.asm" and keeps the backslash, so
                 // "...\Demo\main.asm" becomes "...\Demo\".
-                NorvinoCompiler.ProjectPath = dlg.FileName.Substring(0, dlg.FileName.Length - 8); // cut main.asm
-                Properties.Settings.Default.AsmProjectPath = NorvinoCompiler.ProjectPath;
-                DirectoryInfo SScurrentDir = new DirectoryInfo(NorvinoCompiler.ProjectPath);
+                LnxCompiler.ProjectPath = dlg.FileName.Substring(0, dlg.FileName.Length - 8); // cut main.asm
+                Properties.Settings.Default.AsmProjectPath = LnxCompiler.ProjectPath;
+                DirectoryInfo SScurrentDir = new DirectoryInfo(LnxCompiler.ProjectPath);
                 FileInfo[] SSbFiles = SScurrentDir.GetFiles();
                 ProjectFilesRefresh();
                 EditModule("main.asm");
@@ -458,13 +458,13 @@ namespace LordeNo
                 ERT.UndoReset();
                 ERT.Refresh();
             }
-            NorvinoCompiler.CompilerEnable = true;
+            LnxCompiler.CompilerEnable = true;
         }
 
         // Project settings
         public static void SettingsProject_New()
         {
-            NorvinoCompiler.ImagesBINdata = new List<ImageConvertor_def>(0);
+            LnxCompiler.ImagesBINdata = new List<ImageConvertor_def>(0);
         }
         /// <summary>
         /// Exact, case-sensitive match on File. Returns the first matching index, or -1 if none
@@ -472,9 +472,9 @@ namespace LordeNo
         /// </summary>
         public static int SettingsProject_SearchByName(string Name)
         {
-            for (int c = 0; c < NorvinoCompiler.ImagesBINdata.Count; c++)
+            for (int c = 0; c < LnxCompiler.ImagesBINdata.Count; c++)
             {
-                if (NorvinoCompiler.ImagesBINdata[c].File == Name)
+                if (LnxCompiler.ImagesBINdata[c].File == Name)
                 {
                     return c;
                 }
@@ -484,10 +484,10 @@ namespace LordeNo
         public static int HGFXBPL_SearchByName(string Name)
         {
             // The list is created on first use, so it is never null after this call.
-            if (NorvinoCompiler.HGFXBPLdata == null) NorvinoCompiler.HGFXBPLdata = new List<HGFXBPLconvertor_def>(0);
-            for (int c = 0; c < NorvinoCompiler.HGFXBPLdata.Count; c++)
+            if (LnxCompiler.HGFXBPLdata == null) LnxCompiler.HGFXBPLdata = new List<HGFXBPLconvertor_def>(0);
+            for (int c = 0; c < LnxCompiler.HGFXBPLdata.Count; c++)
             {
-                if (NorvinoCompiler.HGFXBPLdata[c].File == Name)
+                if (LnxCompiler.HGFXBPLdata[c].File == Name)
                 {
                     return c;
                 }
@@ -496,18 +496,18 @@ namespace LordeNo
         }
         public static void SettingsProject_WriteData(int ImgIndex, byte[] dt)
         {
-            NorvinoCompiler.ImagesBINdata[ImgIndex].Data = dt;
+            LnxCompiler.ImagesBINdata[ImgIndex].Data = dt;
         }
         public static void SettingsProject_Save()
         {
             ///Bezpecnost - kdyz se to picne alespon se to nezapise
-            if (System.IO.File.Exists(NorvinoCompiler.ProjectPath + "settings.cfg") == true)
-                System.IO.File.Delete(NorvinoCompiler.ProjectPath + "settings.cfg");
-            StreamWriter zap = new StreamWriter(NorvinoCompiler.ProjectPath + "settings.cfg");
+            if (System.IO.File.Exists(LnxCompiler.ProjectPath + "settings.cfg") == true)
+                System.IO.File.Delete(LnxCompiler.ProjectPath + "settings.cfg");
+            StreamWriter zap = new StreamWriter(LnxCompiler.ProjectPath + "settings.cfg");
             zap.WriteLine("; Settings file for Assembler Project (LordeNo)\n");
             // Each image writes four lines with ImageConvertMode last. SettingsProject_Load adds
             // an entry only when it reads that key, so this order must stay.
-            foreach (ImageConvertor_def d in NorvinoCompiler.ImagesBINdata)
+            foreach (ImageConvertor_def d in LnxCompiler.ImagesBINdata)
             {
                 zap.WriteLine("ImageName=" + d.File);
                 zap.WriteLine("DarkerFirst=" + d.DarkerFirst);
@@ -522,11 +522,11 @@ namespace LordeNo
             // Keys are matched case-insensitively and split at the first '=', so a value may
             // itself contain '='. Lines without '=', such as the header, are skipped. Booleans are
             // written as True/False and read back by comparing with "true".
-            NorvinoCompiler.ImagesBINdata = new List<ImageConvertor_def>(0);
-            if (System.IO.File.Exists(NorvinoCompiler.ProjectPath + "settings.cfg") == true)
+            LnxCompiler.ImagesBINdata = new List<ImageConvertor_def>(0);
+            if (System.IO.File.Exists(LnxCompiler.ProjectPath + "settings.cfg") == true)
             {
                 ImageConvertor_def d = new ImageConvertor_def();
-                foreach (string s in File.ReadLines(NorvinoCompiler.ProjectPath + "settings.cfg"))
+                foreach (string s in File.ReadLines(LnxCompiler.ProjectPath + "settings.cfg"))
                 {
                     int k = s.IndexOf("=");
                     if (k != -1)
@@ -549,7 +549,7 @@ namespace LordeNo
                                 // A non-numeric mode makes ToInt16 throw, and nothing here catches
                                 // it. An image whose block lacks this key is never added.
                                 d.Mode = Convert.ToInt16(dat);
-                                NorvinoCompiler.ImagesBINdata.Add(d);    // last param written
+                                LnxCompiler.ImagesBINdata.Add(d);    // last param written
                                 break;
                         }
                     }
@@ -562,7 +562,7 @@ namespace LordeNo
             // LinkedFiles ignores case, so a link is found however the name is cased. Any other
             // name is taken from the project folder.
             if (LinkedFiles.TryGetValue(Name, out target)) return target;
-            return NorvinoCompiler.ProjectPath + Name;
+            return LnxCompiler.ProjectPath + Name;
         }
         private string ResolveShortcut(string LnkFullPath)
         {
@@ -570,7 +570,7 @@ namespace LordeNo
             {
                 // A read error, an empty target or a target that no longer exists all give null,
                 // which the caller shows as a broken link.
-                string target = NorvinoCompiler.ReadShortcutTargetPath(LnkFullPath);
+                string target = LnxCompiler.ReadShortcutTargetPath(LnkFullPath);
                 if (string.IsNullOrEmpty(target) || !File.Exists(target))
                     return null;
                 return target;
@@ -657,8 +657,8 @@ namespace LordeNo
                 // The maps are reset before the folder check, so links from the previous project
                 // are gone even when the folder no longer exists.
                 LinkedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                NorvinoCompiler.ResetLinkCache();
-                DirectoryInfo SScurrentDir = new DirectoryInfo(NorvinoCompiler.ProjectPath);
+                LnxCompiler.ResetLinkCache();
+                DirectoryInfo SScurrentDir = new DirectoryInfo(LnxCompiler.ProjectPath);
                 if (SScurrentDir.Exists == false) {  return; }
                 SScurrentDir.Refresh();
                 FileInfo[] SSbFiles = SScurrentDir.GetFiles();
@@ -758,11 +758,11 @@ namespace LordeNo
 
         private void closeProjectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            NorvinoCompiler.CompilerStop();
+            LnxCompiler.CompilerStop();
             // The compiler is left disabled here. Creating or opening a project enables it again.
-            NorvinoCompiler.CompilerEnable = false;
+            LnxCompiler.CompilerEnable = false;
             CloseEditedModule();
-            NorvinoCompiler.EditedCode = "";
+            LnxCompiler.EditedCode = "";
             Error_listView.Items.Clear();
             LabelListBox.Items.Clear();
             ProgressBar.Value = 0;
@@ -774,9 +774,9 @@ namespace LordeNo
         }
         private void ClearWindows()
         {
-            NorvinoCompiler.Labels = new NavestiDef[0];
-            NorvinoCompiler.Chyby = new ErrorDef[0];
-            NorvinoCompiler.ErrorsListReady = false;
+            LnxCompiler.Labels = new NavestiDef[0];
+            LnxCompiler.Chyby = new ErrorDef[0];
+            LnxCompiler.ErrorsListReady = false;
             Error_listView.Items.Clear();
             Error_listView.Refresh();
             LabelListBox.Items.Clear();
@@ -796,7 +796,7 @@ namespace LordeNo
                 int dot1 = tn.Text.LastIndexOf(".");
                 // Category nodes such as ASM have no dot and are ignored, and so is the module
                 // that is already open.
-                if (dot1 == -1 || tn.Text.ToLower() == NorvinoCompiler.EditedModule) return;
+                if (dot1 == -1 || tn.Text.ToLower() == LnxCompiler.EditedModule) return;
                 string Extension = tn.Text.Substring(dot1);
                 // The extension is compared as written, so an upper-case extension matches no
                 // case.
@@ -809,9 +809,9 @@ namespace LordeNo
                         break;
                     case ".png":case ".jpg":
                         // reset image data
-                        for (int i = 0; i < NorvinoCompiler.ImagesBINdata.Count; i++)
+                        for (int i = 0; i < LnxCompiler.ImagesBINdata.Count; i++)
                         {
-                            NorvinoCompiler.ImagesBINdata[i].Data = null;
+                            LnxCompiler.ImagesBINdata[i].Data = null;
                         }
                         LordeNo.NorvinoDialogs.GfxConvertType ss = new NorvinoDialogs.GfxConvertType();
                         if (File.Exists(ResolveFilePath(tn.Text)) == true)
@@ -835,18 +835,18 @@ namespace LordeNo
                                 int index = SettingsProject_SearchByName(tn.Text);
                                 if (index != -1)
                                 {
-                                    ss.Mode = NorvinoCompiler.ImagesBINdata[index].Mode;
-                                    ss.DarkerFirst = NorvinoCompiler.ImagesBINdata[index].DarkerFirst;
-                                    ss.CompressData = NorvinoCompiler.ImagesBINdata[index].CompressData;
+                                    ss.Mode = LnxCompiler.ImagesBINdata[index].Mode;
+                                    ss.DarkerFirst = LnxCompiler.ImagesBINdata[index].DarkerFirst;
+                                    ss.CompressData = LnxCompiler.ImagesBINdata[index].CompressData;
                                 }
                                 ss.ShowDialog();
                                 if (ss.OK == true)
                                 {
                                     if (index != -1)
                                     {
-                                        NorvinoCompiler.ImagesBINdata[index].Mode = ss.Mode;
-                                        NorvinoCompiler.ImagesBINdata[index].DarkerFirst = ss.DarkerFirst;
-                                        NorvinoCompiler.ImagesBINdata[index].CompressData = ss.CompressData;
+                                        LnxCompiler.ImagesBINdata[index].Mode = ss.Mode;
+                                        LnxCompiler.ImagesBINdata[index].DarkerFirst = ss.DarkerFirst;
+                                        LnxCompiler.ImagesBINdata[index].CompressData = ss.CompressData;
                                     }
                                     else
                                     {
@@ -855,7 +855,7 @@ namespace LordeNo
                                         ss2.Mode = ss.Mode;
                                         ss2.DarkerFirst = ss.DarkerFirst;
                                         ss2.CompressData = ss.CompressData;
-                                        NorvinoCompiler.ImagesBINdata.Add(ss2);
+                                        LnxCompiler.ImagesBINdata.Add(ss2);
                                     }
                                     SettingsProject_Save();
                                 }

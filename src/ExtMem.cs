@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 
-using LnxLib7;
 
 
 namespace LordeNo

@@ -1080,7 +1080,7 @@ namespace LordeNo
                         if (INP.CompressBpl)
                         {
                             int istL = iii.Length;
-                            iii = LnxCompressor.LnxZxCompressV3(iii);
+                            iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
                             for (int i = 0; i < iii.Length; i++)
                                 output[no_output++] = iii[i];
                             iii = new byte[istL];
@@ -1120,7 +1120,7 @@ namespace LordeNo
                             if (INP.CompressBpl)
                             {
                                 int istL = iii.Length;
-                                iii = LnxCompressor.LnxZxCompressV3(iii);
+                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
                                 for (int i = 0; i < iii.Length; i++)
                                     output[no_output++] = iii[i];
                                 iii = new byte[istL];
@@ -1157,7 +1157,7 @@ namespace LordeNo
                             if (INP.CompressBpl)
                             {
                                 int istL = iii.Length;
-                                iii = LnxCompressor.LnxZxCompressV3(iii);
+                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
                                 for (int i = 0; i < iii.Length; i++)
                                     output[no_output++] = iii[i];
                                 iii = new byte[istL];
@@ -1377,7 +1377,7 @@ namespace LordeNo
             {
                 try
                 {
-                    LnxCompressor lzc = new LnxCompressor();
+                    MeldaRex.NorvinoCompressor lzc = new MeldaRex.NorvinoCompressor();
                     lzc.ArchiveData = File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\zxlib\data.lnx");
                     byte[] F = lzc.ExtractFile(Module);
                     string ss = System.Text.Encoding.Default.GetString(F);
@@ -2885,9 +2885,9 @@ namespace LordeNo
             if (Text.Length <= 5 && Text.Length > 0)
             {
                 bool cifry = true;
-                for (int i = 0; i < Text.Length; i++)
+                for (int j = 0; j < Text.Length; j++)
                 {
-                    char s = Text[i];
+                    char s = Text[j];
                     if (s < '0' || s > '9')
                     {
                         cifry = false;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.IO;
 using System;
 
-using LnxLib7;
 
 namespace LordeNo
 {

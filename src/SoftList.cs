@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
-using LordeNo.Machines;
 
 using SevenZip.Compression.LZMA;
 

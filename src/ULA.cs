@@ -426,6 +426,11 @@ namespace LordeNo
         static float Takts2 = 0;
 
         public static int TimingMachine = 0;
+        /// <summary>
+        /// Timing models of other machines (Scorpion, 128K, +2A, +3) that Z80.WriteToVideoram names;
+        /// no model here selects them, so every model here takes its default VRAM mirror.
+        /// </summary>
+        public const int MODEL_SCO = -1, MODEL_128 = -2, MODEL_PLU3 = -3, MODEL_PL3 = -4;
 
         static bool InterruptProbehl = false;
 
@@ -4646,7 +4651,7 @@ namespace LordeNo
             {
                 DMA.DMA_enable = Properties.Settings.Default.DMA;
             }
-            NorvinoCompiler.CompilerStop();
+            LnxCompiler.CompilerStop();
             Z80.Reset();
             Z80.ROM_Read_Only = true;
             System.Threading.Thread.Sleep(250);
@@ -4803,7 +4808,7 @@ namespace LordeNo
             HW_Enable(Model);
 
             SelectedModel = Model;
-            NorvinoCompiler.RamInfo_Clear();
+            LnxCompiler.RamInfo_Clear();
             ZXspectrumForm.Refreshni_ZaskrtnutiVsehoMoznyho = true;
         }
 
@@ -5090,5 +5095,12 @@ namespace LordeNo
             ZXspectrumForm.Refreshni_ZaskrtnutiVsehoMoznyho = true;
         }
 
+    }
+
+    /// <summary>The HW IDs of ULA as an enum, for HW_Enable((int)HW_Options.X).</summary>
+    public enum HW_Options
+    {
+        Divide = ULA.HW_Divide, MB02 = ULA.HW_MB02, MB03 = ULA.HW_MB03, D80 = ULA.HW_D80, SAA = ULA.HW_SAA,
+        AY = ULA.HW_AY, BT100 = ULA.HW_BT100, ExtSRAM = ULA.HW_ExtSRAM, Element = ULA.HW_Element
     }
 }

@@ -10,11 +10,11 @@ namespace LordeNo
         private static void portOut(int port, int value, int mask)
         {
             // Only even ports are delayed, and only when the slow-shared-memory simulation is on.
-            // Both branches call the same delay; on P024 it is skipped once Element.eZXI_Ports[0]
+            // Both branches call the same delay; on Element it is skipped once Element.eZXI_Ports[0]
             // reaches 5 or more.
             if (SlowRamPageSimulation && (port & 0x01) == 0)
             {
-                if (ULA.SelectedModel != ULA.P024) //72 000 Hz pokud jsem v tomto rezimu
+                if (ULA.SelectedModel != ULA.ModelElement) //72 000 Hz pokud jsem v tomto rezimu
                     ContendedV3();
                 else
                 {
@@ -108,7 +108,7 @@ namespace LordeNo
             // order to portOut.
             if (SlowRamPageSimulation && (port & 0x01) == 0)
             {
-                if (ULA.SelectedModel != ULA.P024)
+                if (ULA.SelectedModel != ULA.ModelElement)
                     ContendedV3();
                 else
                 {
@@ -162,7 +162,7 @@ namespace LordeNo
             }
             if (SlowRamPageSimulation && (port & 0x01) == 0)
             {
-                if (ULA.SelectedModel != ULA.P024)
+                if (ULA.SelectedModel != ULA.ModelElement)
                     ContendedV3();
                 else
                 {
@@ -443,7 +443,7 @@ namespace LordeNo
 
             x = 0;
             bool IsHW = false;
-            if (ULA.SelectedModel == ULA.P024)
+            if (ULA.SelectedModel == ULA.ModelElement)
                 IsHW = Element.ReadMem(add, out x);
             else
             {
@@ -512,7 +512,7 @@ namespace LordeNo
 
             if (IsHW == false)
             {
-                if (ULA.SelectedModel == ULA.P024)
+                if (ULA.SelectedModel == ULA.ModelElement)
                 {
                     if (Element.ReadMem(adresa, out x) == false)
                     {
@@ -563,13 +563,13 @@ namespace LordeNo
             }
 
             // Contention is only simulated when the clock multiplier is below 3. Which physical
-            // pages contend depends on the model: odd pages on SCORPION/ULAP, and only page 1 by
+            // pages contend depends on the model: odd pages on the 128K-paged models, and only page 1 by
             // default.
             if (SlowRamPageSimulation && Hz_multiplierX < 3) //72 000 Hz a v jeho nasobcich
                 switch (ULA.SelectedModel)
                 {
-                    case ULA.SCORPION:
-                    case ULA.ULAP:
+                    case ULA.ModelSpectrum128:
+                    case ULA.ModelDidaktikGama192:
                         switch (Strana)
                         {
                             case 1:
@@ -580,7 +580,7 @@ namespace LordeNo
                                 break;
                         }
                         break;
-                    case ULA.P024:
+                    case ULA.ModelElement:
                         switch (Element.eZXI_Ports[0])
                         {
                             case 0:
@@ -856,10 +856,10 @@ namespace LordeNo
             {
                 switch (ULA.SelectedModel)
                 {
-                    case ULA.ULAPlus:
+                    case ULA.ModelSpectrumLamac528:
                         if (address < 16384)
                         {
-                            // On ULAPlus the ROM slot is writable only when page 0x21 is mapped
+                            // On Lamač the ROM slot is writable only when page 0x21 is mapped
                             // there and ROM_Read_Only is off; any other page in slot 0 is always
                             // written.
                             if (RamMap[0] == 0x21)//ROM for writing - mapped to RAM page 33
@@ -873,7 +873,7 @@ namespace LordeNo
                         else
                             RAM[Addr, StranaTrue] = Value;
                         break;
-                    case ULA.ULAPLUS128:
+                    case ULA.ModelSpectrumTroller80:
                         if (address < 16384)
                         {
                             if (RamMap[0] == 0x00)//ROM for writing - mapped to RAM page 0
@@ -887,7 +887,7 @@ namespace LordeNo
                         else
                             RAM[Addr, StranaTrue] = Value;
                         break;
-                    case ULA.P024:
+                    case ULA.ModelElement:
                         if (Element.WriteMem(address, Value) == false)
                             RAM[Addr, StranaTrue] = Value;
                         break;
@@ -956,7 +956,7 @@ namespace LordeNo
             if (SlowRamPageSimulation && Hz_multiplierX < 3)
                 switch (ULA.SelectedModel)
                 {
-                    case ULA.P024:
+                    case ULA.ModelElement:
                         switch (Element.eZXI_Ports[0])
                         {
                             case 0:
@@ -977,8 +977,8 @@ namespace LordeNo
                             case 2: break;
                         }
                         break;
-                    case ULA.SCORPION:
-                    case ULA.ULAP:
+                    case ULA.ModelSpectrum128:
+                    case ULA.ModelDidaktikGama192:
                         switch (StranaTrue)
                         {
                             case 1://141 188 Hz contended memory into address space from 0x4000 to 0x7fff
@@ -989,7 +989,7 @@ namespace LordeNo
                                 break;
                         }
                         break;
-                    case ULA.ULAPlus: //noncontended memory into address space from 0x4000 to 0x7fff
+                    case ULA.ModelSpectrumLamac528: //noncontended memory into address space from 0x4000 to 0x7fff
                         switch (StranaTrue)
                         {
                             case 32: //contended memory into 1act address space from 0x8000 to 0xbfff
@@ -1147,7 +1147,7 @@ namespace LordeNo
 
         public static void Debug_STOP()
         {
-            NorvinoCompiler.StopCompiler = true;
+            LnxCompiler.StopCompiler = true;
             ClearAllBPbyFastStep();
             StepsToPause = 0;
             TactPerSec = 0;

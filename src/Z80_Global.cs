@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LnxLib7;
 using System.Windows.Forms;
 
 namespace LordeNo

@@ -69,7 +69,7 @@ namespace MeldaRex
         /// </summary>
         public byte[] ExtractFile(string Name)
         {
-            POS = 10;
+            POS = 8; // past the "MeldaRex" header that CreateNewArchive writes
             while (true)
             {
                 if (POS >= ArchiveData.Length)

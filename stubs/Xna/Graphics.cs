@@ -1,0 +1,7 @@
+// Stand-in for the parts of the XNA Framework (a renderer, not rebuilt) that the emulator calls.
+namespace Microsoft.Xna.Framework.Graphics
+{
+    public class Texture2D
+    {
+    }
+}
