@@ -12,6 +12,10 @@ namespace LordeNo
         public static AY_Chip AY2 = new AY_Chip();
         public static SAA1099 SAA = new SAA1099();
 
+        /// <summary>Sets up the sound output; ZXspectrumForm.SoundInitiated becomes true when it is ready.</summary>
+        public static void Init() { throw new NotImplementedException(); }
+        /// <summary>Called by Z80.Exec every 80 tacts.</summary>
+        public static void Tact80() { throw new NotImplementedException(); }
         public static void AY_WritePort(int port, byte value) { throw new NotImplementedException(); }
         public static int AY_ReadPort() { throw new NotImplementedException(); }
         public static void Reset() { throw new NotImplementedException(); }
