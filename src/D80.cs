@@ -54,16 +54,13 @@ namespace LordeNo
         }
 
         public static bool Trapped = false;
-        private static int DriveSelect = 0;
-        private static int MotorRunning = 0;
-        private static bool NMI_enable = false;
 
         public static void WritePort137(int value)
         {
             // For example, 0x4D gives drive 1, motor bits 3 and NMI enabled.
-            DriveSelect = (value & 3);
-            MotorRunning = ((value & 12) / 4);
-            NMI_enable = ((value & 64) == 0 ? false : true);
+            WD2797.DriveSelect = (value & 3);
+            WD2797.MotorRunning = ((value & 12) / 4);
+            WD2797.NMI_enable = ((value & 64) == 0 ? false : true);
         }
     }
 }

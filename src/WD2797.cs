@@ -79,9 +79,9 @@ namespace LordeNo
         static bool i1 = false;
         static bool i2 = false;
         static bool i3 = false;
-        static int DriveSelect = 0x00;
-        static int MotorRunning = 0x00;
-        static bool NMI_enable = false;
+        internal static int DriveSelect = 0x00;
+        internal static int MotorRunning = 0x00;
+        internal static bool NMI_enable = false;
 
         static byte Reg_Status = 0x00;
         static byte Reg_Stopa = 0x00;
