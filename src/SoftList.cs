@@ -1050,15 +1050,13 @@ namespace LordeNo
 			byte[] SNP_file = SevenZipHelper.Compress(MEM.ToArray());
 			MEM.Dispose();
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-			byte[] L1 = encoding.GetBytes("NorvinoSnp");
-			// Length is tag length plus one plus the compressed size, which equals 7 plus the
-			// compressed size only because the tag is 10 bytes long. The last three tag bytes are
-			// overwritten by the payload copied to offset 7.
+			byte[] L1 = encoding.GetBytes("LnxSnp");
+			// Length is the 6-byte tag, one version byte and the compressed size.
 			byte[] FileChars = new byte[SNP_file.Length + 1 + L1.Length];
 			SNP_file.CopyTo(FileChars, 7);
-			// The file is the 10-byte ASCII tag at offset 0, a version byte written at offset 6
-			// over the tag, and the LZMA block list from offset 7. The version overwrites the
-			// seventh tag character, so a reader keys on the first six bytes.
+			// The file is the 6-byte ASCII tag at offset 0 (its bytes sum to 611, which
+			// InsertSnapshot checks), the version byte at offset 6 and the LZMA block list from
+			// offset 7.
 			L1.CopyTo(FileChars, 0);
 			FileChars[6] = 10; //statesnp.version. file version.
 			return FileChars;
