@@ -217,7 +217,7 @@ namespace LordeNo
             // These checks are ordered so that FD and DD are tested first and then CB and ED. That
             // lets FD CB and DD CB reach RR 6 and RR 3. RR selects which opcode table in
             // SeznamInstrukci is searched.
-            if (ifbyte == 0xDD)
+            if (RR == 0 && ifbyte == 0xDD)
             {
                 RR = 2;
                 i++;
@@ -242,7 +242,7 @@ namespace LordeNo
                     BytesCount++;
                 }
             }
-            if (ifbyte == 0xCB)
+            if (RR == 0 && ifbyte == 0xCB)
             {
                 RR = 1;
                 i++;
@@ -251,7 +251,7 @@ namespace LordeNo
                 AllInstr += (HexNehex2(ifbyte)) + " ";
                 BytesCount++;
             }
-            if (ifbyte == 0xED)
+            if ((RR == 0 || RR == 2 || RR == 5) && ifbyte == 0xED)
             {
                 RR = 4;
                 i++;
@@ -507,7 +507,7 @@ namespace LordeNo
                     BytesCount++;
                 }
             }
-            if (ifbyte == 0xDD)
+            if (RR == 0 && ifbyte == 0xDD)
             {
                 RR = 2;
                 i++;
@@ -532,7 +532,7 @@ namespace LordeNo
                     BytesCount++;
                 }
             }
-            if (ifbyte == 0xCB)
+            if (RR == 0 && ifbyte == 0xCB)
             {
                 RR = 1;
                 i++;
@@ -541,7 +541,7 @@ namespace LordeNo
                 GS_AllInstr += HexNehex2(ifbyte) + " ";
                 BytesCount++;
             }
-            if (ifbyte == 0xED)
+            if ((RR == 0 || RR == 2 || RR == 5) && ifbyte == 0xED)
             {
                 RR = 4;
                 i++;

@@ -2218,7 +2218,6 @@ namespace LordeNo
                     return false;
 
                 IXIYnumber = 0;
-                NN = ERR_Ignoruj;
 
             }
             #region Instr
