@@ -765,7 +765,7 @@ namespace LordeNo
             // pass.
             if (Address < 0x4000 && Z80.ROM_Read_Only && WriteCode)                  //tiskneme program do ROM
             {      
-                AddError(ErrorLine + 1, ErrorModule, "Write to Read Only Memory");
+                AddError(ErrorLine, ErrorModule, "Write to Read Only Memory");
                 StopCompiler = true;
                 return;
             }
@@ -783,7 +783,7 @@ namespace LordeNo
                 case 2:
                 case 8:
                 case 128:
-                    if (AsmRamPage > 7) { AddError(ErrorLine + 1, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
+                    if (AsmRamPage > 7) { AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
                         // On 128K-style models segment 0 maps to ROM page 8 or 9, segment 1 to
@@ -3226,7 +3226,7 @@ namespace LordeNo
                         // walking it is swallowed.
                         while (Labels[UpRef].ParentLabel != "")
                         {
-                            UpRef = LnxCompiler.NavestiVvyhledatIndexBezOhleduNaVykricnik(Labels[LabelNo].ParentLabel);
+                            UpRef = LnxCompiler.NavestiVvyhledatIndexBezOhleduNaVykricnik(Labels[UpRef].ParentLabel);
                             if (UpRef >= 0)
                                 Labels[UpRef].UsedCounter++;
                         }
