@@ -122,7 +122,7 @@ namespace LordeNo
                 case 0xef:
                 case 0xf7:
                 case 0xff:
-                    Breakpoint_StepOutSP = Z80.SP - 2; // 2 Bytovy navrat pro sipku dolu v debuggeru
+                    Breakpoint_StepOutSP = Z80.SP; // pauses once the RST routine has returned and SP is back here
                     Z80.StepsToPause = 0;
                     Z80.TactPerSec = 0;
                     Z80.TactToPause = 0;
