@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace LordeNo
@@ -73,10 +74,14 @@ namespace LordeNo
                     else
                     {
                         HaltWait = 0;
-                        if (Z80debugEnable && !SkipBreakpointOnce && BPcheck())
+                        if (Z80debugEnable)
                         {
-                            PauseByBreakpoint = CPU_pause = true;
-                            continue;
+                            if (!SkipBreakpointOnce && BPcheck())
+                            {
+                                PauseByBreakpoint = CPU_pause = true;
+                                continue;
+                            }
+                            Watches();
                         }
                         SkipBreakpointOnce = false;
                         t = Step();
@@ -244,8 +249,8 @@ namespace LordeNo
         }
 
         /// <summary>
-        /// Whether a breakpoint halts at the current PC (fast-step type 0 on the address, types 1
-        /// and 7 on PC or a register within the value range); marks the ones that match as Executed.
+        /// Whether a breakpoint halts at the current PC (fast-step type 0 on the address, type 1 on PC
+        /// or a register within the value range); marks the ones that match as Executed.
         /// </summary>
         public static bool BPcheck()
         {
@@ -260,7 +265,6 @@ namespace LordeNo
                             if (bp.addressRangeFrom != PC || !OnPage(bp)) continue;
                             break;
                         case 1:
-                        case 7:
                             int v = RegValue(bp.RegisterId);
                             if (v < bp.ValueRangeFrom || v > Math.Max(bp.ValueRangeFrom, bp.ValueRangeTo)) continue;
                             if (bp.RegisterId == RegisterType.PC && !OnPage(bp)) continue;
@@ -271,6 +275,38 @@ namespace LordeNo
                     bp.Executed = hit = true;
                 }
             return hit;
+        }
+
+        /// <summary>
+        /// Fills the watches (type 7, from #watch and #watchreg): #watchreg takes its register at its
+        /// address; #watch takes the T-states from its address to its #watchres address, or between
+        /// two passes through its address when it has no end.
+        /// </summary>
+        static void Watches()
+        {
+            lock (BreakPoints)
+                foreach (BreakPointDef bp in BreakPoints)
+                {
+                    if (bp.BreakPointType != 7 || !bp.Enabled || bp.addressRangeFrom != PC && bp.addressRangeTo != PC || !OnPage(bp)) continue;
+                    List<WatchDef> list = bp.RegisterId == RegisterType.PC ? WatchData : WatchDataV2;
+                    if (bp.WatchID < 0 || bp.WatchID >= list.Count) continue;
+                    if (bp.RegisterId != RegisterType.PC)
+                    {
+                        if (bp.addressRangeFrom == PC) WatchValue(list[bp.WatchID], RegValue(bp.RegisterId));
+                        continue;
+                    }
+                    if (bp.WTmp2 != -1 && (bp.addressRangeTo == PC || bp.addressRangeTo == -1)) WatchValue(list[bp.WatchID], Tstates - bp.WTmp2);
+                    bp.WTmp2 = bp.addressRangeFrom == PC ? Tstates : -1;
+                }
+        }
+
+        static void WatchValue(WatchDef w, long v)
+        {
+            // MinValue and MaxValue stay -1 until the first value, which is also the StartValue.
+            if (w.MinValue == -1 && w.MaxValue == -1) w.StartValue = w.MinValue = w.MaxValue = v;
+            w.Value = v;
+            w.MinValue = Math.Min(w.MinValue, v);
+            w.MaxValue = Math.Max(w.MaxValue, v);
         }
 
         /// <summary>Whether PC lies in the breakpoint's page: a RamMap page, or an MB03 (Device 1) or eLeMeNt (Device 2) page.</summary>

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace LordeNo.Tests
@@ -18,6 +19,8 @@ namespace LordeNo.Tests
             Z80.Reset();
             Z80.MegaTurbo = true;
             Z80.SP = 0xff00;
+            Z80.BreakPoints = new BreakPointDef[0];
+            Z80.Z80debugEnable = Z80.CPU_pause = false;
         }
 
         static void Load(string code, int address = 0x8000)
@@ -183,6 +186,51 @@ namespace LordeNo.Tests
             Load("00", 0x4000);
             Z80.VideoTacts = 14335;   // first tact of the paper area
             Assert.Equal(4 + 5, Run(1));
+        }
+
+        [Fact]
+        public void BreakpointPausesBeforeItsInstructionUntilRun()
+        {
+            Load("00 00 00 00");
+            Z80.AddBreakpoint(new BreakPointDef { BreakPointType = 1, RegisterId = Z80.RegisterType.PC, ValueRangeFrom = 0x8002, ValueRangeTo = 0x8002, RamPage = 2 });
+            Z80.Z80debugEnable = true;
+            Thread cpu = new Thread(() => Run(4)) { IsBackground = true };
+            cpu.Start();
+            for (int i = 0; i < 200 && !Z80.CPU_is_paused; i++) Thread.Sleep(10);
+            Assert.True(Z80.CPU_is_paused);
+            Assert.Equal(0x8002, Z80.PC);
+            Assert.True(Z80.BreakPoints[0].Executed);
+
+            Z80.Debug_RUN();
+            Assert.True(cpu.Join(2000));
+            Assert.Equal(0x8004, Z80.PC);
+        }
+
+        [Fact]
+        public void StepOutPausesAfterTheReturn()
+        {
+            Load("00 C9", 0x8100);              // NOP; RET
+            Z80.push(0x8003);
+            Z80.Debug_STEP_OUT();
+            Run(1);
+            Assert.False(Z80.CPU_pause);
+            Run(1);
+            Assert.True(Z80.CPU_pause);
+            Assert.Equal(0x8003, Z80.PC);
+        }
+
+        [Fact]
+        public void WatchesTakeTheTimeOfASectionAndARegister()
+        {
+            Load("00 3C 00");                   // NOP; INC A; NOP
+            Z80.WatchData_Clear();
+            Z80.AddBreakpoint(new BreakPointDef { BreakPointType = 7, RegisterId = Z80.RegisterType.PC, addressRangeFrom = 0x8000, addressRangeTo = 0x8002, WatchID = Z80.WatchData_Add("t") });
+            Z80.AddBreakpoint(new BreakPointDef { BreakPointType = 7, RegisterId = Z80.RegisterType.A, addressRangeFrom = 0x8002, addressRangeTo = -1, WatchID = Z80.WatchDataV2_Add("a") });
+            Z80.A = 4;
+            Z80.Z80debugEnable = true;
+            Run(3);
+            Assert.Equal(8, Z80.WatchData[0].Value);
+            Assert.Equal(5, Z80.WatchDataV2[0].Value);
         }
     }
 }
