@@ -5,7 +5,7 @@ using Xunit;
 namespace LordeNo.Tests
 {
     /// <summary>Programs at 0x8000 of a 48K memory map, run through Z80.Exec one instruction at a time.</summary>
-    public class Z80Tests
+    public class Z80Tests : System.IDisposable
     {
         static readonly int UlaInterruptStart = ULA.InterruptStart8;
 
@@ -21,6 +21,11 @@ namespace LordeNo.Tests
             Z80.SP = 0xff00;
             Z80.BreakPoints = new BreakPointDef[0];
             Z80.Z80debugEnable = Z80.CPU_pause = false;
+        }
+
+        public void Dispose()
+        {
+            ULA.InterruptStart8 = UlaInterruptStart;
         }
 
         static void Load(string code, int address = 0x8000)
