@@ -116,7 +116,8 @@ namespace LordeNo
 
             long now = TStopky.ElapsedMilliseconds;
             PaceMs += 20;
-            if (MegaTurbo || TactPerSec > 0 || now - PaceMs > 100) PaceMs = now;
+            // More than 100 ms off (a slow host, or the stopwatch restarted) starts the count again.
+            if (MegaTurbo || TactPerSec > 0 || Math.Abs(now - PaceMs) > 100) PaceMs = now;
             else if (PaceMs > now) Thread.Sleep((int)(PaceMs - now));
         }
 
