@@ -27,6 +27,7 @@ namespace LordeNo
                 // The idle budget is in one-second sleeps: 2 seconds before the first byte, 10
                 // after each received byte.
                 int TimeOutAccess = 2;
+                string Received = "";
              
                 try
                 {
@@ -65,12 +66,7 @@ namespace LordeNo
 
                                 //kazdy novy byte resetuje cely timeout
                                 TimeOutAccess = 10;
-
-                                if (stream.CanWrite == true)
-                                {
-                                    Byte[] sendBytes = new Byte[] { read };
-                                    stream.Write(sendBytes, 0, sendBytes.Length);
-                                }
+                                Received += (char)read;
                             }
                         }
                         else
@@ -90,6 +86,8 @@ namespace LordeNo
                 {
                     //vypadnu sem kvůli vypnutí...
                 }
+                // The sender closes the connection after the text, which ends the reading above.
+                if (Received != "") Arguments = Received;
 
                 // The closes are repeated here because an exception skips the ones inside the try.
                 // The outer loop then listens again for the next connection.

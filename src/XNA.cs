@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace LordeNo
 {
@@ -6,7 +9,7 @@ namespace LordeNo
     /// Shows the emulated screen: the frame buffers that ULA draws into, on-screen messages and
     /// activity indicators, the remote keyboard and the software-library browser.
     /// </summary>
-    public class XNA
+    public class XNA : Game
     {
         public const string VERZE = "1.0";
 
@@ -18,7 +21,11 @@ namespace LordeNo
 
         public static bool Flash, Multicolor_pageB, Multicolor_change, ScreenshotPlease;
         public static string Message = "";
-        /// <summary>Keys still to be typed, one a frame, by Remote().</summary>
+        /// <summary>
+        /// Keys still to be typed by Remote(), one at a time: letters (upper case), digits and space
+        /// as on the Spectrum keyboard, e for Enter, x for Symbol Shift, and q for Caps Shift held
+        /// together with the key after it (so "qx" is extended mode).
+        /// </summary>
         public static string RemoteKeyboard = "";
         public static int indicatorTimer_IDEr, indicatorTimer_IDEw, indicatorTimer_SDr, indicatorTimer_SDw;
         public static int DMA_indicatorTimer, FDMA_indicatorTimer, LCU_indicatorTimer;
@@ -26,12 +33,144 @@ namespace LordeNo
         public static string[] GameListFilenameName = new string[0];
         public static ExecuteProgramDef ExecuteProgram;
 
-        public XNA(IntPtr drawSurface) { throw new NotImplementedException(); }
-        public void Run() { throw new NotImplementedException(); }
-        public static void VideoSync() { throw new NotImplementedException(); }
-        public static void Remote() { throw new NotImplementedException(); }
-        public static void Info(string text) { throw new NotImplementedException(); }
-        public void ZXScreenshotPng(string path) { throw new NotImplementedException(); }
-        public void ZXScreenshotJpg(string path) { throw new NotImplementedException(); }
+        /// <summary>The last finished frame, FrameW × FrameH pixels, handed over by VideoSync.</summary>
+        internal static uint[] Frame = new uint[720 * 576];
+        internal static int FrameW = 640, FrameH = 240;
+        static bool FrameNew;
+        static string InfoText = "", Activity = "";
+        static int InfoTimer;
+        static string RemoteHeld = "";
+        static int RemoteTimer;
+
+        readonly SpriteBatch Batch;
+        readonly SpriteFont Font = new SpriteFont("Arial", 10);
+        Texture2D Screen, Shot;
+
+        public XNA(IntPtr drawSurface) : base(drawSurface)
+        {
+            Batch = new SpriteBatch(GraphicsDevice);
+        }
+
+        /// <summary>
+        /// Called by the CPU thread at the end of each emulated frame: copies the buffer of the
+        /// current graphics mode into Frame for drawing.
+        /// </summary>
+        public static void VideoSync()
+        {
+            lock (Frame)
+            {
+                switch (ULA.GraphicsMode)
+                {
+                    case 5: FrameCopy(colorDataUHDtemp, 640, 640, 480); break;
+                    case 6: FrameCopy(colorDataPALtemp, 720, 720, 546); break;
+                    case 7: FrameCopy(colorDataPALtemp, 720, 720, 576); break;
+                    case 8:
+                    case 9: FrameCopy(colorDataPALtemp, 720, 360, 288); break;
+                    default: FrameCopy(colorData, 640, 640, 240); break;
+                }
+                FrameNew = true;
+            }
+            Multicolor_pageB = !Multicolor_pageB;
+        }
+
+        static void FrameCopy(uint[] buffer, int stride, int width, int height)
+        {
+            for (int y = 0; y < height; y++)
+                Array.Copy(buffer, y * stride, Frame, y * width, width);
+            FrameW = width;
+            FrameH = height;
+        }
+
+        /// <summary>
+        /// Called by the CPU thread once a frame: presses the next key of RemoteKeyboard for 4
+        /// frames, then releases it for 6 (the ROM takes a key again only after 5 frames up).
+        /// </summary>
+        public static void Remote()
+        {
+            if (RemoteTimer > 0)
+            {
+                RemoteTimer--;
+                return;
+            }
+            if (RemoteHeld != "")
+            {
+                foreach (char key in RemoteHeld) ZXspectrumForm.ZxKey(key, false);
+                RemoteHeld = "";
+                RemoteTimer = 5;
+                return;
+            }
+            string keys = RemoteKeyboard;
+            if (keys == "") return;
+            RemoteHeld = keys.Substring(0, keys[0] == 'q' && keys.Length > 1 ? 2 : 1);
+            foreach (char key in RemoteHeld) ZXspectrumForm.ZxKey(key, true);
+            RemoteKeyboard = keys.Substring(RemoteHeld.Length);
+            RemoteTimer = 3;
+        }
+
+        /// <summary>Shows the text over the screen for 3 seconds.</summary>
+        public static void Info(string text)
+        {
+            InfoText = text;
+            InfoTimer = 150;
+        }
+
+        protected override void Update()
+        {
+            if (Message != "")
+            {
+                Info(Message);
+                Message = "";
+            }
+            if (InfoTimer > 0) InfoTimer--;
+            Activity = Active(ref indicatorTimer_IDEr, "IDE read") + Active(ref indicatorTimer_IDEw, "IDE write")
+                + Active(ref indicatorTimer_SDr, "SD read") + Active(ref indicatorTimer_SDw, "SD write")
+                + Active(ref DMA_indicatorTimer, "DMA") + Active(ref FDMA_indicatorTimer, "FDMA") + Active(ref LCU_indicatorTimer, "LCU");
+        }
+
+        /// <summary>An indicator is set to 2 on activity and counts down by one a frame.</summary>
+        static string Active(ref int timer, string name)
+        {
+            if (timer <= 0) return "";
+            timer--;
+            return name + "  ";
+        }
+
+        protected override void Draw()
+        {
+            lock (Frame)
+            {
+                if (ScreenshotPlease)
+                {
+                    Shot = new Texture2D(GraphicsDevice, FrameW, FrameH);
+                    Shot.SetData(Frame);
+                    ScreenshotPlease = false;
+                }
+                if (FrameNew)
+                {
+                    if (Screen == null || Screen.Width != FrameW || Screen.Height != FrameH)
+                        Screen = new Texture2D(GraphicsDevice, FrameW, FrameH);
+                    Screen.SetData(Frame);
+                    FrameNew = false;
+                }
+            }
+            GraphicsDevice.Clear(Color.Black);
+            Batch.Begin();
+            if (Screen != null) Batch.Draw(Screen, GraphicsDevice.Viewport, Color.White);
+            if (InfoTimer > 0) Batch.DrawString(Font, InfoText, new Vector2(8, GraphicsDevice.Viewport.Height - 24), Color.Yellow);
+            if (Activity != "") Batch.DrawString(Font, Activity, new Vector2(8, 6), Color.Red);
+            Batch.End();
+        }
+
+        public void ZXScreenshotPng(string path)
+        {
+            Texture2D frame = Shot ?? Screen;
+            using (Stream file = File.Create(path)) frame.SaveAsPng(file, frame.Width, frame.Width * 3 / 4);
+        }
+
+        public void ZXScreenshotJpg(string path)
+        {
+            Texture2D frame = Shot ?? Screen;
+            using (Stream file = File.Create(path)) frame.SaveAsJpeg(file, frame.Width, frame.Width * 3 / 4);
+        }
     }
 }

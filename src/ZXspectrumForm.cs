@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 
 namespace LordeNo
@@ -39,8 +40,268 @@ namespace LordeNo
             "DRAW", "CLEAR", "RETURN", "COPY"
         };
 
-        public static void EmuDebugWriteLnOff(string text, int level) { throw new NotImplementedException(); }
-        public static void EmuDebugClear() { throw new NotImplementedException(); }
-        public IntPtr getDrawSurface() { throw new NotImplementedException(); }
+        /// <summary>
+        /// The Spectrum keys, five to a half-row from port 0xFEFE to 0x7FFE, bit 0 first: q is Caps
+        /// Shift, e Enter, x Symbol Shift.
+        /// </summary>
+        const string ZxKeys = "qZXCVASDFGQWERT1234509876POIUYeLKJH xMNB";
+        static readonly byte[] Matrix = { 255, 255, 255, 255, 255, 255, 255, 255 };
+        /// <summary>PS/2 set 2 scan codes of the keys A to Z, then 0 to 9.</summary>
+        static readonly byte[] Ps2Codes =
+        {
+            0x1C, 0x32, 0x21, 0x23, 0x24, 0x2B, 0x34, 0x33, 0x43, 0x3B, 0x42, 0x4B, 0x3A, 0x31, 0x44, 0x4D,
+            0x15, 0x2D, 0x1B, 0x2C, 0x3C, 0x2A, 0x1D, 0x22, 0x35, 0x1A,
+            0x45, 0x16, 0x1E, 0x26, 0x25, 0x2E, 0x36, 0x3D, 0x3E, 0x46
+        };
+        static System.Drawing.Point MouseLast;
+
+        public ZXspectrumForm()
+        {
+            InitializeComponent();
+            foreach (string folder in new[] { "DBdata", "DBpreview", "ONcache", "ONpreview", "temp", "MB03", "Element" })
+                Directory.CreateDirectory(AppDataPath + folder);
+            LnxCompiler.ProjectPath = Properties.Settings.Default.AsmProjectPath;
+            ULA.Init();
+            VideoTablesInit();
+            // Device firmware may be missing: the device then stays off.
+            try
+            {
+                DivIDE.LoadSettings();
+            }
+            catch (IOException e)
+            {
+                DivIDE.Enable = false;
+                if (Properties.Settings.Default.DivIDE) XNA.Info(e.Message);
+            }
+            try
+            {
+                MB03.LoadSettings();
+            }
+            catch (IOException e)
+            {
+                MB03.Enable = false;
+                XNA.Info(e.Message);
+            }
+            Audio.Init();
+            ChangeModel(ULA.ModelSpectrum48);
+        }
+
+        /// <summary>Fills the display line addresses and the colours as 0xAABBGGRR.</summary>
+        internal static void VideoTablesInit()
+        {
+            for (int y = 0; y < 192; y++)
+                ULA.VideoAdressTable[y] = ((y & 0xC0) << 5) | ((y & 7) << 8) | ((y & 0x38) << 2);
+            ULA.SelectedColorMode = ULA.ColorModeOriginal;
+            for (int i = 0; i < 16; i++)
+            {
+                System.Drawing.Color c = ULA.ZXColors[i];
+                ULA.ZXColorsUINT[i] = 0xFF000000 | (uint)(c.B << 16 | c.G << 8 | c.R);
+            }
+        }
+
+        /// <summary>Switches to the model and resets it; a missing ROM leaves it unbooted, with a message.</summary>
+        public static void ChangeModel(int model)
+        {
+            try
+            {
+                ULA.ChangeHW(model, false);
+            }
+            catch (IOException e)
+            {
+                MessageBox.Show(e.Message, ULA.ModelName(model), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            ULA.Reset();
+        }
+
+        /// <summary>Opens a file as one given on the command line: a tape, a snapshot or a screen.</summary>
+        public static void OpenFile(string path)
+        {
+            ProgramInfoDef prog = new ProgramInfoDef();
+            bool ok = false;
+            try
+            {
+                prog.Data = File.ReadAllBytes(path);
+                prog.Name = Path.GetFileNameWithoutExtension(path);
+                prog.Extension = Path.GetExtension(path).ToLower();
+                switch (prog.Extension)
+                {
+                    case ".tap":
+                    case ".tzx":
+                        ok = SoftList.InsertTape(prog);
+                        break;
+                    case ".sna":
+                    case ".lsn":
+                        ok = SoftList.InsertSnapshot(prog);
+                        break;
+                    case ".scr":
+                        ok = SoftList.InsertSCR(prog.Data) >= 0;
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                XNA.Info(e.Message);
+                return;
+            }
+            XNA.Info((ok ? "Opened " : "Cannot open ") + path);
+        }
+
+        /// <summary>Presses or releases a Spectrum key (a character of ZxKeys) in the ULA keyboard rows.</summary>
+        public static void ZxKey(char key, bool down)
+        {
+            int i = ZxKeys.IndexOf(key);
+            if (i < 0) return;
+            lock (Matrix)
+            {
+                if (down) Matrix[i / 5] &= (byte)~(1 << i % 5);
+                else Matrix[i / 5] |= (byte)(1 << i % 5);
+                ULA.Keyb_FE = Matrix[0];
+                ULA.Keyb_FD = Matrix[1];
+                ULA.Keyb_FB = Matrix[2];
+                ULA.Keyb_F7 = Matrix[3];
+                ULA.Keyb_EF = Matrix[4];
+                ULA.Keyb_DF = Matrix[5];
+                ULA.Keyb_BF = Matrix[6];
+                ULA.Keyb_7F = Matrix[7];
+            }
+        }
+
+        /// <summary>
+        /// A PC key goes to the Spectrum keys (Shift is Caps Shift, Ctrl Symbol Shift; Backspace and
+        /// the arrows are Caps Shift with 0 and 5 to 8) and, with the PS/2 keyboard on, to its scan
+        /// code.
+        /// </summary>
+        internal static void PcKey(Keys key, bool down)
+        {
+            string zx = "";
+            int scan = 0;
+            if (key >= Keys.A && key <= Keys.Z)
+            {
+                zx = ((char)key).ToString();
+                scan = Ps2Codes[key - Keys.A];
+            }
+            else if (key >= Keys.D0 && key <= Keys.D9)
+            {
+                zx = ((char)key).ToString();
+                scan = Ps2Codes[26 + key - Keys.D0];
+            }
+            else
+                switch (key)
+                {
+                    case Keys.Enter: zx = "e"; scan = 0x5A; break;
+                    case Keys.Space: zx = " "; scan = 0x29; break;
+                    case Keys.ShiftKey: zx = "q"; scan = 0x12; break;
+                    case Keys.ControlKey: zx = "x"; scan = 0x14; break;
+                    case Keys.Back: zx = "q0"; scan = 0x66; break;
+                    case Keys.Escape: scan = 0x76; break;
+                    // 0x100 marks an extended (E0) scan code.
+                    case Keys.Left: zx = "q5"; scan = 0x16B; break;
+                    case Keys.Down: zx = "q6"; scan = 0x172; break;
+                    case Keys.Up: zx = "q7"; scan = 0x175; break;
+                    case Keys.Right: zx = "q8"; scan = 0x174; break;
+                }
+            foreach (char c in zx) ZxKey(c, down);
+            if (PS2_Keyboard_Enable && scan != 0)
+            {
+                ULA.uScanCode = (byte)scan;
+                // Status: bit 7 a new code, bit 1 an extended key, bit 0 a release.
+                ULA.uKeyStat = (byte)(0x80 | (scan >> 7 & 2) | (down ? 0 : 1));
+            }
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            PcKey(e.KeyCode, true);
+            e.Handled = true;
+            base.OnKeyDown(e);
+        }
+
+        protected override void OnKeyUp(KeyEventArgs e)
+        {
+            PcKey(e.KeyCode, false);
+            e.Handled = true;
+            base.OnKeyUp(e);
+        }
+
+        // The Kempston mouse: moves in surface pixels; buttons are active low, bit 0 right, 1 left, 2 middle.
+        void Surface_MouseMove(object sender, MouseEventArgs e)
+        {
+            ULA.KempstonMouseX += e.X - MouseLast.X;
+            ULA.KempstonMouseY += e.Y - MouseLast.Y;
+            MouseLast = e.Location;
+        }
+
+        static byte MouseButtonBit(MouseButtons button)
+        {
+            return (byte)(button == MouseButtons.Right ? 1 : button == MouseButtons.Left ? 2 : button == MouseButtons.Middle ? 4 : 0);
+        }
+
+        void Surface_MouseDown(object sender, MouseEventArgs e) { ULA.KempstonMouseButtons &= (byte)~MouseButtonBit(e.Button); }
+        void Surface_MouseUp(object sender, MouseEventArgs e) { ULA.KempstonMouseButtons |= MouseButtonBit(e.Button); }
+
+        /// <summary>The debug log (DebugMode 1): a text file in the user's data folder.</summary>
+        public static void EmuDebugWriteLnOff(string text, int level)
+        {
+            if (DebugMode == 1) File.AppendAllText(AppDataPath + "debug.log", level + " " + text + Environment.NewLine);
+        }
+
+        public static void EmuDebugClear()
+        {
+            if (DebugMode == 1) File.Delete(AppDataPath + "debug.log");
+        }
+
+        public IntPtr getDrawSurface() { return Surface.Handle; }
+
+        void RefreshTimer_Tick(object sender, EventArgs e)
+        {
+            if (Refreshni_ZaskrtnutiVsehoMoznyho)
+            {
+                Refreshni_ZaskrtnutiVsehoMoznyho = false;
+                Text = "LordeNo - " + ULA.ModelName(ULA.SelectedModel);
+            }
+            if (KillAssemblerEditor)
+            {
+                KillAssemblerEditor = false;
+                AsmEditor_Window = null;
+            }
+            string file = RemoteServer.Arguments;
+            if (file != "")
+            {
+                RemoteServer.Arguments = "";
+                OpenFile(file);
+            }
+        }
+
+        void AssemblerEditor_Click(object sender, EventArgs e)
+        {
+            if (AsmEditor_Window == null)
+            {
+                AsmEditor_Window = new AssemblerEditor();
+                AsmEditor_Window.Show();
+            }
+            AsmEditor_Window.Activate();
+        }
+
+        void Debugger_Click(object sender, EventArgs e)
+        {
+            if (Debug_Window == null)
+            {
+                Debug_Window = new DebugWindow();
+                Debug_Window.Show();
+            }
+            Debug_Window.Activate();
+        }
+
+        /// <summary>Ends the emulation: the CPU thread stops, the MB03/Element memories are written, the settings saved.</summary>
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            Z80.Quit = true;
+            if (ULA.CPUrun != null) ULA.CPUrun.Join(2000);
+            MB03.Memory_dispose();
+            Element.Memory_dispose();
+            Properties.Settings.Default.Save();
+            base.OnFormClosed(e);
+        }
     }
 }

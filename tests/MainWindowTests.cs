@@ -1,0 +1,81 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace LordeNo.Tests
+{
+    public class MainWindowTests
+    {
+        [Fact]
+        public void PcKeysSetAndClearTheMatrixBits()
+        {
+            ZXspectrumForm.PcKey(Keys.A, true);
+            ZXspectrumForm.PcKey(Keys.Enter, true);
+            Assert.Equal(0xFE, ULA.Keyb_FD);
+            Assert.Equal(0xFE, ULA.Keyb_BF);
+            ZXspectrumForm.PcKey(Keys.A, false);
+            ZXspectrumForm.PcKey(Keys.Enter, false);
+
+            // Backspace is Caps Shift with 0.
+            ZXspectrumForm.PcKey(Keys.Back, true);
+            Assert.Equal(0xFE, ULA.Keyb_FE);
+            Assert.Equal(0xFE, ULA.Keyb_EF);
+            Assert.Equal(0xFF, ULA.Keyb_BF);
+            ZXspectrumForm.PcKey(Keys.Back, false);
+            Assert.Equal(0xFF, ULA.Keyb_FE & ULA.Keyb_EF & ULA.Keyb_FD);
+        }
+
+        [Fact]
+        public void RemoteTypesKeysOneAtATimeWithCapsShiftHeld()
+        {
+            XNA.RemoteKeyboard = "qxL";
+            XNA.Remote();
+            Assert.Equal(0xFE, ULA.Keyb_FE);   // Caps Shift
+            Assert.Equal(0xFD, ULA.Keyb_7F);   // Symbol Shift
+            for (int frame = 0; frame < 10; frame++) XNA.Remote();
+            Assert.Equal(0xFF, ULA.Keyb_FE & ULA.Keyb_7F);
+            Assert.Equal(0xFD, ULA.Keyb_BF);   // L
+            Assert.Equal("", XNA.RemoteKeyboard);
+            for (int frame = 0; frame < 4; frame++) XNA.Remote();
+            Assert.Equal(0xFF, ULA.Keyb_BF);
+        }
+
+        [Fact]
+        public void VideoSyncHandsOverBorderAndPaper()
+        {
+            ZXspectrumForm.VideoTablesInit();
+            ULA.BorderColor = 2;
+            for (int i = 0; i < 6144; i++) Z80.VRAM[0][i] = 0;
+            for (int i = 6144; i < 6912; i++) Z80.VRAM[0][i] = 1 << 3;
+            // A few frames of beam; each frame's end hands it over through XNA.VideoSync.
+            for (int i = 0; i < 300; i++) ULA.Ula_Beam_Sync(1000);
+
+            Assert.Equal(640, XNA.FrameW);
+            Assert.Equal(ULA.ZXColorsUINT[2], XNA.Frame[0]);
+            Assert.Equal(0xFFB60000, XNA.Frame[24 * 640 + 64]);
+            Assert.Equal(0xFFB60000, XNA.Frame[215 * 640 + 575]);
+            Assert.Equal(ULA.ZXColorsUINT[2], XNA.Frame[216 * 640 + 64]);
+        }
+
+        [Fact]
+        public void RemoteServerKeepsTheSentText()
+        {
+            RemoteServer.port = 16390;
+            Thread server = new Thread(RemoteServer.Run);
+            server.Start();
+            while (RemoteServer.Working == 0) Thread.Sleep(10);
+
+            using (TcpClient client = new TcpClient("localhost", RemoteServer.port))
+            {
+                byte[] text = Encoding.ASCII.GetBytes("/tmp/game.tap");
+                client.GetStream().Write(text, 0, text.Length);
+            }
+            for (int i = 0; i < 50 && RemoteServer.Arguments == ""; i++) Thread.Sleep(100);
+            RemoteServer.Stop();
+            server.Join();
+            Assert.Equal("/tmp/game.tap", RemoteServer.Arguments);
+        }
+    }
+}
