@@ -155,7 +155,7 @@ namespace LordeNo
             }
             GraphicsDevice.Clear(Color.Black);
             Batch.Begin();
-            if (Screen != null) Batch.Draw(Screen, GraphicsDevice.Viewport, Color.White);
+            if (Screen != null) Batch.Draw(Screen, GraphicsDevice.Viewport);
             if (InfoTimer > 0) Batch.DrawString(Font, InfoText, new Vector2(8, GraphicsDevice.Viewport.Height - 24), Color.Yellow);
             if (Activity != "") Batch.DrawString(Font, Activity, new Vector2(8, 6), Color.Red);
             Batch.End();

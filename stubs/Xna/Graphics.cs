@@ -23,7 +23,6 @@ namespace Microsoft.Xna.Framework
         }
 
         public static Color Black { get { return new Color(0, 0, 0); } }
-        public static Color White { get { return new Color(255, 255, 255); } }
         public static Color Yellow { get { return new Color(255, 255, 0); } }
         public static Color Red { get { return new Color(255, 0, 0); } }
 
@@ -161,17 +160,10 @@ namespace Microsoft.Xna.Framework.Graphics
             Target.PixelOffsetMode = PixelOffsetMode.Half;
         }
 
-        /// <summary>Draws the texture scaled into the rectangle, its colours multiplied by the tint.</summary>
-        public void Draw(Texture2D texture, Rectangle destination, Color tint)
+        /// <summary>Draws the texture scaled into the rectangle (XNA's colour tint is left out).</summary>
+        public void Draw(Texture2D texture, Rectangle destination)
         {
-            GDI.Rectangle to = new GDI.Rectangle(destination.X, destination.Y, destination.Width, destination.Height);
-            ImageAttributes tinted = null;
-            if ((tint.R & tint.G & tint.B & tint.A) != 255)
-            {
-                tinted = new ImageAttributes();
-                tinted.SetColorMatrix(new ColorMatrix { Matrix00 = tint.R / 255f, Matrix11 = tint.G / 255f, Matrix22 = tint.B / 255f, Matrix33 = tint.A / 255f });
-            }
-            Target.DrawImage(texture.Image, to, 0, 0, texture.Width, texture.Height, GDI.GraphicsUnit.Pixel, tinted);
+            Target.DrawImage(texture.Image, new GDI.Rectangle(destination.X, destination.Y, destination.Width, destination.Height));
         }
 
         public void DrawString(SpriteFont font, string text, Vector2 position, Color color)
