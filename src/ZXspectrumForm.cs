@@ -108,7 +108,7 @@ namespace LordeNo
             }
             catch (IOException e)
             {
-                MessageBox.Show(e.Message, ULA.ModelName(model), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("ROM missing: " + e.Message, ULA.ModelName(model), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             ULA.Reset();
