@@ -41,6 +41,8 @@ namespace LordeNo
         static int InfoTimer;
         static string RemoteHeld = "";
         static int RemoteTimer;
+        /// <summary>Emulated frames counted by Remote().</summary>
+        internal static long Frames;
 
         readonly SpriteBatch Batch;
         readonly SpriteFont Font = new SpriteFont("Arial", 10);
@@ -82,11 +84,14 @@ namespace LordeNo
         }
 
         /// <summary>
-        /// Called by the CPU thread once a frame: presses the next key of RemoteKeyboard for 4
-        /// frames, then releases it for 6 (the ROM takes a key again only after 5 frames up).
+        /// Called by the CPU thread once a frame: lets go of PC keys whose release waited, and presses
+        /// the next key of RemoteKeyboard for 4 frames, then releases it for 6 (the ROM takes a key
+        /// again only after 5 frames up).
         /// </summary>
         public static void Remote()
         {
+            Frames++;
+            ZXspectrumForm.ReleaseDueKeys();
             if (RemoteTimer > 0)
             {
                 RemoteTimer--;

@@ -46,6 +46,9 @@ namespace LordeNo
         /// </summary>
         const string ZxKeys = "qZXCVASDFGQWERT1234509876POIUYeLKJH xMNB";
         static readonly byte[] Matrix = { 255, 255, 255, 255, 255, 255, 255, 255 };
+        /// <summary>Frame (XNA.Frames) of each key's last press, and the keys whose release waits.</summary>
+        static readonly long[] PressedAt = new long[40];
+        static readonly bool[] ReleaseLater = new bool[40];
         /// <summary>PS/2 set 2 scan codes of the keys A to Z, then 0 to 9.</summary>
         static readonly byte[] Ps2Codes =
         {
@@ -147,14 +150,24 @@ namespace LordeNo
             XNA.Info((ok ? "Opened " : "Cannot open ") + path);
         }
 
-        /// <summary>Presses or releases a Spectrum key (a character of ZxKeys) in the ULA keyboard rows.</summary>
+        /// <summary>
+        /// Presses or releases a Spectrum key (a character of ZxKeys) in the ULA keyboard rows. The ROM
+        /// reads the keys once a frame, so a key let go within 2 frames of its press is let go later,
+        /// by ReleaseDueKeys.
+        /// </summary>
         public static void ZxKey(char key, bool down)
         {
             int i = ZxKeys.IndexOf(key);
             if (i < 0) return;
             lock (Matrix)
             {
-                if (down) Matrix[i / 5] &= (byte)~(1 << i % 5);
+                ReleaseLater[i] = !down && XNA.Frames - PressedAt[i] < 2;
+                if (ReleaseLater[i]) return;
+                if (down)
+                {
+                    PressedAt[i] = XNA.Frames;
+                    Matrix[i / 5] &= (byte)~(1 << i % 5);
+                }
                 else Matrix[i / 5] |= (byte)(1 << i % 5);
                 ULA.Keyb_FE = Matrix[0];
                 ULA.Keyb_FD = Matrix[1];
@@ -164,6 +177,16 @@ namespace LordeNo
                 ULA.Keyb_DF = Matrix[5];
                 ULA.Keyb_BF = Matrix[6];
                 ULA.Keyb_7F = Matrix[7];
+            }
+        }
+
+        /// <summary>Called once a frame: lets go of the keys whose release waited.</summary>
+        internal static void ReleaseDueKeys()
+        {
+            lock (Matrix)
+            {
+                for (int i = 0; i < 40; i++)
+                    if (ReleaseLater[i]) ZxKey(ZxKeys[i], false);
             }
         }
 

@@ -9,22 +9,26 @@ namespace LordeNo.Tests
     public class MainWindowTests
     {
         [Fact]
-        public void PcKeysSetAndClearTheMatrixBits()
+        public void PcKeysSetMatrixBitsAndStayDownUntilTheRomHasSeenThem()
         {
             ZXspectrumForm.PcKey(Keys.A, true);
             ZXspectrumForm.PcKey(Keys.Enter, true);
             Assert.Equal(0xFE, ULA.Keyb_FD);
             Assert.Equal(0xFE, ULA.Keyb_BF);
-            ZXspectrumForm.PcKey(Keys.A, false);
-            ZXspectrumForm.PcKey(Keys.Enter, false);
 
-            // Backspace is Caps Shift with 0.
+            // Backspace is Caps Shift with 0; let go at once, it stays down for 2 frames.
             ZXspectrumForm.PcKey(Keys.Back, true);
+            ZXspectrumForm.PcKey(Keys.Back, false);
             Assert.Equal(0xFE, ULA.Keyb_FE);
             Assert.Equal(0xFE, ULA.Keyb_EF);
-            Assert.Equal(0xFF, ULA.Keyb_BF);
-            ZXspectrumForm.PcKey(Keys.Back, false);
-            Assert.Equal(0xFF, ULA.Keyb_FE & ULA.Keyb_EF & ULA.Keyb_FD);
+            XNA.Remote();
+            Assert.Equal(0xFE, ULA.Keyb_EF);
+            XNA.Remote();
+            Assert.Equal(0xFF, ULA.Keyb_FE & ULA.Keyb_EF);
+
+            ZXspectrumForm.PcKey(Keys.A, false);
+            ZXspectrumForm.PcKey(Keys.Enter, false);
+            Assert.Equal(0xFF, ULA.Keyb_FD & ULA.Keyb_BF);
         }
 
         [Fact]
