@@ -61,6 +61,7 @@ namespace LordeNo
         public ZXspectrumForm()
         {
             InitializeComponent();
+            MenusInit();
             foreach (string folder in new[] { "DBdata", "DBpreview", "ONcache", "ONpreview", "temp", "MB03", "Element" })
                 Directory.CreateDirectory(AppDataPath + folder);
             LnxCompiler.ProjectPath = Properties.Settings.Default.AsmProjectPath;
@@ -282,6 +283,7 @@ namespace LordeNo
             {
                 Refreshni_ZaskrtnutiVsehoMoznyho = false;
                 Text = "LordeNo - " + ULA.ModelName(ULA.SelectedModel);
+                RefreshMenuChecks();
             }
             if (KillAssemblerEditor)
             {

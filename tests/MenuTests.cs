@@ -1,0 +1,206 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace LordeNo.Tests
+{
+    /// <summary>
+    /// The main window's menu paths on a machine stepped by the test itself: no CPU thread runs, so
+    /// the pauses need not wait for it, and the frame interrupt stays out of the way.
+    /// </summary>
+    public class MenuTests : System.IDisposable
+    {
+        static readonly int UlaInterruptStart = ULA.InterruptStart8;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "LordeNoMenuTests");
+
+        public MenuTests()
+        {
+            Directory.CreateDirectory(dir);
+            Z80.CPU_is_paused = Z80.MegaTurbo = true;
+            Z80.Z80debugEnable = false;
+            Z80.BreakPoints = new BreakPointDef[0];
+            ULA.InterruptStart8 = 1 << 30;
+        }
+
+        public void Dispose()
+        {
+            ULA.InterruptStart8 = UlaInterruptStart;
+            Z80.CPU_pause = false;
+            Directory.Delete(dir, true);
+        }
+
+        static void Boot(int model)
+        {
+            ULA.ChangeHW(model, false);
+            Z80.CPU_pause = false;
+        }
+
+        /// <summary>Calls the routine with a return to DI; JR $ at 0x9000 and runs until it is there.</summary>
+        static void Call(int address, int a, int f, int ix, int de)
+        {
+            Z80.pokeb(0x9000, 0xF3);
+            Z80.pokeb(0x9001, 0x18);
+            Z80.pokeb(0x9002, 0xFE);
+            Z80.SP = 0xF000;
+            Z80.push(0x9000);
+            Z80.PC = (ushort)address;
+            Z80.A = a;
+            Z80.F = f;
+            Z80._IX = ix;
+            Z80.DE(de);
+            for (int frame = 0; frame < 2000 && Z80.PC != 0x9001; frame++)
+            {
+                Z80.cycle = 0;
+                Z80.Exec(69888);
+            }
+            Assert.Equal(0x9001, Z80.PC);
+        }
+
+        [Theory]
+        [InlineData(".lsn", ULA.ModelSpectrum48)]
+        [InlineData(".lsn", ULA.ModelSpectrum128)]
+        [InlineData(".sna", ULA.ModelSpectrum48)]
+        [InlineData(".sna", ULA.ModelSpectrum128)]
+        public void SnapshotSavedThenLoadedRestoresMemoryAndRegisters(string extension, int model)
+        {
+            Boot(model);
+            if (model == ULA.ModelSpectrum128)
+            {
+                ULA.WritePort(0xFD, 3, 0x7F);
+                Z80.RAM[100, 6] = 0x66;
+            }
+            Z80.pokeb(0x8000, 0x11);
+            Z80.pokeb(0xC000, 0x33);
+            Z80.PC = 0x8123;
+            Z80.SP = 0x9000;
+            Z80.AF(0x1234);
+            Z80.HL(0x5678);
+            Z80._IX = 0x9ABC;
+            Z80._IY = 0x5C3A;
+            Z80.I = 0x3F;
+            Z80.IM = 1;
+            Z80.IFF1_ei = Z80.IFF2 = true;
+            string path = Path.Combine(dir, "snapshot" + extension);
+            ZXspectrumForm.SaveSnapshot(path);
+
+            Boot(model);
+            Z80.Reset();
+            ZXspectrumForm.OpenFile(path);
+
+            Assert.Equal(new[] { 0x8123, 0x9000, 0x1234, 0x5678, 0x9ABC, 0x5C3A, 0x3F, 1 },
+                new[] { Z80.PC, Z80.SP, Z80.AF(), Z80.HL(), Z80._IX, Z80._IY, Z80.I, Z80.IM });
+            Assert.True(Z80.IFF1_ei && Z80.IFF2);
+            Assert.Equal(new[] { 0x11, 0x33 }, new[] { Z80.peekb(0x8000), Z80.peekb(0xC000) });
+            if (model == ULA.ModelSpectrum128) Assert.Equal(new[] { 3, 0x66 }, new int[] { Z80.RamMap[3], Z80.RAM[100, 6] });
+        }
+
+        [Fact]
+        public void RecordedRomSaveBecomesATapThatLoadsBack()
+        {
+            Boot(ULA.ModelSpectrum48);
+            byte[] data = Enumerable.Range(0, 100).Select(i => (byte)(i * 7)).ToArray();
+            for (int i = 0; i < data.Length; i++) Z80.pokeb(0x8000 + i, data[i]);
+            ZXspectrumForm.Record();
+            Call(0x04C2, 0xFF, 0, 0x8000, data.Length);   // SA-BYTES
+            Z80.cycle = 0;
+            Z80.Exec(69888);                              // the silence after it closes the block
+            ZXspectrumForm.Record();
+            string path = Path.Combine(dir, "recorded.tap");
+            ZXspectrumForm.SaveRecording(path);
+            Assert.Equal(SoftList.BytesToTapBlock(data, 0xFF), File.ReadAllBytes(path));
+
+            ZXspectrumForm.OpenFile(path);
+            ULA.TapeControl_Play();
+            Call(0x0556, 0xFF, 1, 0xA000, data.Length);   // LD-BYTES, carry set: load
+            Assert.Equal(data, Enumerable.Range(0xA000, data.Length).Select(a => (byte)Z80.peekb(a)).ToArray());
+        }
+
+        [Theory]
+        [InlineData(ULA.ModelSpectrum128, 4)]
+        [InlineData(ULA.ModelSpectrum48, 3)]
+        public void OutTo7FFDPagesTheTopOnlyOn128K(int model, int page)
+        {
+            Boot(model);
+            for (int p = 0; p < ULA.RAMpagesTotal; p++) Z80.RAM[0, p] = 0;
+            // LD BC,7FFD; LD A,4; OUT (C),A; LD A,55; LD (C000),A; DI; JR $
+            byte[] code = { 0x01, 0xFD, 0x7F, 0x3E, 0x04, 0xED, 0x79, 0x3E, 0x55, 0x32, 0x00, 0xC0, 0xF3, 0x18, 0xFE };
+            for (int i = 0; i < code.Length; i++) Z80.pokeb(0x8000 + i, code[i]);
+            Z80.PC = 0x8000;
+            for (int i = 0; i < 6; i++)
+            {
+                Z80.cycle = 0;
+                Z80.Exec(1);
+            }
+            Assert.Equal(0x55, Z80.RAM[0, page]);
+            Assert.Equal(1, Enumerable.Range(0, ULA.RAMpagesTotal).Count(p => Z80.RAM[0, p] == 0x55));
+        }
+
+        [Fact]
+        public void D80DriveSelectPortWakesTheDiskController()
+        {
+            Boot(ULA.ModelSpectrum48);
+            ULA.HW_Enable(ULA.HW_D80);
+            WD2797.Reset();
+            try
+            {
+                ULA.WritePort(0x89, 1, 0);
+                Assert.Equal(0x04, ULA.ReadPort(0x81, 0) & 0x04);   // track 0
+                ULA.WritePort(0x89, 0, 0);
+                Assert.Equal(0, ULA.ReadPort(0x81, 0));
+            }
+            finally
+            {
+                D80.Enable = false;
+            }
+        }
+
+        [Theory]
+        [InlineData(0)]   // DivIDE master, through the ULA's ports
+        [InlineData(2)]   // MB03 CF card on the IDE interface
+        public void InsertedHdfReadsBackThroughTheDiskPorts(int slot)
+        {
+            // HDF 1.1: 22 header bytes, 512 identity bytes (1 cylinder, 1 head, 2 sectors), the sectors.
+            byte[] hdf = new byte[22 + 512 + 1024];
+            System.Text.Encoding.ASCII.GetBytes("RS-IDE\x1a\x11").CopyTo(hdf, 0);
+            hdf[9] = 0x16;
+            hdf[10] = 0x02;
+            hdf[22 + 2] = hdf[22 + 6] = 1;
+            hdf[22 + 12] = 2;
+            byte[] text = System.Text.Encoding.ASCII.GetBytes("SECTOR 1");
+            text.CopyTo(hdf, 22 + 512 + 512);
+            string path = Path.Combine(dir, "disk.hdf");
+            File.WriteAllBytes(path, hdf);
+
+            Boot(ULA.ModelSpectrum48);
+            DivIDE.Enable = slot < 2;
+            ZXspectrumForm.InsertDisk(slot, path);
+            try
+            {
+                byte[] read = new byte[text.Length];
+                if (DivIDE.Enable)
+                {
+                    // LBA sector 1: device/head, count, LBA 0-23, then READ SECTOR; data from 0xA3.
+                    foreach (int[] r in new[] { new[] { 0xBB, 0xE0 }, new[] { 0xAB, 0 }, new[] { 0xAF, 1 }, new[] { 0xB3, 0 }, new[] { 0xB7, 0 }, new[] { 0xBF, 0x20 } })
+                        ULA.WritePort(r[0], (byte)r[1], 0);
+                    for (int i = 0; i < read.Length; i++) read[i] = ULA.ReadPort(0xA3, 0);
+                }
+                else
+                {
+                    IDE.RegW_187(0xE0);
+                    IDE.RegW_171(0);
+                    IDE.RegW_175(1);
+                    IDE.RegW_179(0);
+                    IDE.RegW_183(0);
+                    IDE.RegW_191(0x20);
+                    for (int i = 0; i < read.Length; i++) read[i] = IDE.RegR_163();
+                }
+                Assert.Equal(text, read);
+            }
+            finally
+            {
+                ZXspectrumForm.RemoveDisk(slot);
+                DivIDE.Enable = false;
+            }
+        }
+    }
+}
