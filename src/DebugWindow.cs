@@ -54,11 +54,11 @@ namespace LordeNo
             BPadr.Name = "BPadr";
             Buttons.Controls.Add(BPadr);
             AddButton(Buttons, "Add BP", AddBP_Click);
-            AddButton(Buttons, "Delete BP", delegate { if (BPlist.SelectedIndex >= 0) Z80.DeleteBreakpoint(BPlist.SelectedIndex); });
+            AddButton(Buttons, "Delete BP", delegate { if (BPlist.SelectedIndex >= 0 && BPlist.SelectedIndex < Z80.BreakPoints.Length) Z80.DeleteBreakpoint(BPlist.SelectedIndex); });
             Controls.AddRange(new Control[] { Disasm, RegView, Side, Buttons });
 
             Z80.Z80debugEnable = true;
-            Breakpoint_refresh = AllRefresh = true;
+            AllRefresh = true;
             Tim.Interval = 100;
             Tim.Tick += Tim_Tick;
             Tim.Start();
@@ -101,20 +101,11 @@ namespace LordeNo
 
         void Tim_Tick(object sender, EventArgs e)
         {
+            // CPU_Start clears it whenever it finds no debugger window, also before the opener
+            // has set Debug_Window.
             Z80.Z80debugEnable = true;
-            if (Breakpoint_refresh)
-            {
-                Breakpoint_refresh = false;
-                BPlist.BeginUpdate();
-                BPlist.Items.Clear();
-                lock (Z80.BreakPoints)
-                    foreach (BreakPointDef B in Z80.BreakPoints)
-                        BPlist.Items.Add(BreakpointText(B));
-                BPlist.EndUpdate();
-                AllRefresh = true;
-            }
             Text = Z80.CPU_is_paused ? "Debugger - paused" : "Debugger - running";
-            if (AllRefresh || Z80.FollowPC_Change_DBG || (Z80.CPU_is_paused && !Registers().SequenceEqual(Shown)))
+            if (AllRefresh || Breakpoint_refresh || Z80.FollowPC_Change_DBG || (Z80.CPU_is_paused && !Registers().SequenceEqual(Shown)))
                 RefreshSCR();
         }
 
@@ -135,7 +126,7 @@ namespace LordeNo
             return (B.Executed ? "> " : "  ") + S + (B.Enabled ? "" : " (off)");
         }
 
-        /// <summary>Redraws registers, disassembly and call stack.</summary>
+        /// <summary>Redraws breakpoints, registers, disassembly and call stack; from another thread it leaves that to the timer.</summary>
         public void RefreshSCR()
         {
             if (InvokeRequired)
@@ -143,7 +134,14 @@ namespace LordeNo
                 AllRefresh = true;
                 return;
             }
-            AllRefresh = Z80.FollowPC_Change_DBG = false;
+            AllRefresh = Breakpoint_refresh = Z80.FollowPC_Change_DBG = false;
+            BPlist.BeginUpdate();
+            BPlist.Items.Clear();
+            lock (Z80.BreakPoints)
+                foreach (BreakPointDef B in Z80.BreakPoints)
+                    BPlist.Items.Add(BreakpointText(B));
+            BPlist.EndUpdate();
+
             Shown = Registers();
             RegView.BeginUpdate();
             RegView.Items.Clear();
