@@ -159,8 +159,8 @@ namespace LordeNo
             // The listing keeps its start while PC stays in its upper part, so a step moves the
             // marker rather than the text.
             int Adr = ListStart;
-            for (int n = 0; n < 16 && Adr != Z80.PC; n++) Adr = EmuLib.Decode(Adr, false).AdresaNasledujiciInstrukce;
-            if (Adr != Z80.PC) ListStart = Z80.PC;
+            for (int n = 0; n < 16 && Adr != Shown[0]; n++) Adr = EmuLib.Decode(Adr, false).AdresaNasledujiciInstrukce;
+            if (Adr != Shown[0]) ListStart = Shown[0];
             Adr = ListStart;
             Disasm.BeginUpdate();
             Disasm.Items.Clear();
@@ -168,7 +168,7 @@ namespace LordeNo
             {
                 Disassembly D = EmuLib.Decode(Adr, false);
                 if (!string.IsNullOrEmpty(D.Navesti)) Disasm.Items.Add("      " + D.Navesti + ":");
-                Disasm.Items.Add((Adr == Z80.PC ? ">" : " ") + (Z80.CheckBreakpoint(Adr, 1) >= 0 ? "*" : " ") + Adr.ToString("X4") + "  " + D.Instrukce.Replace('\t', ' '));
+                Disasm.Items.Add((Adr == Shown[0] ? ">" : " ") + (Z80.CheckBreakpoint(Adr, 1) >= 0 ? "*" : " ") + Adr.ToString("X4") + "  " + D.Instrukce.Replace('\t', ' '));
                 Adr = D.AdresaNasledujiciInstrukce;
             }
             Disasm.EndUpdate();

@@ -34,8 +34,9 @@ namespace LordeNo.Tests
         {
             Z80.CPU_pause = Z80.Quit = true;
             Cpu.Join();
-            Z80.Quit = false;
             W.Close();
+            Z80.CPU_pause = Z80.Quit = Z80.Z80debugEnable = false;
+            Z80.BreakPoints = new BreakPointDef[0];
         }
 
         static void Pump(Func<bool> Done)
