@@ -45,6 +45,11 @@ namespace LordeNo
         {
             for (int i = 0; i < 16; i++) AY_WriteToRegister(i, 0);
             AY_SelectedReg = 0;
+            // The generators start again from the same state.
+            ToneCount = new int[3];
+            ToneOut = NoiseCount = 0;
+            Noise = 1;
+            HalfClock = false;
         }
 
         /// <summary>17-bit noise shift register, also used by the SAA1099.</summary>

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace LordeNo.Tests
+{
+    public class BootTests
+    {
+        static int Peek(int address) { return Z80.RAM[address & 0x3fff, Z80.RamMap[address >> 14]]; }
+
+        [Fact]
+        public void The48KRomBootsToItsStartScreen()
+        {
+            Z80.CPU_is_paused = true;   // no CPU thread yet: ChangeHW need not wait for it to pause
+            ULA.ChangeHW(ULA.ModelSpectrum48, false);
+            ULA.Reset();                // starts the CPU thread
+            try
+            {
+                Stopwatch sw = Stopwatch.StartNew();
+                int frames = -1;
+                while (sw.ElapsedMilliseconds < 15000)
+                {
+                    Thread.Sleep(200);
+                    // The start screen: white paper everywhere, the message on the last text line,
+                    // and FRAMES (23672) counting.
+                    bool white = Enumerable.Range(0x5800, 768).All(a => Peek(a) == 0x38);
+                    bool message = Enumerable.Range(0, 256).Any(i => Peek(0x50e0 + (i >> 5 << 8) + (i & 31)) != 0);
+                    int now = Peek(23672);
+                    if (white && message && frames != -1 && now != frames) return;
+                    frames = now;
+                }
+                Assert.True(false, "the ROM did not reach its start screen");
+            }
+            finally
+            {
+                Z80.Quit = true;
+                ULA.CPUrun.Join();
+                Z80.Quit = false;
+            }
+        }
+    }
+}
