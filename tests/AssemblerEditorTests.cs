@@ -15,14 +15,29 @@ namespace LordeNo.Tests
             return (T)typeof(AssemblerEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ed);
         }
 
+        static void Pump(Func<bool> done)
+        {
+            for (int t = 0; t < 300 && !done(); t++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            Assert.True(done());
+        }
+
         [Fact]
-        public void OpenedProjectListsItsFilesLoadsMainAsmAndClosingEndsThePreview()
+        public void EditorOpensProjectBuildsItListsErrorsAndClosing()
         {
             string dir = Path.Combine(Path.GetTempPath(), "lordeno_ed_" + Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + "main.asm", "\tld\thl,22528\n");
+            File.WriteAllText(dir + "main.asm", "\torg 32768\n\tld a,7\n\tld (22528),a\n\tret\n");
             File.WriteAllText(dir + "gfx.asm", "; gfx\n");
             File.WriteAllBytes(dir + "tiles.bin", new byte[8]);
+            ULA.SelectedModel = ULA.ModelSpectrum48;
+            ULA.RAMpagesTotal = 4;
+            Z80.RAM = new byte[0x4000, 4];
+            Z80.RamMap = new[] { 0, 1, 2, 3 };
+            Z80.StartWithReset = true;
             LnxCompiler.ProjectPath = dir;
             LnxCompiler.EditedModule = "";
             ZXspectrumForm.KillAssemblerEditor = false;
@@ -35,7 +50,24 @@ namespace LordeNo.Tests
             TreeView tree = Field<TreeView>(ed, "treeView1");
             Assert.Equal(new[] { "ASM", "Binary" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
             Assert.Equal(new[] { "main.asm", "gfx.asm" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
-            Assert.Equal("\tld\thl,22528\n", ed.ERT.Text);
+            Assert.StartsWith("\torg 32768", ed.ERT.Text);
+
+            ToolStripItem build = Field<ToolStripMenuItem>(ed, "Menu_Project").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Build");
+            LnxCompiler.ProgramCompiledOK = false;
+            build.PerformClick();
+            Pump(() => LnxCompiler.ProgramCompiledOK);
+            Assert.Equal(new byte[] { 0x3E, 7, 0x32, 0, 0x58, 0xC9 }, Enumerable.Range(0, 6).Select(i => Z80.RAM[i, 2]));
+
+            ListView errors = Field<ListView>(ed, "Error_listView");
+            ed.ERT.Text += "\tld a,(nowhere)\n";
+            build.PerformClick();
+            Pump(() => errors.Items.Cast<ListViewItem>().Any(i => i.BackColor == System.Drawing.Color.Orange));
+            ListViewItem error = errors.Items.Cast<ListViewItem>().Single(i => i.BackColor == System.Drawing.Color.Orange);
+            Assert.Equal("5", error.SubItems[1].Text);
+            Assert.Equal("main.asm", error.SubItems[3].Text);
+            error.Selected = true;
+            typeof(AssemblerEditor).GetMethod("Error_listView_DoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ed, new object[] { null, null });
+            Assert.Equal(4, ed.ERT.GetLineFromCharIndex(ed.ERT.CursorPosition));
 
             Thread preview = Field<Thread>(ed, "SourcePrev");
             ed.Close();
