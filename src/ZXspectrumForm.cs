@@ -247,6 +247,12 @@ namespace LordeNo
             base.OnKeyUp(e);
         }
 
+        /// <summary>Plain letters are Spectrum keys: the menus' mnemonics take them only with Alt.</summary>
+        protected override bool ProcessDialogChar(char charCode)
+        {
+            return (ModifierKeys & Keys.Alt) != 0 && base.ProcessDialogChar(charCode);
+        }
+
         // The Kempston mouse: moves in surface pixels; buttons are active low, bit 0 right, 1 left, 2 middle.
         void Surface_MouseMove(object sender, MouseEventArgs e)
         {

@@ -1,8 +1,6 @@
-// Stand-in for the XNA Framework's Game (XNA is a renderer and is not rebuilt): a loop that pumps
-// the WinForms messages and calls Update and Draw 50 times a second until the form closes.
+// Stand-in for the XNA Framework's Game (XNA is a renderer and is not rebuilt): it runs the WinForms
+// message loop and calls Update and Draw 50 times a second until the form closes.
 using System;
-using System.Diagnostics;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -27,18 +25,18 @@ namespace Microsoft.Xna.Framework
 
         public void Run()
         {
-            Stopwatch clock = Stopwatch.StartNew();
-            for (long frame = 1; ; frame++)
+            // The frames come from a WinForms timer inside Application.Run, so menu shortcuts and
+            // dialog keys are handled as in any WinForms program.
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = FrameMs })
             {
-                Application.DoEvents();
-                if (Window.IsDisposed) return;
-                Update();
-                Draw();
-                GraphicsDevice.Present();
-                long wait = frame * FrameMs - clock.ElapsedMilliseconds;
-                if (wait > 0) Thread.Sleep((int)wait);
-                // After a long stall (a modal dialog) the loop starts counting afresh.
-                else if (wait < -10 * FrameMs) frame = clock.ElapsedMilliseconds / FrameMs;
+                timer.Tick += (sender, e) =>
+                {
+                    Update();
+                    Draw();
+                    GraphicsDevice.Present();
+                };
+                timer.Start();
+                Application.Run(Window);
             }
         }
     }
