@@ -34,7 +34,7 @@ namespace LordeNo
 
         // Local DB Game list
         public static bool OnlineLibrary = false; // False = local, true = on internet
-        static readonly string Server = "https://library.example/zx/";
+        static string Server { get { return Properties.Settings.Default.LibraryServer; } }
 		public static bool ServerIsOnline = false;
 		static string DBonline = "";
         static string SqlFilter_tmp;
@@ -315,6 +315,10 @@ namespace LordeNo
 					// Sorting by rating is a stable refinement only in intent. List.Sort is not
 					// stable, so the name order among equal rates is not kept.
 					bool SortByRate = SqlFilter_tmp.IndexOf("rate") != -1;
+					bool Listed(ProgramInfoDef Soft)
+					{
+						return (Soft.Category == Category_tmp || Category_tmp == "") && (!SortByRate || Soft.Rate > 3);
+					}
 
 					if (SortByRate)
 						LocalDB.Sort(CompareSortRate);
@@ -338,26 +342,27 @@ namespace LordeNo
                     // Filter by name
                     if (FilterName != "")
                     {
-                        // The loop counts down from Num over the first Num entries, comparing
-                        // against the lowercase name. FilterName itself is not lowercased, so it
-                        // has to be lowercase already.
-                        for (int i = Num, draw = 0; i > draw; draw++)
+                        // Listed entries whose lowercase name lacks FilterName are taken off
+                        // the count. FilterName itself is not lowercased, so it has to be
+                        // lowercase already.
+                        for (int draw = 0; draw < LocalDB.Count; draw++)
                         {
                             string Name = LocalDB[draw].Name.ToLower();
-                            if (Name.IndexOf(FilterName) == -1)
+                            if (Name.IndexOf(FilterName) == -1 && Listed(LocalDB[draw]))
                             {
                                 Num -= 1;
                             }
                         }
                     }
 
-					// The arrays are sized from the counts above, while the fill loop applies only
-					// the name filter. A mismatch throws, and the catch reports it as a null list.
+					// The arrays are sized from the counts above and filled with the same filters.
 					XNA.GameListFilenameName = new string[Num];
                     XNA.GameListName = new string[Num];
                     Num = 0;
                     foreach (ProgramInfoDef Soft in LocalDB)
                     {
+                        if (!Listed(Soft))
+                            continue;
                         if (FilterName != "")
                         {
                             string Name = Soft.Name.ToLower();
@@ -399,8 +404,8 @@ namespace LordeNo
             LocalDB.RemoveAt(i);
 			if (File.Exists(ZXspectrumForm.AppDataPath + "DBdata\\" + Filename + ".dtx"))
 				File.Delete(ZXspectrumForm.AppDataPath + "DBdata\\" + Filename + ".dtx");
-			if (File.Exists(ZXspectrumForm.AppDataPath + "DBpreview\\" + Filename + ".scr"))
-				File.Delete(ZXspectrumForm.AppDataPath + "DBpreview\\" + Filename + ".scr");
+			if (File.Exists(ZXspectrumForm.AppDataPath + "DBpreview\\" + Filename + ".png"))
+				File.Delete(ZXspectrumForm.AppDataPath + "DBpreview\\" + Filename + ".png");
 			LocalDB_Save();
         }
 
@@ -640,7 +645,9 @@ namespace LordeNo
                                 PreviewImg = Scr2FlashImage(TapeBlocks[i].DataBlock);
                             else
                                 PreviewImg = Scr2Image(TapeBlocks[i].DataBlock, false);
-                            PreviewImg.Save(ZXspectrumForm.AppDataPath + "DBpreview\\" + Soft.Filename  + ".png");
+                            // Through a stream: GDI+ would take the backslash path literally under Mono.
+                            using (FileStream Png = File.Create(ZXspectrumForm.AppDataPath + "DBpreview\\" + Soft.Filename + ".png"))
+                                PreviewImg.Save(Png, System.Drawing.Imaging.ImageFormat.Png);
                             PreviewSaved = true;
                             break;
                         }

@@ -9,7 +9,7 @@ namespace LordeNo
     /// Shows the emulated screen: the frame buffers that ULA draws into, on-screen messages and
     /// activity indicators, the remote keyboard and the software-library browser.
     /// </summary>
-    public class XNA : Game
+    public partial class XNA : Game
     {
         public const string VERZE = "1.0";
 
@@ -23,8 +23,8 @@ namespace LordeNo
         public static string Message = "";
         /// <summary>
         /// Keys still to be typed by Remote(), one at a time: letters (upper case), digits and space
-        /// as on the Spectrum keyboard, e for Enter, x for Symbol Shift, and q for Caps Shift held
-        /// together with the key after it (so "qx" is extended mode).
+        /// as on the Spectrum keyboard, e for Enter; x (Symbol Shift) and q (Caps Shift) are held
+        /// together with the key after them (so "qx" is extended mode, "xP" a quote).
         /// </summary>
         public static string RemoteKeyboard = "";
         public static int indicatorTimer_IDEr, indicatorTimer_IDEw, indicatorTimer_SDr, indicatorTimer_SDw;
@@ -106,7 +106,7 @@ namespace LordeNo
             }
             string keys = RemoteKeyboard;
             if (keys == "") return;
-            RemoteHeld = keys.Substring(0, keys[0] == 'q' && keys.Length > 1 ? 2 : 1);
+            RemoteHeld = keys.Substring(0, (keys[0] == 'q' || keys[0] == 'x') && keys.Length > 1 ? 2 : 1);
             foreach (char key in RemoteHeld) ZXspectrumForm.ZxKey(key, true);
             RemoteKeyboard = keys.Substring(RemoteHeld.Length);
             RemoteTimer = 3;
@@ -127,6 +127,7 @@ namespace LordeNo
                 Message = "";
             }
             if (InfoTimer > 0) InfoTimer--;
+            LibraryUpdate();
             Activity = Active(ref indicatorTimer_IDEr, "IDE read") + Active(ref indicatorTimer_IDEw, "IDE write")
                 + Active(ref indicatorTimer_SDr, "SD read") + Active(ref indicatorTimer_SDw, "SD write")
                 + Active(ref DMA_indicatorTimer, "DMA") + Active(ref FDMA_indicatorTimer, "FDMA") + Active(ref LCU_indicatorTimer, "LCU");
@@ -161,6 +162,7 @@ namespace LordeNo
             GraphicsDevice.Clear(Color.Black);
             Batch.Begin();
             if (Screen != null) Batch.Draw(Screen, GraphicsDevice.Viewport);
+            if (LibraryOpen) DrawLibrary();
             if (InfoTimer > 0) Batch.DrawString(Font, InfoText, new Vector2(8, GraphicsDevice.Viewport.Height - 24), Color.Yellow);
             if (Activity != "") Batch.DrawString(Font, Activity, new Vector2(8, 6), Color.Red);
             Batch.End();

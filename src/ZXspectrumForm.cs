@@ -87,6 +87,7 @@ namespace LordeNo
             }
             Audio.Init();
             ChangeModel(ULA.ModelSpectrum48);
+            LibraryStart();
         }
 
         /// <summary>Fills the display line addresses and the colours as 0xAABBGGRR.</summary>
@@ -141,6 +142,7 @@ namespace LordeNo
                         ok = SoftList.InsertSCR(prog.Data) >= 0;
                         break;
                 }
+                if (ok && prog.Extension != ".scr") LastOpened = prog;
             }
             catch (Exception e)
             {
@@ -235,7 +237,7 @@ namespace LordeNo
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            PcKey(e.KeyCode, true);
+            if (!XNA.LibraryKey(e.KeyCode)) PcKey(e.KeyCode, true);
             e.Handled = true;
             base.OnKeyDown(e);
         }
@@ -321,6 +323,7 @@ namespace LordeNo
         {
             Z80.Quit = true;
             if (ULA.CPUrun != null) ULA.CPUrun.Join(2000);
+            SoftList.SaveDB_THR.Exit();
             MB03.Memory_dispose();
             Element.Memory_dispose();
             Properties.Settings.Default.Save();

@@ -180,5 +180,14 @@ namespace LordeNo.Properties
             get { return (string)this["Element_SD_Slave"]; }
             set { this["Element_SD_Slave"] = value; }
         }
+
+        /// <summary>Address of the software library server (SoftList.Server), ending in a slash.</summary>
+        [System.Configuration.UserScopedSetting]
+        [System.Configuration.DefaultSettingValue("https://library.example/zx/")]
+        public string LibraryServer
+        {
+            get { return (string)this["LibraryServer"]; }
+            set { this["LibraryServer"] = value; }
+        }
     }
 }
