@@ -5,6 +5,13 @@ namespace LordeNo.Properties
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
+        /// <summary>Mono saves a setting that was never assigned as an empty value: each is assigned its value first.</summary>
+        public override void Save()
+        {
+            foreach (System.Configuration.SettingsProperty p in Properties) this[p.Name] = this[p.Name];
+            base.Save();
+        }
+
         [System.Configuration.UserScopedSetting]
         [System.Configuration.DefaultSettingValue("True")]
         public bool SingleInstance

@@ -35,6 +35,7 @@ namespace Microsoft.Xna.Framework
                     Draw();
                     GraphicsDevice.Present();
                 };
+                Window.FormClosed += (sender, e) => timer.Stop();
                 timer.Start();
                 Application.Run(Window);
             }
