@@ -88,6 +88,7 @@ namespace LordeNo
             }
             Audio.Init();
             ChangeModel(ULA.ModelSpectrum48);
+            LibraryStart();
         }
 
         /// <summary>Fills the display line addresses and the colours as 0xAABBGGRR.</summary>
@@ -142,6 +143,7 @@ namespace LordeNo
                         ok = SoftList.InsertSCR(prog.Data) >= 0;
                         break;
                 }
+                if (ok && prog.Extension != ".scr") LastOpened = prog;
             }
             catch (Exception e)
             {
@@ -236,7 +238,7 @@ namespace LordeNo
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            PcKey(e.KeyCode, true);
+            if (!XNA.LibraryKey(e.KeyCode)) PcKey(e.KeyCode, true);
             e.Handled = true;
             base.OnKeyDown(e);
         }
@@ -246,6 +248,12 @@ namespace LordeNo
             PcKey(e.KeyCode, false);
             e.Handled = true;
             base.OnKeyUp(e);
+        }
+
+        /// <summary>Plain letters are Spectrum keys: the menus' mnemonics take them only with Alt.</summary>
+        protected override bool ProcessDialogChar(char charCode)
+        {
+            return (ModifierKeys & Keys.Alt) != 0 && base.ProcessDialogChar(charCode);
         }
 
         // The Kempston mouse: moves in surface pixels; buttons are active low, bit 0 right, 1 left, 2 middle.
@@ -323,6 +331,7 @@ namespace LordeNo
         {
             Z80.Quit = true;
             if (ULA.CPUrun != null) ULA.CPUrun.Join(2000);
+            SoftList.SaveDB_THR.Exit();
             MB03.Memory_dispose();
             Element.Memory_dispose();
             Properties.Settings.Default.Save();
