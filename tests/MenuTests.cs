@@ -11,6 +11,7 @@ namespace LordeNo.Tests
     public class MenuTests : System.IDisposable
     {
         static readonly int UlaInterruptStart = ULA.InterruptStart8;
+        readonly int timing = ULA.TimingMachine;
         readonly string dir = Path.Combine(Path.GetTempPath(), "LordeNoMenuTests");
 
         public MenuTests()
@@ -25,7 +26,9 @@ namespace LordeNo.Tests
         public void Dispose()
         {
             ULA.InterruptStart8 = UlaInterruptStart;
-            Z80.CPU_pause = false;
+            ULA.TimingMachine = timing;
+            Z80.VideoTacts = 0;   // the beam back at the frame's start, out of the contended paper area
+            Z80.CPU_pause = Z80.CPU_is_paused = Z80.MegaTurbo = false;
             Directory.Delete(dir, true);
         }
 
@@ -74,7 +77,7 @@ namespace LordeNo.Tests
             Z80.PC = 0x8123;
             Z80.SP = 0x9000;
             Z80.AF(0x1234);
-            Z80.HL(0x5678);
+            Z80.HL(0x9678);
             Z80._IX = 0x9ABC;
             Z80._IY = 0x5C3A;
             Z80.I = 0x3F;
@@ -87,7 +90,7 @@ namespace LordeNo.Tests
             Z80.Reset();
             ZXspectrumForm.OpenFile(path);
 
-            Assert.Equal(new[] { 0x8123, 0x9000, 0x1234, 0x5678, 0x9ABC, 0x5C3A, 0x3F, 1 },
+            Assert.Equal(new[] { 0x8123, 0x9000, 0x1234, 0x9678, 0x9ABC, 0x5C3A, 0x3F, 1 },
                 new[] { Z80.PC, Z80.SP, Z80.AF(), Z80.HL(), Z80._IX, Z80._IY, Z80.I, Z80.IM });
             Assert.True(Z80.IFF1_ei && Z80.IFF2);
             Assert.Equal(new[] { 0x11, 0x33 }, new[] { Z80.peekb(0x8000), Z80.peekb(0xC000) });
