@@ -34,6 +34,8 @@ namespace LordeNo
                     // Binds to loopback only, so only local processes can connect.
                     listener = new TcpListener(IPAddress.Parse("127.0.0.1"), port);
                     listener.Start();
+                    // Stop may have come before this listener existed.
+                    if (Close) { listener.Stop(); break; }
                 }
                 catch
                 {
@@ -99,15 +101,14 @@ namespace LordeNo
 
         public static void Stop()
         {
+            // Set first, so that Run does not start listening again after the closes below.
+            Close = true;
             //vše zavřít jakmile skončí 'Run'
             if (listener != null) listener.Stop();
             // Closing the listener and client interrupts a blocked AcceptTcpClient or ReadByte, so
             // Run can reach its Close check.
             if (client != null) client.Close();
             if (reader != null) reader.Close();
-
-            //skok z cyklu...
-            Close = true;
         }
     }
 }

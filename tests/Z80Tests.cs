@@ -14,6 +14,8 @@ namespace LordeNo.Tests
             // The frame interrupt of the ULA stays out of the way; the tests raise their own.
             ULA.InterruptStart8 = 1 << 30;
             ULA.SelectedModel = ULA.ModelSpectrum48;
+            ULA.TimingMachine = ULA.ModelSpectrum48;
+            Z80.VideoTacts = 0;       // top border: no contention unless a test asks for it
             Z80.RAM = new byte[0x4000, 4];
             Z80.RamMap = new[] { 0, 1, 2, 3 };
             Z80.Reset();
