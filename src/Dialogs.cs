@@ -129,18 +129,23 @@ namespace LordeNo
                 case ".tap":
                     return SaveDialogs.SaveData.ZxSaveCode(name, start, data);
                 case ".tzx":
-                    // TZX 1.20 header, then each block as a standard speed block (ID 0x10) with a 1 s pause.
-                    List<byte> tzx = new List<byte>(System.Text.Encoding.ASCII.GetBytes("ZXTape!\x1A\x01\x14"));
-                    foreach (TzxDef b in SaveDialogs.SaveData.ZxSaveCodeTZX(Path.GetFileNameWithoutExtension(name), start, data))
-                    {
-                        int l = b.DataBlock.Length;
-                        tzx.AddRange(new byte[] { 0x10, 0xE8, 0x03, (byte)l, (byte)(l >> 8) });
-                        tzx.AddRange(b.DataBlock);
-                    }
-                    return tzx.ToArray();
+                    return TzxFile(SaveDialogs.SaveData.ZxSaveCodeTZX(Path.GetFileNameWithoutExtension(name), start, data));
                 default:
                     return data;
             }
+        }
+
+        /// <summary>A TZX 1.20 file: the header, then each block as a standard speed block (ID 0x10) with a 1 s pause.</summary>
+        internal static byte[] TzxFile(TzxDef[] blocks)
+        {
+            List<byte> tzx = new List<byte>(System.Text.Encoding.ASCII.GetBytes("ZXTape!\x1A\x01\x14"));
+            foreach (TzxDef b in blocks)
+            {
+                int l = b.DataBlock.Length;
+                tzx.AddRange(new byte[] { 0x10, 0xE8, 0x03, (byte)l, (byte)(l >> 8) });
+                tzx.AddRange(b.DataBlock);
+            }
+            return tzx.ToArray();
         }
     }
 }

@@ -90,7 +90,7 @@ namespace LordeNo
             Item(tape, "&Record", Record, () => ULA.AudioRecord);
             Item(tape, "Sa&ve recording...", () =>
             {
-                string path = AskPath(new SaveFileDialog(), "Tape (*.tap)|*.tap");
+                string path = AskPath(new SaveFileDialog(), "Tape (*.tap)|*.tap|TZX tape (*.tzx)|*.tzx");
                 if (path != null) SaveRecording(path);
             }, null, () => ULA.SaveRecord != null && ULA.SaveRecord.Length > 0);
 
@@ -302,7 +302,7 @@ namespace LordeNo
         /// <summary>Writes the blocks recorded so far as a .tap file.</summary>
         public static void SaveRecording(string path)
         {
-            File.WriteAllBytes(path, SaveData.InterniTZX2TapFile(ULA.SaveRecord));
+            File.WriteAllBytes(path, Path.GetExtension(path).ToLower() == ".tzx" ? SaveBinForm.TzxFile(ULA.SaveRecord) : SaveData.InterniTZX2TapFile(ULA.SaveRecord));
         }
 
         /// <summary>Saves the machine as .sna (128K form on the 128K models) or, for any other name, as .lsn.</summary>
