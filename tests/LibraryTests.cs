@@ -29,8 +29,11 @@ namespace LordeNo.Tests
         public void LocalLibraryKeepsProgramsOverARestartAndFiltersByCategoryAndName()
         {
             NewAppData();
-            SoftList.LocalDB = null;
-            SoftList.LocalDB_Load();
+            // An empty library as LocalDB_Load leaves it, without its folder cleanup thread, which
+            // would race with the saves below and delete their files.
+            SoftList.LocalDB = new System.Collections.Generic.List<ProgramInfoDef>();
+            SoftList.SaveDB_THR = new SaveDB_Thread();
+            SoftList.SaveDB_THR.Start();
             ProgramInfoDef bars = Tape("Bars", "Demo", new byte[6912]);
             Assert.True(SoftList.SaveProgramToDB(bars, true));
             Assert.True(SoftList.SaveProgramToDB(Tape("Hello", "Game", new byte[] { 1, 2, 3 }), true));
