@@ -27,8 +27,9 @@ namespace LordeNo
                 screen = new ToolStripMenuItem("S&creen"), disks = new ToolStripMenuItem("&Disks");
 
             foreach (int model in new[] { ULA.ModelSpectrum48, ULA.ModelSpectrum128, ULA.ModelDidaktikGama, ULA.ModelDidaktikGama192,
-                ULA.ModelSpectrumLamac528, ULA.ModelSpectrumTroller80, ULA.ModelElement })
-                Item(machine, model == ULA.ModelDidaktikGama192 ? "Didaktik Gama 192" : ULA.ModelName(model), () => SelectModel(model), () => ULA.SelectedModel == model);
+                ULA.ModelSpectrumLamac528, ULA.ModelSpectrumTroller80, ULA.ModelSpectrumSparrow48, ULA.ModelElement })
+                Item(machine, model == ULA.ModelDidaktikGama192 ? "Didaktik Gama 192" : model == ULA.ModelSpectrumSparrow48 ? "ZX Sparrow 48" : ULA.ModelName(model),
+                    () => SelectModel(model), () => ULA.SelectedModel == model);
             machine.DropDownItems.Add(new ToolStripSeparator());
             Item(machine, "&Reset", ULA.Reset);
             Item(machine, "&NMI", Nmi);
@@ -194,9 +195,14 @@ namespace LordeNo
             }
         }
 
-        /// <summary>eLeMeNt boots from the ROM files in its folder (its reset makes the folder): without them it stays off.</summary>
+        /// <summary>
+        /// eLeMeNt boots from the ROM files in its folder (its reset makes the folder), Sparrow from
+        /// ULA.ROM_Sparrow: without them the model stays off.
+        /// </summary>
         static void SelectModel(int model)
         {
+            if (model == ULA.ModelSpectrumSparrow48 && ULA.ROM_Sparrow == null)
+                throw new IOException("The Sparrow ROM images are not loaded");
             string roms = AppPath + "Content\\Roms\\Element\\";
             if (model == ULA.ModelElement && (!Directory.Exists(roms) || Directory.GetFiles(roms).Length == 0))
                 throw new IOException("The eLeMeNt ROMs are missing in " + roms);

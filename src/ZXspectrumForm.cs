@@ -238,7 +238,8 @@ namespace LordeNo
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            if (!XNA.LibraryKey(e.KeyCode)) PcKey(e.KeyCode, true);
+            // With Alt a key is the menus' (whose window takes its release): it stays off the Spectrum.
+            if (!e.Alt && !XNA.LibraryKey(e.KeyCode)) PcKey(e.KeyCode, true);
             e.Handled = true;
             base.OnKeyDown(e);
         }
