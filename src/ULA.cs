@@ -5100,7 +5100,6 @@ namespace LordeNo
     /// <summary>The HW IDs of ULA as an enum, for HW_Enable((int)HW_Options.X).</summary>
     public enum HW_Options
     {
-        Divide = ULA.HW_Divide, MB02 = ULA.HW_MB02, MB03 = ULA.HW_MB03, D80 = ULA.HW_D80, SAA = ULA.HW_SAA,
-        AY = ULA.HW_AY, BT100 = ULA.HW_BT100, ExtSRAM = ULA.HW_ExtSRAM, Element = ULA.HW_Element
+        MB03 = ULA.HW_MB03
     }
 }

@@ -20,9 +20,9 @@ namespace SevenZip
         EndMarker
     }
 
+    /// <summary>Only ever passed as null: Code reports no progress.</summary>
     public interface ICodeProgress
     {
-        void SetProgress(long inSize, long outSize);
     }
 }
 
