@@ -57,6 +57,13 @@ namespace LordeNo
             0x45, 0x16, 0x1E, 0x26, 0x25, 0x2E, 0x36, 0x3D, 0x3E, 0x46
         };
         static System.Drawing.Point MouseLast;
+        /// <summary>The joystick's PC keys: left, right, down, up and fire.</summary>
+        static readonly Keys[] JoystickPcKeys = { Keys.Left, Keys.Right, Keys.Down, Keys.Up, Keys.Insert };
+        /// <summary>
+        /// Per joystick type, left, right, down, up and fire as Kempston bit numbers (port 0x1F), then
+        /// as the Spectrum keys of Sinclair 1, Sinclair 2 and Protek.
+        /// </summary>
+        static readonly string[] JoystickMap = { "10234", "67890", "12345", "58670" };
 
         public ZXspectrumForm()
         {
@@ -196,10 +203,20 @@ namespace LordeNo
         /// <summary>
         /// A PC key goes to the Spectrum keys (Shift is Caps Shift, Ctrl Symbol Shift; Backspace and
         /// the arrows are Caps Shift with 0 and 5 to 8) and, with the PS/2 keyboard on, to its scan
-        /// code.
+        /// code. With a joystick type other than cursor keys chosen, the arrows and Insert (fire) are
+        /// that joystick.
         /// </summary>
         internal static void PcKey(Keys key, bool down)
         {
+            int direction = Array.IndexOf(JoystickPcKeys, key);
+            if (direction >= 0 && ULA.Joystick != ULA.Joystick_Cursor)
+            {
+                char map = JoystickMap[ULA.Joystick - 1][direction];
+                if (ULA.Joystick != ULA.Joystick_Kempston) ZxKey(map, down);
+                else if (down) ULA.MHB_A |= (byte)(1 << map - '0');
+                else ULA.MHB_A &= (byte)~(1 << map - '0');
+                return;
+            }
             string zx = "";
             int scan = 0;
             if (key >= Keys.A && key <= Keys.Z)

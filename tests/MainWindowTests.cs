@@ -32,6 +32,45 @@ namespace LordeNo.Tests
         }
 
         [Fact]
+        public void KempstonJoystickBitsReadOnPort31WhileTheKeysAreHeld()
+        {
+            ULA.Joystick = ULA.Joystick_Kempston;
+            try
+            {
+                ULA.MHB_A = 0;
+                ZXspectrumForm.PcKey(Keys.Right, true);
+                Assert.Equal(1, ULA.ReadPort(0x1F, 0));
+                ZXspectrumForm.PcKey(Keys.Up, true);
+                ZXspectrumForm.PcKey(Keys.Insert, true);
+                Assert.Equal(1 + 8 + 16, ULA.ReadPort(0x1F, 0));
+                Assert.Equal(0xFF, ULA.Keyb_FE & ULA.Keyb_EF);   // no Caps Shift, no 7 or 8
+                ZXspectrumForm.PcKey(Keys.Right, false);
+                ZXspectrumForm.PcKey(Keys.Up, false);
+                ZXspectrumForm.PcKey(Keys.Insert, false);
+                Assert.Equal(0, ULA.ReadPort(0x1F, 0));
+            }
+            finally { ULA.Joystick = ULA.Joystick_Cursor; }
+        }
+
+        [Theory]
+        [InlineData(2, 0xEF)]   // Sinclair 1: left is 6, row 0xEFFE bit 4
+        [InlineData(4, 0xF7)]   // Protek: left is 5, row 0xF7FE bit 4
+        public void SinclairAndProtekJoysticksPressTheirNumberKeys(int type, int row)
+        {
+            ULA.Joystick = type;
+            try
+            {
+                ZXspectrumForm.PcKey(Keys.Left, true);
+                Assert.Equal(0xEF, ULA.ReadPort(0xFE, row) & 0x1F | 0xE0);
+                Assert.Equal(0xFF, ULA.Keyb_FE);   // without Caps Shift
+                for (int frame = 0; frame < 3; frame++) XNA.Remote();
+                ZXspectrumForm.PcKey(Keys.Left, false);
+                Assert.Equal(0xFF, ULA.ReadPort(0xFE, row) & 0x1F | 0xE0);
+            }
+            finally { ULA.Joystick = ULA.Joystick_Cursor; }
+        }
+
+        [Fact]
         public void RemoteTypesKeysOneAtATimeWithCapsShiftHeld()
         {
             XNA.RemoteKeyboard = "qxL";
