@@ -5036,6 +5036,20 @@ namespace LordeNo
         }
 
         /// <summary>
+        /// The Sparrow's ROM images: Content\Roms\Customs\sparrow.rom holds up to eight 16 KB pages
+        /// one after another, and pages it does not hold stay zero. Without the file ROM_Sparrow stays
+        /// null.
+        /// </summary>
+        public static void SparrowRomLoad()
+        {
+            string path = ZXspectrumForm.AppPath + "Content\\Roms\\Customs\\sparrow.rom";
+            if (!File.Exists(path)) return;
+            byte[] data = File.ReadAllBytes(path);
+            ROM_Sparrow = new byte[8, 16384];
+            Buffer.BlockCopy(data, 0, ROM_Sparrow, 0, Math.Min(data.Length, ROM_Sparrow.Length));
+        }
+
+        /// <summary>
         /// MB03, DivIDE and D80 exclude one another. SAA is refused on Gama 192 and Troller because
         /// WritePort gives their port 0xFF writes to model registers before the SAA branch.
         /// </summary>

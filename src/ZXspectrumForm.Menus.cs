@@ -199,7 +199,7 @@ namespace LordeNo
         /// eLeMeNt boots from the ROM files in its folder (its reset makes the folder), Sparrow from
         /// ULA.ROM_Sparrow: without them the model stays off.
         /// </summary>
-        static void SelectModel(int model)
+        internal static void SelectModel(int model)
         {
             if (model == ULA.ModelSpectrumSparrow48 && ULA.ROM_Sparrow == null)
                 throw new IOException("The Sparrow ROM images are not loaded");

@@ -73,6 +73,7 @@ namespace LordeNo
                 Directory.CreateDirectory(AppDataPath + folder);
             LnxCompiler.ProjectPath = Properties.Settings.Default.AsmProjectPath;
             ULA.Init();
+            ULA.SparrowRomLoad();
             VideoTablesInit();
             // Device firmware may be missing: the device then stays off.
             try

@@ -9,12 +9,14 @@ namespace LordeNo.Tests
     {
         static int Peek(int address) { return Z80.RAM[address & 0x3fff, Z80.RamMap[address >> 14]]; }
 
-        [Fact]
-        public void The48KRomBootsToItsStartScreen()
+        [Theory]
+        [InlineData(ULA.ModelSpectrum48)]
+        [InlineData(ULA.ModelSpectrumSparrow48)]
+        public void TheChosenModelBootsToItsStartScreen(int model)
         {
             Z80.CPU_is_paused = true;   // no CPU thread yet: ChangeHW need not wait for it to pause
-            ULA.ChangeHW(ULA.ModelSpectrum48, false);
-            ULA.Reset();                // starts the CPU thread
+            ULA.SparrowRomLoad();       // as the program's start does
+            ZXspectrumForm.SelectModel(model);   // as the Machine menu does; its reset starts the CPU thread
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
@@ -37,6 +39,7 @@ namespace LordeNo.Tests
                 Z80.Quit = true;
                 ULA.CPUrun.Join();
                 Z80.Quit = false;
+                ULA.CPUrun = null;
             }
         }
     }
