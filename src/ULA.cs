@@ -314,7 +314,7 @@ namespace LordeNo
 
         public static byte MB03_WideRAM_From = 0, MB03_WideRAM_To = 0;
 
-        public static int HGFX_ResetBuffer_Pos=153600;
+        public static int HGFX_ResetBuffer_Pos=PAL_TotalPixels;
 
         public static float HGFX_MT_byteWrite = 0;
         public static float HGFX_MT_byteRead = 0;
@@ -455,6 +455,28 @@ namespace LordeNo
         }
 
         /// <summary>
+        /// Steps the buffer reset that a register 2 write starts: one pixel a T-state of the current
+        /// mode's buffer, up to its bound, is cleared under the planar mask that the reset started
+        /// with (both planes in mode 5, whose lines alternate between them).
+        /// </summary>
+        public static void HGFX_ResetBuffer_Step(int Tacts)
+        {
+            int bound = HGFX_FastBufferBound();
+            byte keep = (byte)(HGFX_PlanarMaskTemp ^ 0xFF);
+            int offset = GraphicsMode == 8 ? HGFX_WriteVideoram * 103680 : 0;
+            for (; Tacts > 0 && HGFX_ResetBuffer_Pos < bound; Tacts--, HGFX_ResetBuffer_Pos++)
+            {
+                if (GraphicsMode >= 6)
+                    HGFXVideoPAL[offset + HGFX_ResetBuffer_Pos] &= keep;
+                else
+                {
+                    HGFXVideo[HGFX_WriteVideoram, HGFX_ResetBuffer_Pos] &= keep;
+                    if (GraphicsMode == 5) HGFXVideo[HGFX_WriteVideoram ^ 1, HGFX_ResetBuffer_Pos] &= keep;
+                }
+            }
+        }
+
+        /// <summary>
         /// The listed cases equal 32 / Multiplier. Other values use the same integer division with
         /// a floor of 1, so 3 gives 10 and 64 gives 1. Multiplier must be positive.
         /// </summary>
@@ -557,9 +579,8 @@ namespace LordeNo
             Array.Clear(HGFXVideoPAL, 0, HGFXVideoPAL.Length);
             for (int j = 0; j < HGFX_IndexColors.Length; j++) HGFX_IndexColors[j] = 0;
 
-            // 153600 reaches the default bound of HGFX_FastBufferBound, so ReadPort reports no
-            // reset running in that mode.
-            HGFX_ResetBuffer_Pos = 153600;
+            // The largest bound of HGFX_FastBufferBound, so no reset reads as running in any mode.
+            HGFX_ResetBuffer_Pos = PAL_TotalPixels;
             HGFX_LineInterrupt = 0;
             HGFX_ChunkyTransparency = false;
         }
@@ -1592,6 +1613,13 @@ namespace LordeNo
             PAL_BeamY = 0;
 
             Z80.VideoTacts = 0;
+
+            if (MB03.Enable)
+            {
+                // The copper list starts again with each frame; LED matrix cells lit by an access fade.
+                MB03.Copper_Reset();
+                for (int i = 0; i < Z80.LED_Matrix_Map.Length; i++) Z80.LED_Matrix_Map[i] >>= 1;
+            }
 
             XNA.VideoSync();
 
@@ -4224,6 +4252,7 @@ namespace LordeNo
                     dma.FDMA_SfloatMode = (FLDIR_Prefs & 8) != 0;
                     dma.FDMA_DfloatMode = (FLDIR_Prefs & 16) != 0;
                     XNA.FDMA_indicatorTimer = 2;
+                    FDMA_Transfer(dma);
                     break;
 
                 case 1: dma.FLDIR_Length16 = (dma.FLDIR_Length16 & 0xFF00) | (Value & 0xFF); break;
@@ -4261,6 +4290,50 @@ namespace LordeNo
                 case 24: dma.FLDIR_Length24 = (dma.FLDIR_Length24 & 0xFF00FF) | ((Value & 0xFF) << 8); break;
                 case 25: dma.FLDIR_Length24 = (dma.FLDIR_Length24 & 0x00FFFF) | ((Value & 0xFF) << 16); break;
             }
+        }
+
+        /// <summary>
+        /// The transfer that register 0 starts: FLDIR_LengthT bytes from the working source to the
+        /// working destination, through the CPU's 64 KB view or, for a 24-bit side, the SRAM of the
+        /// board that is on. After each Copy bytes (when Copy is set) a side's address moves on by its
+        /// Modulo; fill mode writes the first source byte over and over. The working addresses stay
+        /// where the transfer ended. The float modes are not run.
+        /// </summary>
+        static void FDMA_Transfer(FDMA_def dma)
+        {
+            byte[] sram = MB03.Enable ? MB03.SRAM : Element.eSRAM;
+            int source = dma.FLDIR_S_AdrT, destination = dma.FLDIR_D_AdrT;
+            byte value = 0;
+            // The CPU's memory accesses count contention against the beam; the transfer's do not.
+            int videoTacts = Z80.VideoTacts, m1 = Z80.VideoTacts_M1, extra = Z80.VideoTacts_ExtraAdd, readBytes = Z80.VideoTacts_ReadBytesTacts;
+            for (int n = 0; n < FLDIR_LengthT; n++)
+            {
+                if (n == 0 || !dma.FillMode)
+                    value = dma.FDMA_S_24b ? sram[source % sram.Length] : (byte)Z80.peekb(source);
+                if (!dma.FillMode) source = FDMA_Step(source, ref dma.FLDIR_S_CopyT, dma.FLDIR_S_Copy, dma.FLDIR_S_Modulo);
+                if (dma.FDMA_D_24b) sram[destination % sram.Length] = value;
+                else Z80.pokeb(destination, value);
+                destination = FDMA_Step(destination, ref dma.FLDIR_D_CopyT, dma.FLDIR_D_Copy, dma.FLDIR_D_Modulo);
+            }
+            Z80.VideoTacts = videoTacts;
+            Z80.VideoTacts_M1 = m1;
+            Z80.VideoTacts_ExtraAdd = extra;
+            Z80.VideoTacts_ReadBytesTacts = readBytes;
+            FLDIR_LengthT = 0;
+            dma.FLDIR_S_AdrT = source;
+            dma.FLDIR_D_AdrT = destination;
+        }
+
+        /// <summary>A side's next address: one on, and Modulo more after each Copy bytes when Copy is set.</summary>
+        static int FDMA_Step(int adr, ref int copyLeft, int copy, int modulo)
+        {
+            adr++;
+            if (copy != 0 && --copyLeft <= 0)
+            {
+                copyLeft = copy;
+                adr += modulo;
+            }
+            return adr;
         }
 
         public static void MinReset()

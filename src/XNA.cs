@@ -46,7 +46,7 @@ namespace LordeNo
 
         readonly SpriteBatch Batch;
         readonly SpriteFont Font = new SpriteFont("Arial", 10);
-        Texture2D Screen, Shot;
+        Texture2D Screen, Shot, Leds;
 
         public XNA(IntPtr drawSurface) : base(drawSurface)
         {
@@ -162,10 +162,26 @@ namespace LordeNo
             GraphicsDevice.Clear(Color.Black);
             Batch.Begin();
             if (Screen != null) Batch.Draw(Screen, GraphicsDevice.Viewport);
+            if (MB03.Enable) DrawLedMatrix();
             if (LibraryOpen) DrawLibrary();
             if (InfoTimer > 0) Batch.DrawString(Font, InfoText, new Vector2(8, GraphicsDevice.Viewport.Height - 24), Color.Yellow);
             if (Activity != "") Batch.DrawString(Font, Activity, new Vector2(8, 6), Color.Red);
             Batch.End();
+        }
+
+        /// <summary>MB03's 8 × 8 LED matrix as a dot panel in the top right corner, bit 7 of a row on the left.</summary>
+        void DrawLedMatrix()
+        {
+            uint[] dots = new uint[16 * 16];
+            for (int row = 0; row < 8; row++)
+            {
+                byte line = MB03.LCU_XNA_Read(row);
+                for (int column = 0; column < 8; column++)
+                    dots[row * 32 + column * 2] = (line & 0x80 >> column) != 0 ? 0xFF0000FF : 0xFF000040;
+            }
+            if (Leds == null) Leds = new Texture2D(GraphicsDevice, 16, 16);
+            Leds.SetData(dots);
+            Batch.Draw(Leds, new Rectangle(GraphicsDevice.Viewport.Width - 56, 8, 48, 48));
         }
 
         public void ZXScreenshotPng(string path)

@@ -176,6 +176,7 @@ namespace LordeNo
             }
             if (D80.Enable) WD2797.Sync(t);
             if (MB03.Enable) MB03.Copper_tacts(t);
+            ULA.HGFX_ResetBuffer_Step(t);
             for (Tact80Tacts += t; Tact80Tacts >= 80; Tact80Tacts -= 80)
             {
                 cycle += sDMA.Tact80();

@@ -236,7 +236,7 @@ namespace LordeNo
         /// the machine. Firmware that cannot be loaded leaves the device off, with a message; the
         /// settings keep what is on for the next start.
         /// </summary>
-        static void SetDiskInterface(int hw, bool on)
+        internal static void SetDiskInterface(int hw, bool on)
         {
             WhilePaused(() =>
             {

@@ -240,9 +240,17 @@ namespace LordeNo
                         }
                     }
                     int ActAdr = ChanDMA[chan].SampleActualAdr;
+                    // Samples come from the memory of the board that is on: MB03's SRAM (masked)
+                    // or eLeMeNt's.
+                    byte[] SampleRam = Element.eSRAM;
+                    if (MB03.Enable)
+                    {
+                        SampleRam = MB03.SRAM;
+                        ActAdr &= MB03.eSRAM_mask;
+                    }
                     // An address outside sample RAM stops the voice instead of reading past the
                     // array.
-                    if (ActAdr >= Element.eSRAM.Length)
+                    if (ActAdr >= SampleRam.Length)
                     {
                         ChanDMA[chan].Enable = false;  // disable channel to prevent flood of reads over remaining ticks
                         ChanDMA[chan].SampleLastValL = 0;
@@ -251,7 +259,7 @@ namespace LordeNo
                     }
                     if (ChanDMA[chan].SampleStereo)
                     {
-                        int Cahnnel = Element.eSRAM[ActAdr++];
+                        int Cahnnel = SampleRam[ActAdr++];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
                             Element.MemMonitorRead(ActAdr, (byte)Cahnnel, true);
@@ -260,7 +268,7 @@ namespace LordeNo
                         // 128 centres both formats on zero.
                         if (ChanDMA[chan].SignedData) Cahnnel ^= 0x80;
                         ChanDMA[chan].SampleLastValL = (Cahnnel - 128) * VChanL;
-                        Cahnnel = Element.eSRAM[ActAdr];
+                        Cahnnel = SampleRam[ActAdr];
 
                         if (ChanDMA[chan].SignedData) Cahnnel ^= 0x80;
                         ChanDMA[chan].SampleLastValR = (Cahnnel - 128) * VChanR;
@@ -270,7 +278,7 @@ namespace LordeNo
                     {
                         // Only the second byte of each pair is played; the first is skipped.
                         ActAdr++;
-                        int l16 = Element.eSRAM[ActAdr++];
+                        int l16 = SampleRam[ActAdr++];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
                             Element.MemMonitorRead(ActAdr, (byte)l16, true);
@@ -281,7 +289,7 @@ namespace LordeNo
                     }
                     else //Mono
                     {
-                        int Cahnnel = Element.eSRAM[ActAdr];
+                        int Cahnnel = SampleRam[ActAdr];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
                             Element.MemMonitorRead(ActAdr, (byte)Cahnnel, true);

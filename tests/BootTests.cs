@@ -17,6 +17,30 @@ namespace LordeNo.Tests
             Z80.CPU_is_paused = true;   // no CPU thread yet: ChangeHW need not wait for it to pause
             ULA.SparrowRomLoad();       // as the program's start does
             ZXspectrumForm.SelectModel(model);   // as the Machine menu does; its reset starts the CPU thread
+            AssertStartScreen();
+        }
+
+        [Fact]
+        public void MB03BootsFromItsFlashWhenTheMenuSwitchesItOn()
+        {
+            Z80.CPU_is_paused = true;
+            ULA.ChangeHW(ULA.ModelSpectrum48, false);
+            for (int i = 0; i < 0x4000; i++) Z80.RAM[i, 0] = 0;   // no 48K ROM: only the board's flash can boot it
+            try
+            {
+                ZXspectrumForm.SetDiskInterface(ULA.HW_MB03, true);   // its reset starts the CPU thread
+                Assert.True(MB03.Enable);
+                AssertStartScreen();
+            }
+            finally
+            {
+                MB03.Enable = Properties.Settings.Default.MB03 = false;
+            }
+        }
+
+        /// <summary>Waits for the ROM's start screen, then stops the CPU thread.</summary>
+        static void AssertStartScreen()
+        {
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
