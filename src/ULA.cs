@@ -4306,6 +4306,9 @@ namespace LordeNo
             byte value = 0;
             // The CPU's memory accesses count contention against the beam; the transfer's do not.
             int videoTacts = Z80.VideoTacts, m1 = Z80.VideoTacts_M1, extra = Z80.VideoTacts_ExtraAdd, readBytes = Z80.VideoTacts_ReadBytesTacts;
+            // The bytes written go to memory, not to the register window they may cross.
+            int window = FastDMA_PortAdr;
+            FastDMA_PortAdr = 0x10000;
             for (int n = 0; n < FLDIR_LengthT; n++)
             {
                 if (n == 0 || !dma.FillMode)
@@ -4315,6 +4318,7 @@ namespace LordeNo
                 else Z80.pokeb(destination, value);
                 destination = FDMA_Step(destination, ref dma.FLDIR_D_CopyT, dma.FLDIR_D_Copy, dma.FLDIR_D_Modulo);
             }
+            FastDMA_PortAdr = window;
             Z80.VideoTacts = videoTacts;
             Z80.VideoTacts_M1 = m1;
             Z80.VideoTacts_ExtraAdd = extra;

@@ -26,6 +26,7 @@ namespace LordeNo.Tests
             Z80.CPU_is_paused = true;
             ULA.ChangeHW(ULA.ModelSpectrum48, false);
             for (int i = 0; i < 0x4000; i++) Z80.RAM[i, 0] = 0;   // no 48K ROM: only the board's flash can boot it
+            Z80.CPU_pause = false;   // the menu is used on a running machine; WhilePaused puts this back
             try
             {
                 ZXspectrumForm.SetDiskInterface(ULA.HW_MB03, true);   // its reset starts the CPU thread

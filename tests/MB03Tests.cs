@@ -94,6 +94,10 @@ namespace LordeNo.Tests
             // A 24-bit destination is the board's SRAM; the 16-bit source goes through the 64 KB view.
             Fdma(16, 5, 17, 0x00, 18, 0x84, 19, 0, 20, 0x45, 21, 0x23, 22, 0x01, 23, 3, 24, 0, 25, 0, 0, 0, 16, 0);
             Assert.Equal(source.Take(3).ToArray(), MB03.SRAM.Skip(0x12345).Take(3).ToArray());
+
+            // A fill over its own register window writes through to memory and returns.
+            Fdma(3, 0x05, 4, 0x84, 9, 0x00, 10, 0xBF, 1, 0, 2, 2, 0, 0x20);
+            Assert.Equal(Enumerable.Repeat(source[5], 0x200).ToArray(), Memory(0xBF00, 0x200));
         }
 
         [Fact]
