@@ -202,12 +202,11 @@ namespace LordeNo
             int delka = ERT.SelectionLength;
             int a = ERT.Text.IndexOf("●");
             // Each removal shifts later text left by one, so the next marker is searched again
-            // from the start, and the saved caret moves back one for every marker at or before it.
+            // from the start, and the saved caret moves back one for every marker before it.
             while (a != -1)
             {
-                // Uses <= so a marker sitting exactly at the caret also pulls the caret back,
-                // keeping it on the same character after the deletion.
-                if (a <= pozice) { pozice--; }
+                // A marker at the caret lies after it, so its removal leaves the caret in place.
+                if (a < pozice) { pozice--; }
                 ERT.SelectionStart = a;
                 ERT.SelectionLength = 1;
                 ERT.SelectedText = "";
@@ -502,11 +501,9 @@ namespace LordeNo
                     string NewFile = ResolveFilePath(x.Text);
                     if (File.Exists(NewFile) == true)
                     {
-                        // The stream is closed right after decoding; the image must stay usable
-                        // after the file handle is released.
-                        FileStream fs = new FileStream(NewFile, FileMode.Open);
-                        Image newImage = Image.FromStream(fs);
-                        fs.Close();
+                        // The file is read whole first, so its handle is released at once and the
+                        // image keeps the memory stream it is drawn from.
+                        Image newImage = Image.FromStream(new MemoryStream(File.ReadAllBytes(NewFile)));
                         // Only images up to 512 by 384 are previewed, shown at four times their
                         // size, so the largest preview is 2048 by 1536.
                         if (newImage.Width < 513 && newImage.Height < 385)

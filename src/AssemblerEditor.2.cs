@@ -299,6 +299,10 @@ namespace LordeNo
             {
                 MessageBox.Show("File \"main.asm\" can not be renamed", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return;
             }
+            if (File.Exists(LnxCompiler.ProjectPath + FileNeu))
+            {
+                MessageBox.Show("Duplicate name", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return;
+            }
                 
             if (fname == LnxCompiler.EditedModule) { CloseEditedModule(); }
                 if (File.Exists(LnxCompiler.ProjectPath + fname))
@@ -772,7 +776,7 @@ namespace LordeNo
             {
                 int index = ERT.CursorPosition;
                 if (ERT.Text.Length < index) { return; }
-                int m3 = ERT.Text.LastIndexOfAny(RozdelovaciZnaky2, index);
+                int m3 = ERT.Text.LastIndexOfAny(RozdelovaciZnaky2, index - 1);
                 if (m3 == -1) { return; }
                 // The word under the caret is bounded by RozdelovaciZnaky2. A space is appended so
                 // a word at the end of the text still has an end.
@@ -892,7 +896,7 @@ namespace LordeNo
                     listBox_navesti2.Items.Clear();
                     bool pokracuj;
                     // Entries starting with '!' are listed first, without the '!'. The second pass
-                    // then adds every matching entry. Labels need at least two typed characters.
+                    // then adds the other matching entries. Labels need at least two typed characters.
                     // Dotted names are shown from their last dot on, each only once.
                     foreach (string radek in LnxCompiler.AutoLabels)
                     {
@@ -921,7 +925,7 @@ namespace LordeNo
 
                     foreach (string radek in LnxCompiler.AutoLabels)
                     {
-                        if (m1.Length > 1 && radek.ToLower().IndexOf(m1) != -1)
+                        if (radek.Left(1) != "!" && m1.Length > 1 && radek.ToLower().IndexOf(m1) != -1)
                         {
                             int TV = radek.LastIndexOf(".");
                             if (TV == -1)

@@ -153,9 +153,9 @@ namespace LordeNo
                     if (textBoxReplace.Focused) { InsertTabChar(textBoxReplace); return true; }
                     return true;
                 case Keys.Delete:
-                    // guard: if the Search/Replace box has focus, let it handle Delete itself
-                    // instead of passing it to the editor.
-                    if (textBox_Search.Focused || textBoxReplace.Focused)
+                    // guard: if the Search/Replace/filter box has focus, let it handle Delete
+                    // itself instead of passing it to the editor.
+                    if (textBox_Search.Focused || textBoxReplace.Focused || textBox_filter.Focused)
                     {
                         return false;
                     }
@@ -516,10 +516,8 @@ namespace LordeNo
                     RegionPosition = ERT.Text.IndexOf("#region", StartIndex);
                     if (RegionPosition != -1)
                     {
-                        int RadekZacatek = ERT.Text.LastIndexOf("\n", RegionPosition);
-                        // LastIndexOf returns -1 on the first line. The search then starts at -1
-                        // with a count one larger than the position, and IndexOf(string, int, int)
-                        // throws ArgumentOutOfRangeException for a negative start.
+                        // The line starts after its '\n', or at 0 on the first line.
+                        int RadekZacatek = ERT.Text.LastIndexOf("\n", RegionPosition) + 1;
                         int IsComent = ERT.Text.IndexOf(";", RadekZacatek, RegionPosition - RadekZacatek);
                         if (IsComent != -1) // je tam comentář ;
                         {
@@ -566,7 +564,7 @@ namespace LordeNo
                     RegionPosition = ERT.Text.IndexOf("#color", StartIndex);
                     if (RegionPosition != -1)
                     {
-                        int RadekZacatek = ERT.Text.LastIndexOf("\n", RegionPosition);
+                        int RadekZacatek = ERT.Text.LastIndexOf("\n", RegionPosition) + 1;
                         int IsComent = ERT.Text.IndexOf(";", RadekZacatek, RegionPosition - RadekZacatek);
                         if (IsComent != -1) // je tam comentář ;
                         {
@@ -585,10 +583,9 @@ namespace LordeNo
                         bool OK = false;
                         if (RadekKonec != -1) // je nalezena barva
                         {
-                            // This takes everything after the '#' to the end of the line.
-                            // Hex3toColor accepts only exactly three characters, so trailing text
-                            // or a '\r' makes OK false and the region is dropped.
-                            color = Hex3toColor(Radek.Substring(RadekKonec + 1), out OK);
+                            // The three characters after the '#' are the colour; a '\r' or text
+                            // after them is left out.
+                            color = Hex3toColor(Radek.Substring(RadekKonec + 1).Left(3), out OK);
                         }
                         int EndRegionPosition = ERT.Text.IndexOf("#endcolor", RegionPosition);
                         if (EndRegionPosition == -1)
@@ -820,11 +817,12 @@ namespace LordeNo
         private void AssemblerEditor_Closing(Object sender, FormClosingEventArgs e)
         {
             LnxCompiler.StopCompiler = true; // forced compiler stop
-            // If the close fails (for example, the save fails), the window stays open. The
-            // breakpoint clearing below still runs in both cases.
+            // If the close fails (for example, the save fails), the window stays open with its
+            // breakpoints.
             if (this.CloseEditedModule() == false)
             {
                 e.Cancel = true;
+                return;
             }
             else
             {

@@ -818,9 +818,7 @@ namespace LordeNo
                         {
                             try
                             {
-                                FileStream fs = new FileStream(ResolveFilePath(tn.Text), FileMode.Open);
-                                ss.OBR = Image.FromStream(fs);
-                                fs.Close();
+                                ss.OBR = Image.FromStream(new MemoryStream(File.ReadAllBytes(ResolveFilePath(tn.Text))));
                                 // The width must be a multiple of 8. The mask & 0b111 keeps the
                                 // low three bits: 255 gives 7 and is rejected, while 256 gives 0.
                                 if ((ss.OBR.Width & 0b111) != 0)
@@ -860,9 +858,9 @@ namespace LordeNo
                                     SettingsProject_Save();
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
 
                         }
@@ -944,20 +942,18 @@ namespace LordeNo
             r = r.Replace("\\t", "\t");
             ERT.Paste(r);
             ERT.SelectionStart = SearchIndex;
-            ERT.SelectionLength = textBoxReplace.Text.Length;
+            ERT.SelectionLength = r.Length;
             PicBox.Focus();
             return true;
         }
         private void Replacebutton2_Click(object sender, EventArgs e)
         {
-            // The end of the current match is taken before the replacement, so the next search
-            // starts behind it.
-            int pos = ERT.SelectionStart + ERT.SelectionLength;
+            // The next search starts behind the replacement text, which ReplaceText selects.
             if (ERT.SelectionLength > 0)
             {
                 ERT.StoreNewUndo();
                 ReplaceText();
-                ERT.SelectionStart = pos;
+                ERT.SelectionStart = ERT.SelectionEnd;
             }
 
             bool s = Search();
