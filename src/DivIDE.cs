@@ -227,7 +227,7 @@ namespace LordeNo
                     if (Adr < 8192)
                         return true;
 
-                    if (ControlRegister == 3)
+                    if ((ControlRegister & (MemoryMapping == KB512 ? 0x3f : MemoryMapping == KB128 ? 0x0f : 0x03)) == 3)
                         return true;
                 }
 
@@ -352,10 +352,10 @@ namespace LordeNo
                     if (!Disk[DeviceSelect].WriteProtected)
                         Disk[DeviceSelect].HDF.Write(Disk[DeviceSelect].DRQbuff, 0, 512);
                     Disk[DeviceSelect].Count--;
-                    // When Count drops below zero the transfer ends: the DRQ position is cleared,
+                    // When Count reaches zero the transfer ends: the DRQ position is cleared,
                     // Funkce is reset and an empty buffer is left. Later data-port reads then
                     // report status 1.
-                    if (Disk[DeviceSelect].Count < 0)
+                    if (Disk[DeviceSelect].Count <= 0)
                     {
                         Disk[DeviceSelect].DRQ_pos = -1;
                         Funkce = 0;
@@ -534,7 +534,7 @@ namespace LordeNo
             if (Disk[DeviceSelect].DRQ_pos == Disk[DeviceSelect].DRQbuff.Length)
             {
                 Disk[DeviceSelect].Count--;
-                if (Disk[DeviceSelect].Count < 0)
+                if (Disk[DeviceSelect].Count <= 0)
                 {
                     Disk[DeviceSelect].DRQ_pos = -1;
                     Disk[DeviceSelect].Status = 0x48;
@@ -572,7 +572,7 @@ namespace LordeNo
             // bits 0-7. Example: Head 0, Cylinder 0x0012, Sector 0x34 gives 0x1234 * 512 bytes.
             if (Disk[DeviceSelect].LBA_enable) //Use LBA mode.
             {
-                long LBA_sectors = Disk[DeviceSelect].Head << 24;
+                long LBA_sectors = Disk[DeviceSelect].Head << 16;
                 LBA_sectors += (UInt32)Disk[DeviceSelect].Cylinder;
                 LBA_sectors *= 256;
                 LBA_sectors += Disk[DeviceSelect].Sector;
@@ -738,16 +738,18 @@ namespace LordeNo
             if (System.Text.Encoding.ASCII.GetString(Buf) != "RS-IDE") // pokud se nejedna o HDF soubor, koncime
             {
                 ErrorMessage = "Not HDF file";
+                Remove_HDD(Master);
                 return false;
             }
 
             Buf = new byte[2];
             Disk[Master ? 0 : 1].HDF.Read(Buf, 0, 2);
 
-            // Byte 7 of the header must be 0x1A. Failing this leaves the stream open in its slot
-            // and ErrorMessage empty.
+            // Byte 7 of the header must be 0x1A. Failing this closes the stream and empties the
+            // slot, with ErrorMessage empty.
             if (Buf[0] != 0x1a) // pokud se nejedna o HDF soubor, koncime
             {
+                Remove_HDD(Master);
                 return false;
             }
 

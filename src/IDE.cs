@@ -75,9 +75,9 @@ namespace LordeNo {
     public static void Reset() {
       MMC_Pos = 0;
       if (SD[0] != null)
-        SD[0].Command = -1;
+        SD[0].Command = SD[0].DRQ_pos = -1;
       if (SD[1] != null)
-        SD[1].Command = -1;
+        SD[1].Command = SD[1].DRQ_pos = -1;
     }
 
 
@@ -121,12 +121,13 @@ namespace LordeNo {
           SD[Master ? 0 : 1].HDF.Read(RS, 0, 6);
           if (Encoding.ASCII.GetString(RS) != "RS-IDE") {
             ErrorMessage = "Not HDF file";
+            Remove_SD(Master);
             return false;
           }
 
           byte[] v3 = new byte[2];
           SD[Master ? 0 : 1].HDF.Read(v3, 0, 2);
-          if (v3[0] != 0x1a) return false;
+          if (v3[0] != 0x1a) { Remove_SD(Master); return false; }
 
           long LBA1 = -1;
           byte[] tmp = new byte[3];
@@ -147,6 +148,7 @@ namespace LordeNo {
           return true;
       }
 
+      Remove_SD(Master);
       return false;
     }
 
@@ -187,12 +189,13 @@ namespace LordeNo {
       Disk[Master ? 0 : 1].HDF.Read(RS, 0, 6);
       if (Encoding.ASCII.GetString(RS) != "RS-IDE") {
         ErrorMessage = "Not HDF file";
+        Remove_HDD(Master);
         return false;
       }
 
       byte[] v3 = new byte[2];
       Disk[Master ? 0 : 1].HDF.Read(v3, 0, 2);
-      if (v3[0] != 0x1a) return false;
+      if (v3[0] != 0x1a) { Remove_HDD(Master); return false; }
 
       byte[] tmp = new byte[3];
       Disk[Master ? 0 : 1].HDF.Read(tmp, 0, 3);
@@ -342,6 +345,7 @@ namespace LordeNo {
         Disk[Master ? 0 : 1].HDF.Close();
 
       Disk[Master ? 0 : 1] = null;
+      if (Master) firstMBD = -1;
     }
     public static void Remove_SD(bool Master) {
       if (SD[Master ? 0 : 1] != null)
@@ -352,7 +356,7 @@ namespace LordeNo {
 
     /// <summary>
     /// Data port write. It takes bytes only during a Write Data command. Every 512 bytes a sector
-    /// is written at the current address, and the address advances until Count drops below zero.
+    /// is written at the current address, and the address advances until Count reaches zero.
     /// </summary>
     public static void RegW_163(byte value) {
       if (Disk[DeviceSelect] == null) return;
@@ -373,7 +377,7 @@ namespace LordeNo {
           }
 
           Disk[DeviceSelect].Count--;
-          if (Disk[DeviceSelect].Count < 0) {
+          if (Disk[DeviceSelect].Count <= 0) {
             Disk[DeviceSelect].DRQ_pos = -1;
             Funkce = 0;
             Disk[DeviceSelect].Status = 0x48;
@@ -529,12 +533,12 @@ namespace LordeNo {
 
       byte value = Disk[DeviceSelect].DRQbuff[Disk[DeviceSelect].DRQ_pos++];
 
-      // At the end of each sector the next one is loaded into the same buffer, until Count drops
-      // below zero. Identify also goes this way.
+      // At the end of each sector the next one is loaded into the same buffer, until Count reaches
+      // zero. Identify also goes this way.
       if (Disk[DeviceSelect].DRQ_pos == Disk[DeviceSelect].DRQbuff.Length) {
 
         Disk[DeviceSelect].Count--;
-        if (Disk[DeviceSelect].Count < 0) {
+        if (Disk[DeviceSelect].Count <= 0) {
           Disk[DeviceSelect].DRQ_pos = -1;
           Disk[DeviceSelect].Status = 0x48;
         }
@@ -887,7 +891,7 @@ namespace LordeNo {
       if (Disk[DeviceSelect].LBA_enable) {
         // LBA mode: head bits 24 to 27, cylinder bits 8 to 23 and sector bits 0 to 7. Head 0,
         // cylinder 1 and sector 2 give (256 + 2) * 512 = 132096.
-        LBA = Disk[DeviceSelect].Head << 24;
+        LBA = Disk[DeviceSelect].Head << 16;
         LBA |= (uint)Disk[DeviceSelect].Cylinder;
         LBA *= 256;
         LBA += Disk[DeviceSelect].Sector;

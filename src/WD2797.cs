@@ -71,6 +71,8 @@ namespace LordeNo
             Reg_Sektor = 0x00;
             Reg_Data = 0x00;
             Reg_Command = 0x00;
+            Stav = 0x00;
+            WaitTacts = -1;
         }
 
         const int DefaultWait = 100;

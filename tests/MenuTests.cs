@@ -157,18 +157,35 @@ namespace LordeNo.Tests
             }
         }
 
-        [Theory]
-        [InlineData(0)]   // DivIDE master, through the ULA's ports
-        [InlineData(2)]   // MB03 CF card on the IDE interface
-        public void InsertedHdfReadsBackThroughTheDiskPorts(int slot)
+        /// <summary>HDF 1.1: 22 header bytes, 512 identity bytes (1 cylinder, 1 head, 2 sectors), the sectors.</summary>
+        static byte[] Hdf(int sectors)
         {
-            // HDF 1.1: 22 header bytes, 512 identity bytes (1 cylinder, 1 head, 2 sectors), the sectors.
-            byte[] hdf = new byte[22 + 512 + 1024];
+            byte[] hdf = new byte[22 + 512 + 512 * sectors];
             System.Text.Encoding.ASCII.GetBytes("RS-IDE\x1a\x11").CopyTo(hdf, 0);
             hdf[9] = 0x16;
             hdf[10] = 0x02;
             hdf[22 + 2] = hdf[22 + 6] = 1;
             hdf[22 + 12] = 2;
+            return hdf;
+        }
+
+        /// <summary>Sets the IDE task registers for an LBA transfer of count sectors, then gives the command.</summary>
+        static void IdeCommand(int command, int lba, int count)
+        {
+            IDE.RegW_187((byte)(0xE0 | lba >> 24));
+            IDE.RegW_171((byte)count);
+            IDE.RegW_175((byte)lba);
+            IDE.RegW_179((byte)(lba >> 8));
+            IDE.RegW_183((byte)(lba >> 16));
+            IDE.RegW_191((byte)command);
+        }
+
+        [Theory]
+        [InlineData(0)]   // DivIDE master, through the ULA's ports
+        [InlineData(2)]   // MB03 CF card on the IDE interface
+        public void InsertedHdfReadsBackThroughTheDiskPorts(int slot)
+        {
+            byte[] hdf = Hdf(2);
             byte[] text = System.Text.Encoding.ASCII.GetBytes("SECTOR 1");
             text.CopyTo(hdf, 22 + 512 + 512);
             string path = Path.Combine(dir, "disk.hdf");
@@ -189,12 +206,7 @@ namespace LordeNo.Tests
                 }
                 else
                 {
-                    IDE.RegW_187(0xE0);
-                    IDE.RegW_171(0);
-                    IDE.RegW_175(1);
-                    IDE.RegW_179(0);
-                    IDE.RegW_183(0);
-                    IDE.RegW_191(0x20);
+                    IdeCommand(0x20, 1, 0);
                     for (int i = 0; i < read.Length; i++) read[i] = IDE.RegR_163();
                 }
                 Assert.Equal(text, read);
@@ -203,6 +215,104 @@ namespace LordeNo.Tests
             {
                 ZXspectrumForm.RemoveDisk(slot);
                 DivIDE.Enable = false;
+            }
+        }
+
+        [Fact]
+        public void IdeTransfersEndAfterTheirSectorCountAtAnLbaPast16M()
+        {
+            // LBA 0x1000000 needs the head bits; the image is sparse up to it.
+            string path = Path.Combine(dir, "big.hdf");
+            File.WriteAllBytes(path, Hdf(0));
+            long offset = 22 + 512 + (1L << 24) * 512;
+            using (FileStream f = File.OpenWrite(path)) f.SetLength(offset + 1024);
+            byte[] data = Enumerable.Range(0, 512).Select(i => (byte)(i * 7)).ToArray();
+            Boot(ULA.ModelSpectrum48);
+            ZXspectrumForm.InsertDisk(2, path);
+            try
+            {
+                IdeCommand(0x30, 1 << 24, 1);
+                foreach (byte b in data) IDE.RegW_163(b);
+                Assert.Equal(0, IDE.RegR_191() & 0x08);   // one sector asked for, one sent: DRQ off
+                IdeCommand(0x20, 1 << 24, 1);
+                Assert.Equal(data, data.Select(b => IDE.RegR_163()).ToArray());
+                Assert.Equal(0, IDE.RegR_191() & 0x08);
+            }
+            finally
+            {
+                ZXspectrumForm.RemoveDisk(2);
+            }
+            byte[] written = new byte[512];
+            using (FileStream f = File.OpenRead(path))
+            {
+                f.Position = offset;
+                f.Read(written, 0, 512);
+            }
+            Assert.Equal(data, written);
+        }
+
+        [Theory]
+        [InlineData(0, "bad.hdf")]    // DivIDE master, as its reset puts the configured image in
+        [InlineData(2, "bad.hdf")]    // MB03 CF card
+        [InlineData(3, "card.txt")]   // MB03 SD card, an extension it does not take
+        public void ImageRefusedAtResetLeavesTheSlotToTheNextOne(int slot, string name)
+        {
+            string bad = Path.Combine(dir, name), good = Path.Combine(dir, "disk.hdf");
+            File.WriteAllBytes(bad, new byte[1024]);
+            File.WriteAllBytes(good, Hdf(2));
+            System.Func<string, bool> insert = slot == 0 ? (System.Func<string, bool>)(p => DivIDE.InsertHDD(p, true, false))
+                : slot == 2 ? (p => IDE.InsertHDD(p, true)) : (System.Func<string, bool>)(p => IDE.InsertSD(p, true));
+            try
+            {
+                Assert.False(insert(bad));
+                Assert.True(insert(good));
+            }
+            finally
+            {
+                ZXspectrumForm.RemoveDisk(slot);
+            }
+        }
+
+        [Fact]
+        public void RemovedCfCardTakesItsMbdPartitionAlong()
+        {
+            // Sector 0: a partition entry starting at sector 1; sector 1: no offsets, the MBD tag in its first entry.
+            byte[] hdf = Hdf(2);
+            hdf[22 + 512 + 0x1BE + 2] = 1;
+            hdf[22 + 512 + 0x1BE + 6] = 1;
+            System.Text.Encoding.ASCII.GetBytes("MBD").CopyTo(hdf, 22 + 512 + 512 + 8);
+            string path = Path.Combine(dir, "mbd.hdf"), mbd = Path.Combine(dir, "disk.mbd");
+            File.WriteAllBytes(path, hdf);
+            File.WriteAllBytes(mbd, new byte[512]);
+            Boot(ULA.ModelSpectrum48);
+            ZXspectrumForm.InsertDisk(2, path);
+            Assert.NotEqual(-1, IDE.firstMBD);
+            ZXspectrumForm.RemoveDisk(2);
+            Assert.Null(Record.Exception(() => IDE.WriteMBD2HDF(mbd, 3)));
+        }
+
+        [Fact]
+        public void MapramPage3StaysReadOnlyWhileTrappedWithBit6Set()
+        {
+            byte[] rom = ULA.ROM_DivIDE;
+            Boot(ULA.ModelSpectrum48);
+            ULA.ROM_DivIDE = new byte[8192];
+            DivIDE.Enable = true;
+            DivIDE.Reset(true);
+            try
+            {
+                DivIDE.RAM[3, 0] = 0x11;
+                ULA.WritePort(0xE3, 0x43, 0);   // MAPRAM on, bank 3 at 0x2000
+                DivIDE.PC_Trap(0x3D00);         // as a fetch from 0x3D00 does
+                Z80.pokeb(0x2000, 0x55);
+                Assert.Equal(0x11, DivIDE.RAM[3, 0]);
+            }
+            finally
+            {
+                DivIDE.Reset(true);
+                DivIDE.Enable = false;
+                DivIDE.Memory_dispose();
+                ULA.ROM_DivIDE = rom;
             }
         }
     }
