@@ -141,6 +141,8 @@ namespace LordeNo
 	        // The paper is not replaced while the carriage or paper is moving. When PortOut is the
 	        // caller, the paper can then stay null.
 	        if (Busy()) return;
+            if (gr != null) gr.Dispose();
+            if (ULA.PrinterPaper != null) ULA.PrinterPaper.Dispose();
             ULA.PrinterPaper = null;
 	        switch (FormatPapiru)
             {

@@ -121,7 +121,7 @@ namespace LordeNo
                             }
                             break;
                         case "AT+CIPMUX?":
-                            WriteAnswerCrLf("\r\n+CIPMUX:" + CIPMUX.ToString() + "OK");
+                            WriteAnswerCrLf("\r\n+CIPMUX:" + CIPMUX.ToString() + "\r\nOK");
                             break;
                         case "AT+CWMODE=":
                             Number = GetValue(Command.Length);
@@ -159,9 +159,10 @@ namespace LordeNo
                             WriteAnswerCrLf("OK");
                             break;
                         case "ATE1":
-                            // The echo is switched on before writing, so this command line itself
-                            // is echoed.
-                            ATE1 = true; WriteAnswerCrLf(AT_Command_buffer); WriteAnswerCrLf("OK");
+                            // This command line itself is echoed here unless the echo was already on
+                            // and has echoed it.
+                            if (!ATE1) WriteAnswerCrLf(AT_Command_buffer);
+                            ATE1 = true; WriteAnswerCrLf("OK");
                             break;
                         default:
                             WriteAnswerCrLf("ERROR");

@@ -61,9 +61,10 @@ public class SIDChannel
                     {
                         adsrCounter = 0;
                         adsrExpCounter = 0;
-                        volumeLevel++;
-                        // Attack stops at 0xFF before the byte can wrap to zero; decay then
-                        // begins.
+                        if (volumeLevel != 0xff)
+                            volumeLevel++;
+                        // Attack stops at 0xFF, also when it starts there, so the byte cannot wrap
+                        // to zero; decay then begins.
                         if (volumeLevel == 0xff)
                             state = ADSRState.Decay;
                     }

@@ -3,6 +3,7 @@ using System.Timers;
 using System.Diagnostics;
 using System.Threading;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System;
 
 
@@ -61,6 +62,7 @@ namespace LordeNo
             SendByte = value;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RX_write(int value)
         {
             foreach (var h in Encoding.ASCII.GetBytes("Megaturbo testovací text"))
@@ -80,6 +82,7 @@ namespace LordeNo
             return (byte)v;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static byte RX_read()
         {
             Spos = 0;
@@ -133,6 +136,7 @@ namespace LordeNo
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void OneByte(byte SendByte)
         {
             SendProgress = false;
@@ -140,6 +144,7 @@ namespace LordeNo
             ServerTimer.Start();
             if (Spos < 6 && LnxMessage[Spos] != SendByte)
             {
+                ServerTimer.Stop();
                 Spos = 0;
                 return;
             }
@@ -201,8 +206,12 @@ namespace LordeNo
                                     if (path.Right(1) == "/")
                                     {
                                         string newpath = path.Left(1) == "/" ? path : esxPath + path;
+                                        if (!Directory.Exists(ServerPath + newpath))
+                                        {
+                                            SendData(0x77, null);
+                                            return;
+                                        }
                                         esxPath = newpath;
-                                        Directory.Exists(ServerPath + newpath);
                                     }
                                 }
                                 break;
@@ -232,6 +241,7 @@ namespace LordeNo
             ServerTimer.AutoReset = false; //Trigger only once
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             Spos = 0;

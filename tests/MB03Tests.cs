@@ -152,5 +152,65 @@ namespace LordeNo.Tests
             Z80.Exec(69888 * 2);
             Assert.Equal(2, ULA.BorderColor);
         }
+
+        /// <summary>Reads the UART (mask 0x14) while its status (mask 0x13) reports a byte waiting.</summary>
+        static string UartRead()
+        {
+            string text = "";
+            while ((ULA.ReadPort(0x3B, 0x13) & 1) != 0) text += (char)ULA.ReadPort(0x3B, 0x14);
+            return text;
+        }
+
+        /// <summary>Sends a change-folder packet to the serial server and returns the reply's instruction byte.</summary>
+        static int ChangeServerFolder(string folder)
+        {
+            UartRead();
+            byte[] data = new byte[] { 0xAC }.Concat(System.Text.Encoding.ASCII.GetBytes(folder + "\0")).ToArray();
+            byte chk = 0, chk2 = 0;
+            foreach (byte b in data) chk2 += chk ^= b;
+            byte[] packet = System.Text.Encoding.ASCII.GetBytes("LNXC0M").Concat(new byte[] { (byte)data.Length, 0, chk, chk2, 0x7A }).Concat(data).ToArray();
+            foreach (byte b in packet) ULA.WritePort(0x3B, b, 0x13);
+            string reply = UartRead();
+            Assert.Equal("LNXC0M", reply.Substring(0, 6));
+            return reply[10];
+        }
+
+        [Fact]
+        public void SerialServerChangesOnlyToAFolderThatExists()
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LordeNoSerial");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "games"));
+            string server = SerialCom.ServerPath;
+            SerialCom.ServerPath = root;
+            try
+            {
+                Assert.Equal(0x79, ChangeServerFolder("/games/"));
+                Assert.Equal(0x77, ChangeServerFolder("/missing/"));
+            }
+            finally
+            {
+                SerialCom.ServerPath = server;
+                System.IO.Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void WifiModuleAnswersTheMultiplexQueryWithTheValueOnItsOwnLine()
+        {
+            MB03.UART_mode = 2;
+            try
+            {
+                ULA.WritePort(0x3B, 5, 0x70);   // mPort 5 bit 0: the ESP8266 on, reset
+                ULA.WritePort(0x3B, 1, 0x71);
+                UartRead();
+                foreach (char c in "AT+CIPMUX?\r\n") ULA.WritePort(0x3B, (byte)c, 0x13);
+                Assert.Equal(new[] { "+CIPMUX:0", "OK" }, UartRead().Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries));
+            }
+            finally
+            {
+                MB03.UART_mode = 1;
+                esp8266.Enable = false;
+            }
+        }
     }
 }

@@ -111,5 +111,28 @@ namespace LordeNo.Tests
             }
             Audio.TurboSound_Enable = false;
         }
+
+        [Fact]
+        public void SidGateSetAgainAtFullVolumeKeepsTheLevel()
+        {
+            // Voice 0: gate on, fastest attack and decay, sustain 15, slowest release.
+            byte[] registers = new byte[29];
+            SID sid = new SID(registers);
+            registers[4] = 0x01;
+            registers[6] = 0xFF;
+            registers[24] = 15;
+            for (int i = 0; i < 200; i++) sid.BufferSamples(80);
+            Assert.Equal(255, sid.Channels[0].volumeLevel);
+            registers[4] = 0x00;   // released, and set again before the first release step
+            sid.BufferSamples(80);
+            registers[4] = 0x01;
+            int lowest = 255;
+            for (int i = 0; i < 2000; i++)
+            {
+                sid.BufferSamples(80);
+                lowest = System.Math.Min(lowest, sid.Channels[0].volumeLevel);
+            }
+            Assert.Equal(255, lowest);
+        }
     }
 }
