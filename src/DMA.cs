@@ -308,9 +308,10 @@ namespace LordeNo
 					else
 					{
 						// This byte starts a second stage whose flags are taken from bits 3 and 4.
-						// Case 6 consumes those bytes without storing them.
+						// Case 6 consumes those bytes without storing them; with neither flag the
+						// next byte is a command again.
 						DMA_previous_WR = Value & 24;
-						DMA_Processing = 6;
+						DMA_Processing = DMA_previous_WR != 0 ? 6 : 0;
 					}
 					break;
 				case 6:
@@ -326,6 +327,10 @@ namespace LordeNo
 					{
 						DMA_Processing = 0;
 					}
+					break;
+				case 7:
+					// The read mask that command 0xBB announces; it is not kept.
+					DMA_Processing = 0;
 					break;
 			}
 		}

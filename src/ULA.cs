@@ -4449,6 +4449,7 @@ namespace LordeNo
                 //vytvoreni dat tapu z hran
                 while (lastpos < data.Length)
                 {
+                    IsOk = false;
                     // A pair of edges both within 1300-1900 is a 1 bit; both within 700-1000 is a
                     // 0 bit. Bits fill each byte from bit 7 down.
                     if ((RecordedData[ls] >= 1300) && (RecordedData[ls] <= 1900) && (RecordedData[ls + 1] >= 1300) && (RecordedData[ls + 1] <= 1900))//1710

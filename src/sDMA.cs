@@ -248,9 +248,9 @@ namespace LordeNo
                         SampleRam = MB03.SRAM;
                         ActAdr &= MB03.eSRAM_mask;
                     }
-                    // An address outside sample RAM stops the voice instead of reading past the
-                    // array.
-                    if (ActAdr >= SampleRam.Length)
+                    // An address whose bytes (two for stereo and 16-bit voices) are not all in
+                    // sample RAM stops the voice instead of reading past the array.
+                    if (ActAdr >= SampleRam.Length - (ChanDMA[chan].SampleStereo || ChanDMA[chan].s16bit ? 1 : 0))
                     {
                         ChanDMA[chan].Enable = false;  // disable channel to prevent flood of reads over remaining ticks
                         ChanDMA[chan].SampleLastValL = 0;
@@ -262,7 +262,7 @@ namespace LordeNo
                         int Cahnnel = SampleRam[ActAdr++];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
-                            Element.MemMonitorRead(ActAdr, (byte)Cahnnel, true);
+                            Element.MemMonitorRead(ActAdr - 1, (byte)Cahnnel, true);
 
                         // Flipping the top bit turns signed bytes into offset form, so subtracting
                         // 128 centres both formats on zero.
@@ -281,7 +281,7 @@ namespace LordeNo
                         int l16 = SampleRam[ActAdr++];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
-                            Element.MemMonitorRead(ActAdr, (byte)l16, true);
+                            Element.MemMonitorRead(ActAdr - 1, (byte)l16, true);
                         if (ChanDMA[chan].SignedData) l16 ^= 0x80;
                         ChanDMA[chan].SampleLastValL = (l16 - 128) * VChanL;
                         ChanDMA[chan].SampleLastValR = (l16 - 128) * VChanR;

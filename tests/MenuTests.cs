@@ -118,6 +118,25 @@ namespace LordeNo.Tests
             Assert.Equal(data, Enumerable.Range(0xA000, data.Length).Select(a => (byte)Z80.peekb(a)).ToArray());
         }
 
+        [Fact]
+        public void RecordedEdgesWithAPairThatIsNoBitGiveNoBlock()
+        {
+            Boot(ULA.ModelSpectrum48);
+            ZXspectrumForm.Record();
+            // Pilot, sync, a 1 bit, a pair of a 1 and a 0 edge, six 0 bits and a 1 bit, each edge
+            // a level change of port 0xFE bit 3 after its length in T-states; then silence.
+            int[] edges = Enumerable.Repeat(2168, 20).Concat(new[] { 667, 735, 1710, 1710, 1710, 855 })
+                .Concat(Enumerable.Repeat(855, 12)).Concat(new[] { 1710, 1710 }).ToArray();
+            for (int i = 0; i < edges.Length; i++)
+            {
+                ULA.Ula_Beam_Sync(edges[i]);
+                ULA.WritePort(0xFE, (byte)(i % 2 == 0 ? 8 : 0), 0);
+            }
+            ULA.Ula_Beam_Sync(3000);
+            ZXspectrumForm.Record();
+            Assert.Empty(ULA.SaveRecord);
+        }
+
         [Theory]
         [InlineData(ULA.ModelSpectrum128, 4)]
         [InlineData(ULA.ModelSpectrum48, 3)]

@@ -196,6 +196,23 @@ namespace LordeNo.Tests
         }
 
         [Fact]
+        public void DmaTakesItsCommandsAfterAReadMaskAndAnInterruptControlByte()
+        {
+            bool enable = DMA.DMA_enable;
+            DMA.DMA_enable = true;
+            DMA.DMA_Reset();
+            Load("11 22 33", 0x9000);
+            // Each byte goes to port 0Bh with LD A,n; OUT (0Bh),A: read mask follows (BB) and the
+            // mask; WR4 with an interrupt control byte that announces nothing more; WR0 A to B, port A
+            // 9000h, length 2; WR1 and WR2 memory, incrementing; WR4 continuous, port B A000h; load; enable.
+            int[] bytes = { 0xBB, 0xFF, 0xB1, 0x00, 0x7D, 0x00, 0x90, 0x02, 0x00, 0x14, 0x10, 0xAD, 0x00, 0xA0, 0xCF, 0x87 };
+            Load(string.Join(" ", bytes.Select(b => "3E " + b.ToString("X2") + " D3 0B")) + " 00 00 00 00");
+            Run(2 * bytes.Length + 4);
+            DMA.DMA_enable = enable;
+            Assert.Equal(new[] { 0x11, 0x22, 0x33 }, Enumerable.Range(0xA000, 3).Select(Z80.peekb).ToArray());
+        }
+
+        [Fact]
         public void BreakpointPausesBeforeItsInstructionUntilRun()
         {
             Load("00 00 00 00");
