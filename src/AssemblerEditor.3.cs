@@ -842,7 +842,7 @@ namespace LordeNo
             // guards the array swap against other users of Z80.BreakPoints.
             if (ZXspectrumForm.Debug_Window == null)
             {
-                lock (Z80.BreakPoints)
+                lock (Z80.BreakPointsLock)
                 {
                     Z80.BreakPoints = new BreakPointDef[0];
                 }

@@ -137,7 +137,7 @@ namespace LordeNo
             AllRefresh = Breakpoint_refresh = Z80.FollowPC_Change_DBG = false;
             BPlist.BeginUpdate();
             BPlist.Items.Clear();
-            lock (Z80.BreakPoints)
+            lock (Z80.BreakPointsLock)
                 foreach (BreakPointDef B in Z80.BreakPoints)
                     BPlist.Items.Add(BreakpointText(B));
             BPlist.EndUpdate();

@@ -1191,7 +1191,7 @@ namespace LordeNo
 
         private static void RTC_Write(int Register, int value)
         {
-            if (Register == 13 && (value & 4) == 0) RTC_CD |= 4;
+            if (Register == 13 && (value & 4) == 0) RTC_CD &= 11;
             // CD bit 1 reads as the inverse of the last written bit 1; 13 masks out only bit 1.
             if (Register == 13 && (value & 2) == 2)
             {
@@ -2864,10 +2864,11 @@ namespace LordeNo
 
             if (SelectedColorMode == 2)
             {
-                // Colour mode 2 puts one weighted grey value into all three bytes.
-                R *= 0.39f;
-                G *= 0.82f;
-                B *= 0.16f;
+                // Colour mode 2 puts one grey value into all three bytes, weighted as the
+                // standard colours' grey: the top field is green, the middle one red.
+                R *= 0.59f;
+                G *= 0.30f;
+                B *= 0.11f;
                 R += (G+B);
                 cR = ((int)R << 16) | ((int)R << 8) | ((int)R);
             }
@@ -3344,7 +3345,7 @@ namespace LordeNo
                     if (HGFX_OffsetY < 32768) pY += HGFX_OffsetY;
                     else pY -= 65536 - HGFX_OffsetY;
 
-                    if (pX < 720 && pY < Lines)
+                    if (pX < 720 && pY >= 0 && pY < Lines)
                     {
                         // Mode 0 ignores Value. Mode 1 paints set bits with the ink index and
                         // leaves the rest. Mode 2 does the same without the window check. Modes 3
@@ -3354,7 +3355,7 @@ namespace LordeNo
                             case 0:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 720)
+                                    if (x >= 0 && x < 720)
                                     {
                                         // HGFX_BorderWrite skips the window test; without it,
                                         // pixels outside HGFX_WinX/Y/W/H are left alone.
@@ -3369,7 +3370,7 @@ namespace LordeNo
                             case 1:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 720 && (Value & 0x80) != 0)
+                                    if (x >= 0 && x < 720 && (Value & 0x80) != 0)
                                     {
                                         if (HGFX_BorderWrite || (x >= HGFX_WinX && x < HGFX_WinX + HGFX_WinW && pY >= HGFX_WinY && pY < HGFX_WinY + HGFX_WinH))
                                         {
@@ -3387,7 +3388,7 @@ namespace LordeNo
                             case 2:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 720)
+                                    if (x >= 0 && x < 720)
                                     {
                                         byte px = HGFXVideoPAL[x + 720 * pY];
                                         px &= (byte)(HGFX_PlanarMask ^ 0xFF);
@@ -3415,7 +3416,7 @@ namespace LordeNo
                                     for (int i = 0; i < 8; i++)
                                     {
                                         int x = pX + i;
-                                        if (x < 720)
+                                        if (x >= 0 && x < 720)
                                         {
                                             if (HGFX_BorderWrite)
                                             {
@@ -3438,7 +3439,7 @@ namespace LordeNo
                                 }
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 720)
+                                    if (x >= 0 && x < 720)
                                     {
                                         int color = (Value & 0x80) != 0 ? HGFX_SelIndexColor : HGFX_SelPaperIndexColor;
                                         if (HGFX_BorderWrite)
@@ -3484,14 +3485,14 @@ namespace LordeNo
                     if (HGFX_OffsetY < 32768) pY += HGFX_OffsetY;
                     else pY -= 65536 - HGFX_OffsetY;
 
-                    if (pX < 360 && pY < 288)
+                    if (pX < 360 && pY >= 0 && pY < 288)
                     {
                         switch (HGFX_Mode)
                         {
                             case 0:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 360)
+                                    if (x >= 0 && x < 360)
                                     {
                                         if (HGFX_BorderWrite)
                                             HGFXVideoPAL[BufOffset + x + 360 * pY] &= (byte)(HGFX_PlanarMask ^ 0xFF);
@@ -3504,7 +3505,7 @@ namespace LordeNo
                             case 1:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 360 && (Value & 0x80) != 0)
+                                    if (x >= 0 && x < 360 && (Value & 0x80) != 0)
                                     {
                                         if (HGFX_BorderWrite || (x >= HGFX_WinX && x < HGFX_WinX + HGFX_WinW && pY >= HGFX_WinY && pY < HGFX_WinY + HGFX_WinH))
                                         {
@@ -3519,7 +3520,7 @@ namespace LordeNo
                             case 2:
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 360)
+                                    if (x >= 0 && x < 360)
                                     {
                                         byte px = HGFXVideoPAL[BufOffset + x + 360 * pY];
                                         px &= (byte)(HGFX_PlanarMask ^ 0xFF);
@@ -3543,7 +3544,7 @@ namespace LordeNo
                                     for (int i = 0; i < 8; i++)
                                     {
                                         int x = pX + i;
-                                        if (x < 360)
+                                        if (x >= 0 && x < 360)
                                         {
                                             if (HGFX_BorderWrite)
                                             {
@@ -3566,7 +3567,7 @@ namespace LordeNo
                                 }
                                 for (int x = pX; x < pX + 8; x++)
                                 {
-                                    if (x < 360)
+                                    if (x >= 0 && x < 360)
                                     {
                                         int color = (Value & 0x80) != 0 ? HGFX_SelIndexColor : HGFX_SelPaperIndexColor;
                                         if (HGFX_BorderWrite)
@@ -3671,14 +3672,14 @@ namespace LordeNo
                     Y += 12;
                 }
 
-                if (X < 640 && Y < 240)
+                if (X < 640 && Y >= 0 && Y < 240)
                 {
                     switch (HGFX_Mode)
                     {
                         case 0:
                             for (int x = X; x < X + Count; x++)
                             {
-                                if (x < 640)
+                                if (x >= 0 && x < 640)
                                 {
                                     if (HGFX_BorderWrite)
                                         HGFXVideo[VideoramIndex, x + 640 * Y] &= (byte)(HGFX_PlanarMask ^ 0xFF);
@@ -3691,7 +3692,7 @@ namespace LordeNo
                         case 1:
                             for (int x = X; x < X + Count; x++)
                             {
-                                if (x < 640 && (Value & 0x80) != 0)
+                                if (x >= 0 && x < 640 && (Value & 0x80) != 0)
                                 {
                                     if (HGFX_BorderWrite || (x >= HGFX_WinX && x < HGFX_WinX + HGFX_WinW && Y >= HGFX_WinY && Y < HGFX_WinY + HGFX_WinH))
                                     {
@@ -3709,11 +3710,11 @@ namespace LordeNo
                         case 2:
                             for (int x = X; x < X + Count; x++)
                             {
-                                if (x < 640)
+                                if (x >= 0 && x < 640)
                                 {
                                     byte px = HGFXVideo[VideoramIndex, x + 640 * Y];
                                     px &= (byte)(HGFX_PlanarMask ^ 0xFF);
-                                    px |= (byte)((Value & 0x80) != 0 ? HGFX_SelIndexColor & HGFX_PlanarMask : HGFXVideo[HGFX_WriteVideoram, x + 640 * Y]);
+                                    px |= (byte)((Value & 0x80) != 0 ? HGFX_SelIndexColor & HGFX_PlanarMask : HGFXVideo[VideoramIndex, x + 640 * Y]);
                                     if (HGFX_BorderWrite)
                                         HGFXVideo[VideoramIndex, x + 640 * Y] = px;
                                     else if (x > 63 && x < 576 && Y > 23 && Y < 216)
@@ -3733,7 +3734,7 @@ namespace LordeNo
                                 for (int i = 0; i < Count; i++)
                                 {
                                     int x = X + i;
-                                    if (x < 640)
+                                    if (x >= 0 && x < 640)
                                     {
                                         if (HGFX_BorderWrite)
                                         {
@@ -3756,7 +3757,7 @@ namespace LordeNo
                             }
                             for (int x = X; x < X + Count; x++)
                             {
-                                if (x < 640)
+                                if (x >= 0 && x < 640)
                                 {
                                     int color = (Value & 0x80) != 0 ? HGFX_SelIndexColor : HGFX_SelPaperIndexColor;
                                     if (HGFX_BorderWrite)

@@ -29,7 +29,7 @@ namespace LordeNo
             int i;
             if (Z80debugEnable)
             {
-                lock (BreakPoints)
+                lock (BreakPointsLock)
                 {
                     for (i = 0; i < BreakPoints.Length; i++)
                     {
@@ -76,7 +76,7 @@ namespace LordeNo
 
             if (Z80debugEnable)
             {
-                lock (BreakPoints)
+                lock (BreakPointsLock)
                 {
                     for (i = 0; i < BreakPoints.Length; i++)
                     {
@@ -132,7 +132,7 @@ namespace LordeNo
             int i;
             if (Z80debugEnable)
             {
-                lock (BreakPoints)
+                lock (BreakPointsLock)
                 {
                     for (i = 0; i < BreakPoints.Length; i++)
                     {
@@ -534,7 +534,7 @@ namespace LordeNo
 
             if (Z80debugEnable)
             {
-                lock (BreakPoints)
+                lock (BreakPointsLock)
                 {
                     for (int i = 0; i < BreakPoints.Length; i++)
                     {
@@ -697,11 +697,11 @@ namespace LordeNo
             switch (HW_Memory_access)
             {
                 case 1: //128K
-                    if (VideoTacts >= 14236)
+                    if (VideoTacts >= 14364 + 128)
                     {
-                        // The base subtracts an extra 128 on top of 14364 while the entry test
-                        // uses 14236, so the first contended slot lands where VT reaches zero;
-                        // both constants must move together.
+                        // The base subtracts an extra 128 on top of 14364, as the entry test
+                        // does, so the first contended slot lands where VT reaches zero; both
+                        // constants must move together.
                         int VT = VideoTacts - 14364 - 128; //128k
                         int RasterLine128k = VT / 229;
                         if (RasterLine128k < 192)
@@ -927,7 +927,7 @@ namespace LordeNo
                     if (StranaTrue == ULA.VideoPage && Addr < 6912) ULA.WriteToVideoram(Addr, Value);
                 }
 
-                lock (BreakPoints)
+                lock (BreakPointsLock)
                 {
                     for (int i = 0; i < BreakPoints.Length; i++)
                     {
@@ -1011,10 +1011,10 @@ namespace LordeNo
         public static void AddBreakpoint(BreakPointDef BP)
         {
             BreakPointDef[] NewArray;
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
-                // The array is replaced by a new one rather than grown in place. Code that runs
-                // while holding the old array's lock still sees the old array.
+                // The array is replaced by a new one rather than grown in place, under the lock
+                // that every scan holds.
                 NewArray = new BreakPointDef[BreakPoints.Length + 1];
                 BreakPoints.CopyTo(NewArray, 0);
                 NewArray[BreakPoints.Length] = BP;
@@ -1025,7 +1025,7 @@ namespace LordeNo
 
         public static int BreakpointExistByName(string Name)
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
                 for (int i = 0; i < BreakPoints.Length; i++)
                 {
                     // Type 7 is the only kind found by name; the index of the first match is
@@ -1040,7 +1040,7 @@ namespace LordeNo
         {
             BreakPointDef[] NewArray;
             int j;
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 // ID must be a valid index; the new array is always one entry shorter.
                 NewArray = new BreakPointDef[BreakPoints.Length - 1];
@@ -1060,7 +1060,7 @@ namespace LordeNo
 
         public static bool DeleteBreakpointByAdress(int Adress, int Device)
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 bool Vysledek = false;
                 for (int i = 0; i < BreakPoints.Length; i++)
@@ -1086,7 +1086,7 @@ namespace LordeNo
         public static void DeleteCompilersBreakpoint()
         {
             int j;
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 int Pocet = 0;
                 // First pass counts the entries to keep so the new array can be sized exactly.
@@ -1114,7 +1114,7 @@ namespace LordeNo
 
         public static int CheckBreakpoint(int address, int BreakType)
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
                 for (int i = 0; BreakPoints.Length > i; i++)
                 {
                     // Only register-free breakpoints whose single value equals the address match;
@@ -1128,7 +1128,7 @@ namespace LordeNo
 
         public static void Debug_RUN()
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 if (ZXspectrumForm.Debug_Window != null) ZXspectrumForm.Debug_Window.PushRegisters();
                 // Stepping breakpoints are removed before clearing the Executed flags so a
@@ -1161,7 +1161,7 @@ namespace LordeNo
 
         private static void ClearAllBPbyFastStep()
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 // Deleting from the end keeps the indexes of the entries still to be checked
                 // unchanged.

@@ -70,6 +70,8 @@ namespace LordeNo
 
         #region Debugger
         public static BreakPointDef[] BreakPoints = new BreakPointDef[0];
+        /// <summary>Held by every reader and writer of BreakPoints, whose array each change replaces.</summary>
+        public static readonly object BreakPointsLock = new object();
         public static bool Z80debugEnable;
         /// <summary>Bit flags of BreakPointType, above the plain types 0, 1, 3, 4 and 7.</summary>
         public const int BreakByReadFromMemory = 8;

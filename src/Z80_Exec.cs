@@ -257,7 +257,7 @@ namespace LordeNo
         public static bool BPcheck()
         {
             bool hit = false;
-            lock (BreakPoints)
+            lock (BreakPointsLock)
                 foreach (BreakPointDef bp in BreakPoints)
                 {
                     if (!bp.Enabled) continue;
@@ -286,7 +286,7 @@ namespace LordeNo
         /// </summary>
         static void Watches()
         {
-            lock (BreakPoints)
+            lock (BreakPointsLock)
                 foreach (BreakPointDef bp in BreakPoints)
                 {
                     if (bp.BreakPointType != 7 || !bp.Enabled || bp.addressRangeFrom != PC && bp.addressRangeTo != PC || !OnPage(bp)) continue;

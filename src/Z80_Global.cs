@@ -42,7 +42,7 @@ namespace LordeNo
             Z80.ClearAllBPbyFastStep();
 
             int i,d1,d2;
-            lock (Z80.BreakPoints)
+            lock (Z80.BreakPointsLock)
             {
                 for (i = 0; i < BreakPoints.Length; i++)
                 {
@@ -150,7 +150,7 @@ namespace LordeNo
         public static void AddBreakpointFast(int address, int Device)
         {
             BreakPointDef[] bpsLinked;
-            lock (BreakPoints)
+            lock (BreakPointsLock)
             {
                 address &= 0xffff;
                 bpsLinked = new BreakPointDef[BreakPoints.Length + 1];
@@ -190,7 +190,7 @@ namespace LordeNo
             }
             int i;
 
-            lock (Z80.BreakPoints)
+            lock (Z80.BreakPointsLock)
             {
                 Z80.MegaTurbo = false;
                 Z80.ClearAllBPbyFastStep();
