@@ -467,11 +467,11 @@ namespace LordeNo
                     {
                         if (POZNAMKA.Length == 0)
                         {
-                            TXT[t].Text = "\n";
+                            TXT[t].Text = BREAK + "\n";
                         }
                         else
                         {
-                            if (ActualText.Length != 0) TXT[t].Text = "\t\t\t" + POZNAMKA + '\n';
+                            if (ActualText.Length != 0) TXT[t].Text = BREAK + "\t\t\t" + POZNAMKA + '\n';
                         }
                     }
                     else
@@ -1802,8 +1802,9 @@ namespace LordeNo
                             case "\t":
                                 int xpos = DERAMKA[Slovo].Pos;
                                 POS1.CursorXPositionInLine = xpos;
-                                POS1.Word_Start = xpos;
-                                POS1.Word_End = 1;
+                                POS1.Word_Start = TXT[Line].FirstChar + xpos;
+                                POS1.Word_End = POS1.Word_Start + 1;
+                                POS1.Word_Len = 1;
                                 break;
                             // Past the end of the line the hit lands on the trailing "\n". The
                             // cursor is then put at the end of the word before it, or at column 0
@@ -1812,8 +1813,8 @@ namespace LordeNo
                                 if (DERAMKA.Count == 1)
                                 {
                                     POS1.CursorXPositionInLine = 0;
-                                    POS1.Word_Start = 0;
-                                    POS1.Word_End = 1;
+                                    POS1.Word_Start = TXT[Line].FirstChar;
+                                    POS1.Word_End = POS1.Word_Start + 1;
                                     break;
                                 }
                                 Slovo--;
@@ -1983,7 +1984,7 @@ namespace LordeNo
                     // Stored in document pixels by adding PxPosX, so horizontal focus and Up/Down
                     // can still use it after the view moves.
                     CursorXTruePosition = X + 2 + PxPosX;
-                    CursorYTruePosition = Y + (int)PxPosY;
+                    CursorYTruePosition = Y + (int)PxPosYtemp;
                 }
             }
             else
@@ -2009,7 +2010,7 @@ namespace LordeNo
                     {
                         if (CursorTick) gr.FillRectangle(GetBrush(Color.Black), X + 2, Y, 2, VyskaRadky);
                         CursorXTruePosition = X + 2 + PxPosX;
-                        CursorYTruePosition = Y + (int)PxPosY;
+                        CursorYTruePosition = Y + (int)PxPosYtemp;
                     }
                     // "\n" takes no width, so an end-of-line cursor sits where the line's text
                     // ends.
@@ -2023,7 +2024,7 @@ namespace LordeNo
                 {
                     if (CursorTick) gr.FillRectangle(GetBrush(Color.Black), X + 2, Y, 2, VyskaRadky);
                     CursorXTruePosition = X + 2 + PxPosX;
-                    CursorYTruePosition = Y + PxPosY;
+                    CursorYTruePosition = Y + (int)PxPosYtemp;
                 }
             }
         }
@@ -2100,6 +2101,7 @@ namespace LordeNo
                 // The back buffer is rebuilt only when the box size changes.
                 if (bi == null || bi.Width != PicBox.Width || bi.Height != PicBox.Height)//Полное обновление
                 {
+                    if (bi != null) { PicBox.Image = null; gr.Dispose(); bi.Dispose(); }
                     bi = new Bitmap(PicBox.Width, PicBox.Height);
                     gr = Graphics.FromImage(bi);
                 }
@@ -2517,7 +2519,7 @@ namespace LordeNo
                     int MaxLen = Pozice1 + 2;
                     // Tab1 is the first tab's column plus 2. When a stop grows the scan restarts,
                     // because the later stops are measured from it.
-                    if (MaxLen > Tab1) { Tab1 = MaxLen; t = 0; }
+                    if (MaxLen > Tab1) { Tab1 = MaxLen; t = -1; continue; }
                     if (Pozice1 + 1 < TXT[t].Text.Length)
                     {
                         int Pozice2 = TXT[t].Text.IndexOf('\t', Pozice1 + 1);
@@ -2527,14 +2529,14 @@ namespace LordeNo
                             // plus one. Example: tabs at columns 5 and 8 with Tab1 = 12 give 8 - 5
                             // + 1 + 12 = 16, below the minimum Tab2 of 20.
                             MaxLen = Pozice2 - Pozice1 + 1 + Tab1;
-                            if (MaxLen > Tab2) { Tab2 = MaxLen; t = 0; }
+                            if (MaxLen > Tab2) { Tab2 = MaxLen; t = -1; continue; }
                             if (Pozice2 + 1 < TXT[t].Text.Length)
                             {
                                 int Pozice3 = TXT[t].Text.IndexOf('\t', Pozice2 + 1);
                                 if (Pozice3 > 0)
                                 {
                                     MaxLen = Pozice3 - Pozice2 + 1 + Tab2;
-                                    if (MaxLen > Tab3) { Tab3 = MaxLen; t = 0; }
+                                    if (MaxLen > Tab3) { Tab3 = MaxLen; t = -1; continue; }
                                     if (Pozice2 + 1 < TXT[t].Text.Length)
                                     {
                                         int Pozice4 = -1;
@@ -2542,7 +2544,7 @@ namespace LordeNo
                                         if (Pozice4 > 0)
                                         {
                                             MaxLen = Pozice4 - Pozice3 + 1 + Tab3;
-                                            if (MaxLen > Tab4) { Tab4 = MaxLen; t = 0; }
+                                            if (MaxLen > Tab4) { Tab4 = MaxLen; t = -1; continue; }
                                         }
                                     }
                                 }

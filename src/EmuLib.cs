@@ -131,7 +131,7 @@ namespace LordeNo
 
                         i++;
                         i &= 65535;
-                        AllInstr += HexNehex2(ifbyte);
+                        AllInstr = HexNehex2(ifbyte);
                         disas.Instrukce = "DEFB " + HexNehex2(ifbyte);
                         disas.AdresaNasledujiciInstrukce = i;
                         disas.InstrukceDisassebled = disas.Instrukce;
@@ -140,7 +140,7 @@ namespace LordeNo
                     case 131:
                         i++;
                         i &= 65535;
-                        AllInstr += HexNehex2(ifbyte);
+                        AllInstr = HexNehex2(ifbyte);
                         char chartt;
                         // Byte 127 is shown as char 169 rather than being converted directly.
                         if (ifbyte == 127)
@@ -165,7 +165,7 @@ namespace LordeNo
                         int ifbyte2 = Z80.peekB_Fast(i);
                         i++;
                         i &= 65535;
-                        AllInstr = AllInstr + HexNehex2(ifbyte) + " " + HexNehex2(ifbyte2);
+                        AllInstr = HexNehex2(ifbyte) + " " + HexNehex2(ifbyte2);
                         if (label1 == "")
                         {
                             // The word is little-endian. Bytes 34h 12h give 1234h.
@@ -182,8 +182,8 @@ namespace LordeNo
                 }
             }
          
-            // For instructions, AllInstr is reset here to hold this instruction's hex bytes. The
-            // data paths above append to it instead.
+            // AllInstr is reset here to hold this instruction's hex bytes, as the data paths above
+            // do for theirs.
             AllInstr = HexNehex2(ifbyte) + " ";
 
             if (ifbyte == 0xFD)
@@ -417,6 +417,7 @@ namespace LordeNo
                 {
                     reladdr = reladdr + 0x10000;
                 }
+                reladdr &= 0xFFFF;
                 string lbl = LnxCompiler.NavestiVvyhledatJmeno(reladdr, false, false, -1, -1);
                     if (lbl == "") lbl = HexNehex4(reladdr);
                 disas.Instrukce = disas.Instrukce.Replace("PC+e", lbl);
@@ -687,6 +688,7 @@ namespace LordeNo
                 {
                     reladdr = reladdr + 0x10000;
                 }
+                reladdr &= 0xFFFF;
                 string lbl = LnxCompiler.NavestiVvyhledatJmeno(reladdr, false, false, -1, -1);
                 if (lbl == "") lbl = HexNehex4(reladdr);
                 disas.Instrukce = disas.Instrukce.Replace("PC+e", lbl);

@@ -749,6 +749,7 @@ namespace LordeNo
                 {
                     DivIDE.RAM[AsmDivideRamPage, Address] = Bajt;
                     Divide_RAMinfo[AsmDivideRamPage, Address] = new RamInfoDef();
+                    Divide_RAMinfo[AsmDivideRamPage, Address].type = Type;
                     Divide_RAMinfo[AsmDivideRamPage, Address].Module = ErrorModule;
                     Divide_RAMinfo[AsmDivideRamPage, Address].LineInAsm = ErrorLine;
                     Divide_RAMinfo[AsmDivideRamPage, Address].RamPage = AsmDivideRamPage;
@@ -1414,7 +1415,7 @@ namespace LordeNo
                     ret += "\tdefb\t";
                 }
                 ret += Data[i].ToString();
-                if (i == Data.Length)
+                if (i == Data.Length - 1)
                     return ret + "\n";
                 if ((i & 15) == 15)
                 {
@@ -1433,12 +1434,12 @@ namespace LordeNo
 
         public static void AddWarning(int Line, string Module, string Description, int Priority)
         {
-            // Messages are dropped when no list exists. Only the first message for each line is
-            // kept, so a later error on a line that already has a warning is not shown.
+            // Messages are dropped when no list exists. Only the first message for each line of a
+            // module is kept, so a later error on a line that already has a warning is not shown.
             if (Chyby == null) return;
             for (int i = 0; i < Chyby.Length; i++)
             {
-                if (Chyby[i].Line == Line)
+                if (Chyby[i].Line == Line && Chyby[i].Module == Module)
                     return;
             }
             //Trošku manuální práce s poli
@@ -1794,8 +1795,8 @@ namespace LordeNo
                             if (LnxCompiler.AutoJrJpReplace)
                             {
                                 // item.Priority holds the source line index, not a priority. The
-                                // first "jr" in that line's text is replaced by "jp".
-                                int idx = LnxCompiler.AsmCode[item.Priority].Text.IndexOf("jr");
+                                // first "jr", in any case, in that line's text is replaced by "jp".
+                                int idx = LnxCompiler.AsmCode[item.Priority].Text.IndexOf("jr", StringComparison.OrdinalIgnoreCase);
                                 string tmp = LnxCompiler.AsmCode[item.Priority].Text.Left(idx) + "jp";
                                 LnxCompiler.AsmCode[item.Priority].Text = tmp + LnxCompiler.AsmCode[item.Priority].Text.Substring(idx + 2);
                                 LnxCompiler.AddWarning(item.Line, item.Module, "relative jump - out of range. Used JP.", 2);
@@ -2294,7 +2295,7 @@ namespace LordeNo
                         NN = NN - ORG - 2;
                         if ((NN > 127 || NN < -128))    //relativní skok jR - znaménkový...
                         {
-                            if (tokens[0] == "jr")
+                            if (tokens[0].ToLower() == "jr")
                             {
                                 prejumpovani = new ErrorDef();
                                 prejumpovani.Priority = LineInZdroj - 1;

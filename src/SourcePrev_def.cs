@@ -88,7 +88,8 @@ namespace LordeNo
                             // never sees a half-drawn frame.
                             lock (Nahled)
                             {
-                                int i = 0;
+                                // The text has one line more than it has newlines.
+                                int i = 1;
                                 // GetOneLine returns lowercase text, so lowering the search text
                                 // here makes matching case-insensitive.
                                 LnxCompiler.SearchText = LnxCompiler.SearchText.ToLower();
@@ -139,12 +140,13 @@ namespace LordeNo
                                     // the first line is checked here.
                                     string Text = GetOneLine(0);
                                     if (Text.IndexOf("/*") != -1) PoznamkaStart = true;
+                                    if (Text.IndexOf("*/") != -1) PoznamkaStart = false;
 
                                     if ((LnxCompiler.SearchText != "") && (Text.IndexOf(LnxCompiler.SearchText) != -1))
                                     {
                                         Barva = SearchCLR;
                                         g.FillRectangle(GetBrush(Color.BlueViolet), 0, 0, 47, 1);
-                                        g.FillRectangle(GetBrush(Color.DarkOrange), 44, 0, 47, 3);
+                                        g.FillRectangle(GetBrush(Color.DarkOrange), 44, 0, 3, 3);
                                     }
                                     RegionCLRShow = false;
                                     for (int j = 0; j < CHText.Length; j++)
@@ -173,7 +175,7 @@ namespace LordeNo
                                                         RegionCLRShow = false;
                                                         // Looks for the hex colour after the keyword; there
                                                         // must be three characters after the '#'.
-                                                        Pos = Text.IndexOf("#", Pos + 7);
+                                                        Pos = Text.IndexOf("#", Pos + 6);
                                                         if (Pos != -1 && (Text.Length >= Pos + 4))
                                                         {
                                                             int Val;

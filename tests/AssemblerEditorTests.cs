@@ -76,6 +76,80 @@ namespace LordeNo.Tests
             Assert.True(preview.Join(3000));
         }
 
+        [Fact]
+        public void OverviewIsDrawnForSourceOfOneLine()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lordeno_ed_" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "main.asm", "\tnop");
+            ULA.SelectedModel = ULA.ModelSpectrum48;
+            ULA.RAMpagesTotal = 4;
+            Z80.RAM = new byte[0x4000, 4];
+            Z80.RamMap = new[] { 0, 1, 2, 3 };
+            LnxCompiler.ProjectPath = dir;
+            LnxCompiler.EditedModule = "";
+            LnxCompiler.SourceChecker_image = null;
+            ZXspectrumForm.KillAssemblerEditor = false;
+
+            AssemblerEditor ed = new AssemblerEditor();
+            ZXspectrumForm.AsmEditor_Window = ed;
+            ed.Show();
+            Thread preview = Field<Thread>(ed, "SourcePrev");
+            ToolStripMenuItem structure = Field<ToolStripMenuItem>(ed, "viewToolStripMenuItem_StructureHelper");
+            structure.PerformClick();
+            try
+            {
+                Pump(() => LnxCompiler.SourceChecker_image != null);
+            }
+            finally
+            {
+                structure.PerformClick();
+                ed.Close();
+                ZXspectrumForm.AsmEditor_Window = null;
+            }
+            Assert.True(preview.Join(3000));
+        }
+
+        static void Mouse(PictureBox box, string name, int x, int y)
+        {
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
+        [Fact]
+        public void DoubleClickOnTabOfSecondLineSelectsThatTab()
+        {
+            PictureBox box = new PictureBox { Width = 300, Height = 160 };
+            AsmE asm = new AsmE(box, new VScrollBar(), new HScrollBar());
+            asm.Text = "\tnop\n\tnop\n";
+            Mouse(box, "OnMouseMove", 40, 20);
+            for (int click = 0; click < 2; click++)
+            {
+                Mouse(box, "OnMouseDown", 40, 20);
+                Mouse(box, "OnMouseUp", 40, 20);
+            }
+            asm.Editor_Exit();
+
+            Assert.Equal(5, asm.SelectionStart);
+            Assert.Equal(1, asm.SelectionLength);
+        }
+
+        [Fact]
+        public void DownWhileTheViewEasesMovesOneLine()
+        {
+            PictureBox box = new PictureBox { Width = 300, Height = 160 };
+            AsmE asm = new AsmE(box, new VScrollBar(), new HScrollBar());
+            asm.Text = string.Concat(Enumerable.Repeat("\tnop\n", 40));
+            asm.Animation = true;
+            asm.CursorPosition = 25;
+            asm.Refresh();
+            asm.MouseWheel(null, new MouseEventArgs(MouseButtons.None, 0, 0, 0, -320));
+
+            asm.PreviewKeyDown(new PreviewKeyDownEventArgs(Keys.Down));
+            asm.Editor_Exit();
+
+            Assert.Equal(6, asm.GetLineFromCharIndex(asm.CursorPosition));
+        }
+
         [Theory]
         [InlineData("code.tap")]
         [InlineData("code.tzx")]

@@ -105,5 +105,35 @@ namespace LordeNo.Tests
             Assert.Equal(new byte[] { 0, 0xC3, 0xD0, 0x80, 0xCD, 0x07, 0x80, 0xC9 }, Enumerable.Range(0, 8).Select(i => Z80.RAM[i, 2]));
             Assert.True(LnxCompiler.ProgramCompiledOK);
         }
+
+        [Fact]
+        public void FarJrInCapitalsIsReplacedByJp()
+        {
+            LnxCompiler.AutoJrJpReplace = true;
+            Assemble(true, "main.asm", "\torg 32768\n\tJR far\n\tds 200\nfar\tnop\n");
+
+            Assert.Equal(new byte[] { 0xC3, 0xCB, 0x80 }, Enumerable.Range(0, 3).Select(i => Z80.RAM[i, 2]));
+            Assert.True(LnxCompiler.ProgramCompiledOK);
+        }
+
+        [Fact]
+        public void IncludedBinaryOfAnyLengthGivesItsBytes()
+        {
+            string bytes = new string(Enumerable.Range(1, 20).Select(i => (char)i).ToArray());
+            Assemble(true, "main.asm", "\torg 32768\n\tinclude \"data.bin\"\n\tret\n", "data.bin", bytes);
+
+            Assert.Equal(Enumerable.Range(1, 20).Select(i => (byte)i).Concat(new byte[] { 0xC9 }), Enumerable.Range(0, 21).Select(i => Z80.RAM[i, 2]));
+            Assert.True(LnxCompiler.ProgramCompiledOK);
+        }
+
+        [Fact]
+        public void OverlapOnTheSameLineOfTwoModulesListsBothEnds()
+        {
+            Assemble(true, "main.asm", "\torg 32768\n\tinclude \"second.asm\"\n\tnop\n", "second.asm", "\tnop\n\tnop\n\tnop\n\torg 32770\n");
+
+            Assert.False(LnxCompiler.ProgramCompiledOK);
+            Assert.Contains(LnxCompiler.Chyby, e => e.Priority == 1 && e.Line == 3 && e.Module == "second.asm");
+            Assert.Contains(LnxCompiler.Chyby, e => e.Priority == 0 && e.Line == 3 && e.Module == "main.asm");
+        }
     }
 }
