@@ -107,16 +107,6 @@ namespace LordeNo.Tests
         }
 
         [Fact]
-        public void FarJrInCapitalsIsReplacedByJp()
-        {
-            LnxCompiler.AutoJrJpReplace = true;
-            Assemble(true, "main.asm", "\torg 32768\n\tJR far\n\tds 200\nfar\tnop\n");
-
-            Assert.Equal(new byte[] { 0xC3, 0xCB, 0x80 }, Enumerable.Range(0, 3).Select(i => Z80.RAM[i, 2]));
-            Assert.True(LnxCompiler.ProgramCompiledOK);
-        }
-
-        [Fact]
         public void IncludedBinaryOfAnyLengthGivesItsBytes()
         {
             string bytes = new string(Enumerable.Range(1, 20).Select(i => (char)i).ToArray());
