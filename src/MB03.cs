@@ -793,9 +793,6 @@ namespace LordeNo
                             Value = ROM[Adr];
                             return true;
 
-                        // This read path writes Value, which is still 0xFF at this point, into the
-                        // frame buffer in nibble mode; outside that mode it reads from the frame
-                        // buffer.
                         case 8:     //HGFX Chunky 0-15, Sinclair 16
                             int OffAdr = Adr;
 
@@ -829,12 +826,7 @@ namespace LordeNo
                                 if (!ULA.HGFX_BorderWrite && OffAdr >= 138240)
                                     return true;
                                 if (OffAdr < 153599)
-                                {
-                                    ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
-                                }
+                                    Value = (byte)(((ULA.HGFXVideo[selVid, OffAdr] & 0x0f) << 4) | (ULA.HGFXVideo[selVid, OffAdr + 1] & 0x0f));
                                 return true;
                             }
                             
@@ -924,12 +916,7 @@ namespace LordeNo
                                 if (!ULA.HGFX_BorderWrite && OffAdr >= 138240)
                                     return true;
                                 if (OffAdr < 153599)
-                                {
-                                    ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
-                                }
+                                    Value = (byte)(((ULA.HGFXVideo[selVid, OffAdr] & 0x0f) << 4) | (ULA.HGFXVideo[selVid, OffAdr + 1] & 0x0f));
                                 return true;
                             }
                             if (ULA.HGFX_HiRes)
@@ -1595,16 +1582,16 @@ namespace LordeNo
                                 // h53_EnableWriteArea0 is 1.
                                 if ((h53_register & h53_EnableWriteArea0) == 1)       //If WriteEnable area 0 = true
                                     LCU_Write((int)Adr, Value);
-                                else
-                                {
-                                    if (memArea1 >= MemoryTotalPages || (h53_register & h53_EnableWriteArea1) == 0)
-                                        return true;
-                                    Adr += memArea1 * 0x2000 - 0x2000;
-                                    SRAM[Adr] = Value;
+                            }
+                            else
+                            {
+                                if (memArea1 >= MemoryTotalPages || (h53_register & h53_EnableWriteArea1) == 0)
+                                    return true;
+                                Adr += memArea1 * 0x2000 - 0x2000;
+                                SRAM[Adr] = Value;
 
-                                    if (Z80.MemMonitor == 2)
-                                        MemMonitorWrite(Adr, Value);
-                                }
+                                if (Z80.MemMonitor == 2)
+                                    MemMonitorWrite(Adr, Value);
                             }
                             return true;
 
@@ -2427,7 +2414,7 @@ namespace LordeNo
                             case 32:
                                 int hgfxFlags = ULA.HGFX_LineMode ? 1 : 0;
                                 hgfxFlags |= ULA.HGFX_BorderInColorIndex0 ? 2 : 0;
-                                hgfxFlags |= ULA.HGFX_ZX2Index0 ? 4 : 0;
+                                hgfxFlags |= ULA.HGFX_ZX2Index0 ? 0 : 4;
                                 return hgfxFlags;
                             case 33:
                                 return ULA.HGFX_VidAdr >> 8;
@@ -2833,12 +2820,12 @@ namespace LordeNo
                         continue;
 
                     case 0x2000:                                        //SET COLORI 4 bit 
-                        uint argb_col = (uint)(Instruccion & 0xf00);     //R
+                        uint argb_col = (uint)(Instruccion & 0xf00) >> 8;     //R
                         // Each 4-bit channel is copied into both nibbles: 0xA becomes 0xAA. R goes
                         // to bits 0-7, G to 8-15 and B to 16-23.
                         ULA.HGFX_IndexColors[ColorIndexHGFX] = ((argb_col << 4) | (argb_col));
 
-                        argb_col = (uint)(Instruccion & 0xf0);           //G 
+                        argb_col = (uint)(Instruccion & 0xf0) >> 4;           //G 
                         ULA.HGFX_IndexColors[ColorIndexHGFX] += (((argb_col << 4) | (argb_col)) << 8);
 
                         argb_col = (uint)(Instruccion & 0xf);            //B
@@ -2851,10 +2838,10 @@ namespace LordeNo
                     case 0x3000:                                        //SET COLORI 8 bit 
                         ULA.HGFX_IndexColors[ColorIndexHGFX] &= 0x00f0f0f0;
                         argb_col = (uint)(Instruccion & 0xf00);           //R
-                        ULA.HGFX_IndexColors[ColorIndexHGFX] |= (byte)(argb_col);
+                        ULA.HGFX_IndexColors[ColorIndexHGFX] |= (argb_col >> 8);
 
                         argb_col = (uint)(Instruccion & 0xf0);            //G 
-                        ULA.HGFX_IndexColors[ColorIndexHGFX] |= (argb_col << 8);
+                        ULA.HGFX_IndexColors[ColorIndexHGFX] |= (argb_col << 4);
 
                         argb_col = (uint)(Instruccion & 0xf);            //B
                         ULA.HGFX_IndexColors[ColorIndexHGFX] |= (argb_col << 16);

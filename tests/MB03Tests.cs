@@ -152,5 +152,50 @@ namespace LordeNo.Tests
             Z80.Exec(69888 * 2);
             Assert.Equal(2, ULA.BorderColor);
         }
+
+        [Fact]
+        public void CopperSetsHgfxColoursFromFourAndEightBitChannels()
+        {
+            // Index 5 = 4-bit 0xABC; index 6 = the same, then the low nibbles 0x123; then an end code.
+            int[] list = { 0x10, 0x05, 0x2A, 0xBC, 0x10, 0x06, 0x2A, 0xBC, 0x31, 0x23, 0xF0, 0x00 };
+            ULA.WritePort(83, 0xA1, 0);
+            for (int i = 0; i < list.Length; i++) Z80.pokeb(0x800 + i, list[i]);
+            ULA.WritePort(83, 0x60, 0);
+            ULA.WritePort(0x3B, 0xC8, 0x70);
+            ULA.WritePort(0x3B, 1, 0x71);
+            Run();
+            Assert.Equal(new uint[] { 0xCCBBAA, 0xC3B2A1 }, new[] { ULA.HGFX_IndexColors[5], ULA.HGFX_IndexColors[6] });
+        }
+
+        [Fact]
+        public void H53Mode10WritesTheUpperWindowToSramAndDropsLowerWritesWithoutWriteEnable()
+        {
+            // LCU in the lower window, SRAM page Area1 (1) in the upper one, both write-enabled.
+            ULA.WritePort(83, 0xA3, 0);
+            Z80.pokeb(0x2010, 0x5A);
+            Assert.Equal(0x5A, MB03.SRAM[0x2010]);
+            Assert.Equal(0x5A, Z80.peekb(0x2010));
+
+            // With Area1 = 0 and the lower window's write enable clear, a lower write is dropped.
+            ULA.WritePort(71, 0, 0);
+            ULA.WritePort(83, 0xA2, 0);
+            int lcu = Z80.peekb(0x0900);
+            Z80.pokeb(0x0900, lcu ^ 0xFF);
+            Assert.Equal(lcu, Z80.peekb(0x0900));
+        }
+
+        [Fact]
+        public void HgfxWindowReadsBackThePixelsWrittenInMode5()
+        {
+            Run(GPort(1, 5));
+            // h53 mode 8: the HGFX window over 0x0000-0x3FFF.
+            ULA.WritePort(83, 0x80, 0);
+            Z80.pokeb(0x0105, 0x5A);
+            Assert.Equal(0x5A, Z80.peekb(0x0105));
+            // h53 mode 9: the HGFX window over 0x2000-0x3FFF.
+            ULA.WritePort(83, 0x90, 0);
+            Z80.pokeb(0x2207, 0xA5);
+            Assert.Equal(0xA5, Z80.peekb(0x2207));
+        }
     }
 }
