@@ -34,8 +34,8 @@ namespace LordeNo
         public static int ROM_Sada;
 
         /// <summary>
-        /// Page counts reported with 16 MB memory. Reset also uses the protected count to size
-        /// eSRAM, so pages above it are never allocated.
+        /// Page counts reported with 16 MB memory. Reset uses the unprotected count to size eSRAM,
+        /// so every page either mode reports is allocated.
         /// </summary>
         public const int ElementMaxPagesProtected = 2368;
         public const int ElementMaxPagesUnProtected = 2560;
@@ -211,9 +211,9 @@ namespace LordeNo
         {
             try
             {
-                // Without 16 MB memory 0x180 pages are allocated, which is 384 * 8 KB = 3 MB. That
+                // Without 16 MB memory 0x200 pages are allocated, which is 512 * 8 KB = 4 MB. That
                 // matches the largest count ElementMaxPages can report without 16 MB memory.
-                int loc_DivMMC_ram = Mem16MB ? ElementMaxPagesProtected : 0x180;
+                int loc_DivMMC_ram = Mem16MB ? ElementMaxPagesUnProtected : 0x200;
 
                 // A changed memory size invalidates the old buffer, so it is reallocated below
                 // instead of reused.
@@ -382,7 +382,7 @@ namespace LordeNo
 
         /// <summary>
         /// Clears the first four DivMMC banks. These include page DivMMC_ram + 3, which MAPRAM maps
-        /// at area 0. With 384 pages it clears bytes 3,145,728 to 3,178,495.
+        /// at area 0. With 512 pages it clears bytes 4,194,304 to 4,227,071.
         /// </summary>
         public static void Clear_DivMMC_ram()
         {
@@ -1367,6 +1367,7 @@ namespace LordeNo
                     }
 
                 case 6:     //Fixed FLASH ROM/RAM
+                    Adr &= 0x3fff;
                     if (eZXI_Ports[0x01] == 0xff)
                         Value = eROM[2, FlashArea, Adr];
                     else
@@ -1688,8 +1689,8 @@ namespace LordeNo
 
                         // Area 1 reads eFRAM directly. Reading the counter at 0x1FFC and above
                         // flushes the on-time first, so the value read is current.
+                        if (Adr - 0x2000 >= FRAM_OnTime) SaveRunTime2FRAM();
                         Value = eFRAM[Adr - 0x2000];
-                        if (Adr >= FRAM_OnTime) SaveRunTime2FRAM();
                     }
                     return true;
             }
@@ -1729,7 +1730,7 @@ namespace LordeNo
                 {
                     Adr -= 0x2000;
                     // Bank bits 0..5 of 0xE3 pick one of 64 DivMMC pages above the Ultimate pages.
-                    // Bank 2 with 384 Ultimate pages starts at byte 0x304000.
+                    // Bank 2 with 512 Ultimate pages starts at byte 0x404000.
                     Adr += ((Div_ControlRegister & 0x3f) + DivMMC_ram) * 0x2000;
                     Value = eSRAM[Adr];
                 }
@@ -2143,6 +2144,8 @@ namespace LordeNo
                     case 12:
                     {
                         //RAM
+                        if (Zone != 0) return true;
+
                         if (Adr < 0x2000)
                         {
                             int Area0_RP = UltiRegs[Zone].Area0_RP;
@@ -2167,9 +2170,7 @@ namespace LordeNo
                             if (Area0_RP >= ElementMaxPages || !UltiRegs[Zone].Area0_WRE) return true;
                             Adr += Area0_RP * 0x2000;
                             eSRAM[Adr] = Value;
-                            // An area 0 write here is logged as a read in the memory monitor.
-                            if (Z80.MemMonitor == 1)
-                                MemMonitorRead(Adr, Value, false);
+                            if (Z80.MemMonitor == 1) MemMonitorWrite(Adr, Value);
                             return true;
                         }
                         else
@@ -2412,8 +2413,8 @@ namespace LordeNo
                     if ((Element.eZXI_Ports[0x01] & 3) != 0  //DivSD
                     && ((Element.Div_ControlRegister & 0x80) != 0 || Element.Trapped && Adr < 0x2000))
                     {
-                        // The DivMMC memory is reported at 0x14000, the slot of piece 5.
-                        return 0x14000 + Adr;
+                        // The DivMMC memory is reported at 0x10000, the slot of piece 4.
+                        return 0x10000 + Adr;
                     }
                     return 0x4000 * Element.FlashArea + Adr;
                 }
