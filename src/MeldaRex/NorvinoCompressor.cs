@@ -53,13 +53,13 @@ namespace MeldaRex
             // Test 
             byteName = NorvinoEncrypt(byteName, EncryptKey);
             string info = System.Text.Encoding.UTF8.GetString(byteName);
-            // Inputs under 100 bytes take this branch because OrgLenght / 100 would be zero below
-            // and the division would throw. An empty file reports a ratio of 0.
+            // Inputs under 100 bytes take this branch, which gives the same ratio. An empty file
+            // reports a ratio of 0.
             if (OrgLenght < 100)
                 return (OrgLenght == 0) ? 0 : (Data.Length * 100) / OrgLenght;
             // The ratio is a percentage of compressed size to original size. For example, 250
-            // compressed bytes from 1000 original bytes gives 250 / (1000 / 100) = 25.
-            return (Data.Length/(OrgLenght/100));
+            // compressed bytes from 1000 original bytes gives 250 * 100 / 1000 = 25.
+            return (Data.Length * 100) / OrgLenght;
         }
 
         /// <summary>
@@ -237,11 +237,13 @@ namespace MeldaRex
                         int DELKA = Delka;
                         // Run chunks are capped at 126 because 127 | 128 would produce 0xFF, the
                         // end marker. Each capped chunk covers 128 bytes, which is why 128 is
-                        // subtracted.
+                        // subtracted. A single byte left over is too short for a run and is coded
+                        // again from the input.
                         if (DELKA > 126)
                         {
                             DELKA = 126;
                             Delka -= 128;
+                            if (Delka == -1) INCNT--;
                         }
                         else
                         {
@@ -340,11 +342,11 @@ namespace MeldaRex
                     {
                         int DELKA = cntOlddata;
                         // Counts are capped at 62 so that 0xC0 | n never reaches 0xFF, the end
-                        // marker. Each capped chunk covers 64 bytes.
+                        // marker. Each capped chunk covers 63 bytes.
                         if (DELKA > 62)
                         {
                             DELKA = 62;
-                            cntOlddata -= 64;
+                            cntOlddata -= 63;
                         }
                         else
                         {
@@ -375,11 +377,13 @@ namespace MeldaRex
                     {
                         int DELKA = Delka;
                         // Runs here also stop at 62, so a run control byte keeps bit 6 clear and
-                        // cannot be read as an unchanged-data marker.
+                        // cannot be read as an unchanged-data marker. A single byte left over is
+                        // coded again from the input.
                         if (DELKA > 62)
                         {
                             DELKA = 62;
                             Delka -= 64;
+                            if (Delka == -1) INCNT--;
                         }
                         else
                         {
@@ -509,6 +513,8 @@ namespace MeldaRex
             int INCNT = 0; int OUTCNT = 0;
             while ( Data[INCNT] != 0xFF )
             {
+                // One record writes at most 8191 bytes, so the buffer grows before it could overflow.
+                if (OUTCNT + 8191 > OUTData.Length) Array.Resize(ref OUTData, OUTData.Length * 2);
                 // Načtení čísla
                 int cislo = Data[INCNT++];
                 // komprimovan? znak
@@ -721,7 +727,8 @@ namespace MeldaRex
                         {
                             POSin = -1; POSout = -1; return -1;
                         }
-                        END = 1; //Délka nalezené shody
+                        // Counted from the first byte, which the decompressor copies too.
+                        END = 0; //Délka nalezené shody
                         // Lengths are capped at 130, the largest even value that (SD - 4) / 2 can
                         // store in six bits.
                         while ((Position + (END)) < dIN.Length // Zkouším zda nemám stejnámí hodnoty v Data
@@ -756,7 +763,9 @@ namespace MeldaRex
         public static byte[] NorvinoZxCompressV3(byte[] Data)
         {
             dIN = Data;
-            byte[] Term = new byte[65536];
+            // Literals cost one control byte per 127 bytes and a back-reference is never longer
+            // than the bytes it stands for, so twice the input plus the end marker always fits.
+            byte[] Term = new byte[Data.Length * 2 + 1];
             int OUTCNT = 0;
             int CNT = 0;
             int INBLOCK = 0;
@@ -904,7 +913,8 @@ namespace MeldaRex
                 while (true)
                 {
                     //Zkotroluji zda jsem nenalezl pozici v ktere by se nemohlo pokračovat v průbehu shody
-                    if (Seeking < 0) //Pokud ano (tato situace nastava pokud jsou na začátku data stejná)
+                    // The distance is stored in 16 bits, so a match further back than 65535 is not taken.
+                    if (Seeking < 0 || Position - Seeking > 65535) //Pokud ano (tato situace nastava pokud jsou na začátku data stejná)
                     {
                         Position = Position + 1; // Tak posunu pozici v data od níž se hledá shoda
                         Seeking = Position - 1; // a JSEM NA STARTU hledání opakování v data
@@ -915,7 +925,8 @@ namespace MeldaRex
                         {
                             POSin = -1; POSout = -1; return -1;
                         }
-                        END = 1; //Délka nalezené shody
+                        // Counted from the first byte, which the decompressor copies too.
+                        END = 0; //Délka nalezené shody
                         while ((Position + (END)) < dIN.Length // Zkouším zda nemám stejnámí hodnoty v Data
                             && dIN[Position + END] == dIN[Seeking + END]
                             && END < 8191)
