@@ -40,6 +40,7 @@ namespace LordeNo
                 // afterwards comes from this download.
                 if (System.IO.File.Exists(path)) { System.IO.File.Delete(path); }
                 client.DownloadFile(SoftList.Fronta[Index].URL + Fil, path);
+                client.Dispose();
                 SoftList.Fronta[Index].State = 2;
                 // Only a file named after the program waiting to run plus ".dtx" is unpacked into
                 // memory. Any other download just stays on disk with State 2.
@@ -81,7 +82,8 @@ namespace LordeNo
         }
         /// <summary>
         /// Forces any pending save to run within about a second, then waits until the countdown is
-        /// back at -1 before stopping the loop. If nothing is pending it stops at once.
+        /// back at -1, or the save failed and was put off again, before stopping the loop. If
+        /// nothing is pending it stops at once.
         /// </summary>
         public void Exit()
         {
@@ -89,7 +91,7 @@ namespace LordeNo
             {
                 SaveDB_timer = 1;
                 System.Threading.Thread.Sleep(1500);
-                while (SaveDB_timer != -1)
+                while (SaveDB_timer == 0 || SaveDB_timer == 1)
                 {
                     System.Threading.Thread.Sleep(200);
                 }

@@ -224,9 +224,11 @@ namespace LordeNo
             }
 
             // Cleanup deletes data and preview files with no matching DB entry. It runs after the
-            // list is filled, because an empty list would remove every file.
+            // list is filled, because an empty list would remove every file, and is waited for,
+            // because a sort or a save of the list meanwhile would make it miss entries.
             var tid = new Thread(CleanUpFolder);
             tid.Start();
+            tid.Join();
         }
 
 		static int CompareSortName(ProgramInfoDef s1, ProgramInfoDef s2)
@@ -1998,7 +2000,7 @@ namespace LordeNo
             if (Name.Length > 10) Name = Name.Left(10);
             // The name is padded with spaces and cut to exactly 10 characters. Each char is cast
             // to a byte, so anything above 255 loses its high byte.
-            Name = (Name + "         ").Substring(0, 10);
+            Name = (Name + "          ").Substring(0, 10);
 
             TmpTape[0] = (byte)Type; // Code
 

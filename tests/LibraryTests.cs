@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using LordeNo.SaveDialogs;
 using Xunit;
@@ -29,8 +30,7 @@ namespace LordeNo.Tests
         public void LocalLibraryKeepsProgramsOverARestartAndFiltersByCategoryAndName()
         {
             NewAppData();
-            // An empty library as LocalDB_Load leaves it, without its folder cleanup thread, which
-            // would race with the saves below and delete their files.
+            // An empty library, as LocalDB_Load leaves it in an empty data folder.
             SoftList.LocalDB = new System.Collections.Generic.List<ProgramInfoDef>();
             SoftList.SaveDB_THR = new SaveDB_Thread();
             SoftList.SaveDB_THR.Start();
@@ -58,6 +58,48 @@ namespace LordeNo.Tests
             SoftList.DeleteProgram("bars");
             Assert.False(File.Exists(ZXspectrumForm.AppDataPath + "DBpreview\\bars.png"));
             SoftList.SaveDB_THR.Exit();
+        }
+
+        [Fact]
+        public void FirstListingKeepsTheFilesOfEveryProgram()
+        {
+            NewAppData();
+            // Stored in reverse name order with mixed rates, so that every sort moves the entries;
+            // the long file names make the cleanup's look-ups slow. Every third has its data file.
+            StringBuilder db = new StringBuilder();
+            for (int i = 2999; i >= 0; i--)
+            {
+                string file = new string('x', 240) + i.ToString("D4");
+                db.Append("name=p" + i.ToString("D4") + "\nrate=" + (i % 7) + "\nfilename=" + file + "\next=.tap\n");
+                if (i % 3 == 0) File.WriteAllBytes(ZXspectrumForm.AppDataPath + "DBdata\\" + file + ".dtx", new byte[0]);
+            }
+            File.WriteAllBytes(ZXspectrumForm.AppDataPath + "LocalDB.norvino", SevenZip.Compression.LZMA.SevenZipHelper.Compress(Encoding.UTF8.GetBytes(db.ToString())));
+            // A preview of no program, which the cleanup deletes last.
+            string orphan = ZXspectrumForm.AppDataPath + "DBpreview\\gone.png";
+            File.WriteAllBytes(orphan, new byte[0]);
+            SoftList.LocalDB = null;
+            // The list sorted again and again, as the browser does, until the cleanup is done.
+            for (int i = 0; i < 1000 && File.Exists(orphan); i++) SoftList.GetGameList("rate", "", "");
+            SoftList.SaveDB_THR.Exit();
+            Assert.False(File.Exists(orphan));
+            Assert.Equal(1000, Directory.GetFiles(ZXspectrumForm.AppDataPath + "DBdata").Length);
+        }
+
+        [Fact]
+        public void ClosingEndsWhileTheLibraryCannotBeSaved()
+        {
+            NewAppData();
+            // A folder in the place of the library file makes every save fail.
+            Directory.CreateDirectory(ZXspectrumForm.AppDataPath + "LocalDB.norvino");
+            SoftList.LocalDB = new System.Collections.Generic.List<ProgramInfoDef> { Tape("Hello", "Game", new byte[] { 1 }) };
+            SoftList.SaveDB_THR = new SaveDB_Thread();
+            SoftList.SaveDB_THR.Start();
+            SoftList.LocalDB_Save();
+            Thread exit = new Thread(SoftList.SaveDB_THR.Exit) { IsBackground = true };
+            exit.Start();
+            bool ended = exit.Join(5000);
+            SoftList.SaveDB_THR.Close = true;
+            Assert.True(ended);
         }
 
         /// <summary>Starts the stand-in server on a free port over a folder holding Bars.tap (and its description) and Hello.tap.</summary>
