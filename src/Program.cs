@@ -49,7 +49,7 @@ namespace LordeNo
         {
             TcpClient client = new TcpClient("localhost", 16384);
             NetworkStream cs = client.GetStream();
-            byte[] implicatedData = System.Text.Encoding.ASCII.GetBytes(text);
+            byte[] implicatedData = System.Text.Encoding.UTF8.GetBytes(text);
             cs.Write(implicatedData, 0, implicatedData.Length);
             cs.Close();
             client.Close();

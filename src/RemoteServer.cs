@@ -27,7 +27,7 @@ namespace LordeNo
                 // The idle budget is in one-second sleeps: 2 seconds before the first byte, 10
                 // after each received byte.
                 int TimeOutAccess = 2;
-                string Received = "";
+                MemoryStream Received = new MemoryStream();
              
                 try
                 {
@@ -68,7 +68,7 @@ namespace LordeNo
 
                                 //kazdy novy byte resetuje cely timeout
                                 TimeOutAccess = 10;
-                                Received += (char)read;
+                                Received.WriteByte(read);
                             }
                         }
                         else
@@ -89,7 +89,7 @@ namespace LordeNo
                     //vypadnu sem kvůli vypnutí...
                 }
                 // The sender closes the connection after the text, which ends the reading above.
-                if (Received != "") Arguments = Received;
+                if (Received.Length > 0) Arguments = System.Text.Encoding.UTF8.GetString(Received.ToArray());
 
                 // The closes are repeated here because an exception skips the ones inside the try.
                 // The outer loop then listens again for the next connection.
