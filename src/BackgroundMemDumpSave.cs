@@ -51,7 +51,7 @@ namespace LordeNo
             SevenZip.Compression.LZMA.Encoder encoder = new SevenZip.Compression.LZMA.Encoder();
 
             MemoryStream inStream = new MemoryStream(this.Data);
-            FileStream outStream = new FileStream(ZXspectrumForm.AppDataPath + "MB03\\mem.dump", FileMode.Create);
+            FileStream outStream = new FileStream(ZXspectrumForm.AppDataPath + "MB03\\" + this.Filename, FileMode.Create);
 
             // Properties must be set before WriteCoderProperties, or the header will not match the
             // encoding.

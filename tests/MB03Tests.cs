@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -34,6 +35,15 @@ namespace LordeNo.Tests
             ULA.TimingMachine = timing;
             Z80.VideoTacts = 0;
             Z80.CPU_pause = Z80.CPU_is_paused = Z80.MegaTurbo = false;
+        }
+
+        [Fact]
+        public void MemoryDumpIsSavedUnderItsName()
+        {
+            ZXspectrumForm.AppDataPath = Path.Combine(Path.GetTempPath(), "lordeno-dump-" + System.Guid.NewGuid().ToString("N")) + "\\";
+            byte[] memory = Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray();
+            new BackgroundMemDumpSave(memory, "before.dump").Start();
+            Assert.Equal(memory, SevenZip.Compression.LZMA.SevenZipHelper.Decompress(File.ReadAllBytes(ZXspectrumForm.AppDataPath + "MB03\\before.dump")));
         }
 
         /// <summary>Z80 code that writes a gPort through ports 0x7C3B (select) and 0x7D3B (value).</summary>
