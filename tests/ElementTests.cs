@@ -76,5 +76,29 @@ namespace LordeNo.Tests
             Z80.pokeb(0x4000, 0x33);
             Assert.Equal(new[] { 0x11, 0x22, 0x33 }, new[] { Z80.peekb(0x2000), Z80.peekb(0x6000), Z80.peekb(0x4000) });
         }
+
+        [Fact]
+        public void SdmaStereoVoiceAtTheLastByteOfSampleRamStops()
+        {
+            sDMA.Reset();   // as ULA.Reset does
+            Z80.CPU_is_paused = false;   // sDMA stands still while the CPU is paused
+            try
+            {
+                // gZXI 0x48: sDMA on; 0x49: its registers at 0xE000.
+                Register(0x7C, 0x48, 1);
+                Register(0x7C, 0x49, 0xE0);
+                // Voice 0: 2 bytes from the last byte of sample RAM, frequency 0x2000, on, stereo.
+                int last = Element.eSRAM.Length - 1;
+                int[] registers = { 1, 255, 2, 255, 9, 2, 10, 0, 11, 0, 3, last & 0xFF, 4, last >> 8 & 0xFF, 5, last >> 16, 12, 0x00, 13, 0x20, 14, 0, 0, 0x83 };
+                for (int i = 0; i < registers.Length; i += 2) Z80.pokeb(0xE000 + registers[i], registers[i + 1]);
+                for (int i = 0; i < 100; i++) sDMA.Tact80();
+                Assert.False(sDMA.ChanDMA[0].Enable);
+            }
+            finally
+            {
+                sDMA.Enable = false;
+                Z80.CPU_is_paused = true;
+            }
+        }
     }
 }

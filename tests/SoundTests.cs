@@ -96,35 +96,6 @@ namespace LordeNo.Tests
         }
 
         [Fact]
-        public void SdmaStereoVoiceAtTheLastByteOfTheElementsSampleRamStops()
-        {
-            Z80.CPU_is_paused = true;   // no CPU thread runs: ChangeHW need not wait for it
-            ULA.ChangeHW(ULA.ModelElement, false);
-            try
-            {
-                sDMA.Reset();   // as ULA.Reset does
-                Z80.CPU_pause = Z80.CPU_is_paused = false;   // sDMA stands still while the CPU is paused
-                // gZXI 0x48: sDMA on; 0x49: its registers at 0xE000.
-                foreach (int[] w in new[] { new[] { 0x7C, 0x48 }, new[] { 0x7D, 1 }, new[] { 0x7C, 0x49 }, new[] { 0x7D, 0xE0 } })
-                    ULA.WritePort(0x3B, (byte)w[1], w[0]);
-                // Voice 0: 2 bytes from the last byte of sample RAM, frequency 0x2000, on, stereo.
-                int last = Element.eSRAM.Length - 1;
-                int[] registers = { 1, 255, 2, 255, 9, 2, 10, 0, 11, 0, 3, last & 0xFF, 4, last >> 8 & 0xFF, 5, last >> 16, 12, 0x00, 13, 0x20, 14, 0, 0, 0x83 };
-                for (int i = 0; i < registers.Length; i += 2) Z80.pokeb(0xE000 + registers[i], registers[i + 1]);
-                for (int i = 0; i < 100; i++) sDMA.Tact80();
-                Assert.False(sDMA.ChanDMA[0].Enable);
-            }
-            finally
-            {
-                sDMA.Enable = false;
-                Z80.CPU_is_paused = true;
-                ULA.ChangeHW(ULA.ModelSpectrum48, false);
-                Element.Memory_dispose();   // off the eLeMeNt, as ULA.Reset does
-                Z80.CPU_pause = Z80.CPU_is_paused = false;
-            }
-        }
-
-        [Fact]
         public void AyRegistersReadBackMaskedOnTheSelectedTurboSoundChip()
         {
             Audio.Reset();
