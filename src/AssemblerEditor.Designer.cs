@@ -42,7 +42,7 @@ namespace LordeNo
         private ToolStripStatusLabel StatusLabel, StatusLabel_Line, InfoStatus;
         private ToolStripProgressBar ProgressBar;
         private ToolStripMenuItem autoBuildToolStripMenuItem, autoCheckToolStripMenuItem, autoReplaceJRJPToolStripMenuItem,
-            sortByValueToolStripMenuItem, sortByValueToolStripMenuItem1, showCPUStatsToolStripMenuItem, showInHexToolStripMenuItem,
+            sortByNameToolStripMenuItem, sortByValueToolStripMenuItem, showCPUStatsToolStripMenuItem, showInHexToolStripMenuItem,
             visibleBeamPositionToolStripMenuItem, visibleAllVideoChangesToolStripMenuItem, viewToolStripMenuItem_StructureHelper,
             checkEsxDOSAPIToolStripMenuItem, startWithResetToolStripMenuItem;
         private System.Windows.Forms.Timer timer1;
@@ -126,7 +126,7 @@ namespace LordeNo
                 Item("Rename file...", renameFileToolStripMenuItem_Click),
                 Item("Delete file", deleteFileToolStripMenuItem_Click),
                 Item("Refresh files", refreshFilesToolStripMenuItem_Click),
-                Item("Open output folder", openOutpuFolderToolStripMenuItem_Click),
+                Item("Open output folder", openOutputFolderToolStripMenuItem_Click),
                 new ToolStripSeparator(),
                 Item("Build", buildToolStripMenuItem_Click, Keys.F7),
                 Item("Build and start", buildAndStartToolStripMenuItem_Click, Keys.F5),
@@ -141,8 +141,8 @@ namespace LordeNo
                 Item("Undo", undoToolStripMenuItem1_Click, Keys.Control | Keys.Z),
                 Item("Redo", redoToolStripMenuItem_Click, Keys.Control | Keys.Shift | Keys.Z),
                 new ToolStripSeparator(),
-                Item("Cut", cutToolStripMenuItem2_Click, Keys.Control | Keys.X),
-                Item("Copy", cutToolStripMenuItem1_Click, Keys.Control | Keys.C),
+                Item("Cut", cutToolStripMenuItem1_Click, Keys.Control | Keys.X),
+                Item("Copy", copyToolStripMenuItem1_Click, Keys.Control | Keys.C),
                 Item("Paste", pasteToolStripMenuItem1_Click, Keys.Control | Keys.V),
                 Item("Select all", selectAllToolStripMenuItem_Click, Keys.Control | Keys.A),
                 new ToolStripSeparator(),
@@ -154,8 +154,8 @@ namespace LordeNo
                 Item("Last edited line", lastEditedLineToolStripMenuItem_Click, Keys.Control | Keys.E),
                 Item("Previous edited line", previousEditedLinesToolStripMenuItem_Click, Keys.Control | Keys.Shift | Keys.E),
                 new ToolStripSeparator(),
-                Item("Comment / uncomment line", blablaToolStripMenuItem_Click, Keys.Control | Keys.K),
-                Item("Format text", textFormatToolStripMenuItem_Click_1) });
+                Item("Comment / uncomment line", commentLineToolStripMenuItem_Click, Keys.Control | Keys.K),
+                Item("Format text", textFormatToolStripMenuItem_Click) });
 
             showCPUStatsToolStripMenuItem = Item("Show CPU stats", showCPUStatsToolStripMenuItem_Click);
             showInHexToolStripMenuItem = Item("Show in hex", showInHexToolStripMenuItem_Click);
@@ -166,14 +166,14 @@ namespace LordeNo
                 Item("Run", runToolStripMenuItem_Click, Keys.F8),
                 Item("Stop", stopToolStripMenuItem_Click, Keys.Shift | Keys.F8),
                 Item("Step", stepToolStripMenuItem_Click, Keys.F11),
-                Item("Step over", stepIntoToolStripMenuItem_Click, Keys.F10),
+                Item("Step over", stepOverToolStripMenuItem_Click, Keys.F10),
                 Item("Step out", stepOutToolStripMenuItem_Click, Keys.Shift | Keys.F11),
                 Item("Skip instruction", skipInstructionToolStripMenuItem_Click),
                 new ToolStripSeparator(),
                 Item("Add / remove breakpoint", addRemoveBreakpointToolStripMenuItem_Click, Keys.F9),
                 Item("Remove all breakpoints", removeAllBreakpointsToolStripMenuItem_Click),
                 new ToolStripSeparator(),
-                Item("Go to PC", testToolStripMenuItem_Click),
+                Item("Go to PC", goToPCToolStripMenuItem_Click),
                 Item("Reset T-states", resetTstatsToolStripMenuItem_Click),
                 showCPUStatsToolStripMenuItem, showInHexToolStripMenuItem,
                 visibleBeamPositionToolStripMenuItem, visibleAllVideoChangesToolStripMenuItem,
@@ -182,15 +182,14 @@ namespace LordeNo
                 Item("Memory", memoryToolStripMenuItem_Click),
                 Item("HGFX monitor", hGFXMonitorToolStripMenuItem_Click) });
 
-            // sortByValueToolStripMenuItem checked sorts by name (ShowLabels), the other by value.
             viewToolStripMenuItem_StructureHelper = Item("Structure helper", viewToolStripMenuItem_StructureHelper_Click);
-            sortByValueToolStripMenuItem = Item("Sort labels by name", sortByValueToolStripMenuItem_Click);
-            sortByValueToolStripMenuItem1 = Item("Sort labels by value", sortByValueToolStripMenuItem1_Click);
-            sortByValueToolStripMenuItem1.Checked = true;
+            sortByNameToolStripMenuItem = Item("Sort labels by name", sortByNameToolStripMenuItem_Click);
+            sortByValueToolStripMenuItem = Item("Sort labels by value", sortByValueToolStripMenuItem_Click);
+            sortByValueToolStripMenuItem.Checked = true;
             ToolStripMenuItem view = new ToolStripMenuItem("View");
             view.DropDownItems.AddRange(new ToolStripItem[] {
                 viewToolStripMenuItem_StructureHelper, new ToolStripSeparator(),
-                sortByValueToolStripMenuItem, sortByValueToolStripMenuItem1,
+                sortByNameToolStripMenuItem, sortByValueToolStripMenuItem,
                 Item("Clear all labels", clearAllLabelsToolStripMenuItem_Click) });
 
             toolStripTextBox_openedfile = new ToolStripTextBox();
@@ -212,9 +211,9 @@ namespace LordeNo
             Btn(tools, "Build", button_ReCompile_Click);
             Btn(tools, "Build && start", button_Run_Click);
             buttonRun = Btn(tools, "Run", buttonRun_Click);
-            buttonStop = Btn(tools, "Stop", button1_Click_1);
+            buttonStop = Btn(tools, "Stop", buttonStop_Click);
             Btn(tools, "Step", button_step_Click);
-            Btn(tools, "Step over", button_StepInto_Click);
+            Btn(tools, "Step over", button_StepOver_Click);
             Btn(tools, "Step out", button_StepOut_Click);
             Btn(tools, "Skip", button_Skip_Click);
             Btn(tools, "Show PC", button_ShowPC_Click);
@@ -287,7 +286,7 @@ namespace LordeNo
             sp.FlowDirection = FlowDirection.TopDown;
             sp.WrapContents = false;
             Caption(sp, "Find:");
-            textBox_Search = Edit(sp, textBox_Search_TextChanged_1);
+            textBox_Search = Edit(sp, textBox_Search_TextChanged);
             Btn(sp, "Find next", SearchButton_Click);
             Caption(sp, "Replace with (\\t = tab):");
             textBoxReplace = Edit(sp, null);

@@ -69,7 +69,7 @@ namespace LordeNo
         /// and the key is consumed; false means the key was handled here or is left to the normal
         /// path.
         /// </summary>
-        private bool Helper2(Keys e)
+        private bool AsmHelperKeyDown(Keys e)
         {
             if (panel_AsmHelper.Visible == true)
             {
@@ -171,17 +171,17 @@ namespace LordeNo
             ShowLabels();
         }
 
-        private void sortByValueToolStripMenuItem_Click(object sender, EventArgs e)
+        private void sortByNameToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            sortByValueToolStripMenuItem.Checked = true;
-            sortByValueToolStripMenuItem1.Checked = false;
+            sortByNameToolStripMenuItem.Checked = true;
+            sortByValueToolStripMenuItem.Checked = false;
             ShowLabels();
         }
 
-        private void sortByValueToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void sortByValueToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            sortByValueToolStripMenuItem1.Checked = true;
-            sortByValueToolStripMenuItem.Checked = false;
+            sortByValueToolStripMenuItem.Checked = true;
+            sortByNameToolStripMenuItem.Checked = false;
             ShowLabels();
         }
 
@@ -228,7 +228,7 @@ namespace LordeNo
             Z80.Debug_STEP();
         }
 
-        private void button_StepInto_Click(object sender, EventArgs e)
+        private void button_StepOver_Click(object sender, EventArgs e)
         {
             panel_AsmHelper.Visible = false;
             Z80.Debug_STEP_OVER();
@@ -264,7 +264,7 @@ namespace LordeNo
             Z80.Debug_STEP();
         }
 
-        private void stepIntoToolStripMenuItem_Click(object sender, EventArgs e)
+        private void stepOverToolStripMenuItem_Click(object sender, EventArgs e)
         {
             Z80.Debug_STEP_OVER();
         }
@@ -377,7 +377,7 @@ namespace LordeNo
             Z80.Debug_RUN();
         }
 
-        private void button1_Click_1(object sender, EventArgs e)
+        private void buttonStop_Click(object sender, EventArgs e)
         {
             panel_AsmHelper.Visible = false;
             Z80.Debug_STOP();
@@ -389,7 +389,7 @@ namespace LordeNo
             NovaPamet.Show();
         }
 
-        private void testToolStripMenuItem_Click(object sender, EventArgs e)
+        private void goToPCToolStripMenuItem_Click(object sender, EventArgs e)
         {
             ZXspectrumForm.AsmEditor_Window.CursorNaAdresu(Z80.PC);
         }
@@ -472,7 +472,7 @@ namespace LordeNo
             ERT.Text = aa;
         }
 
-        private void textFormatToolStripMenuItem_Click_1(object sender, EventArgs e)
+        private void textFormatToolStripMenuItem_Click(object sender, EventArgs e)
         {
             ERT.StoreNewUndo();
             ERT.Reformat();
@@ -571,7 +571,7 @@ namespace LordeNo
             }
         }
 
-        private void openOutpuFolderToolStripMenuItem_Click(object sender, EventArgs e)
+        private void openOutputFolderToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string OutFolder = Path.Combine(LnxCompiler.ProjectPath, "Output");
             if (Directory.Exists(OutFolder) == false)
@@ -603,7 +603,7 @@ namespace LordeNo
             Z80.Debug_STEP_OUT();
         }
 
-        private void textBox_Search_TextChanged_1(object sender, EventArgs e)
+        private void textBox_Search_TextChanged(object sender, EventArgs e)
         {
             LnxCompiler.SearchText = textBox_Search.Text;
             LnxCompiler.SourceChecker_Refresh = true;
@@ -657,7 +657,7 @@ namespace LordeNo
         /// Toggles a leading semicolon on the caret's line and shifts the caret by one when it lies
         /// after the line start, so it stays on the same character.
         /// </summary>
-        private void blablaToolStripMenuItem_Click(object sender, EventArgs e)
+        private void commentLineToolStripMenuItem_Click(object sender, EventArgs e)
         {
             try
             {

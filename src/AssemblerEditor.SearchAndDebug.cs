@@ -835,7 +835,7 @@ namespace LordeNo
         }
 
         // prvni cast pro Autocheck 
-        private void Helper(KeyPressEventArgs e)
+        private void UpdateAsmHelper(KeyPressEventArgs e)
         {
             try
             {

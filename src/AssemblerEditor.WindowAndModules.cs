@@ -166,7 +166,7 @@ namespace LordeNo
             switch ((int)msg.WParam)
             {
                 // WParam holds the virtual-key code here. The Alt state is latched for the editor
-                // and cleared in Form1_KeyUp.
+                // and cleared in AssemblerEditor_KeyUp.
                 case 0x12: // ALT key                     
                     ERT.AltKey = true;
                     return true;
@@ -178,17 +178,17 @@ namespace LordeNo
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        private void Form1_MouseWheel(object sender, MouseEventArgs e)
+        private void AssemblerEditor_MouseWheel(object sender, MouseEventArgs e)
         {
             panel_AsmHelper.Visible = false;
             ERT.MouseWheel(this, e);
         }
 
-        private void Form1_KeyPress(object sender, KeyPressEventArgs e)
+        private void AssemblerEditor_KeyPress(object sender, KeyPressEventArgs e)
         {
             RefreshTimeZa = 15;
             LnxCompiler.StopCompiler = true; // forced compiler stop
-            if (PicBox.Focused) { Helper(e); }
+            if (PicBox.Focused) { UpdateAsmHelper(e); }
             ERT.KeyPress(e);
             // Enter does not record a position, so splitting lines does not add history entries.
             if (e.KeyChar != '\r') // if enter pressed then position not be stored
@@ -247,7 +247,7 @@ namespace LordeNo
             return false;
         }
 
-        private void Form1_KeyUp(object sender, KeyEventArgs e)
+        private void AssemblerEditor_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Shift == false)
             {
@@ -283,8 +283,8 @@ namespace LordeNo
             // This must follow the Size assignment, because the splitter position depends on the
             // restored height.
             splitContainer1.SplitterDistance = this.Height - 220;
-            this.Resize += new System.EventHandler(DebugWindow_Resize);
-            this.Move += new System.EventHandler(DebugWindow_Move);
+            this.Resize += new System.EventHandler(SaveWindowSize);
+            this.Move += new System.EventHandler(SaveWindowPosition);
 
             Z80.Z80debugEnable = true;
             EditDisable();
@@ -303,9 +303,9 @@ namespace LordeNo
             IL.Images.Add(Resource1.play);// 5
             treeView1.ImageList = IL;
             this.Resize += new System.EventHandler(AssemblerEditor_Resize);
-            this.MouseWheel += new MouseEventHandler(Form1_MouseWheel);
-            this.KeyUp += new KeyEventHandler(Form1_KeyUp);
-            this.KeyPress += new KeyPressEventHandler(Form1_KeyPress);
+            this.MouseWheel += new MouseEventHandler(AssemblerEditor_MouseWheel);
+            this.KeyUp += new KeyEventHandler(AssemblerEditor_KeyUp);
+            this.KeyPress += new KeyPressEventHandler(AssemblerEditor_KeyPress);
             PicBox.PreviewKeyDown += new PreviewKeyDownEventHandler(PicBox_PreviewKeyDown);
             PicBox.ContextMenuStrip = Menu_RichTextBox;
             PicBox.Click += PicBox_Click;
@@ -360,11 +360,11 @@ namespace LordeNo
             checkEsxDOSAPIToolStripMenuItem.Checked = Z80.EsxCheck;
         }
 
-        private void DebugWindow_Resize(object sender, EventArgs e)
+        private void SaveWindowSize(object sender, EventArgs e)
         {
             LordeNo.Properties.Settings.Default.WinAsmSize = WindowPositionHelper.EncodeSize(this.Size);
         }
-        private void DebugWindow_Move(object sender, EventArgs e)
+        private void SaveWindowPosition(object sender, EventArgs e)
         {
             LordeNo.Properties.Settings.Default.WinAsmPos = WindowPositionHelper.EncodePosition(this.Location);
         }
@@ -445,9 +445,9 @@ namespace LordeNo
                 LnxCompiler.StopCompiler = true; // forced compiler stop
             }
 
-            // When Helper2 handles the key, the editor does not see it. IsInputKey keeps the key
-            // from being used for dialog navigation.
-            if (!Helper2(e.KeyCode))
+            // When AsmHelperKeyDown handles the key, the editor does not see it. IsInputKey keeps
+            // the key from being used for dialog navigation.
+            if (!AsmHelperKeyDown(e.KeyCode))
             {
                 ERT.PreviewKeyDown(e);
             }

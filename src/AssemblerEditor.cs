@@ -247,7 +247,7 @@ namespace LordeNo
 
             // Sorted on a copy so that the compiler's Labels array keeps its order.
             NavestiDef[] jj = (NavestiDef[])LnxCompiler.Labels.Clone();
-            if (sortByValueToolStripMenuItem.Checked)
+            if (sortByNameToolStripMenuItem.Checked)
             {
                 Array.Sort(jj, delegate (NavestiDef S1, NavestiDef S2) { return S1.Name.CompareTo(S2.Name); });
             }
@@ -308,7 +308,7 @@ namespace LordeNo
             ERT.Redo();
         }
 
-        private void cutToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void copyToolStripMenuItem1_Click(object sender, EventArgs e)
         {
             // Copies from whichever control has focus; PicBox having focus stands for the editor
             // ERT.
@@ -335,7 +335,7 @@ namespace LordeNo
             if (textBox_filter.Focused == true) textBox_filter.Paste();
         }
 
-        private void cutToolStripMenuItem2_Click(object sender, EventArgs e)
+        private void cutToolStripMenuItem1_Click(object sender, EventArgs e)
         {
             if (PicBox.Focused == true)
             {
