@@ -31,19 +31,19 @@ namespace LordeNo
                 for (int X = 0; X < BMPs.Width; X++)
                 {
                     System.Drawing.Color PIXEL = BMPs.GetPixel(X, Y);
-                    int CR = 0, C = 0, CB = 0;
+                    int CR = 0, CG = 0, CB = 0;
                     // Each channel is snapped to 0, 170 or 255 so pixels fall on Spectrum normal
                     // or bright levels before the colours are counted.
                     if (PIXEL.R > 85) { CR = 170; }
                     if (PIXEL.R > 212) { CR = 255; }
 
-                    if (PIXEL.G > 85) { C = 170; }
-                    if (PIXEL.G > 212) { C = 255; }
+                    if (PIXEL.G > 85) { CG = 170; }
+                    if (PIXEL.G > 212) { CG = 255; }
 
                     if (PIXEL.B > 85) { CB = 170; }
                     if (PIXEL.B > 212) { CB = 255; }
 
-                    PIXEL = System.Drawing.Color.FromArgb(CR, C, CB);
+                    PIXEL = System.Drawing.Color.FromArgb(CR, CG, CB);
                     BMPs.SetPixel(X, Y, PIXEL);
 
 
