@@ -11,7 +11,7 @@ namespace LordeNo
     {
         public static bool ShowRegisters = true;
 
-        #region Enums
+        #region Shared state
 
         private static bool ChangeLine = false;
         private static string ProjectName = "";
@@ -410,7 +410,7 @@ namespace LordeNo
             ProgressBar.Value = 0;
             ProgressBar.Maximum = 100;
 
-            int replBISSY = 0;
+            int replaced = 0;
 
             int NaKterymAutoScrollovat = ERT.GetLineFromCharIndex(ERT.SelectionStart);
 
@@ -418,16 +418,16 @@ namespace LordeNo
             ERT.SelectionLength = 0;
 
             // Integer division runs before the float conversion, so texts under 100 characters
-            // give x = 0 and the progress ratio below is no longer finite.
-            float x = ERT.Text.Length / 100;  //zjisteni kolikaty znak znamena 1%
+            // give charsPerPercent = 0 and the progress ratio below is no longer finite.
+            float charsPerPercent = ERT.Text.Length / 100;  //zjisteni kolikaty znak znamena 1%
 
             while (working == true)
             {
                 // The check keeps the bar at or below its maximum of 100; for a 5000-character
-                // text x is 50, so a caret at 2500 shows 50.
-                if ((ERT.SelectionStart / x) < ProgressBar.Maximum)
+                // text charsPerPercent is 50, so a caret at 2500 shows 50.
+                if ((ERT.SelectionStart / charsPerPercent) < ProgressBar.Maximum)
                 {
-                    ProgressBar.Value = (int)(ERT.SelectionStart / x);
+                    ProgressBar.Value = (int)(ERT.SelectionStart / charsPerPercent);
                     LnxCompiler.ProgressBar = ProgressBar.Value;
                 }
 
@@ -437,13 +437,13 @@ namespace LordeNo
                 if (ERT.SelectionLength == 0) working = Search();
                 if (working == true)
                 {
-                    string ss = textBoxReplace.Text;
+                    string replacement = textBoxReplace.Text;
                     // The two literal characters backslash and t typed in the replace box become a
                     // real TAB in the inserted text.
-                    ss = ss.Replace(@"\t", "	");  //replace \t litarely on TAB sign
-                    replBISSY++;
-                    ERT.Paste(ss);
-                    LnxCompiler.InfoText_1 = replBISSY.ToString() + "x replaced";
+                    replacement = replacement.Replace(@"\t", "	");  //replace \t litarely on TAB sign
+                    replaced++;
+                    ERT.Paste(replacement);
+                    LnxCompiler.InfoText_1 = replaced.ToString() + "x replaced";
                     StatusLabel.Text = LnxCompiler.InfoText_1;
                 }
 
@@ -468,8 +468,7 @@ namespace LordeNo
 
             // Assigning the text back to itself makes the editor process the whole changed content
             // once the loop is done.
-            string aa = ERT.Text;
-            ERT.Text = aa;
+            ERT.Text = ERT.Text;
         }
 
         private void textFormatToolStripMenuItem_Click(object sender, EventArgs e)
@@ -661,18 +660,18 @@ namespace LordeNo
         {
             try
             {
-                int Stupen = ERT.GetFirstCharIndexFromLine(ERT.GetLineFromCharIndex(ERT.CursorPosition));
+                int LineStart = ERT.GetFirstCharIndexFromLine(ERT.GetLineFromCharIndex(ERT.CursorPosition));
                 // An empty last line makes Substring throw; the surrounding catch turns that into
                 // no action.
-                if (ERT.Text.Substring(Stupen, 1) == ";")
+                if (ERT.Text.Substring(LineStart, 1) == ";")
                 {
-                    ERT.Text = ERT.Text.Remove(Stupen, 1);
-                    if (ERT.CursorPosition > Stupen) ERT.CursorPosition--;
+                    ERT.Text = ERT.Text.Remove(LineStart, 1);
+                    if (ERT.CursorPosition > LineStart) ERT.CursorPosition--;
                 }
                 else
                 {
-                    ERT.Text = ERT.Text.Insert(Stupen, ";");
-                    if (ERT.CursorPosition > Stupen) ERT.CursorPosition++;
+                    ERT.Text = ERT.Text.Insert(LineStart, ";");
+                    if (ERT.CursorPosition > LineStart) ERT.CursorPosition++;
                 }
                 ERT.ClearSelection();
             }

@@ -45,9 +45,9 @@ namespace LordeNo
                     if (FileIndexSearch >= ASMfiles.Count()) { FileIndexSearch = 0; }
                     // A missing file ends the whole search as not found, not just this file.
                     if (!File.Exists(ResolveFilePath(ASMfiles[FileIndexSearch]))) { return false; }
-                    StreamReader ZZ = new StreamReader(ResolveFilePath(ASMfiles[FileIndexSearch]));
-                    string Hledany3 = ZZ.ReadToEnd();
-                    ZZ.Close();
+                    StreamReader reader = new StreamReader(ResolveFilePath(ASMfiles[FileIndexSearch]));
+                    string Hledany3 = reader.ReadToEnd();
+                    reader.Close();
                     // Other files are read from disk and only tested, so none is opened unless it
                     // contains a match.
                     Hotovo2 = SearchT(Hledany3, textBox_Search.Text, 0, false);
@@ -139,16 +139,16 @@ namespace LordeNo
                 // The match is in a comment when the last ';' before it comes after the last
                 // newline before it. In that case the loop goes on from this match.
                 int indexOfradku = SearchIn.LastIndexOf("\n", SearchIndex);
-                int indexOfportace = SearchIn.LastIndexOf(";", SearchIndex);
+                int indexOfComment = SearchIn.LastIndexOf(";", SearchIndex);
                 // jediny pripad kdy se naslo spravne navesti
                 zacatek = SearchIndex;
-                if (indexOfportace == -1)
+                if (indexOfComment == -1)
                 {
                     hledej = false;
                 }
                 else
                 {
-                    if (indexOfradku > indexOfportace)
+                    if (indexOfradku > indexOfComment)
                     {
                         hledej = false;
                     }
@@ -202,20 +202,20 @@ namespace LordeNo
         {
             NewASMform f = new NewASMform("Create new ASM file", "");
             f.ShowDialog();
-            string FileRon = f.Name;
+            string NewName = f.Name;
             if (!f.OK) { return; }
 
             // The dialog name comes without an extension. '.asm' is added, and a name that already
             // exists is refused.
-            if (File.Exists(LnxCompiler.ProjectPath + FileRon + ".asm"))
+            if (File.Exists(LnxCompiler.ProjectPath + NewName + ".asm"))
             {
                 MessageBox.Show("Duplicate name", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return;
             }
             // A new file starts with a one-line comment header holding the date.
-            File.WriteAllText(LnxCompiler.ProjectPath + FileRon + ".asm", "; LordeNo ASM editor (www.zxasm.example) " + DateTime.Now.ToShortDateString() + "\n");
-            EditModule(FileRon + ".asm");
+            File.WriteAllText(LnxCompiler.ProjectPath + NewName + ".asm", "; LordeNo ASM editor (www.zxasm.example) " + DateTime.Now.ToShortDateString() + "\n");
+            EditModule(NewName + ".asm");
             ProjectFilesRefresh();
-            ModuleSelectByName(FileRon + ".asm");
+            ModuleSelectByName(NewName + ".asm");
         }
 
         private void importModulebinScrToolStripMenuItem_Click(object sender, System.EventArgs e)
@@ -230,8 +230,7 @@ namespace LordeNo
             if (f.ShowDialog() == DialogResult.OK)
             {
                 FileInfo fl;
-                DialogResult D;
-                byte[] C;
+                DialogResult Answer;
                 foreach (string fname in f.FileNames)
                 {
                     fl = new FileInfo(fname);
@@ -241,17 +240,16 @@ namespace LordeNo
                     {
                         if (File.Exists(LnxCompiler.ProjectPath + fl.Name))
                         {
-                            D = MessageBox.Show("File \"" + fl.Name + "\" exists. Replace?", "File exists", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
+                            Answer = MessageBox.Show("File \"" + fl.Name + "\" exists. Replace?", "File exists", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
                             // Cancel stops the remaining files but still refreshes the tree for
                             // those already copied.
-                            if (D == DialogResult.Cancel) { ProjectFilesRefresh(); return; }
-                            else if (D == DialogResult.No) { continue; }// chceme pokracovat
-                            else if (D == DialogResult.Yes) { File.Delete(LnxCompiler.ProjectPath + fl.Name); }  // soucasny soubor vymaze
+                            if (Answer == DialogResult.Cancel) { ProjectFilesRefresh(); return; }
+                            else if (Answer == DialogResult.No) { continue; }// chceme pokracovat
+                            else if (Answer == DialogResult.Yes) { File.Delete(LnxCompiler.ProjectPath + fl.Name); }  // soucasny soubor vymaze
                         }
                         // Each file is read whole into memory and written under the same name in
                         // the project folder.
-                        C = File.ReadAllBytes(fl.FullName);
-                        File.WriteAllBytes(LnxCompiler.ProjectPath + fl.Name, C);
+                        File.WriteAllBytes(LnxCompiler.ProjectPath + fl.Name, File.ReadAllBytes(fl.FullName));
                     }
                 }
                 ProjectFilesRefresh();
@@ -290,16 +288,16 @@ namespace LordeNo
             NewASMform f = new NewASMform("Rename file", fname);
             f.ShowDialog();
             // The new name is used as typed. Unlike creation, no '.asm' is added.
-            string FileNeu = f.Name;
+            string NewName = f.Name;
             if (!f.OK) { return; }
-            if (fname == FileNeu) { return; }
+            if (fname == NewName) { return; }
 
             // main.asm can be neither the old nor the new name, compared without case.
-            if (fname.ToLower() == "main.asm" || FileNeu.ToLower() == "main.asm")
+            if (fname.ToLower() == "main.asm" || NewName.ToLower() == "main.asm")
             {
                 MessageBox.Show("File \"main.asm\" can not be renamed", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return;
             }
-            if (File.Exists(LnxCompiler.ProjectPath + FileNeu))
+            if (File.Exists(LnxCompiler.ProjectPath + NewName))
             {
                 MessageBox.Show("Duplicate name", "", MessageBoxButtons.OK, MessageBoxIcon.Error); return;
             }
@@ -307,7 +305,7 @@ namespace LordeNo
             if (fname == LnxCompiler.EditedModule) { CloseEditedModule(); }
                 if (File.Exists(LnxCompiler.ProjectPath + fname))
                 {
-                    File.Move(LnxCompiler.ProjectPath + fname, LnxCompiler.ProjectPath + FileNeu);
+                    File.Move(LnxCompiler.ProjectPath + fname, LnxCompiler.ProjectPath + NewName);
                 }
                 ProjectFilesRefresh();
         }
@@ -882,7 +880,7 @@ namespace LordeNo
                 m1 = m1.Substring(m2 + 1);
                 m2 = m1.IndexOf("\t");
                 if (m2 == -1) { m2 = m1.Length; }
-                string m5 = m1.Substring(0, m2).ToLower();
+                string instruction = m1.Substring(0, m2).ToLower();
 
                 // m1 is the fragment being typed after the last separator, lowered for matching.
                 // Without a separator there is no help.
@@ -890,7 +888,7 @@ namespace LordeNo
                 if (m2 == -1) { return; }
                 m1 = m1.Substring(m2 + 1).ToLower();
 
-                if (m5 == "jr" || m5 == "jp" || m5 == "call" || m5 == "ld" || m5 == "defb" || m5 == "defw" || m5 == "defs" || m5 == "defm" || m5 == "cp" || m5 == "equ" || m5 == "ent" || m5 == "defg")
+                if (instruction == "jr" || instruction == "jp" || instruction == "call" || instruction == "ld" || instruction == "defb" || instruction == "defw" || instruction == "defs" || instruction == "defm" || instruction == "cp" || instruction == "equ" || instruction == "ent" || instruction == "defg")
                 {
                     label_autoLabel.Text = "Labels:";
                     listBox_navesti2.Items.Clear();
@@ -946,7 +944,7 @@ namespace LordeNo
                         }
                     }
                 }
-                else if (m5 == "include" || m5 =="incbin")
+                else if (instruction == "include" || instruction =="incbin")
                 {
                     label_autoLabel.Text = "Modules:";
                     listBox_navesti2.Items.Clear();
@@ -969,7 +967,7 @@ namespace LordeNo
                         }
                     }
                     // Only include also offers the entries of Moduly.
-                    if (m5 == "include")
+                    if (instruction == "include")
                     {
                         foreach (string t in Moduly)
                         {

@@ -100,28 +100,28 @@ namespace LordeNo
                         if (LnxCompiler.Chyby[cc].Description != "")
                         {
                             ErrorDef ch = LnxCompiler.Chyby[cc];
-                            ListViewItem wha;
-                            wha = new ListViewItem();
-                            wha.ForeColor = Color.Black;
-                            if (ch.Priority == 0) wha.BackColor = Color.Orange;
-                            if (ch.Priority == 2) wha.BackColor = Color.LightYellow;
+                            ListViewItem item;
+                            item = new ListViewItem();
+                            item.ForeColor = Color.Black;
+                            if (ch.Priority == 0) item.BackColor = Color.Orange;
+                            if (ch.Priority == 2) item.BackColor = Color.LightYellow;
                             if (ch.Priority == 3)
                             {
-                                wha.BackColor = Color.Red;
-                                wha.ForeColor = Color.White;
+                                item.BackColor = Color.Red;
+                                item.ForeColor = Color.White;
                             }
-                            wha.Text = cc.ToString();
+                            item.Text = cc.ToString();
                             if (ch.Line == -1)
                             {
-                                wha.SubItems.Add("");
+                                item.SubItems.Add("");
                             }
                             else
                             {
-                                wha.SubItems.Add(ch.Line.ToString());
+                                item.SubItems.Add(ch.Line.ToString());
                             }
-                            wha.SubItems.Add(ch.Description);
-                            wha.SubItems.Add(ch.Module);
-                            Error_listView.Items.Add(wha);
+                            item.SubItems.Add(ch.Description);
+                            item.SubItems.Add(ch.Module);
+                            Error_listView.Items.Add(item);
                         }
                     }
                     ShowLabels();
@@ -241,48 +241,48 @@ namespace LordeNo
 
         private void ShowLabels()
         {
-            int cou = 0;
+            int shown = 0;
             LabelListBox.Items.Clear();
             if (LnxCompiler.Labels.Length < 0) return;
 
             // Sorted on a copy so that the compiler's Labels array keeps its order.
-            NavestiDef[] jj = (NavestiDef[])LnxCompiler.Labels.Clone();
+            NavestiDef[] sorted = (NavestiDef[])LnxCompiler.Labels.Clone();
             if (sortByNameToolStripMenuItem.Checked)
             {
-                Array.Sort(jj, delegate (NavestiDef S1, NavestiDef S2) { return S1.Name.CompareTo(S2.Name); });
+                Array.Sort(sorted, delegate (NavestiDef S1, NavestiDef S2) { return S1.Name.CompareTo(S2.Name); });
             }
                 else
             {
-                Array.Sort(jj, delegate (NavestiDef S1, NavestiDef S2) { return S1.Value.CompareTo(S2.Value); });
+                Array.Sort(sorted, delegate (NavestiDef S1, NavestiDef S2) { return S1.Value.CompareTo(S2.Value); });
             }
 
-            foreach (NavestiDef n in jj)
+            foreach (NavestiDef n in sorted)
             {
-                bool s = true;
+                bool show = true;
                 // With Local only unchecked, only labels with PriorityH are listed.
-                if (checkBox_LocalOnly.Checked == false && n.PriorityH == false) s = false;
+                if (checkBox_LocalOnly.Checked == false && n.PriorityH == false) show = false;
 
                 // The filter "*" lists only unused labels and ignores the module and name filters.
                 if (textBox_filter.Text == "*")
                 {
-                    if (n.UsedCounter > 0) s = false; // not used labels
+                    if (n.UsedCounter > 0) show = false; // not used labels
                 }
                     else
                 {
-                    if (comboBox_Module_filter.Text != "All" && n.DefinedInModule != comboBox_Module_filter.Text.ToLower()) s = false;
-                    if (textBox_filter.Text != "" && n.Name.ToLower().IndexOf(textBox_filter.Text.ToLower()) == -1) s = false;
+                    if (comboBox_Module_filter.Text != "All" && n.DefinedInModule != comboBox_Module_filter.Text.ToLower()) show = false;
+                    if (textBox_filter.Text != "" && n.Name.ToLower().IndexOf(textBox_filter.Text.ToLower()) == -1) show = false;
                 }
-                if (n.DefinedInModule == "Macro" && comboBox_Module_filter.Text != "Macro") s = false; // don't show Macro name
+                if (n.DefinedInModule == "Macro" && comboBox_Module_filter.Text != "Macro") show = false; // don't show Macro name
                 // Labels from .slb files are hidden unless PriorityH is set.
-                if (n.DefinedInModule.Right(4) == ".slb" && n.PriorityH == false) s = false; // don't show library labels
-                if (s == true)
+                if (n.DefinedInModule.Right(4) == ".slb" && n.PriorityH == false) show = false; // don't show library labels
+                if (show == true)
                 {
                     string val = checkBox_sHex.Checked ? n.Value.ToString("X4") : n.Value.ToString("00000");
                     // Values outside 0..65535 do not fit 16 bits and are shown blank. For example,
                     // 49152 shows as C000 in hex or 49152 in decimal, and 10 shows as 000A or
                     // 00010.
                     if (n.Value < 0 || n.Value > 65535) val = "";
-                    cou++;
+                    shown++;
                     if (n.UsedCounter > 0)
                     {
                         LabelListBox.Items.Add(val + "\t" + n.Name);
@@ -295,7 +295,7 @@ namespace LordeNo
                 }
             }
             // Counts only the labels that passed the filters.
-            label_LabelsCount.Text = "Labels: " + cou.ToString();
+            label_LabelsCount.Text = "Labels: " + shown.ToString();
         }
 
         private void undoToolStripMenuItem1_Click(object sender, EventArgs e)
@@ -352,10 +352,10 @@ namespace LordeNo
             try
             {
                 if (LnxCompiler.Chyby.Length == 0) return;
-                ListViewItem ss = Error_listView.SelectedItems[0];
+                ListViewItem item = Error_listView.SelectedItems[0];
                 // The item text is the Chyby index written by timer1_Tick. With nothing selected,
                 // SelectedItems[0] throws and the catch ends the handler.
-                string moduleName = LnxCompiler.Chyby[Convert.ToInt32(ss.Text)].Module;
+                string moduleName = LnxCompiler.Chyby[Convert.ToInt32(item.Text)].Module;
                 if (moduleName == "") { return; }
                 if (moduleName != LnxCompiler.EditedModule)
                 {
@@ -368,7 +368,7 @@ namespace LordeNo
                 }
                 // Line is 1-based in Chyby. Both -1 (no line) and 0 give a negative value and stop
                 // here.
-                int cislo_radku = LnxCompiler.Chyby[Convert.ToInt32(ss.Text)].Line - 1;
+                int cislo_radku = LnxCompiler.Chyby[Convert.ToInt32(item.Text)].Line - 1;
 
                 if (cislo_radku < 0) return;
                 ERT.LineFocusMiddle(cislo_radku);
@@ -813,15 +813,15 @@ namespace LordeNo
                         {
                             LnxCompiler.ImagesBINdata[i].Data = null;
                         }
-                        LordeNo.NorvinoDialogs.GfxConvertType ss = new NorvinoDialogs.GfxConvertType();
+                        LordeNo.NorvinoDialogs.GfxConvertType dialog = new NorvinoDialogs.GfxConvertType();
                         if (File.Exists(ResolveFilePath(tn.Text)) == true)
                         {
                             try
                             {
-                                ss.OBR = Image.FromStream(new MemoryStream(File.ReadAllBytes(ResolveFilePath(tn.Text))));
+                                dialog.OBR = Image.FromStream(new MemoryStream(File.ReadAllBytes(ResolveFilePath(tn.Text))));
                                 // The width must be a multiple of 8. The mask & 0b111 keeps the
                                 // low three bits: 255 gives 7 and is rejected, while 256 gives 0.
-                                if ((ss.OBR.Width & 0b111) != 0)
+                                if ((dialog.OBR.Width & 0b111) != 0)
                                 {
                                     MessageBox.Show("Width of picture must be divisible by 8", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     return;
@@ -833,27 +833,27 @@ namespace LordeNo
                                 int index = SettingsProject_SearchByName(tn.Text);
                                 if (index != -1)
                                 {
-                                    ss.Mode = LnxCompiler.ImagesBINdata[index].Mode;
-                                    ss.DarkerFirst = LnxCompiler.ImagesBINdata[index].DarkerFirst;
-                                    ss.CompressData = LnxCompiler.ImagesBINdata[index].CompressData;
+                                    dialog.Mode = LnxCompiler.ImagesBINdata[index].Mode;
+                                    dialog.DarkerFirst = LnxCompiler.ImagesBINdata[index].DarkerFirst;
+                                    dialog.CompressData = LnxCompiler.ImagesBINdata[index].CompressData;
                                 }
-                                ss.ShowDialog();
-                                if (ss.OK == true)
+                                dialog.ShowDialog();
+                                if (dialog.OK == true)
                                 {
                                     if (index != -1)
                                     {
-                                        LnxCompiler.ImagesBINdata[index].Mode = ss.Mode;
-                                        LnxCompiler.ImagesBINdata[index].DarkerFirst = ss.DarkerFirst;
-                                        LnxCompiler.ImagesBINdata[index].CompressData = ss.CompressData;
+                                        LnxCompiler.ImagesBINdata[index].Mode = dialog.Mode;
+                                        LnxCompiler.ImagesBINdata[index].DarkerFirst = dialog.DarkerFirst;
+                                        LnxCompiler.ImagesBINdata[index].CompressData = dialog.CompressData;
                                     }
                                     else
                                     {
-                                        ImageConvertor_def ss2 = new ImageConvertor_def();
-                                        ss2.File = tn.Text;
-                                        ss2.Mode = ss.Mode;
-                                        ss2.DarkerFirst = ss.DarkerFirst;
-                                        ss2.CompressData = ss.CompressData;
-                                        LnxCompiler.ImagesBINdata.Add(ss2);
+                                        ImageConvertor_def settings = new ImageConvertor_def();
+                                        settings.File = tn.Text;
+                                        settings.Mode = dialog.Mode;
+                                        settings.DarkerFirst = dialog.DarkerFirst;
+                                        settings.CompressData = dialog.CompressData;
+                                        LnxCompiler.ImagesBINdata.Add(settings);
                                     }
                                     SettingsProject_Save();
                                 }
