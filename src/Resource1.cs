@@ -3,8 +3,8 @@ using System.Drawing;
 namespace LordeNo
 {
     /// <summary>
-    /// Pictures of the assembler editor. The original pictures are not available: each is a blank
-    /// placeholder of its size (shift and rotate diagrams r01..r08, 16x16 icons).
+    /// Pictures of the assembler editor, each a blank picture of its size (shift and rotate
+    /// diagrams r01..r08, 16x16 icons).
     /// </summary>
     internal static class Resource1
     {
