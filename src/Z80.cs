@@ -197,7 +197,7 @@ namespace LordeNo
         {
             // Goes through peekB_Fast, so the word is read without breakpoints, contention or
             // memory-monitor updates.
-            return (ushort)(peekB_Fast(add) | peekB_Fast(add + 1) << 8);
+            return peekB_Fast(add) | peekB_Fast(add + 1) << 8;
         }
 
         public static void pokew(int add, int value)
@@ -336,7 +336,7 @@ namespace LordeNo
                             // The vector byte is forced odd with | 0x01 before the table is read,
                             // and the table address is I*256 plus that byte. Example: I=0x3B,
                             // I_Vector 0xFE gives 0x3BFF.
-                            PC = (ushort)peekw((I << 8) | (I_Vector | 0x01));
+                            PC = peekw((I << 8) | (I_Vector | 0x01));
                             // The return value is the interrupt's tact cost, to be added by the
                             // caller.
                             tstates += 19; //17-19
@@ -648,7 +648,7 @@ namespace LordeNo
             VideoTacts += VideoTacts_ExtraAdd;
             VideoTacts_ExtraAdd = 0;
 
-            if (ULA.TimingMachine != 2)
+            if (ULA.TimingMachine != ULA.ModelSpectrum128)
             {
                 // Below 14335 accumulated tacts the beam is still in the top border or retrace, so
                 // no delay is added. VT counts tacts from that point, and each raster line is 224
@@ -657,16 +657,16 @@ namespace LordeNo
                 {
                     VideoTacts += 1;
                     int VT = VideoTacts - 14335;
-                    int RasterLineULAP = VT / 224;
+                    int RasterLine = VT / 224;
                     // Only the 192 paper lines contend; past them VT / 224 is 192 or more and the
                     // access runs at full speed.
-                    if ((RasterLineULAP < 192))
+                    if ((RasterLine < 192))
                     {
-                        int HPosULAP = VT - (RasterLineULAP * 224);
+                        int HPos = VT - (RasterLine * 224);
                         // Within a line only the first 128 tacts fetch screen data. Example:
                         // VideoTacts 14335 becomes 14336 after the increment, so VT is 1, line 0,
                         // position 1, and Contende[1] is added.
-                        if (HPosULAP < 128)
+                        if (HPos < 128)
                         {
                             // VT & 7 picks the slot in the repeating 8-tact fetch pattern, so the
                             // Contende table is read at indexes 0 to 7 only.
@@ -687,12 +687,12 @@ namespace LordeNo
                         }
                     }
                 }
-                // This early return keeps the non-TimingMachine-2 machines from also falling into
+                // This early return keeps the machines without 128K timing from also falling into
                 // the HW_Memory_access timings below.
                 return;
             }
 
-            // TimingMachine 2 uses 229-tact lines instead of 224; HW_Memory_access 1 selects the
+            // 128K timing uses 229-tact lines instead of 224; HW_Memory_access 1 selects the
             // 128K variant, anything else the 48K one.
             switch (HW_Memory_access)
             {
