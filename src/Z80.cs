@@ -359,9 +359,9 @@ namespace LordeNo
         {
             // Writes bytes one after another from Position within one page, with no wrap and no
             // contention or breakpoint handling; Position + Data.Length must stay inside the page.
-            foreach (byte B in Data)
+            foreach (byte b in Data)
             {
-                RAM[Position, RamPage] = B;
+                RAM[Position, RamPage] = b;
                 Position++;
             }
         }
@@ -757,9 +757,9 @@ namespace LordeNo
             RAM[Addr, RamMap[Strana]] = Value;
             WriteToVideoram(Value, Strana, Addr);
         }
-        public static void WriteToVideoram(byte Value, int tempStr, int tempAdr)
+        public static void WriteToVideoram(byte Value, int Strana, int Addr)
         {
-            int tempStr2;
+            int StranaTrue;
             // Bit 0 of LMN128 port 0x02 chooses which pages mirror into VRAM: pages 5 and 7 when
             // it is clear, pages 6 and 7 when it is set.
             if (ULA.LMN128 == false || (ULA.LMN128 && (ULA.gZXI_Ports[0x02] & 0x01) == 0))
@@ -772,23 +772,23 @@ namespace LordeNo
                     case ULA.MODEL_PL3: //+3
                         // On the 128K-style machines only slot 1 mirrors, and only while it holds
                         // the current video page.
-                        if (tempStr == 1 && RamMap[1] == ULA.VideoPage && !Element.UltiRegs[1].Active) VRAM[0][tempAdr] = Value;
+                        if (Strana == 1 && RamMap[1] == ULA.VideoPage && !Element.UltiRegs[1].Active) VRAM[0][Addr] = Value;
                         break;
                     default: //48k
-                        switch (tempStr)
+                        switch (Strana)
                         {
                             case 1:
-                                if (!Element.UltiRegs[1].Active) VRAM[0][tempAdr] = Value;
+                                if (!Element.UltiRegs[1].Active) VRAM[0][Addr] = Value;
                                 break;
                             case 3:
-                                tempStr2 = RamMap[3];
+                                StranaTrue = RamMap[3];
                                 // With LMN128, the page in the top slot is taken from the low 3
                                 // bits of port 7FFD instead of RamMap.
-                                if (ULA.LMN128) tempStr2 = ULA.Port7FFD & 0x07;
+                                if (ULA.LMN128) StranaTrue = ULA.Port7FFD & 0x07;
                                 if (!Element.UltiRegs[3].Active)
                                 {
-                                    if (tempStr2 == 5) VRAM[0][tempAdr] = Value;
-                                    if (tempStr2 == 7) VRAM[1][tempAdr] = Value;
+                                    if (StranaTrue == 5) VRAM[0][Addr] = Value;
+                                    if (StranaTrue == 7) VRAM[1][Addr] = Value;
                                 }
                                 break;
                         }
@@ -803,17 +803,17 @@ namespace LordeNo
                     case ULA.MODEL_128: //128K
                     case ULA.MODEL_PLU3: //+2A
                     case ULA.MODEL_PL3: //+3
-                        if (tempStr == 1 && RamMap[1] == ULA.VideoPage) VRAM[0][tempAdr] = Value;
+                        if (Strana == 1 && RamMap[1] == ULA.VideoPage) VRAM[0][Addr] = Value;
                         break;
                     default: //48k
-                        if (tempStr == 3)
+                        if (Strana == 3)
                         {
-                            tempStr2 = RamMap[3];
-                            if (ULA.LMN128) tempStr2 = ULA.Port7FFD & 0x07;
+                            StranaTrue = RamMap[3];
+                            if (ULA.LMN128) StranaTrue = ULA.Port7FFD & 0x07;
                             if (!Element.UltiRegs[3].Active)
                             {
-                                if (tempStr2 == 6) VRAM[0][tempAdr] = Value;
-                                if (tempStr2 == 7) VRAM[1][tempAdr] = Value;
+                                if (StranaTrue == 6) VRAM[0][Addr] = Value;
+                                if (StranaTrue == 7) VRAM[1][Addr] = Value;
                             }
                         }
                         break;
