@@ -41,7 +41,7 @@ namespace LordeNo
             Z80.MegaTurbo = false;
             Z80.ClearAllBPbyFastStep();
 
-            int i,d1,d2;
+            int i,opcode,edOpcode;
             lock (Z80.BreakPointsLock)
             {
                 for (i = 0; i < BreakPoints.Length; i++)
@@ -54,8 +54,8 @@ namespace LordeNo
 
             Breakpoint_StepOutSP = -1;
 
-            d1 = Z80.peekB_Fast(Z80.PC);
-            switch (d1)
+            opcode = Z80.peekB_Fast(Z80.PC);
+            switch (opcode)
             {
                 case 0x10: // DJNZ
                     Z80.AddBreakpointFast(Z80.PC + 2, -1);
@@ -74,8 +74,8 @@ namespace LordeNo
                     break;
 
                 case 0xED:  // Blokove PUSTKY
-                    d2 = Z80.peekB_Fast(Z80.PC + 1);
-                    switch (d2)
+                    edOpcode = Z80.peekB_Fast(Z80.PC + 1);
+                    switch (edOpcode)
                     {
                         case 0xb0: goto case 0xb8; // LDIR 
                         case 0xb8:// LDDR
@@ -149,18 +149,18 @@ namespace LordeNo
 
         public static void AddBreakpointFast(int address, int Device)
         {
-            BreakPointDef[] bpsLinked;
+            BreakPointDef[] NewArray;
             lock (BreakPointsLock)
             {
                 address &= 0xffff;
-                bpsLinked = new BreakPointDef[BreakPoints.Length + 1];
-                BreakPoints.CopyTo(bpsLinked, 0);
-                bpsLinked[BreakPoints.Length] = new BreakPointDef();
-                bpsLinked[BreakPoints.Length].BreakPointType = 0;
-                bpsLinked[BreakPoints.Length].addressRangeFrom = address;
-                bpsLinked[BreakPoints.Length].RamPage = Z80.RamMap[address >> 14];
-                bpsLinked[BreakPoints.Length].Device = Device;
-                Z80.BreakPoints = bpsLinked;
+                NewArray = new BreakPointDef[BreakPoints.Length + 1];
+                BreakPoints.CopyTo(NewArray, 0);
+                NewArray[BreakPoints.Length] = new BreakPointDef();
+                NewArray[BreakPoints.Length].BreakPointType = 0;
+                NewArray[BreakPoints.Length].addressRangeFrom = address;
+                NewArray[BreakPoints.Length].RamPage = Z80.RamMap[address >> 14];
+                NewArray[BreakPoints.Length].Device = Device;
+                Z80.BreakPoints = NewArray;
             }
         }
 
