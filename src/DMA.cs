@@ -69,9 +69,9 @@ namespace LordeNo
 			switch (DMA_Processing)
 			{
 				case 0:
-					// Bits 7, 1 and 0 pick the command group. The default branch catches the
-					// values 1, 2, 3 and 128 + 3 handled elsewhere are excluded, so it takes
-					// patterns with bit 7 clear and a nonzero low pair.
+					// Bits 7, 1 and 0 pick the command group. The default branch takes the
+					// values 1, 2 and 3, that is the patterns with bit 7 clear and a nonzero
+					// low pair.
 					switch (Value & 0x83)
 					{
 						case 0:
@@ -274,7 +274,7 @@ namespace LordeNo
 					if ((DMA_previous_WR & 8) != 0)
 					{
 						DMA_previous_WR &= ~8;
-						DMA_Search_Mask = (byte)Value;
+						DMA_Search_Mask = Value;
 						if (DMA_previous_WR == 0)
 						{
 							DMA_Processing = 0;
@@ -282,7 +282,7 @@ namespace LordeNo
 					}
 					else
 					{
-						DMA_Search_Byte = (byte)Value;
+						DMA_Search_Byte = Value;
 						DMA_Processing = 0;
 					}
 					break;
