@@ -197,7 +197,7 @@ namespace LordeNo
         {
             // Goes through peekB_Fast, so the word is read without breakpoints, contention or
             // memory-monitor updates.
-            return (ushort)(peekB_Fast(add) | peekB_Fast(add + 1) << 8);
+            return peekB_Fast(add) | peekB_Fast(add + 1) << 8;
         }
 
         public static void pokew(int add, int value)
@@ -336,7 +336,7 @@ namespace LordeNo
                             // The vector byte is forced odd with | 0x01 before the table is read,
                             // and the table address is I*256 plus that byte. Example: I=0x3B,
                             // I_Vector 0xFE gives 0x3BFF.
-                            PC = (ushort)peekw((I << 8) | (I_Vector | 0x01));
+                            PC = peekw((I << 8) | (I_Vector | 0x01));
                             // The return value is the interrupt's tact cost, to be added by the
                             // caller.
                             tstates += 19; //17-19
@@ -359,9 +359,9 @@ namespace LordeNo
         {
             // Writes bytes one after another from Position within one page, with no wrap and no
             // contention or breakpoint handling; Position + Data.Length must stay inside the page.
-            foreach (byte B in Data)
+            foreach (byte b in Data)
             {
-                RAM[Position, RamPage] = B;
+                RAM[Position, RamPage] = b;
                 Position++;
             }
         }
@@ -648,7 +648,7 @@ namespace LordeNo
             VideoTacts += VideoTacts_ExtraAdd;
             VideoTacts_ExtraAdd = 0;
 
-            if (ULA.TimingMachine != 2)
+            if (ULA.TimingMachine != ULA.ModelSpectrum128)
             {
                 // Below 14335 accumulated tacts the beam is still in the top border or retrace, so
                 // no delay is added. VT counts tacts from that point, and each raster line is 224
@@ -657,16 +657,16 @@ namespace LordeNo
                 {
                     VideoTacts += 1;
                     int VT = VideoTacts - 14335;
-                    int RasterLineULAP = VT / 224;
+                    int RasterLine = VT / 224;
                     // Only the 192 paper lines contend; past them VT / 224 is 192 or more and the
                     // access runs at full speed.
-                    if ((RasterLineULAP < 192))
+                    if ((RasterLine < 192))
                     {
-                        int HPosULAP = VT - (RasterLineULAP * 224);
+                        int HPos = VT - (RasterLine * 224);
                         // Within a line only the first 128 tacts fetch screen data. Example:
                         // VideoTacts 14335 becomes 14336 after the increment, so VT is 1, line 0,
                         // position 1, and Contende[1] is added.
-                        if (HPosULAP < 128)
+                        if (HPos < 128)
                         {
                             // VT & 7 picks the slot in the repeating 8-tact fetch pattern, so the
                             // Contende table is read at indexes 0 to 7 only.
@@ -687,12 +687,12 @@ namespace LordeNo
                         }
                     }
                 }
-                // This early return keeps the non-TimingMachine-2 machines from also falling into
+                // This early return keeps the machines without 128K timing from also falling into
                 // the HW_Memory_access timings below.
                 return;
             }
 
-            // TimingMachine 2 uses 229-tact lines instead of 224; HW_Memory_access 1 selects the
+            // 128K timing uses 229-tact lines instead of 224; HW_Memory_access 1 selects the
             // 128K variant, anything else the 48K one.
             switch (HW_Memory_access)
             {
@@ -757,9 +757,9 @@ namespace LordeNo
             RAM[Addr, RamMap[Strana]] = Value;
             WriteToVideoram(Value, Strana, Addr);
         }
-        public static void WriteToVideoram(byte Value, int tempStr, int tempAdr)
+        public static void WriteToVideoram(byte Value, int Strana, int Addr)
         {
-            int tempStr2;
+            int StranaTrue;
             // Bit 0 of LMN128 port 0x02 chooses which pages mirror into VRAM: pages 5 and 7 when
             // it is clear, pages 6 and 7 when it is set.
             if (ULA.LMN128 == false || (ULA.LMN128 && (ULA.gZXI_Ports[0x02] & 0x01) == 0))
@@ -772,23 +772,23 @@ namespace LordeNo
                     case ULA.MODEL_PL3: //+3
                         // On the 128K-style machines only slot 1 mirrors, and only while it holds
                         // the current video page.
-                        if (tempStr == 1 && RamMap[1] == ULA.VideoPage && !Element.UltiRegs[1].Active) VRAM[0][tempAdr] = Value;
+                        if (Strana == 1 && RamMap[1] == ULA.VideoPage && !Element.UltiRegs[1].Active) VRAM[0][Addr] = Value;
                         break;
                     default: //48k
-                        switch (tempStr)
+                        switch (Strana)
                         {
                             case 1:
-                                if (!Element.UltiRegs[1].Active) VRAM[0][tempAdr] = Value;
+                                if (!Element.UltiRegs[1].Active) VRAM[0][Addr] = Value;
                                 break;
                             case 3:
-                                tempStr2 = RamMap[3];
+                                StranaTrue = RamMap[3];
                                 // With LMN128, the page in the top slot is taken from the low 3
                                 // bits of port 7FFD instead of RamMap.
-                                if (ULA.LMN128) tempStr2 = ULA.Port7FFD & 0x07;
+                                if (ULA.LMN128) StranaTrue = ULA.Port7FFD & 0x07;
                                 if (!Element.UltiRegs[3].Active)
                                 {
-                                    if (tempStr2 == 5) VRAM[0][tempAdr] = Value;
-                                    if (tempStr2 == 7) VRAM[1][tempAdr] = Value;
+                                    if (StranaTrue == 5) VRAM[0][Addr] = Value;
+                                    if (StranaTrue == 7) VRAM[1][Addr] = Value;
                                 }
                                 break;
                         }
@@ -803,17 +803,17 @@ namespace LordeNo
                     case ULA.MODEL_128: //128K
                     case ULA.MODEL_PLU3: //+2A
                     case ULA.MODEL_PL3: //+3
-                        if (tempStr == 1 && RamMap[1] == ULA.VideoPage) VRAM[0][tempAdr] = Value;
+                        if (Strana == 1 && RamMap[1] == ULA.VideoPage) VRAM[0][Addr] = Value;
                         break;
                     default: //48k
-                        if (tempStr == 3)
+                        if (Strana == 3)
                         {
-                            tempStr2 = RamMap[3];
-                            if (ULA.LMN128) tempStr2 = ULA.Port7FFD & 0x07;
+                            StranaTrue = RamMap[3];
+                            if (ULA.LMN128) StranaTrue = ULA.Port7FFD & 0x07;
                             if (!Element.UltiRegs[3].Active)
                             {
-                                if (tempStr2 == 6) VRAM[0][tempAdr] = Value;
-                                if (tempStr2 == 7) VRAM[1][tempAdr] = Value;
+                                if (StranaTrue == 6) VRAM[0][Addr] = Value;
+                                if (StranaTrue == 7) VRAM[1][Addr] = Value;
                             }
                         }
                         break;
