@@ -20,28 +20,28 @@ namespace LordeNo
         /// </summary>
         public void Start()
         {
-            System.Threading.Thread THR = new System.Threading.Thread(this.THR);
-            THR.Start();
+            System.Threading.Thread thread = new System.Threading.Thread(this.Run);
+            thread.Start();
         }
-        private void THR()
+        private void Run()
         {
             // Short delay before the entry is touched; the caller gets control back before State
             // first changes.
             System.Threading.Thread.Sleep(100);
-            SoftList.Fronta[Index].State = 1;
+            SoftList.Fronta[Index].State = SoftList.StateDownloading;
             string Fil = SoftList.Fronta[Index].Filename;
             string path = SoftList.Fronta[Index].Path + Fil;
             System.Net.WebClient client = new System.Net.WebClient();
             try 
             {
 
-                SoftList.Fronta[Index].State = 1;
+                SoftList.Fronta[Index].State = SoftList.StateDownloading;
                 // An old copy at the target path is removed first, so a file found there
                 // afterwards comes from this download.
                 if (System.IO.File.Exists(path)) { System.IO.File.Delete(path); }
                 client.DownloadFile(SoftList.Fronta[Index].URL + Fil, path);
                 client.Dispose();
-                SoftList.Fronta[Index].State = 2;
+                SoftList.Fronta[Index].State = SoftList.StateDownloaded;
                 // Only a file named after the program waiting to run plus ".dtx" is unpacked into
                 // memory. Any other download just stays on disk with State 2.
                 if (SoftList.Fronta[Index].WriteDataForExecute && XNA.ExecuteProgram != null)
@@ -63,7 +63,7 @@ namespace LordeNo
                 }
             }
 
-            catch { SoftList.Fronta[Index].State = 3; client.Dispose(); }
+            catch { SoftList.Fronta[Index].State = SoftList.StateError; client.Dispose(); }
         }
 
     }
@@ -77,8 +77,8 @@ namespace LordeNo
         public int SaveDB_timer = -1;
         public void Start()
         {
-            System.Threading.Thread SaveDB_THR = new System.Threading.Thread(this.THR);
-            SaveDB_THR.Start();
+            System.Threading.Thread thread = new System.Threading.Thread(this.Run);
+            thread.Start();
         }
         /// <summary>
         /// Forces any pending save to run within about a second, then waits until the countdown is
@@ -98,7 +98,7 @@ namespace LordeNo
             }
             Close = true;
         }
-        private void THR()
+        private void Run()
         {
             while (!Close)
             {
@@ -108,19 +108,17 @@ namespace LordeNo
                 if (SaveDB_timer >=0) { SaveDB_timer--; }
                 if (SaveDB_timer == 0)
                 {
-                    var x = new System.Diagnostics.Stopwatch();
-                    x.Start();
                     try
                     {
                         String txt = "";
                         string Lin;
                         // Works on a snapshot of LocalDB so the list can change while the text is
                         // being built.
-                        ProgramInfoDef[] SS = new ProgramInfoDef[SoftList.LocalDB.Count];
-                        SoftList.LocalDB.CopyTo(SS);
+                        ProgramInfoDef[] programs = new ProgramInfoDef[SoftList.LocalDB.Count];
+                        SoftList.LocalDB.CopyTo(programs);
                         // An empty list is stored by deleting the file, not by writing an empty
                         // archive.
-                        if (SS.Length == 0)
+                        if (programs.Length == 0)
                         {
                             if (System.IO.File.Exists(ZXspectrumForm.AppDataPath + "LocalDB.norvino"))
                             {
@@ -129,7 +127,7 @@ namespace LordeNo
                         }
                         else
                         {
-                            foreach (var S in SS)
+                            foreach (var S in programs)
                             {
                                 Lin = "Name=" + S.Name + "\n";
                                 Lin += "rate=" + S.Rate.ToString() + "\n";
@@ -143,8 +141,8 @@ namespace LordeNo
                                 Lin += "automodel=" + S.AutoLoadModel.ToString() + "\n";
                                 // Sound chips are packed as bit flags: AY=1, SAA=2, TurboSound=4.
                                 // For example AY with TurboSound gives 5.
-                                int math = (S.AY ? 1 : 0) + (S.SAA ? 2 : 0) + (S.TurboSound ? 4 : 0);
-                                Lin += "sound=" + math.ToString() + "\n";
+                                int sound = (S.AY ? 1 : 0) + (S.SAA ? 2 : 0) + (S.TurboSound ? 4 : 0);
+                                Lin += "sound=" + sound.ToString() + "\n";
                                 Lin += "ext=" + S.Extension.ToString() + "\n";
                                 txt += Lin;
                                 // A new schedule made while this save runs moves the timer off 0.
@@ -165,21 +163,20 @@ namespace LordeNo
                                 System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                                 // Stored as LZMA-compressed UTF-8 text of "key=value" lines, one
                                 // block of twelve lines per program.
-                                byte[] TxT = SevenZip.Compression.LZMA.SevenZipHelper.Compress(encoding.GetBytes(txt));
+                                byte[] packed = SevenZip.Compression.LZMA.SevenZipHelper.Compress(encoding.GetBytes(txt));
                                 if (System.IO.File.Exists(ZXspectrumForm.AppDataPath + "LocalDB.norvino"))
                                 {
                                     System.IO.File.Delete(ZXspectrumForm.AppDataPath + "LocalDB.norvino");
                                 }
-                                System.IO.File.WriteAllBytes(ZXspectrumForm.AppDataPath + "LocalDB.norvino", TxT);
+                                System.IO.File.WriteAllBytes(ZXspectrumForm.AppDataPath + "LocalDB.norvino", packed);
 
                             }
                         }//else
                     }//try
                     catch { SaveDB_timer = 10; }
-                    x.Stop();
                 }//if SaveDB_timer
             }//while
-        }//THR
+        }//Run
 
 
     }
@@ -205,7 +202,7 @@ namespace LordeNo
         public string Filename = "";
         public int Rate = 0;
         public int RatePublic = 0;
-        public int AutoLoadModel = 1;
+        public int AutoLoadModel = ULA.ModelSpectrum48;
         public byte[] Data;
         public bool AY;
         public bool SAA;
