@@ -1774,11 +1774,11 @@ namespace LordeNo
                                     // Block 0x11 stores five 2-byte pulse timings and a 2-byte
                                     // pilot length, then used bits, pause and a 3-byte data
                                     // length. Only the low 16 bits of that length are used.
-                                    TapeData.Speed2168 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed667 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed735 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed855 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed1710 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.PilotPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.SyncPulse1 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.SyncPulse2 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.ZeroBitPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.OneBitPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
                                     pos += 2;
                                     // end of marker
                                     pos++;

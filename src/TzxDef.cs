@@ -10,11 +10,11 @@ namespace LordeNo {
         public byte[] DataBlock;
         public Object Clone() { return this.MemberwiseClone(); }
 
-        public int Speed2168 = 2168;
-        public int Speed667 = 667;
-        public int Speed735 = 735;
-        public int Speed855 = 855;
-        public int Speed1710 = 1710;
+        public int PilotPulse = 2168;
+        public int SyncPulse1 = 667;
+        public int SyncPulse2 = 735;
+        public int ZeroBitPulse = 855;
+        public int OneBitPulse = 1710;
 
         /// <summary>
         /// Defaults to -1 until a block ID is assigned.

@@ -1477,7 +1477,7 @@ namespace LordeNo
                     TapeBlockProcent=0;
                     LoadTime=DateTime.Now;
                    
-                    // A first byte above 0x7F selects 1500 Speed2168 pulse pairs instead of 4000,
+                    // A first byte above 0x7F selects 1500 PilotPulse pairs instead of 4000,
                     // which is 3000 or 8000 edges. DataBlock must hold at least one byte.
                     if (TapeBlocks[TapeBlockNo].DataBlock[0] > 0x7F)
                         TapeTimer = 1500;
@@ -1486,11 +1486,11 @@ namespace LordeNo
                     TapeWaveGen = 2;
                     break;
                 case 2:
-                    MicChangeU(TapeBlocks[TapeBlockNo].Speed2168);
+                    MicChangeU(TapeBlocks[TapeBlockNo].PilotPulse);
                     TapeWaveGen++;
                     break;
                 case 3:
-                    MicChangeD(TapeBlocks[TapeBlockNo].Speed2168);
+                    MicChangeD(TapeBlocks[TapeBlockNo].PilotPulse);
                     TapeTimer--;
                     if (TapeTimer == 0)
                     {
@@ -1503,12 +1503,12 @@ namespace LordeNo
                     break;
 
                 case 4:
-                    MicChangeU(TapeBlocks[TapeBlockNo].Speed667);
+                    MicChangeU(TapeBlocks[TapeBlockNo].SyncPulse1);
                     TapeWaveGen++;
                     break;
 
                 case 5:
-                    MicChangeD(TapeBlocks[TapeBlockNo].Speed735);
+                    MicChangeD(TapeBlocks[TapeBlockNo].SyncPulse2);
                     TapeWaveGen++;
                     TapeSendByte = TapeBlocks[TapeBlockNo].DataBlock[TapeBlockPosition]; TapeBlockPosition++;
                     // TapeBites starts at 9 because state 6 decrements it before each bit. That
@@ -1525,20 +1525,20 @@ namespace LordeNo
                     }
                     else
                     {
-                        // Each bit is two equal half-waves, most significant bit first: Speed855
-                        // for a 0 and Speed1710 for a 1.
+                        // Each bit is two equal half-waves, most significant bit first: ZeroBitPulse
+                        // for a 0 and OneBitPulse for a 1.
                         if ((TapeSendByte & 0x80) == 0)
-                            MicChangeU(TapeBlocks[TapeBlockNo].Speed855);
+                            MicChangeU(TapeBlocks[TapeBlockNo].ZeroBitPulse);
                         else
-                            MicChangeU(TapeBlocks[TapeBlockNo].Speed1710);
+                            MicChangeU(TapeBlocks[TapeBlockNo].OneBitPulse);
                         TapeWaveGen = 7;
                     }
                     break;
                 case 7:
                     if ((TapeSendByte & 0x80) == 0)
-                        MicChangeD(TapeBlocks[TapeBlockNo].Speed855);
+                        MicChangeD(TapeBlocks[TapeBlockNo].ZeroBitPulse);
                     else
-                        MicChangeD(TapeBlocks[TapeBlockNo].Speed1710);
+                        MicChangeD(TapeBlocks[TapeBlockNo].OneBitPulse);
                     TapeSendByte <<= 1;
                     TapeWaveGen = 6;
                     break;
