@@ -814,31 +814,31 @@ namespace LordeNo
 			MEM = new MemoryStream(0);
 			switch (ULA.SelectedModel)
 			{
-				case 1:
+				case ULA.ModelSpectrum48:
 					SnpW_Block("Info", "ZX Spectrum 48");
 					SnpW_Block("Model", "ZX48");
 					break;
-				case 2:
+				case ULA.ModelSpectrum128:
 					SnpW_Block("Info", "ZX Spectrum 128");
 					SnpW_Block("Model", "ZX128");
 					break;
-				case 4:
+				case ULA.ModelDidaktikGama:
 					SnpW_Block("Info", "Didaktik Gama 80");
 					SnpW_Block("Model", "DG80");
 					break;
-				case 8:
+				case ULA.ModelDidaktikGama192:
 					SnpW_Block("Info", "Didaktik Gama 192");
 					SnpW_Block("Model", "DG192");
 					break;
-				case 16:
+				case ULA.ModelSpectrumLamac528:
 					SnpW_Block("Info", "ZX Spectrum 48 + Lamac 528");
 					SnpW_Block("Model", "ZXLM528");
 					break;
-				case 32:
+				case ULA.ModelSpectrumTroller80:
 					SnpW_Block("Info", "ZX Spectrum 48 + Troller 80");
 					SnpW_Block("Model", "ZXTRO80");
 					break;
-				case 64:
+				case ULA.ModelSpectrumSparrow48:
 					SnpW_Block("Info", "ZX Sparrow 48");
 					SnpW_Block("Model", "ZXSPARROW");
 					break;
@@ -901,10 +901,10 @@ namespace LordeNo
 			string Joy = "Cursor keys";
 			switch (ULA.Joystick)
 			{
-				case 1: Joy = "Kempston"; break;
-				case 2: Joy = "Sinclair1"; break;
-				case 3: Joy = "Sinclair2"; break;
-				case 4: Joy = "Protek"; break;
+				case ULA.Joystick_Kempston: Joy = "Kempston"; break;
+				case ULA.Joystick_Sinclair1: Joy = "Sinclair1"; break;
+				case ULA.Joystick_Sinclair2: Joy = "Sinclair2"; break;
+				case ULA.Joystick_Protek: Joy = "Protek"; break;
 			}
 			SnpW_Block("Joystick", Joy);
 
@@ -960,7 +960,7 @@ namespace LordeNo
 			byte[] FullRam = new byte[0];
 			switch (ULA.SelectedModel)
 			{
-				case 1:
+				case ULA.ModelSpectrum48:
 					FullRam = new byte[3 * 16384];
 					for (int i = 0; i < 3 * 16384; i++)
 					{
@@ -969,7 +969,7 @@ namespace LordeNo
 					break;
 				// The value after the 8 × 16 KB banks is the paging register, so a load can
 				// restore it after writing all banks. 131072 + 1 bytes.
-				case 2:
+				case ULA.ModelSpectrum128:
 					FullRam = new byte[8 * 16384 + 1];
 					int OutRamPos = 0;
 					for (int block = 0; block < 8; block++)
@@ -983,7 +983,7 @@ namespace LordeNo
 					break;
 				// DG80 stores banks 1 to 5 only, followed by RAMpage. The loader reads the same
 				// range.
-				case 4: // dg80
+				case ULA.ModelDidaktikGama: // dg80
 					FullRam = new byte[5 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 1; block < 6; block++)
@@ -997,7 +997,7 @@ namespace LordeNo
 					break;
 				// Banks 8 to 10 are skipped by jumping from 8 to 11, giving 12 × 16384 bytes plus
 				// the two port bytes. For example, 196608 + 2 = 196610 bytes.
-				case 8:
+				case ULA.ModelDidaktikGama192:
 					FullRam = new byte[12 * 16384 + 2];
 					OutRamPos = 0;
 					for (int block = 0; block < 15; )
@@ -1015,7 +1015,7 @@ namespace LordeNo
 					break;
 				// Lamac stores 33 banks plus its register, which makes 540673 bytes. The 3-byte
 				// block length holds values up to 16777215, so this fits.
-				case 16:
+				case ULA.ModelSpectrumLamac528:
 					FullRam = new byte[33 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 0; block < 33; block++)
@@ -1027,7 +1027,7 @@ namespace LordeNo
 					}
 					FullRam[OutRamPos] = (byte)ULA.LamacReg;
 					break;
-				case 32:
+				case ULA.ModelSpectrumTroller80:
 					FullRam = new byte[5 * 16384 + 2];
 					OutRamPos = 0;
 					for (int block = 1; block < 6; block++)
@@ -1040,7 +1040,7 @@ namespace LordeNo
 					FullRam[OutRamPos++] = ULA.Port255;
 					FullRam[OutRamPos] = (byte)(ULA.TrollerReg ? 1 : 0);
 					break;
-				case 64:
+				case ULA.ModelSpectrumSparrow48:
 					FullRam = new byte[11 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 0; block < 11; block++)
@@ -1233,14 +1233,14 @@ namespace LordeNo
 				case ".sna":
                     // A file longer than 65535 bytes is a 128K SNA. On a 48K-type model the
                     // hardware is switched to model 2 before loading.
-                    if (ULA.SelectedModel == 128)
+                    if (ULA.SelectedModel == ULA.ModelElement)
                     {
                         if (Prog.Data.Length > 65535)
                             Element.eZXI_Ports[0] = 1;
                     }
-                    else if (Prog.Data.Length > 65535 && ULA.SelectedModel != 2)
+                    else if (Prog.Data.Length > 65535 && ULA.SelectedModel != ULA.ModelSpectrum128)
                     {
-						ULA.ChangeHW(2, true);
+						ULA.ChangeHW(ULA.ModelSpectrum128, true);
 					}
 					// Register and memory writes must not race the emulation thread. The method
 					// waits up to about 1 second for the CPU to report paused and aborts
@@ -1393,25 +1393,25 @@ namespace LordeNo
 									switch (LSN_GetText())
 									{
 										case "ZX48":
-											ULA.ChangeHW(1, true);
+											ULA.ChangeHW(ULA.ModelSpectrum48, true);
 											break;
 										case "ZX128":
-											ULA.ChangeHW(2, true);
+											ULA.ChangeHW(ULA.ModelSpectrum128, true);
 											break;
 										case "DG80":
-											ULA.ChangeHW(4, true);
+											ULA.ChangeHW(ULA.ModelDidaktikGama, true);
 											break;
 										case "DG192":
-											ULA.ChangeHW(8, true);
+											ULA.ChangeHW(ULA.ModelDidaktikGama192, true);
 											break;
 										case "ZXLM528":
-											ULA.ChangeHW(16, true);
+											ULA.ChangeHW(ULA.ModelSpectrumLamac528, true);
 											break;
 										case "ZXTRO80":
-											ULA.ChangeHW(32, true);
+											ULA.ChangeHW(ULA.ModelSpectrumTroller80, true);
 											break;
 										case "ZXSPARROW":
-											ULA.ChangeHW(64, true);
+											ULA.ChangeHW(ULA.ModelSpectrumSparrow48, true);
 											break;
 										default: return false;
 									}
@@ -1434,10 +1434,10 @@ namespace LordeNo
 								case "joystick":
 									switch (LSN_GetText().ToLower())
 									{
-										case "kempston": ULA.Joystick = 1; break;
-										case "sinclair1": ULA.Joystick = 2; break;
-										case "sinclair2": ULA.Joystick = 3; break;
-										case "protek": ULA.Joystick = 4; break;
+										case "kempston": ULA.Joystick = ULA.Joystick_Kempston; break;
+										case "sinclair1": ULA.Joystick = ULA.Joystick_Sinclair1; break;
+										case "sinclair2": ULA.Joystick = ULA.Joystick_Sinclair2; break;
+										case "protek": ULA.Joystick = ULA.Joystick_Protek; break;
 									}
 									break;
 								case "ay":
@@ -1457,7 +1457,7 @@ namespace LordeNo
 									Audio.TurboSound_chip_sel = LSNdata[LSNpos++] == 1 ? 1 : 0;
 									break;
 								case "saa":
-									ULA.HW_Enable(10005);
+									ULA.HW_Enable(ULA.HW_SAA);
 									for (int i = 0; i < 32; i++)
 									{
 										Audio.SAA.WriteToRegister(i, LSNdata[LSNpos++]);
@@ -1530,7 +1530,7 @@ namespace LordeNo
 								case "ram":
 									switch (ULA.SelectedModel)
 									{
-										case 1:
+										case ULA.ModelSpectrum48:
 											for (int Adr = 16384; Adr < 65536; Adr++)
 											{
 												Z80.pokeb(Adr, LSNdata[LSNpos++]);
@@ -1539,7 +1539,7 @@ namespace LordeNo
 										// 128K layout: eight 16 KB banks in order, then the last
 										// 0x7FFD value. The lock is cleared first so the paging
 										// write takes effect.
-										case 2:
+										case ULA.ModelSpectrum128:
 											//RAM
 											for (int block = 0; block < 8; block++)
 											{
@@ -1551,7 +1551,7 @@ namespace LordeNo
 											ULA.RamPage128Blocked = false;
 											ULA.WritePort(0xFD, LSNdata[LSNpos++], 0x7F);
 											break;
-										case 4:
+										case ULA.ModelDidaktikGama:
 											for (int block = 1; block < 6; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1564,7 +1564,7 @@ namespace LordeNo
 										// DG192 layout: banks 0 to 7, then 11 to 14, which is
 										// twelve banks, followed by Port255 and the last 0x7FFD
 										// value. It must match the save loop exactly.
-										case 8:
+										case ULA.ModelDidaktikGama192:
 											for (int block = 0; block < 15; )
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1579,7 +1579,7 @@ namespace LordeNo
 											ULA.Last7FFD = LSNdata[LSNpos++];
 											ULA.RAMpage = ULA.Last7FFD & 7;
 											break;
-										case 16:		// LAMAC 32+1 ram
+										case ULA.ModelSpectrumLamac528:		// LAMAC 32+1 ram
 											for (int block = 0; block < 33; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1589,7 +1589,7 @@ namespace LordeNo
 											}
 											ULA.MemoryExpansionLamac(LSNdata[LSNpos++]);
 											break;
-										case 32:	// TROLLER 
+										case ULA.ModelSpectrumTroller80:	// TROLLER 
 											for (int block = 1; block < 6; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1601,7 +1601,7 @@ namespace LordeNo
 											ULA.TrollerReg = LSNdata[LSNpos++] == 1;
 											ULA.TrollerRamChange();
 											break;
-										case 64: // 11RAMs
+										case ULA.ModelSpectrumSparrow48: // 11RAMs
 											for (int block = 0; block < 11; block++)
 											{
 												for (int i = 0; i < 16384; i++)
