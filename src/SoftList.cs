@@ -309,10 +309,10 @@ namespace LordeNo
                     LocalDB_Load();
 					// The name sort runs under en-US so the order does not depend on the user's
 					// culture. The original culture is restored afterwards.
-					System.Globalization.CultureInfo enUS = System.Threading.Thread.CurrentThread.CurrentCulture;
+					System.Globalization.CultureInfo userCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
 					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 					LocalDB.Sort(CompareSortName);
-					System.Threading.Thread.CurrentThread.CurrentCulture = enUS;
+					System.Threading.Thread.CurrentThread.CurrentCulture = userCulture;
 
 					// Sorting by rating is a stable refinement only in intent. List.Sort is not
 					// stable, so the name order among equal rates is not kept.
@@ -513,16 +513,15 @@ namespace LordeNo
                     {
                         if (LoadData == true)
                         {
-                            string Temp = "temp";
-                            string Temp2 = ZXspectrumForm.AppDataPath + Temp;
-                            if (File.Exists(Temp2))
-                                File.Delete(Temp2);
+                            string TempPath = ZXspectrumForm.AppDataPath + "temp";
+                            if (File.Exists(TempPath))
+                                File.Delete(TempPath);
 
                             WebClient WEB = new WebClient();
                             // The server file name is the filename with its 4-character extension
                             // removed, lowercased, plus .dtx.
-                            WEB.DownloadFile(Server + "dtx/" + data.Filename.Substring(0, data.Filename.Length - 4).ToLower() + ".dtx", Temp2); // filename bez sufixu
-                            FileStream tmp = File.OpenRead(Temp2);
+                            WEB.DownloadFile(Server + "dtx/" + data.Filename.Substring(0, data.Filename.Length - 4).ToLower() + ".dtx", TempPath); // filename bez sufixu
+                            FileStream tmp = File.OpenRead(TempPath);
                             data.Data = new byte[tmp.Length];
                             tmp.Position = 0;
                             tmp.Read(data.Data, 0, (int)tmp.Length);
@@ -933,7 +932,7 @@ namespace LordeNo
                 data = new byte[33];
                 for (int i=0; i<32; i++)
                 {
-					data[i] = (byte)Audio.SAA.SAAregistry[i];
+					data[i] = Audio.SAA.SAAregistry[i];
                 }
                 data[32] = (byte)Audio.SAA.SelectedReg;
                 SnpW_Block("SAA", data);
@@ -1380,14 +1379,14 @@ namespace LordeNo
 						LSNpos = 0;
 						while (LSNpos < LSNdata.Length)
 						{
-							string betaType = LSN_GetText().ToLower();
-							// DataLength is the absolute end of the current block: the position
+							string blockName = LSN_GetText().ToLower();
+							// blockEnd is the absolute end of the current block: the position
 							// after the name, plus the 3-byte length, plus 3 for the length field
 							// itself. The value is computed before LSN_Get3W advances LSNpos, so
 							// later reads inside the case do not affect where the next block
 							// starts.
-							int DataLength = LSNpos + LSN_Get3W() + 3;
-							switch (betaType)
+							int blockEnd = LSNpos + LSN_Get3W() + 3;
+							switch (blockName)
 							{
 								case "model":
 									switch (LSN_GetText())
@@ -1515,7 +1514,7 @@ namespace LordeNo
 									Z80._IX = LSNdata[LSNpos++];
 									Z80._IX += LSNdata[LSNpos++] << 8;
 									Z80.PC = (ushort)(LSNdata[LSNpos++] + 256 * LSNdata[LSNpos++]);
-									Z80.SP = (ushort)(LSNdata[LSNpos++]);
+									Z80.SP = LSNdata[LSNpos++];
 									Z80.SP |= (ushort)(LSNdata[LSNpos++] << 8);
 									Z80.IM = LSNdata[LSNpos++];
 									byte DataFlag = LSNdata[LSNpos++];
@@ -1618,7 +1617,7 @@ namespace LordeNo
 							// Unknown block names such as "Info" and "Date" are skipped, and a
 							// case that reads fewer bytes than stored does not desynchronize the
 							// stream.
-							LSNpos = DataLength;
+							LSNpos = blockEnd;
 						}
                         if (ZXspectrumForm.Debug_Window == null)
                         {
@@ -1939,7 +1938,6 @@ namespace LordeNo
         #region Internet loader
         public static void InitInternetLoader()
         {
-            WebClient web = new WebClient();
             for (int i = 0; i < MaxDownloadedFiles; i++)
             {
                 Fronta[i] = new LoadingDef();
@@ -2007,8 +2005,7 @@ namespace LordeNo
             int Pos = 1;
             foreach (char chr in Name)
             {
-                byte BT = (byte)chr;
-                TmpTape[Pos] = BT;
+                TmpTape[Pos] = (byte)chr;
                 Pos++;
             }
 
