@@ -82,11 +82,11 @@ namespace MeldaRex
                 GetInt();
                 int dataLenght = GetInt();
                 // Zkoumání shody
-                bool Trouble = false;
+                bool Match = false;
                 if (fileName.ToLower() == Name.ToLower())
-                    Trouble = true;
+                    Match = true;
                 // Extrakce / Posun v datech
-                if (Trouble)
+                if (Match)
                 {
                     byte[] Data = GetData(dataLenght);
                     if (CompMethod == MeldaRex.CompressMethod.NorvinoRle)
@@ -582,9 +582,9 @@ namespace MeldaRex
             int OUTCNT = 0;
             int CNT = 0;
             int INBLOCK = 0;
-            int INLENGHT = 1;
+            int INPOS = 1;
             int OUTBLOCK = 0;
-            int OUTLENGHT = 1;
+            int OUTPOS = 1;
             int SD,PD;
             int SD3;
             int DD = 0;
@@ -597,42 +597,42 @@ namespace MeldaRex
                 // handlers can therefore run in the middle of this method.
                 Application.DoEvents();
                // Zkoumání na opakovaní se v poli
-              SD= VyhledatBlokV2(CNT, CNT - 1,out INBLOCK,out INLENGHT);
-              OUTLENGHT = INLENGHT;
+              SD= VyhledatBlokV2(CNT, CNT - 1,out INBLOCK,out INPOS);
+              OUTPOS = INPOS;
               OUTBLOCK = INBLOCK;
               if (SD == -1)
               {
                   // With no match, everything to the end of the input becomes literals.
-                  INLENGHT = dIN.Length; INBLOCK = CNT;
+                  INPOS = dIN.Length; INBLOCK = CNT;
               }
               // Keeps looking further back from the found match start for another match at the
               // same position, and keeps the longest one.
               while (true) // Hledání zdali v předchozí informaci nemám delší "stejný blok"
               {
-                  SD3 = VyhledatBlokV2(OUTLENGHT, OUTBLOCK - 1, out OUTBLOCK, out OUTLENGHT);
-                  if (OUTLENGHT == INLENGHT)
+                  SD3 = VyhledatBlokV2(OUTPOS, OUTBLOCK - 1, out OUTBLOCK, out OUTPOS);
+                  if (OUTPOS == INPOS)
                   {
                       if (SD3 > SD)
                       {
-                          INLENGHT = OUTLENGHT; INBLOCK = OUTBLOCK; SD = SD3;
+                          INPOS = OUTPOS; INBLOCK = OUTBLOCK; SD = SD3;
                       }
                   }
                   else
                       break;
               }
                 // Pokud nemám nic hledám další predchozi blok
-              if (INLENGHT == -1)
+              if (INPOS == -1)
               {
-                  INLENGHT = dIN.Length; INBLOCK = CNT;
+                  INPOS = dIN.Length; INBLOCK = CNT;
               }
 
 
-                DD = INLENGHT - INBLOCK;
+                DD = INPOS - INBLOCK;
                 // Nalezl jsem nějaký shodný blok
-                if (INLENGHT != CNT)
+                if (INPOS != CNT)
                 {
 
-                    LITERAL = INLENGHT - CNT;
+                    LITERAL = INPOS - CNT;
                     while (LITERAL >127)
                     {
                         // 254 is 128 + 126, a literal block of 127 bytes; the control byte never
@@ -660,9 +660,8 @@ namespace MeldaRex
 
                 if (SD != -1)
                 {
-                    // Moves past the matched bytes. INLENGHT holds the match position, not a
-                    // length.
-                    CNT = INLENGHT + SD;
+                    // Moves past the matched bytes.
+                    CNT = INPOS + SD;
                     if (SD > 0) // Zapíšu tedy i záznam o opakuji se datech
                     {
                         // Distances 1 to 256 fit the short form as DD - 1.
@@ -685,7 +684,7 @@ namespace MeldaRex
             }
             // 0xFF ends the stream. Literal control bytes stop at 0xFE and back-reference control
             // bytes stay below 0x80, so the end marker cannot appear as a control byte.
-            Term[OUTCNT++] = (byte)0xFF;
+            Term[OUTCNT++] = 0xFF;
             byte[] Data2 = new byte[OUTCNT];
             for (int i = 0; i < Data2.Length; i++)
             {
@@ -769,9 +768,9 @@ namespace MeldaRex
             int OUTCNT = 0;
             int CNT = 0;
             int INBLOCK = 0;
-            int INLENGHT = 1;
+            int INPOS = 1;
             int OUTBLOCK = 0;
-            int OUTLENGHT = 1;
+            int OUTPOS = 1;
             int SD, PD;
             int SD3;
             int DD = 0;
@@ -782,41 +781,41 @@ namespace MeldaRex
                 CP++;
                 Application.DoEvents();
                 // Zkoumání na opakovaní se v poli
-                SD = VyhledatBlokV3(CNT, CNT - 1, out INBLOCK, out INLENGHT);
-                OUTLENGHT = INLENGHT;
+                SD = VyhledatBlokV3(CNT, CNT - 1, out INBLOCK, out INPOS);
+                OUTPOS = INPOS;
                 OUTBLOCK = INBLOCK;
                 if (SD == -1)
                 {
                     if (dIN == null)
                         return null;
-                    INLENGHT = dIN.Length; INBLOCK = CNT;
+                    INPOS = dIN.Length; INBLOCK = CNT;
                 }
                 while (true) // Hledání zdali v předchozí informaci nemám delší "stejný blok"
                 {
-                    SD3 = VyhledatBlokV3(OUTLENGHT, OUTBLOCK - 1, out OUTBLOCK, out OUTLENGHT);
-                    if (OUTLENGHT == INLENGHT)
+                    SD3 = VyhledatBlokV3(OUTPOS, OUTBLOCK - 1, out OUTBLOCK, out OUTPOS);
+                    if (OUTPOS == INPOS)
                     {
                         if (SD3 > SD)
                         {
-                            INLENGHT = OUTLENGHT; INBLOCK = OUTBLOCK; SD = SD3;
+                            INPOS = OUTPOS; INBLOCK = OUTBLOCK; SD = SD3;
                         }
                     }
                     else
                         break;
                 }
                 // Pokud nemám nic hledám další predchozi blok
-                if (INLENGHT == -1)
+                if (INPOS == -1)
                 {
-                    INLENGHT = dIN.Length; INBLOCK = CNT;
+                    INPOS = dIN.Length; INBLOCK = CNT;
                 }
 
 
-                DD = INLENGHT - INBLOCK;
+                DD = INPOS - INBLOCK;
                 // Nalezl jsem nějaký shodný blok
-                if (INLENGHT != CNT)
+                if (INPOS != CNT)
                 {
 
-                    LITERAL = INLENGHT - CNT;
+                    LITERAL = INPOS - CNT;
                     while (LITERAL > 127)
                     {
                         Term[OUTCNT++] = 254;
@@ -842,7 +841,7 @@ namespace MeldaRex
 
                 if (SD != -1)
                 {
-                    CNT = INLENGHT + SD;
+                    CNT = INPOS + SD;
                     if (SD > 0) // Zapíšu tedy i záznam o opakuji se datech
                     {
                         if (DD < 257)
@@ -884,7 +883,7 @@ namespace MeldaRex
                 }
 
             }
-            Term[OUTCNT++] = (byte)0xFF;
+            Term[OUTCNT++] = 0xFF;
             byte[] Data2 = new byte[OUTCNT];
             for (int i = 0; i < Data2.Length; i++)
             {
