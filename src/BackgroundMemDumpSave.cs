@@ -41,11 +41,11 @@ namespace LordeNo
 
             object[] properties = 
 			{
-				(int)(1 << 16),
-				(int)(2),
-				(int)(3),
-				(int)(0),
-                (int)(0)
+				1 << 16,
+				2,
+				3,
+				0,
+                0
 			};
 
             SevenZip.Compression.LZMA.Encoder encoder = new SevenZip.Compression.LZMA.Encoder();
