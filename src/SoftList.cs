@@ -309,10 +309,10 @@ namespace LordeNo
                     LocalDB_Load();
 					// The name sort runs under en-US so the order does not depend on the user's
 					// culture. The original culture is restored afterwards.
-					System.Globalization.CultureInfo enUS = System.Threading.Thread.CurrentThread.CurrentCulture;
+					System.Globalization.CultureInfo userCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
 					System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 					LocalDB.Sort(CompareSortName);
-					System.Threading.Thread.CurrentThread.CurrentCulture = enUS;
+					System.Threading.Thread.CurrentThread.CurrentCulture = userCulture;
 
 					// Sorting by rating is a stable refinement only in intent. List.Sort is not
 					// stable, so the name order among equal rates is not kept.
@@ -513,16 +513,15 @@ namespace LordeNo
                     {
                         if (LoadData == true)
                         {
-                            string Temp = "temp";
-                            string Temp2 = ZXspectrumForm.AppDataPath + Temp;
-                            if (File.Exists(Temp2))
-                                File.Delete(Temp2);
+                            string TempPath = ZXspectrumForm.AppDataPath + "temp";
+                            if (File.Exists(TempPath))
+                                File.Delete(TempPath);
 
                             WebClient WEB = new WebClient();
                             // The server file name is the filename with its 4-character extension
                             // removed, lowercased, plus .dtx.
-                            WEB.DownloadFile(Server + "dtx/" + data.Filename.Substring(0, data.Filename.Length - 4).ToLower() + ".dtx", Temp2); // filename bez sufixu
-                            FileStream tmp = File.OpenRead(Temp2);
+                            WEB.DownloadFile(Server + "dtx/" + data.Filename.Substring(0, data.Filename.Length - 4).ToLower() + ".dtx", TempPath); // filename bez sufixu
+                            FileStream tmp = File.OpenRead(TempPath);
                             data.Data = new byte[tmp.Length];
                             tmp.Position = 0;
                             tmp.Read(data.Data, 0, (int)tmp.Length);
@@ -814,31 +813,31 @@ namespace LordeNo
 			MEM = new MemoryStream(0);
 			switch (ULA.SelectedModel)
 			{
-				case 1:
+				case ULA.ModelSpectrum48:
 					SnpW_Block("Info", "ZX Spectrum 48");
 					SnpW_Block("Model", "ZX48");
 					break;
-				case 2:
+				case ULA.ModelSpectrum128:
 					SnpW_Block("Info", "ZX Spectrum 128");
 					SnpW_Block("Model", "ZX128");
 					break;
-				case 4:
+				case ULA.ModelDidaktikGama:
 					SnpW_Block("Info", "Didaktik Gama 80");
 					SnpW_Block("Model", "DG80");
 					break;
-				case 8:
+				case ULA.ModelDidaktikGama192:
 					SnpW_Block("Info", "Didaktik Gama 192");
 					SnpW_Block("Model", "DG192");
 					break;
-				case 16:
+				case ULA.ModelSpectrumLamac528:
 					SnpW_Block("Info", "ZX Spectrum 48 + Lamac 528");
 					SnpW_Block("Model", "ZXLM528");
 					break;
-				case 32:
+				case ULA.ModelSpectrumTroller80:
 					SnpW_Block("Info", "ZX Spectrum 48 + Troller 80");
 					SnpW_Block("Model", "ZXTRO80");
 					break;
-				case 64:
+				case ULA.ModelSpectrumSparrow48:
 					SnpW_Block("Info", "ZX Sparrow 48");
 					SnpW_Block("Model", "ZXSPARROW");
 					break;
@@ -901,10 +900,10 @@ namespace LordeNo
 			string Joy = "Cursor keys";
 			switch (ULA.Joystick)
 			{
-				case 1: Joy = "Kempston"; break;
-				case 2: Joy = "Sinclair1"; break;
-				case 3: Joy = "Sinclair2"; break;
-				case 4: Joy = "Protek"; break;
+				case ULA.Joystick_Kempston: Joy = "Kempston"; break;
+				case ULA.Joystick_Sinclair1: Joy = "Sinclair1"; break;
+				case ULA.Joystick_Sinclair2: Joy = "Sinclair2"; break;
+				case ULA.Joystick_Protek: Joy = "Protek"; break;
 			}
 			SnpW_Block("Joystick", Joy);
 
@@ -933,7 +932,7 @@ namespace LordeNo
                 data = new byte[33];
                 for (int i=0; i<32; i++)
                 {
-					data[i] = (byte)Audio.SAA.SAAregistry[i];
+					data[i] = Audio.SAA.SAAregistry[i];
                 }
                 data[32] = (byte)Audio.SAA.SelectedReg;
                 SnpW_Block("SAA", data);
@@ -960,7 +959,7 @@ namespace LordeNo
 			byte[] FullRam = new byte[0];
 			switch (ULA.SelectedModel)
 			{
-				case 1:
+				case ULA.ModelSpectrum48:
 					FullRam = new byte[3 * 16384];
 					for (int i = 0; i < 3 * 16384; i++)
 					{
@@ -969,7 +968,7 @@ namespace LordeNo
 					break;
 				// The value after the 8 × 16 KB banks is the paging register, so a load can
 				// restore it after writing all banks. 131072 + 1 bytes.
-				case 2:
+				case ULA.ModelSpectrum128:
 					FullRam = new byte[8 * 16384 + 1];
 					int OutRamPos = 0;
 					for (int block = 0; block < 8; block++)
@@ -983,7 +982,7 @@ namespace LordeNo
 					break;
 				// DG80 stores banks 1 to 5 only, followed by RAMpage. The loader reads the same
 				// range.
-				case 4: // dg80
+				case ULA.ModelDidaktikGama: // dg80
 					FullRam = new byte[5 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 1; block < 6; block++)
@@ -997,7 +996,7 @@ namespace LordeNo
 					break;
 				// Banks 8 to 10 are skipped by jumping from 8 to 11, giving 12 × 16384 bytes plus
 				// the two port bytes. For example, 196608 + 2 = 196610 bytes.
-				case 8:
+				case ULA.ModelDidaktikGama192:
 					FullRam = new byte[12 * 16384 + 2];
 					OutRamPos = 0;
 					for (int block = 0; block < 15; )
@@ -1015,7 +1014,7 @@ namespace LordeNo
 					break;
 				// Lamac stores 33 banks plus its register, which makes 540673 bytes. The 3-byte
 				// block length holds values up to 16777215, so this fits.
-				case 16:
+				case ULA.ModelSpectrumLamac528:
 					FullRam = new byte[33 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 0; block < 33; block++)
@@ -1027,7 +1026,7 @@ namespace LordeNo
 					}
 					FullRam[OutRamPos] = (byte)ULA.LamacReg;
 					break;
-				case 32:
+				case ULA.ModelSpectrumTroller80:
 					FullRam = new byte[5 * 16384 + 2];
 					OutRamPos = 0;
 					for (int block = 1; block < 6; block++)
@@ -1040,7 +1039,7 @@ namespace LordeNo
 					FullRam[OutRamPos++] = ULA.Port255;
 					FullRam[OutRamPos] = (byte)(ULA.TrollerReg ? 1 : 0);
 					break;
-				case 64:
+				case ULA.ModelSpectrumSparrow48:
 					FullRam = new byte[11 * 16384 + 1];
 					OutRamPos = 0;
 					for (int block = 0; block < 11; block++)
@@ -1233,14 +1232,14 @@ namespace LordeNo
 				case ".sna":
                     // A file longer than 65535 bytes is a 128K SNA. On a 48K-type model the
                     // hardware is switched to model 2 before loading.
-                    if (ULA.SelectedModel == 128)
+                    if (ULA.SelectedModel == ULA.ModelElement)
                     {
                         if (Prog.Data.Length > 65535)
                             Element.eZXI_Ports[0] = 1;
                     }
-                    else if (Prog.Data.Length > 65535 && ULA.SelectedModel != 2)
+                    else if (Prog.Data.Length > 65535 && ULA.SelectedModel != ULA.ModelSpectrum128)
                     {
-						ULA.ChangeHW(2, true);
+						ULA.ChangeHW(ULA.ModelSpectrum128, true);
 					}
 					// Register and memory writes must not race the emulation thread. The method
 					// waits up to about 1 second for the CPU to report paused and aborts
@@ -1380,38 +1379,38 @@ namespace LordeNo
 						LSNpos = 0;
 						while (LSNpos < LSNdata.Length)
 						{
-							string betaType = LSN_GetText().ToLower();
-							// DataLength is the absolute end of the current block: the position
+							string blockName = LSN_GetText().ToLower();
+							// blockEnd is the absolute end of the current block: the position
 							// after the name, plus the 3-byte length, plus 3 for the length field
 							// itself. The value is computed before LSN_Get3W advances LSNpos, so
 							// later reads inside the case do not affect where the next block
 							// starts.
-							int DataLength = LSNpos + LSN_Get3W() + 3;
-							switch (betaType)
+							int blockEnd = LSNpos + LSN_Get3W() + 3;
+							switch (blockName)
 							{
 								case "model":
 									switch (LSN_GetText())
 									{
 										case "ZX48":
-											ULA.ChangeHW(1, true);
+											ULA.ChangeHW(ULA.ModelSpectrum48, true);
 											break;
 										case "ZX128":
-											ULA.ChangeHW(2, true);
+											ULA.ChangeHW(ULA.ModelSpectrum128, true);
 											break;
 										case "DG80":
-											ULA.ChangeHW(4, true);
+											ULA.ChangeHW(ULA.ModelDidaktikGama, true);
 											break;
 										case "DG192":
-											ULA.ChangeHW(8, true);
+											ULA.ChangeHW(ULA.ModelDidaktikGama192, true);
 											break;
 										case "ZXLM528":
-											ULA.ChangeHW(16, true);
+											ULA.ChangeHW(ULA.ModelSpectrumLamac528, true);
 											break;
 										case "ZXTRO80":
-											ULA.ChangeHW(32, true);
+											ULA.ChangeHW(ULA.ModelSpectrumTroller80, true);
 											break;
 										case "ZXSPARROW":
-											ULA.ChangeHW(64, true);
+											ULA.ChangeHW(ULA.ModelSpectrumSparrow48, true);
 											break;
 										default: return false;
 									}
@@ -1434,10 +1433,10 @@ namespace LordeNo
 								case "joystick":
 									switch (LSN_GetText().ToLower())
 									{
-										case "kempston": ULA.Joystick = 1; break;
-										case "sinclair1": ULA.Joystick = 2; break;
-										case "sinclair2": ULA.Joystick = 3; break;
-										case "protek": ULA.Joystick = 4; break;
+										case "kempston": ULA.Joystick = ULA.Joystick_Kempston; break;
+										case "sinclair1": ULA.Joystick = ULA.Joystick_Sinclair1; break;
+										case "sinclair2": ULA.Joystick = ULA.Joystick_Sinclair2; break;
+										case "protek": ULA.Joystick = ULA.Joystick_Protek; break;
 									}
 									break;
 								case "ay":
@@ -1457,7 +1456,7 @@ namespace LordeNo
 									Audio.TurboSound_chip_sel = LSNdata[LSNpos++] == 1 ? 1 : 0;
 									break;
 								case "saa":
-									ULA.HW_Enable(10005);
+									ULA.HW_Enable(ULA.HW_SAA);
 									for (int i = 0; i < 32; i++)
 									{
 										Audio.SAA.WriteToRegister(i, LSNdata[LSNpos++]);
@@ -1515,7 +1514,7 @@ namespace LordeNo
 									Z80._IX = LSNdata[LSNpos++];
 									Z80._IX += LSNdata[LSNpos++] << 8;
 									Z80.PC = (ushort)(LSNdata[LSNpos++] + 256 * LSNdata[LSNpos++]);
-									Z80.SP = (ushort)(LSNdata[LSNpos++]);
+									Z80.SP = LSNdata[LSNpos++];
 									Z80.SP |= (ushort)(LSNdata[LSNpos++] << 8);
 									Z80.IM = LSNdata[LSNpos++];
 									byte DataFlag = LSNdata[LSNpos++];
@@ -1530,7 +1529,7 @@ namespace LordeNo
 								case "ram":
 									switch (ULA.SelectedModel)
 									{
-										case 1:
+										case ULA.ModelSpectrum48:
 											for (int Adr = 16384; Adr < 65536; Adr++)
 											{
 												Z80.pokeb(Adr, LSNdata[LSNpos++]);
@@ -1539,7 +1538,7 @@ namespace LordeNo
 										// 128K layout: eight 16 KB banks in order, then the last
 										// 0x7FFD value. The lock is cleared first so the paging
 										// write takes effect.
-										case 2:
+										case ULA.ModelSpectrum128:
 											//RAM
 											for (int block = 0; block < 8; block++)
 											{
@@ -1551,7 +1550,7 @@ namespace LordeNo
 											ULA.RamPage128Blocked = false;
 											ULA.WritePort(0xFD, LSNdata[LSNpos++], 0x7F);
 											break;
-										case 4:
+										case ULA.ModelDidaktikGama:
 											for (int block = 1; block < 6; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1564,7 +1563,7 @@ namespace LordeNo
 										// DG192 layout: banks 0 to 7, then 11 to 14, which is
 										// twelve banks, followed by Port255 and the last 0x7FFD
 										// value. It must match the save loop exactly.
-										case 8:
+										case ULA.ModelDidaktikGama192:
 											for (int block = 0; block < 15; )
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1579,7 +1578,7 @@ namespace LordeNo
 											ULA.Last7FFD = LSNdata[LSNpos++];
 											ULA.RAMpage = ULA.Last7FFD & 7;
 											break;
-										case 16:		// LAMAC 32+1 ram
+										case ULA.ModelSpectrumLamac528:		// LAMAC 32+1 ram
 											for (int block = 0; block < 33; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1589,7 +1588,7 @@ namespace LordeNo
 											}
 											ULA.MemoryExpansionLamac(LSNdata[LSNpos++]);
 											break;
-										case 32:	// TROLLER 
+										case ULA.ModelSpectrumTroller80:	// TROLLER 
 											for (int block = 1; block < 6; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1601,7 +1600,7 @@ namespace LordeNo
 											ULA.TrollerReg = LSNdata[LSNpos++] == 1;
 											ULA.TrollerRamChange();
 											break;
-										case 64: // 11RAMs
+										case ULA.ModelSpectrumSparrow48: // 11RAMs
 											for (int block = 0; block < 11; block++)
 											{
 												for (int i = 0; i < 16384; i++)
@@ -1618,7 +1617,7 @@ namespace LordeNo
 							// Unknown block names such as "Info" and "Date" are skipped, and a
 							// case that reads fewer bytes than stored does not desynchronize the
 							// stream.
-							LSNpos = DataLength;
+							LSNpos = blockEnd;
 						}
                         if (ZXspectrumForm.Debug_Window == null)
                         {
@@ -1774,11 +1773,11 @@ namespace LordeNo
                                     // Block 0x11 stores five 2-byte pulse timings and a 2-byte
                                     // pilot length, then used bits, pause and a 3-byte data
                                     // length. Only the low 16 bits of that length are used.
-                                    TapeData.Speed2168 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed667 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed735 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed855 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
-                                    TapeData.Speed1710 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.PilotPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.SyncPulse1 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.SyncPulse2 = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.ZeroBitPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
+                                    TapeData.OneBitPulse = Prog.Data[pos++] + (Prog.Data[pos++] << 8);
                                     pos += 2;
                                     // end of marker
                                     pos++;
@@ -1939,7 +1938,6 @@ namespace LordeNo
         #region Internet loader
         public static void InitInternetLoader()
         {
-            WebClient web = new WebClient();
             for (int i = 0; i < MaxDownloadedFiles; i++)
             {
                 Fronta[i] = new LoadingDef();
@@ -2007,8 +2005,7 @@ namespace LordeNo
             int Pos = 1;
             foreach (char chr in Name)
             {
-                byte BT = (byte)chr;
-                TmpTape[Pos] = BT;
+                TmpTape[Pos] = (byte)chr;
                 Pos++;
             }
 
