@@ -18,8 +18,8 @@ namespace LordeNo
         readonly Font Fnt9 = new Font("Consolas", 9);
         readonly Font Fnt8 = new Font("Consolas", 8);
         readonly Font Fnt7 = new Font("Consolas", 7);
-        readonly Font Arial10 = new Font("Consolas", 10);
-        readonly Font Arial10i = new Font("Consolas", 10, FontStyle.Italic);
+        readonly Font Fnt10 = new Font("Consolas", 10);
+        readonly Font Fnt10i = new Font("Consolas", 10, FontStyle.Italic);
 
         readonly StringFormat AlignCenter = new StringFormat();
         readonly StringFormat AlignRight = new StringFormat();
@@ -153,7 +153,7 @@ namespace LordeNo
                 Fnt9 = new Font("Courier New", 9);
                 Fnt8 = new Font("Courier New", 8);
                 Fnt7 = new Font("Courier New", 7);
-                Arial10 = new Font("Courier New", 10);
+                Fnt10 = new Font("Courier New", 10);
             }
 
             // Typ: 1 instrukce, 2 registr, 4 podmínka, 8 direktiva
@@ -2287,7 +2287,7 @@ namespace LordeNo
                     Color LineColor;//Barva znaku
                     bool Komentar = false;
                     bool JPcode = false;
-                    Font AktualniFont = Arial10;
+                    Font AktualniFont = Fnt10;
 
                     // Clipping keeps text that is scrolled left out of the gutter.
                     gr.SetClip(new Rectangle(Tab0, 0, Math.Max(0, bi.Width - Tab0), bi.Height));
@@ -2299,7 +2299,7 @@ namespace LordeNo
                         if (DELine[t].Comment)
                         {
                             Komentar = true;
-                            LineColor = Color.Green; AktualniFont = Arial10i;
+                            LineColor = Color.Green; AktualniFont = Fnt10i;
                         }
                         if (!Komentar)
                         {
