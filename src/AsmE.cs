@@ -377,7 +377,7 @@ namespace LordeNo
                 regColorDef = Color.White;
                 IfUsedColor = false;
 
-                int maxW2 = 0;
+                int MaxWidthPx = 0;
                 // The do-while always yields at least one line: empty text gives a single "\n"
                 // line, and a trailing newline gives an empty last line.
                 do
@@ -391,12 +391,12 @@ namespace LordeNo
                         FirstChar = FC
                     };
 
-                    int Poz3 = LINE.Text.IndexOf(';');
-                    if (Poz3 == -1) { Poz3 = LINE.Text.IndexOf("//"); }
-                    int Poz4 = LINE.Text.IndexOf("/*");
-                    if (Poz4 != -1)
+                    int CommentPos = LINE.Text.IndexOf(';');
+                    if (CommentPos == -1) { CommentPos = LINE.Text.IndexOf("//"); }
+                    int BlockCommentPos = LINE.Text.IndexOf("/*");
+                    if (BlockCommentPos != -1)
                     {
-                        if (Poz3 == -1 || Poz3 > Poz4) { PoznamkaBlok = true; }
+                        if (CommentPos == -1 || CommentPos > BlockCommentPos) { PoznamkaBlok = true; }
                     }
                     LINE.IsPoznamka = PoznamkaBlok;
                     if (LINE.Text.IndexOf("*/") != -1) { PoznamkaBlok = false; }
@@ -405,8 +405,8 @@ namespace LordeNo
 
                     // Widths are measured with the tab stops in force now; AutoTab below sets the
                     // new ones afterwards.
-                    int w2 = MeasureLineWidthPx(LINE.Text);
-                    if (w2 > maxW2) maxW2 = w2;
+                    int LineWidthPx = MeasureLineWidthPx(LINE.Text);
+                    if (LineWidthPx > MaxWidthPx) MaxWidthPx = LineWidthPx;
 
                     LINE.Text += '\n';
                     TXT.Add(LINE);
@@ -415,7 +415,7 @@ namespace LordeNo
                 } while (p < value.Length);
 
                 // — MaxLineWidthPx je celková šířka s offsetem Tab0 —
-                MaxLineWidthPx = maxW2;
+                MaxLineWidthPx = MaxWidthPx;
                 // Resets the hit-test position to the top-left of the view.
                 POS1 = GetActPos(0, 0);
 
@@ -476,8 +476,8 @@ namespace LordeNo
                     }
                     else
                     {
-                        bool Help = ZXspectrumForm.AsmEditor_Window.TestToken(Rozdel[0].ToLower());
-                        if (Help)//Если это инструкция
+                        bool IsKeyword = ZXspectrumForm.AsmEditor_Window.TestToken(Rozdel[0].ToLower());
+                        if (IsKeyword)//Если это инструкция
                         {
                             string Ramcek = (Rozdel[0].Substring(0, 1) == "#") ? Rozdel[0] : "\t" + Rozdel[0];
                             switch (Rozdel[0].Substring(0, 1))
@@ -541,8 +541,8 @@ namespace LordeNo
                         //Tested 2 Token
                         if (Rozdel.Length > 1)
                         {
-                            Help = ZXspectrumForm.AsmEditor_Window.TestToken(Rozdel[1].ToLower());
-                            if (Help)//Если это инструкция
+                            IsKeyword = ZXspectrumForm.AsmEditor_Window.TestToken(Rozdel[1].ToLower());
+                            if (IsKeyword)//Если это инструкция
                             {
                                 string Ramcek;
                                 if (Rozdel[1].ToLower() == "#ifused") { Ramcek = Rozdel[0] + " " + Rozdel[1]; } else Ramcek = Rozdel[0] + "\t" + Rozdel[1].ToLower();
@@ -860,11 +860,11 @@ namespace LordeNo
             }
             else
             {
-                bool T = true;
-                if (Str >= '0' && Str <= '9') T = false;
-                if (Str >= 'a' && Str <= 'z') T = false;
-                if (Str >= 'A' && Str <= 'Z') T = false;
-                if (T) StoreNewUndo();
+                bool Snapshot = true;
+                if (Str >= '0' && Str <= '9') Snapshot = false;
+                if (Str >= 'a' && Str <= 'z') Snapshot = false;
+                if (Str >= 'A' && Str <= 'Z') Snapshot = false;
+                if (Snapshot) StoreNewUndo();
             }
 
             if (Str == '\r') Str = '\n'; //Aby bylo možné dávat do textu Enter
@@ -900,12 +900,12 @@ namespace LordeNo
 
                 if (Str == '\n')
                 {
-                    int SAXP = GetCursorLine();
+                    int EnterLine = GetCursorLine();
                     Paste(Str.ToString());
                     // Auto-indent: when the line Enter was pressed on starts with a tab, the new
-                    // line gets one too. SAXP is read before the paste, so it still points at that
+                    // line gets one too. EnterLine is read before the paste, so it still points at that
                     // line.
-                    if (SAXP < TXT.Count() && TXT[SAXP].Text.Substring(0, 1) == "\t") Paste("\t");
+                    if (EnterLine < TXT.Count() && TXT[EnterLine].Text.Substring(0, 1) == "\t") Paste("\t");
 
                     LineFocus(GetCursorLine());
                     CursorHorizontalFocus();
@@ -954,17 +954,17 @@ namespace LordeNo
             // A negative start changes nothing.
             if (start < 0) return;
 
-            StringBuilder files = new StringBuilder(txt);
+            StringBuilder NewText = new StringBuilder(txt);
             if (selLen > 0)
-                files.Remove(start, selLen);
+                NewText.Remove(start, selLen);
 
             // Append работает быстрее Insert для вставки в конец
-            if (start >= files.Length)
-                files.Append(Str);
+            if (start >= NewText.Length)
+                NewText.Append(Str);
             else
-                files.Insert(start, Str);
+                NewText.Insert(start, Str);
 
-            Text = files.ToString();
+            Text = NewText.ToString();
             CursorPosition = start + Str.Length;
             ClearSelection();
         }
@@ -1165,19 +1165,19 @@ namespace LordeNo
             if (CursorPosition < 0) return "";
             int Line = this.GetLineFromCharIndex(CursorPosition);
             string Text = TXT[Line].Text;
-            List<Slova_Def> DTTXT = DeToken(Text);
+            List<Slova_Def> Slova = DeToken(Text);
             int CharPos = CursorPosition - TXT[Line].FirstChar;
-            int Words = 0;
+            int WordIndex = 0;
             while (true)
             {
-                if (Words >= DTTXT.Count) break;
-                Slova_Def SLOVA = DTTXT[Words];
+                if (WordIndex >= Slova.Count) break;
+                Slova_Def SLOVA = Slova[WordIndex];
                 if (SLOVA.Pos >= CharPos) break;
-                Words++;
+                WordIndex++;
             }
-            if (Words > 0) Words--;
-            if (DTTXT[Words].Comment) return "";
-            return DTTXT[Words].Text;
+            if (WordIndex > 0) WordIndex--;
+            if (Slova[WordIndex].Comment) return "";
+            return Slova[WordIndex].Text;
         }
 
         /// <summary>
@@ -1544,9 +1544,9 @@ namespace LordeNo
                         if (CursorXLockPosition == -1) CursorXLockPosition = CursorXTruePosition;
                         // A page is the view height less four rows of overlap. Example: 400 px
                         // gives 336 px, or 21 rows.
-                        int NelzeBigYPos1 = PicBox.Height - VyskaRadky * 4;
-                        if (NelzeBigYPos1 < 0) NelzeBigYPos1 = 0;
-                        POS1 = GetRealPos(CursorXLockPosition, CursorYTruePosition + NelzeBigYPos1);
+                        int PageDownPx = PicBox.Height - VyskaRadky * 4;
+                        if (PageDownPx < 0) PageDownPx = 0;
+                        POS1 = GetRealPos(CursorXLockPosition, CursorYTruePosition + PageDownPx);
                         CursorPosition = POS1.TextCursorPosition; CursorTick = true;
                         if (e.Shift) SetKeySelection(); else ClearSelection();
                         Refresh();
@@ -1572,9 +1572,9 @@ namespace LordeNo
                     if (CursorPosition > 0)
                     {
                         if (CursorXLockPosition == -1) CursorXLockPosition = CursorXTruePosition;
-                        int NelzeIp = PicBox.Height - VyskaRadky * 4;
-                        if (NelzeIp < 0) NelzeIp = 0;
-                        POS1 = GetRealPos(CursorXLockPosition, CursorYTruePosition - NelzeIp);
+                        int PageUpPx = PicBox.Height - VyskaRadky * 4;
+                        if (PageUpPx < 0) PageUpPx = 0;
+                        POS1 = GetRealPos(CursorXLockPosition, CursorYTruePosition - PageUpPx);
                         CursorPosition = POS1.TextCursorPosition; CursorTick = true;
                         if (e.Shift) SetKeySelection(); else ClearSelection();
                         Refresh();
@@ -1780,27 +1780,27 @@ namespace LordeNo
                     }
                     // Every TXT line ends with "\n", so without BezPoznamek the word list is never
                     // empty.
-                    List<Slova_Def> DERAMKA = DeToken(TXT[Line].Text.Substring(0, Poznamka));
-                    if (DERAMKA.Count() > 0)
+                    List<Slova_Def> Slova = DeToken(TXT[Line].Text.Substring(0, Poznamka));
+                    if (Slova.Count() > 0)
                     {
-                        int PosX = DERAMKA[DERAMKA.Count() - 1].PosPx + DERAMKA[DERAMKA.Count() - 1].WidthPx;
+                        int PosX = Slova[Slova.Count() - 1].PosPx + Slova[Slova.Count() - 1].WidthPx;
                         POS1.LineWidth = PosX;
                     }
-                    int Slovo = DERAMKA.Count - 1;
-                    if (DERAMKA.Count > 0)
+                    int Slovo = Slova.Count - 1;
+                    if (Slova.Count > 0)
                     {
                         // The scan always ends: X is at least Tab0 and the first word always
                         // starts at Tab0, so it stops at index 0 at the latest.
                         while (true)
                         {
-                            if (DERAMKA[Slovo].PosPx <= X) break;
+                            if (Slova[Slovo].PosPx <= X) break;
                             Slovo--;
                         }
-                        switch (DERAMKA[Slovo].Text)
+                        switch (Slova[Slovo].Text)
                         {
                             // On a tab the cursor goes before the tab character.
                             case "\t":
-                                int xpos = DERAMKA[Slovo].Pos;
+                                int xpos = Slova[Slovo].Pos;
                                 POS1.CursorXPositionInLine = xpos;
                                 POS1.Word_Start = TXT[Line].FirstChar + xpos;
                                 POS1.Word_End = POS1.Word_Start + 1;
@@ -1810,7 +1810,7 @@ namespace LordeNo
                             // cursor is then put at the end of the word before it, or at column 0
                             // on an empty line.
                             case "\n":
-                                if (DERAMKA.Count == 1)
+                                if (Slova.Count == 1)
                                 {
                                     POS1.CursorXPositionInLine = 0;
                                     POS1.Word_Start = TXT[Line].FirstChar;
@@ -1818,24 +1818,24 @@ namespace LordeNo
                                     break;
                                 }
                                 Slovo--;
-                                int xpos3 = (X - DERAMKA[Slovo].PosPx) / CharWidthPx;
-                                if (xpos3 > DERAMKA[Slovo].Text.Length) xpos3 = DERAMKA[Slovo].Text.Length;
-                                POS1.CursorXPositionInLine = DERAMKA[Slovo].Pos + xpos3;
+                                int xpos3 = (X - Slova[Slovo].PosPx) / CharWidthPx;
+                                if (xpos3 > Slova[Slovo].Text.Length) xpos3 = Slova[Slovo].Text.Length;
+                                POS1.CursorXPositionInLine = Slova[Slovo].Pos + xpos3;
                                 POS1.Word_CursorPos = xpos3;
-                                POS1.Word_Start = TXT[Line].FirstChar + DERAMKA[Slovo].Pos;
-                                POS1.Word_End = POS1.Word_Start + DERAMKA[Slovo].Text.Length;
+                                POS1.Word_Start = TXT[Line].FirstChar + Slova[Slovo].Pos;
+                                POS1.Word_End = POS1.Word_Start + Slova[Slovo].Text.Length;
                                 POS1.Word_Len = POS1.Word_End - POS1.Word_Start;
                                 break;
                             default:
                                 // Truncating division places the cursor before the character under
                                 // the mouse. Example: for a word at 32 px and X = 45, (45 - 32) /
                                 // 8 = 1, so the cursor goes after its first letter.
-                                int xpos4 = (X - DERAMKA[Slovo].PosPx) / CharWidthPx;
-                                if (xpos4 > DERAMKA[Slovo].Text.Length) xpos4 = DERAMKA[Slovo].Text.Length;
-                                POS1.CursorXPositionInLine = DERAMKA[Slovo].Pos + xpos4;
+                                int xpos4 = (X - Slova[Slovo].PosPx) / CharWidthPx;
+                                if (xpos4 > Slova[Slovo].Text.Length) xpos4 = Slova[Slovo].Text.Length;
+                                POS1.CursorXPositionInLine = Slova[Slovo].Pos + xpos4;
                                 POS1.Word_CursorPos = xpos4;
-                                POS1.Word_Start = TXT[Line].FirstChar + DERAMKA[Slovo].Pos;
-                                POS1.Word_End = POS1.Word_Start + DERAMKA[Slovo].Text.Length;
+                                POS1.Word_Start = TXT[Line].FirstChar + Slova[Slovo].Pos;
+                                POS1.Word_End = POS1.Word_Start + Slova[Slovo].Text.Length;
                                 POS1.Word_Len = POS1.Word_End - POS1.Word_Start;
                                 break;
                         }
@@ -1892,17 +1892,17 @@ namespace LordeNo
                 } while (p != str.Length);
 
             int SumaPxPosx = Tab0;
-            bool TC = false;   // true -komentář
-            bool TCDone = false;
+            bool InComment = false;   // true -komentář
+            bool InString = false;
             for (int tc = 0; tc < Slova.Count; tc++)
             {
                 // A word starting with a double quote toggles string mode. Inside a string, ";"
                 // and "//" do not start a comment.
                 if (Slova[tc].Text.Substring(0, 1) == "\"")
                 {
-                    TCDone = !TCDone;
+                    InString = !InString;
                 }
-                if (!TCDone)
+                if (!InString)
                 {
                     if (Slova[tc].Text.Substring(0, 1) == ";")
                     {
@@ -1913,20 +1913,20 @@ namespace LordeNo
                         {
                             if (Slova[tc - 1].Text != "'" || Slova[tc + 1].Text.Substring(0, 1) != "'")
                             {
-                                TC = true;
+                                InComment = true;
                             }
                         }
                         else
-                        { TC = true; }
+                        { InComment = true; }
                     }
                     else
                     if (Slova.Count > tc + 1 && Slova[tc].Text == "/" && Slova[tc + 1].Text == "/")
                     {
-                        TC = true;
+                        InComment = true;
                     }
                 }
                 // Once a comment starts, every later word on the line is marked as comment.
-                if (TC) Slova[tc].Comment = true;
+                if (InComment) Slova[tc].Comment = true;
                 switch (Slova[tc].Text)
                 {
                     case ",":
@@ -2291,10 +2291,10 @@ namespace LordeNo
 
                     // Clipping keeps text that is scrolled left out of the gutter.
                     gr.SetClip(new Rectangle(Tab0, 0, Math.Max(0, bi.Width - Tab0), bi.Height));
-                    bool QSTR = false;
+                    bool InString = false;
                     for (int t = 0; t < DELine.Count; t++)
                     {
-                        if (DELine[t].Text.Substring(0, 1) == "\"") QSTR = !QSTR;
+                        if (DELine[t].Text.Substring(0, 1) == "\"") InString = !InString;
                         LineColor = Color.Black;
                         if (DELine[t].Comment)
                         {
@@ -2309,20 +2309,20 @@ namespace LordeNo
                                 TextMaly = TextMaly.Replace("(", "");
                                 // Parentheses are stripped so "(hl)" colours like "hl". A word not
                                 // in the map gets tokenArray.Length as its "not found" marker.
-                                int TMPtokenArrayLenght = TokenIndexMap.TryGetValue(TextMaly, out int _tc) ? _tc : tokenArray.Length;
+                                int TokenIndex = TokenIndexMap.TryGetValue(TextMaly, out int Found) ? Found : tokenArray.Length;
 
                                 // Words inside a double-quoted string are never coloured as
                                 // keywords.
-                                if (!QSTR && TMPtokenArrayLenght != tokenArray.Length)
+                                if (!InString && TokenIndex != tokenArray.Length)
                                 {
-                                    LineColor = tokenArray[TMPtokenArrayLenght].Color;
-                                    if (tokenArray[TMPtokenArrayLenght].Type == 1)
+                                    LineColor = tokenArray[TokenIndex].Color;
+                                    if (tokenArray[TokenIndex].Type == 1)
                                     {
                                         Instr = t;
-                                        if (tokenArray[TMPtokenArrayLenght].Text == "jr" ||
-                                            tokenArray[TMPtokenArrayLenght].Text == "jp" ||
-                                            tokenArray[TMPtokenArrayLenght].Text == "call" ||
-                                            tokenArray[TMPtokenArrayLenght].Text == "ret")
+                                        if (tokenArray[TokenIndex].Text == "jr" ||
+                                            tokenArray[TokenIndex].Text == "jp" ||
+                                            tokenArray[TokenIndex].Text == "call" ||
+                                            tokenArray[TokenIndex].Text == "ret")
                                         { JPcode = true; }
                                     }
                                     // "c" always resolves to the register entry through
@@ -2330,12 +2330,12 @@ namespace LordeNo
                                     // is recoloured and typed as the flag entry, so in "jp
                                     // c,label" it counts as a condition.
                                     if (JPcode) {
-                                        if (TMPtokenArrayLenght == tokenC_register) {
-                                            TMPtokenArrayLenght = tokenC_flag;
-                                            LineColor = tokenArray[TMPtokenArrayLenght].Color;
+                                        if (TokenIndex == tokenC_register) {
+                                            TokenIndex = tokenC_flag;
+                                            LineColor = tokenArray[TokenIndex].Color;
                                         }
                                     }
-                                    if (tokenArray[TMPtokenArrayLenght].Type == 4) Flag = t;
+                                    if (tokenArray[TokenIndex].Type == 4) Flag = t;
                                 }
                             }
                         }
@@ -2347,14 +2347,14 @@ namespace LordeNo
                     gr.ResetClip();
                 }
 
-                string radekJMP = "";
-                if (Instr != -1) radekJMP = DELine[Instr].Text.ToLower();
-                string poleJMP = "";
-                if (Flag != -1) poleJMP = DELine[Flag].Text;
+                string InstrText = "";
+                if (Instr != -1) InstrText = DELine[Instr].Text.ToLower();
+                string FlagText = "";
+                if (Flag != -1) FlagText = DELine[Flag].Text;
                 // A thin rule is drawn under a ret, jr or jp with no condition, marking the end of
                 // straight-line flow. Call and conditional forms get none.
-                if (radekJMP == "ret" || radekJMP == "jr" || radekJMP == "jp")
-                    if (poleJMP == "")
+                if (InstrText == "ret" || InstrText == "jr" || InstrText == "jp")
+                    if (FlagText == "")
                         gr.DrawLine(PenDarkGray, Tab0, YPos + VyskaRadky - 1, bi.Width - Tab0, YPos + VyskaRadky - 1);
             }
         }
