@@ -2438,21 +2438,21 @@ namespace LordeNo
             // no edit in between add no steps. Equal hashes are taken as equal text.
             if (TxtHash == LastTextHash) return;
             LastTextHash = TxtHash; LastCursorPos = CursorPosition;
-            int W = UndoActualPos; int UndoStepsPlus1 = UndoSteps + 1;
-            // In C# "+" binds tighter than "&", so this reads (UndoMaxRedo + 1) & 255. TJ is true
+            int Slot = UndoActualPos;
+            // In C# "+" binds tighter than "&", so this reads (UndoMaxRedo + 1) & 255. AtHead is true
             // when writing right after the newest slot, which means nothing has been undone.
-            bool NM1 = UndoMaxRedo == -1; bool TJ = W == (UndoMaxRedo + 1 & UndoSteps);
-            if (TJ && !NM1)
+            bool NothingStored = UndoMaxRedo == -1; bool AtHead = Slot == (UndoMaxRedo + 1 & UndoSteps);
+            if (AtHead && !NothingStored)
             {
-                // X is the number of filled slots from oldest to newest. Example: with the oldest
-                // at 0, the newest at 255 and writing at slot 0, X = 256, so the oldest moves to 1
+                // Filled is the number of filled slots from oldest to newest. Example: with the oldest
+                // at 0, the newest at 255 and writing at slot 0, Filled = 256, so the oldest moves to 1
                 // and slot 0 is overwritten.
-                int X = (UndoMaxRedo - UndoLastHistory & UndoSteps) + 1;
-                if (X >= UndoStepsPlus1) { UndoLastHistory++; UndoLastHistory = UndoLastHistory & UndoSteps; }
+                int Filled = (UndoMaxRedo - UndoLastHistory & UndoSteps) + 1;
+                if (Filled >= UndoSteps + 1) { UndoLastHistory++; UndoLastHistory = UndoLastHistory & UndoSteps; }
             }
-            UndoData[W] = new Undo_def(CursorPosition, Text, PxPosY, SelectionStart, SelectionLength);
+            UndoData[Slot] = new Undo_def(CursorPosition, Text, PxPosY, SelectionStart, SelectionLength);
             // Writing anywhere makes this slot the newest, which drops any redo entries after it.
-            UndoMaxRedo = W;
+            UndoMaxRedo = Slot;
             UndoActualPos = UndoActualPos + 1; UndoActualPos = UndoActualPos & UndoSteps;
         }
         public void Undo()
@@ -2464,7 +2464,7 @@ namespace LordeNo
             // before it.
             if (UndoActualPos == (UndoMaxRedo + 1 & UndoSteps))
             {
-                int A = UndoActualPos; StoreNewUndo(); UndoActualPos = A;
+                int SavedPos = UndoActualPos; StoreNewUndo(); UndoActualPos = SavedPos;
             }
             // Stops at the oldest kept snapshot; past it the ring holds overwritten data.
             if (UndoActualPos == UndoLastHistory) return;
@@ -2480,10 +2480,10 @@ namespace LordeNo
         {
             CursorTick = false;
             if (UndoData == null) return;
-            // L is the slot before UndoActualPos. When L is the newest slot, UndoActualPos is the
+            // Previous is the slot before UndoActualPos. When Previous is the newest slot, UndoActualPos is the
             // write head and there is nothing to redo.
-            int L = UndoActualPos - 1 & UndoSteps;
-            if (L == UndoMaxRedo) return;
+            int Previous = UndoActualPos - 1 & UndoSteps;
+            if (Previous == UndoMaxRedo) return;
             // There is also nothing to redo when the current slot is already the newest.
             if (UndoActualPos == UndoMaxRedo) return;
             UndoActualPos = UndoActualPos + 1; UndoActualPos = UndoActualPos & UndoSteps;
