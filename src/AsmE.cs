@@ -1220,23 +1220,19 @@ namespace LordeNo
                         Info = "#Write #K, Label";
                         break;
                     case "hl":
-                        int HL = Z80.HL();
-                        Info = "HL: " + HL.ToString();
+                        Info = "HL: " + Z80.HL().ToString();
                         break;
                     case "de":
-                        int DE = Z80.DE();
-                        Info = "DE: " + DE.ToString();
+                        Info = "DE: " + Z80.DE().ToString();
                         break;
                     case "bc":
-                        int BC = Z80.BC();
-                        Info = "BC: " + BC.ToString();
+                        Info = "BC: " + Z80.BC().ToString();
                         break;
                     case "sp":
                         Info = "SP: " + Z80.SP.ToString();
                         break;
                     case "af":
-                        int AF = Z80.AF();
-                        Info = "AF: " + AF.ToString();
+                        Info = "AF: " + Z80.AF().ToString();
                         break;
                     case "ix":
                         Info = "IX: " + Z80._IX.ToString();
@@ -1356,9 +1352,9 @@ namespace LordeNo
                         int pom = LnxCompiler.DecodeNN(Txt, -1, "");
                         switch (pom)
                         {
-                            case 9000000:
-                            case 9000001:
-                            case 9000002:
+                            case LnxCompiler.ERR_BezHodnoty:
+                            case LnxCompiler.ERR_NedefinovanyLabel:
+                            case LnxCompiler.ERR_BadValue:
                                 break;
                             default:
                                 Info = pom.ToString();
@@ -2113,7 +2109,7 @@ namespace LordeNo
     new Rectangle(0, 0, Tab0, bi.Height));
 
                 //Vykreslení řádků
-                for (int RPos = -16; RPos < bi.Height + VyskaRadky; RPos += VyskaRadky)
+                for (int RPos = -VyskaRadky; RPos < bi.Height + VyskaRadky; RPos += VyskaRadky)
                 {
                     // Rows run from one above the box to one below it, so partly visible rows at
                     // both edges are drawn when PxPosYtemp is not a multiple of 16.
@@ -2170,10 +2166,8 @@ namespace LordeNo
                 if (AssemblerEditor.ShowRegisters)
                 {
                     EmuLib.HEX = HEX;
-                    // MultiClick (200) also serves as the width of the register panel at the right
-                    // edge.
-                    int RWY = PicBox.Width - MultiClick;
-                    string S = ("PC: " + EmuLib.HexNehex4((int)Z80.PC) + "\tSP: " + EmuLib.HexNehex4((int)Z80.SP & 0xFFFF) + "\n");//SP
+                    int PanelX = PicBox.Width - 200;
+                    string S = ("PC: " + EmuLib.HexNehex4(Z80.PC) + "\tSP: " + EmuLib.HexNehex4(Z80.SP & 0xFFFF) + "\n");//SP
                     if (Z80.IFF1_ei) S += "EI"; else S += "DI"; S = S + "  IM" + Z80.IM;
                     // In IM 2 the word at I * 256 + 255 is shown.
                     if (Z80.IM == 2) S = S + " (adr: " + EmuLib.HexNehex2(Z80.peekW_Fast((ushort)(Z80.I * 256 + 255))) + ")";
@@ -2211,18 +2205,18 @@ namespace LordeNo
                     + ((F & 0x01) != 0 ? "C " : "- ");
 
                     //Časy
-                    string XX = " s";
+                    string TimeUnit = " s";
                     double Time = Z80.TactRealTime;
                     // Each step scales by 1000 while the value is below 1: 0.0025 s shows as 2.5
                     // ms.
-                    if (Time < 1) { Time = Time * 1000; XX = " ms"; }
-                    if (Time < 1) { Time = Time * 1000; XX = " us"; }
-                    if (Time < 1) { Time = Time * 1000; XX = " ns"; }
+                    if (Time < 1) { Time = Time * 1000; TimeUnit = " ms"; }
+                    if (Time < 1) { Time = Time * 1000; TimeUnit = " us"; }
+                    if (Time < 1) { Time = Time * 1000; TimeUnit = " ns"; }
                     S += "\n\nT-states: " + Z80.Tstates.ToString()
-                    + "\nTime: " + Time.ToString() + XX;
+                    + "\nTime: " + Time.ToString() + TimeUnit;
 
-                    gr.FillRectangle(GetBrush(Color.FromArgb(222, 32, 0, 0)), RWY, VyskaRadky, MultiClick, VyskaRadky * 20 + 10);
-                    gr.DrawString(S, Fnt9, GetBrush(Color.White), RWY + 8, 24, AlignLeft);
+                    gr.FillRectangle(GetBrush(Color.FromArgb(222, 32, 0, 0)), PanelX, VyskaRadky, 200, VyskaRadky * 20 + 10);
+                    gr.DrawString(S, Fnt9, GetBrush(Color.White), PanelX + 8, 24, AlignLeft);
 
                 }
 
