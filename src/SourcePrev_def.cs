@@ -110,7 +110,7 @@ namespace LordeNo
                                     float Mer;
                                     // Mer is source lines per pixel row. Example: 2000 lines on
                                     // 500 rows gives 4, and 100 lines on 500 rows gives 0.2.
-                                    Mer = (float)i / (float)LnxCompiler.SourceChecker_image_Heigth;      // Počet byte ů na jednoho
+                                    Mer = (float)i / LnxCompiler.SourceChecker_image_Heigth;      // Počet byte ů na jednoho
                                     int PixelsPerLine;              // Rozmě r jednoho byte
 
                                     // With 100 lines on 500 rows each line gets 5 pixels; once
@@ -118,17 +118,17 @@ namespace LordeNo
                                     PixelsPerLine = (Mer > 1 ? 1 : LnxCompiler.SourceChecker_image_Heigth / i);     // Alespo ň jeden pixel ukaž !!
 
                                     // Posun na offset ř ádku
-                                    float PosX;
+                                    float BandY;
                                     // CursorPosX is taken as a line index here and scaled to a
                                     // pixel row; the band is RadkuVokne lines tall.
-                                    PosX = ((float)LnxCompiler.CursorPosX / Mer);
-                                    g.FillRectangle(GetBrush(Color.LightSkyBlue), 0, PosX, 47, (float)LnxCompiler.RadkuVokne / Mer);
+                                    BandY = (LnxCompiler.CursorPosX / Mer);
+                                    g.FillRectangle(GetBrush(Color.LightSkyBlue), 0, BandY, 47, LnxCompiler.RadkuVokne / Mer);
                                     // Pokud se jedná se error hl ídá ř ádku, fupni ho jako ервené tlumo!
                                     if (LnxCompiler.Nahled_ErrorLine != -1)
                                     {
-                                        PosX = LnxCompiler.Nahled_ErrorLine / Mer;
+                                        BandY = LnxCompiler.Nahled_ErrorLine / Mer;
                                         // Draws a 3-pixel band centred on the error line's row.
-                                        g.FillRectangle(GetBrush(Color.Red), 0, PosX - 1, 47, 3);
+                                        g.FillRectangle(GetBrush(Color.Red), 0, BandY - 1, 47, 3);
                                     }
 
                                     i = 0;
