@@ -2467,7 +2467,7 @@ namespace LordeNo
             Text = UndoData[UndoActualPos].TXT;
             CursorPosition = UndoData[UndoActualPos].CursorPosition;
             SelectionStart = UndoData[UndoActualPos].SelectionStart;
-            SelectionLength = UndoData[UndoActualPos].SelectionLenght;
+            SelectionLength = UndoData[UndoActualPos].SelectionLength;
             PxPosY = UndoData[UndoActualPos].VisPosition;
         }
         public void Redo()
@@ -2484,7 +2484,7 @@ namespace LordeNo
             Text = UndoData[UndoActualPos].TXT;
             CursorPosition = UndoData[UndoActualPos].CursorPosition;
             SelectionStart = UndoData[UndoActualPos].SelectionStart;
-            SelectionLength = UndoData[UndoActualPos].SelectionLenght;
+            SelectionLength = UndoData[UndoActualPos].SelectionLength;
             PxPosY = UndoData[UndoActualPos].VisPosition;
         }
         /// <summary>

@@ -26,15 +26,15 @@ namespace LordeNo
         public string TXT;
         public int VisPosition;
         public int SelectionStart;
-        public int SelectionLenght;
+        public int SelectionLength;
 
-        public Undo_def(int CursorPosition, string TXT, int VisPosition, int SelectionStart, int SelectionLenght)
+        public Undo_def(int CursorPosition, string TXT, int VisPosition, int SelectionStart, int SelectionLength)
         {
             this.CursorPosition = CursorPosition;
             this.TXT = TXT;
             this.VisPosition = VisPosition;
             this.SelectionStart = SelectionStart;
-            this.SelectionLenght = SelectionLenght;
+            this.SelectionLength = SelectionLength;
         }
     }
 
