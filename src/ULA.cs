@@ -65,8 +65,7 @@ namespace LordeNo
         public const float HGFX_MT_PlanarSpeed = 0.400f;
 
         /// <summary>
-        /// Model IDs are distinct powers of two; ChangeHW switches on the same values written in
-        /// hex.
+        /// Model IDs are distinct powers of two.
         /// </summary>
         public const int ModelSpectrum48 = 1;
         public const int ModelSpectrum128 = 2;
@@ -235,7 +234,7 @@ namespace LordeNo
         /// <summary>
         /// 720 × 576 bytes. Mode 8 uses the start as two 103680-byte pages.
         /// </summary>
-        public static byte[] HGFXVideoPAL = new byte[414720];
+        public static byte[] HGFXVideoPAL = new byte[PAL_TotalPixels];
         public static uint[] HGFX_IndexColors = new uint[256];
         public static int HGFX_enable_Version = 0;//0=ne, 1=originální HGFX, 2=MB03 interní HGFX
         public static int HGFX_ZXPort = 0xFFE3;
@@ -289,7 +288,7 @@ namespace LordeNo
         public static bool FDMA24_active = false;
         public static int VR5 = 5;
         public static int HGFX_PlanarMaskTemp = 0xFF;
-        public static FDMA_def[] FDMA_reg = new FDMA_def[4];
+        public static FDMA_def[] FDMA_reg = new FDMA_def[FDMA_Chans];
         public static int FDMA_Sada = 0;
 
         public static int FDMA_ActiveChans = 1;
@@ -501,7 +500,7 @@ namespace LordeNo
         /// </summary>
         public static long GetTimeCounter()
         {
-            return TimeCounterAcc + ((Z80.CycleAll - TimeCounterCycleMark) * (long)TimeCounterDivider((int)Z80.Hz_multiplierX));
+            return TimeCounterAcc + ((Z80.CycleAll - TimeCounterCycleMark) * TimeCounterDivider(Z80.Hz_multiplierX));
         }
 
         public static void ChangeHZ(int Multiplier)
@@ -967,12 +966,12 @@ namespace LordeNo
                     {
                         // Bit 4 selects RAM page 8 or 9, the two ROM images ZX128ROMa and
                         // ZX128ROMb. On Element it also sets the flash area while that is below 5.
-                        Z80.RamMap[0] = 8;
+                        Z80.RamMap[0] = ZX128ROMa;
                         if (Element.eZXI_Ports[0] != 0 && Element.FlashArea < 5) Element.FlashArea = 0;
                     }
                     else
                     {
-                        Z80.RamMap[0] = 9;
+                        Z80.RamMap[0] = ZX128ROMb;
                         if (Element.eZXI_Ports[0] != 0 && Element.FlashArea < 5) Element.FlashArea = 1;
                     }
 
@@ -1319,18 +1318,18 @@ namespace LordeNo
         }
 
         /// <summary>
-        /// Models 8 and 64 have no name here and return "unknown".
+        /// Didaktik Gama 192 and Sparrow have no name here and return "unknown".
         /// </summary>
         public static string ModelName(int Model)
         {
             switch (Model)
             {
-                case 4: return "Didaktik Gama";
-                case 2: return "ZX Spectrum 128K";
-                case 1: return "ZX Spectrum 48K";
-                case 16: return "ZX Spectrum Lamač 528";
-                case 32: return "ZX Spectrum Troller 80K";
-                case 128: return "eLeMeNt ZX";
+                case ModelDidaktikGama: return "Didaktik Gama";
+                case ModelSpectrum128: return "ZX Spectrum 128K";
+                case ModelSpectrum48: return "ZX Spectrum 48K";
+                case ModelSpectrumLamac528: return "ZX Spectrum Lamač 528";
+                case ModelSpectrumTroller80: return "ZX Spectrum Troller 80K";
+                case ModelElement: return "eLeMeNt ZX";
             }
             return "unknown";
         }
@@ -1372,7 +1371,7 @@ namespace LordeNo
                     bool p = false;
                     if (b > 250 && b < 302)
                     {
-                        if (TapeState == 0)
+                        if (TapeState == TapeStop)
                         {                            
                             p = true;
                         }
@@ -1399,7 +1398,7 @@ namespace LordeNo
                     // Window of 61 calls with its own range of 44-49. Both windows share SecTimC,
                     // so a miss in either resets the count.
                     int b = Get_Hz() / portCheckB;
-                    if (b > 43 && b < 50 && TapeState == 0)
+                    if (b > 43 && b < 50 && TapeState == TapeStop)
                     {
                         SecTimC++;
                         if (SecTimC > 1)
@@ -2862,7 +2861,7 @@ namespace LordeNo
             B *= 1.1383928f;
             int cR;
 
-            if (SelectedColorMode == 2)
+            if (SelectedColorMode == ColorModeMonochrome)
             {
                 // Colour mode 2 puts one grey value into all three bytes, weighted as the
                 // standard colours' grey: the top field is green, the middle one red.
@@ -3821,7 +3820,7 @@ namespace LordeNo
             {
                 switch (Offset)
                 {
-                    case 0:
+                    case HGFX_R_Mode:
                         HGFX_Mode = Value & 3;
                         // Register 0: bits 0-1 mode, bit 2 clear for AdvPos00, bit 3 border write,
                         // bit 4 line mode.
@@ -3830,11 +3829,11 @@ namespace LordeNo
                         HGFX_LineMode = (Value & 16) != 0;
                         return;
 
-                    case 1:
+                    case HGFX_R_SelectIndexColor:
                         HGFX_SelIndexColor = Value;
                         return;
 
-                    case 2:
+                    case HGFX_R_Color:
                         // A value with bits 5-7 clear starts fast mode (bits 0-1) and restarts the
                         // buffer reset. ReadPort reports 1 until HGFX_ResetBuffer_Pos reaches the
                         // current mode's bound.
@@ -3888,11 +3887,11 @@ namespace LordeNo
                         }
                         return;
 
-                    case 3:
+                    case HGFX_R_PlanarMask:
                         HGFX_PlanarMask = GraphicsMode == 5 ? Value & 0x0F : Value;
                         return;
 
-                    case 4:
+                    case HGFX_R_OffsetXL:
                         HGFX_OffsetX &= 0xFF00;
                         HGFX_OffsetX |= Value & 0xFF;
                         // HGFX_LockCopyPos is captured only while unlocked. With the lock set,
@@ -3900,7 +3899,7 @@ namespace LordeNo
                         if (!HGFX_LockCopyPos) HGFX_LockCopyPosX = HGFX_OffsetX;
                         return;
 
-                    case 5:
+                    case HGFX_R_Advanced:
                         // Register 5 is multiplexed by its high bits. 0-3 are the offset X high
                         // bits, 100x xxxx sets the read offset and lock, 0100 xxxx selects pages,
                         // and 1100 xxxx sets display flags. Other values are ignored.
@@ -3934,13 +3933,13 @@ namespace LordeNo
                         }
                         return;
 
-                    case 6:
+                    case HGFX_R_OffsetY:
                         HGFX_OffsetY &= 0xFF00;
                         HGFX_OffsetY |= Value & 0xFF;
                         if (!HGFX_LockCopyPos) HGFX_LockCopyPosY = HGFX_OffsetY;
                         return;
 
-                    case 7:
+                    case HGFX_R_CMODE:
                         HGFX_CopyMode = Value;
                         // Register 7: bit 6 clear reloads the working source address and bit 5
                         // clear the destination; length and modulos always reload. A working
@@ -3961,66 +3960,66 @@ namespace LordeNo
                         HGFX_CopyModTT = HGFX_CopyModT;
                         return;
 
-                    case 8:
+                    case HGFX_R_C_F:
                         HGFX_CopyFrom &= 0xFF00;
                         HGFX_CopyFrom |= Value;
                         HGFX_CopyFromT = (ushort)HGFX_CopyFrom;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 9:
+                    case HGFX_R_C_F + 1:
                         HGFX_CopyFrom &= 0xFF;
                         HGFX_CopyFrom |= Value << 8;
                         HGFX_CopyFromT = (ushort)HGFX_CopyFrom;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 10:
+                    case HGFX_R_C_T:
                         HGFX_CopyTo &= 0xFF00;
                         HGFX_CopyTo |= Value;
                         HGFX_CopyToT = (ushort)HGFX_CopyTo;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
 
-                    case 11:
+                    case HGFX_R_C_T + 1:
                         HGFX_CopyTo &= 0xFF;
                         HGFX_CopyTo |= Value << 8;
                         HGFX_CopyToT = (ushort)HGFX_CopyTo;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
 
-                    case 12:
+                    case HGFX_R_C_Len:
                         HGFX_CopyLen &= 0xFF00;
                         HGFX_CopyLen |= Value;
                         return;
 
-                    case 13:
+                    case HGFX_R_C_Len + 1:
                         HGFX_CopyLen &= 0xFF;
                         HGFX_CopyLen |= Value << 8;
                         return;
 
-                    case 14:
+                    case HGFX_R_C_ModF:
                         HGFX_CopyModF = Value;
                         return;
 
-                    case 15:
+                    case HGFX_R_C_OffF:
                         HGFX_CopyOffF = Value;
                         return;
 
-                    case 16:
+                    case HGFX_R_C_ModT:
                         HGFX_CopyModT = Value;
                         return;
 
-                    case 17:
+                    case HGFX_R_C_OffT:
                         HGFX_CopyOffT = Value;
                         return;
 
-                    case 18:
+                    case HGFX_R_MB03_MEM_From:
                         MB03_WideRAM_From = (byte)Value;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 19:
+                    case HGFX_R_MB03_MEM_To:
                         MB03_WideRAM_To = (byte)Value;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
@@ -4387,7 +4386,7 @@ namespace LordeNo
             }
             else
             {
-               RecordedData.Add((int)Save_DelkaHrany);
+               RecordedData.Add(Save_DelkaHrany);
             }
             Save_DelkaHrany = 0;
                                  
@@ -4550,7 +4549,7 @@ namespace LordeNo
             {
                 case ULA.ModelSpectrum128:
                 case ULA.ModelElement:
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
@@ -4569,7 +4568,7 @@ namespace LordeNo
                     break;
 
                 case ULA.ModelDidaktikGama192:
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
@@ -4747,7 +4746,7 @@ namespace LordeNo
 
             switch (Model)
             {
-                case 0x01://48        
+                case ModelSpectrum48:
 
                     ChangeHZ(1);
                     // 48K: 4 pages, ROM in page 0, screen in page 1.
@@ -4763,7 +4762,7 @@ namespace LordeNo
                     VideoPage = 0x01;
                     break;
 
-                case 0x02://128    
+                case ModelSpectrum128:
 
                     ChangeHZ(1);
                     // 128K: pages 0-7 are RAM and 8-9 hold the two ROMs.
@@ -4781,7 +4780,7 @@ namespace LordeNo
                     RamPage128Blocked = false;
                     break;
 
-                case 0x04://Didaktik Gama    
+                case ModelDidaktikGama:
 
                     ChangeHZ(1);
                     RAMpagesTotal = 0x06;
@@ -4796,7 +4795,7 @@ namespace LordeNo
                     VideoPage = 0x01;
                     break;
 
-                case 0x08://Didaktik Gama 192
+                case ModelDidaktikGama192:
 
                     ChangeHZ(1);
                     // Gama 192: 14 pages. Pages 10-13 and 11 serve the port 255 bank in WritePort.
@@ -4814,7 +4813,7 @@ namespace LordeNo
                     RamPage128Blocked = false;
                     break;
 
-                case 0x10://Lamač 528   
+                case ModelSpectrumLamac528:
 
                     ChangeHZ(1);
                     // Lamač: 34 pages, with ROM in page 33 and the screen in page 32.
@@ -4830,7 +4829,7 @@ namespace LordeNo
                     VideoPage = 32;
                     break;
 
-                case 0x20://Troller    
+                case ModelSpectrumTroller80:
 
                     ChangeHZ(1);
                     RAMpagesTotal = 0x06;
@@ -4845,7 +4844,7 @@ namespace LordeNo
                     VideoPage = 1;
                     break;
 
-                case 0x40://Sparrow48    
+                case ModelSpectrumSparrow48:
 
                     ChangeHZ(1);
                     // Sparrow: pages 0-7 hold the ROM_Sparrow images and 8-10 RAM; the screen is
@@ -4865,7 +4864,7 @@ namespace LordeNo
                     VideoPage = 8;
                     break;
 
-                case 0x80:// eLeMeNt ZX
+                case ModelElement:
 
                     // Element does not call ChangeHZ, so the current multiplier stays.
                     RAMpagesTotal = 64;
@@ -4873,7 +4872,7 @@ namespace LordeNo
                     RNDfill();
                     Element.LoadROMs();
                     
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
