@@ -374,7 +374,7 @@ namespace LordeNo
 
         public static int TapeBlockPosition = 0;
         private static byte TapeSendByte = 0;
-        private static int TapeBites = 0;
+        private static int TapeBits = 0;
         public static int TapeTimer;
         public static DateTime LoadTime;
 
@@ -422,7 +422,7 @@ namespace LordeNo
 
         static uint HAMclr = 0;
         static int FILLclr = 0x01;
-        static float Takts2 = 0;
+        static float TaktsToDraw = 0;
 
         public static int TimingMachine = 0;
         /// <summary>
@@ -1368,15 +1368,15 @@ namespace LordeNo
                     // Window of 11 calls. At 3,500,000 Hz, 12,000 counted reads give 291, inside
                     // 251-301. portCheck restarts at 1, so the division never sees zero.
                     int b = Get_Hz() / portCheckA;
-                    bool p = false;
+                    bool inLoadingRange = false;
                     if (b > 250 && b < 302)
                     {
                         if (TapeState == TapeStop)
                         {                            
-                            p = true;
+                            inLoadingRange = true;
                         }
                     }
-                    if (p)
+                    if (inLoadingRange)
                     {
                         SecTimC++;
                         if (SecTimC > 1)
@@ -1510,15 +1510,15 @@ namespace LordeNo
                     MicChangeD(TapeBlocks[TapeBlockNo].Speed735);
                     TapeWaveGen++;
                     TapeSendByte = TapeBlocks[TapeBlockNo].DataBlock[TapeBlockPosition]; TapeBlockPosition++;
-                    // TapeBites starts at 9 because state 6 decrements it before each bit. That
+                    // TapeBits starts at 9 because state 6 decrements it before each bit. That
                     // gives 8 bits, then state 10.
-                    TapeBites = 9;
+                    TapeBits = 9;
                     break;
 
 
                 case 6:
-                    TapeBites--;
-                    if (TapeBites == 0)
+                    TapeBits--;
+                    if (TapeBits == 0)
                     {
                         TapeWaveGen = 10;
                     }
@@ -1545,12 +1545,12 @@ namespace LordeNo
                 case 10:
                     if (TapeBlockPosition < TapeBlocks[TapeBlockNo].DataBlock.Length)
                     {
-                        double o = TapeBlocks[TapeBlockNo].DataBlock.Length;
+                        double length = TapeBlocks[TapeBlockNo].DataBlock.Length;
                         // Progress in percent: 150 of 600 bytes gives 25.
-                        TapeBlockProcent = TapeBlockPosition / (o / 100d);
+                        TapeBlockProcent = TapeBlockPosition / (length / 100d);
 
                         TapeSendByte = TapeBlocks[TapeBlockNo].DataBlock[TapeBlockPosition]; TapeBlockPosition++;
-                        TapeBites = 9;
+                        TapeBits = 9;
                         TapeWaveGen = 6;
                         if (FastLoadingEnabled) Z80.MegaTurbo = true;
                     }
@@ -1605,7 +1605,7 @@ namespace LordeNo
             BeamX = 0;
             BeamY = 0;
 
-            Takts2 = 0;
+            TaktsToDraw = 0;
 
             PAL_PixelsWritten = 0;
             PAL_BeamX = 0;
@@ -1748,7 +1748,7 @@ namespace LordeNo
 
             // Tacts accumulate and are drawn 4 at a time while more than 16 remain, so up to 16
             // tacts carry into the next call.
-            Takts2 += Takts;            
+            TaktsToDraw += Takts;            
             Takts = 0;
             
 
@@ -1801,7 +1801,7 @@ namespace LordeNo
 
 #endregion
 
-            while (Takts2 > 16)
+            while (TaktsToDraw > 16)
             {
                 // (mode & 6) == 6 covers Timex modes 6 and 7, drawn from two bitmaps at full
                 // horizontal resolution.
@@ -1861,7 +1861,7 @@ namespace LordeNo
                             }
                         }
                     }
-                    Takts2 -= 4;
+                    TaktsToDraw -= 4;
                     BeamX += 4;
                     BeamCounter += 4;
                   
@@ -1980,7 +1980,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2077,7 +2077,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2151,7 +2151,7 @@ namespace LordeNo
                                     }
                                     LastByteUlaReading = 255;
                                 }
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2205,7 +2205,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
                                 if (BeamX >= 176)
@@ -2234,26 +2234,26 @@ namespace LordeNo
                             bool ham = GraphicsModeEmul && HGFX_HAM != 0;
                             while (PAL_PixelsWritten < PxCounter)
                             {
-                                byte Hfreq = HGFXVideoPAL[PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[PAL_PixelsWritten];
                                 uint E;
                                 if (ham)
                                 {
                                     if (HGFX_HAM == 1)
                                     {
-                                        int FillPart = Hfreq & HGFX_FillMask;
-                                        int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                        int FillPart = pixel & HGFX_FillMask;
+                                        int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                         if (FillPart != 0)
                                             FILLclr = FillPart;
                                         E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                     }
                                     else
                                     {
-                                        E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                        E = HGFX_HAM8_ColorFromByte(pixel);
                                     }
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PAL_PixelsWritten] = E;
@@ -2263,7 +2263,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 720);
                             PAL_BeamY = (int)(PxCounter / 720);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2287,26 +2287,26 @@ namespace LordeNo
                             bool ham = GraphicsModeEmul && HGFX_HAM != 0;
                             while (PAL_PixelsWritten < PxCounter)
                             {
-                                byte Hfreq = HGFXVideoPAL[PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[PAL_PixelsWritten];
                                 uint E;
                                 if (ham)
                                 {
                                     if (HGFX_HAM == 1)
                                     {
-                                        int FillPart = Hfreq & HGFX_FillMask;
-                                        int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                        int FillPart = pixel & HGFX_FillMask;
+                                        int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                         if (FillPart != 0)
                                             FILLclr = FillPart;
                                         E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                     }
                                     else
                                     {
-                                        E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                        E = HGFX_HAM8_ColorFromByte(pixel);
                                     }
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PAL_PixelsWritten] = E;
@@ -2316,7 +2316,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 720);
                             PAL_BeamY = (int)(PxCounter / 720);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2349,23 +2349,23 @@ namespace LordeNo
                             {
                                 int PixelY = PAL_PixelsWritten / 360;
                                 int PixelX = PAL_PixelsWritten % 360;
-                                byte Hfreq = HGFXVideoPAL[BufOffset + PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[BufOffset + PAL_PixelsWritten];
                                 uint E;
                                 if (HAM1)
                                 {
-                                    int FillPart = Hfreq & HGFX_FillMask;
-                                    int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                    int FillPart = pixel & HGFX_FillMask;
+                                    int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                     if (FillPart != 0)
                                         FILLclr = FillPart;
                                     E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                 }
                                 else if (HAM2)
                                 {
-                                    E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                    E = HGFX_HAM8_ColorFromByte(pixel);
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PixelY * 720 + PixelX] = E;
@@ -2374,7 +2374,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 360);
                             PAL_BeamY = (int)(PxCounter / 360);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2596,7 +2596,7 @@ namespace LordeNo
                                     // the previous line's colour.
                                     HAMclr = 0xFF000000;
                                 }
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2781,7 +2781,7 @@ namespace LordeNo
                                     HAMclr = 0xFF000000;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2798,9 +2798,9 @@ namespace LordeNo
             }
         }
 
-        private static uint HGFX_HAM8_Color(int FD0)
+        private static uint HGFX_HAM8_Color(int offset)
         {
-            return HGFX_HAM8_ColorFromByte(HGFXVideo[HGFX_VisibleVideoram, FD0]);
+            return HGFX_HAM8_ColorFromByte(HGFXVideo[HGFX_VisibleVideoram, offset]);
         }
 
         /// <summary>
@@ -2859,7 +2859,7 @@ namespace LordeNo
             R *= 1.1383928f;
             G *= 1.1383928f;
             B *= 1.1383928f;
-            int cR;
+            int rgb;
 
             if (SelectedColorMode == ColorModeMonochrome)
             {
@@ -2869,15 +2869,15 @@ namespace LordeNo
                 G *= 0.30f;
                 B *= 0.11f;
                 R += (G+B);
-                cR = ((int)R << 16) | ((int)R << 8) | ((int)R);
+                rgb = ((int)R << 16) | ((int)R << 8) | ((int)R);
             }
             else
             {
-                cR = ((int)B << 16) | ((int)R << 8) | ((int)G);
+                rgb = ((int)B << 16) | ((int)R << 8) | ((int)G);
 
             }
 
-            return (uint)(cR | 0xFF000000L);
+            return (uint)(rgb | 0xFF000000L);
 
         }
 
@@ -2887,10 +2887,9 @@ namespace LordeNo
         /// Colour of one ZX pixel from RAM at VideoPage. Bits 6-7 of the attribute select the ULA+
         /// group; without ULA+, bright adds 8 and flash swaps ink and paper.
         /// </summary>
-        private static uint VideoSync3(int pX, int pY)
+        private static uint PixelColor(int pX, int pY)
         {
-            int ScreenAdress = 0;
-            ScreenAdress = VideoAdressTable[pY] + (pX >> 3);
+            int ScreenAdress = VideoAdressTable[pY] + (pX >> 3);
             int AttribAdress = 6144 + ((pY >> 3) * 32) + (pX >> 3);
 
             byte B = Z80.RAM[ScreenAdress, VideoPage];
@@ -2910,31 +2909,31 @@ namespace LordeNo
                 return UlaPlusColorB2UINT(CLR);
             }
 
-            int inkpaper=0,papink=0;
+            int color=0,flashColor=0;
 
             if ((V & B) == 0)            
             {           
-                inkpaper =(A & 0x38) >> 3;             
-                papink=A & 0x07;
+                color =(A & 0x38) >> 3;             
+                flashColor=A & 0x07;
             }
             else
             {                
-                inkpaper =A & 0x07;
-                papink=(A & 0x38) >> 3;               
+                color =A & 0x07;
+                flashColor=(A & 0x38) >> 3;               
             }
 
             if((A & 0x40) == 0x40)//Bright flag
             {
-                inkpaper+=8;
-                papink+=8;
+                color+=8;
+                flashColor+=8;
             }
 
             if ((A & 0x80) == 0x80 && XNA.Flash)//Flash flag
             {
-                return ZXColorsUINT[papink];
+                return ZXColorsUINT[flashColor];
             }
 
-            return ZXColorsUINT[inkpaper];
+            return ZXColorsUINT[color];
         }
 
         private static byte GetVideoByte(int pX, int pY)
@@ -2973,69 +2972,69 @@ namespace LordeNo
                 return;
             }
 
-            int II;
-            int PP;
+            int paper;
+            int ink;
 
             if ((ZXattr & 0x80) == 0x80 && XNA.Flash)//Flash flag
             {
-                PP = (ZXattr & 0x38) >> 3;
-                II = ZXattr & 0x07;
+                ink = (ZXattr & 0x38) >> 3;
+                paper = ZXattr & 0x07;
             }
             else
             {
-                II = (ZXattr & 0x38) >> 3;
-                PP = ZXattr & 0x07;
+                paper = (ZXattr & 0x38) >> 3;
+                ink = ZXattr & 0x07;
             }
 
             if ((ZXattr & 0x40) == 0x40)//Bright flag
             {
-                PP |=0x08;
-                II |=0x08;
+                ink |=0x08;
+                paper |=0x08;
             }
 
-            C1Paper = ZXColorsUINT[II];
-            C1Ink = ZXColorsUINT[PP];
+            C1Paper = ZXColorsUINT[paper];
+            C1Ink = ZXColorsUINT[ink];
 
             //------------------- KeyLayer Overkey -------------------
             if (LMN128 && KeyLayerEnable)
             {
-                int PP2 = 0;
-                int II2 = 0;
+                int ink2 = 0;
+                int paper2 = 0;
                 byte ZXattr_2 = Z80.VRAM[VideoPageTmp ^ 1][AttribAdress];
 
                 if ((ZXattr_2 & 0x80) == 0x80 && XNA.Flash)//Flash flag
                 {
-                    PP2 = (ZXattr_2 & 0x38) >> 3;
-                    II2 = ZXattr_2 & 0x07;
+                    ink2 = (ZXattr_2 & 0x38) >> 3;
+                    paper2 = ZXattr_2 & 0x07;
                 }
                 else
                 {
-                    II2 = (ZXattr_2 & 0x38) >> 3;
-                    PP2 = ZXattr_2 & 0x07;
+                    paper2 = (ZXattr_2 & 0x38) >> 3;
+                    ink2 = ZXattr_2 & 0x07;
                 }
                 if ((ZXattr_2 & 0x40) == 0x40)//Bright flag
                 {
-                    PP2 |= 0x08;
-                    II2 |= 0x08;
+                    ink2 |= 0x08;
+                    paper2 |= 0x08;
                 }
 
-                C2Paper = ZXColorsUINT[II2];
-                C2Ink = ZXColorsUINT[PP2];
+                C2Paper = ZXColorsUINT[paper2];
+                C2Ink = ZXColorsUINT[ink2];
 
                 // Bright black (8) compares as 0, so KeyLayerIndex 0 keys both blacks. Clearing
                 // the alpha byte makes the draw loops fall through to the other page's colours.
-                if (II == 0x08) II = 0x00;
-                if (PP == 0x08) PP = 0x00;
+                if (paper == 0x08) paper = 0x00;
+                if (ink == 0x08) ink = 0x00;
 
                 if (VideoPageTmp == 0)
                 {
-                    if (KeyLayerIndex == II) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paper) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == ink) C1Ink &= 0x00FFFFFF;
                 }
                 else
                 {
-                    if (KeyLayerIndex == II) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paper) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == ink) C1Ink &= 0x00FFFFFF;
                 }
             }
         }
@@ -3051,62 +3050,62 @@ namespace LordeNo
 
             if (GraphicsMode == 1)
             {
-                int II;
-                int PP;
+                int paper;
+                int ink;
                 if ((ZXattr & 0x80) == 0x80 && XNA.Flash)//Flash flag
                 {
-                    PP = (ZXattr & 0x38) >> 3;
-                    II = ZXattr & 0x07;
+                    ink = (ZXattr & 0x38) >> 3;
+                    paper = ZXattr & 0x07;
                 }
                 else
                 {
-                    II = (ZXattr & 0x38) >> 3;
-                    PP = ZXattr & 0x07;
+                    paper = (ZXattr & 0x38) >> 3;
+                    ink = ZXattr & 0x07;
                 }
 
                 if ((ZXattr & 0x40) == 0x40)//Bright flag
                 {
-                    PP += 8;
-                    II += 8;
+                    ink += 8;
+                    paper += 8;
                 }
 
-                C1Paper = ZXColorsUINT[II];
-                C1Ink = ZXColorsUINT[PP];
+                C1Paper = ZXColorsUINT[paper];
+                C1Ink = ZXColorsUINT[ink];
 
                 //------------------- KeyLayer Overkey -------------------
                 if (KeyLayerEnable)
                 {
-                    int PP2;
-                    int II2;
+                    int ink2;
+                    int paper2;
                     byte ZXattr_2 = Z80.VRAM[VideoPageTmp ^ 1][AtAdress];
 
                     if ((ZXattr_2 & 0x80) == 0x80 && XNA.Flash)//Flash flag
                     {
-                        PP2 = (ZXattr_2 & 0x38) >> 3;
-                        II2 = ZXattr_2 & 0x07;
+                        ink2 = (ZXattr_2 & 0x38) >> 3;
+                        paper2 = ZXattr_2 & 0x07;
                     }
                     else
                     {
-                        II2 = (ZXattr_2 & 0x38) >> 3;
-                        PP2 = ZXattr_2 & 0x07;
+                        paper2 = (ZXattr_2 & 0x38) >> 3;
+                        ink2 = ZXattr_2 & 0x07;
                     }
 
                     if ((ZXattr_2 & 0x40) == 0x40)//Bright flag
                     {
-                        PP2 += 8;
-                        II2 += 8;
+                        ink2 += 8;
+                        paper2 += 8;
                     }
 
-                    C2Paper = ZXColorsUINT[II2];
-                    C2Ink = ZXColorsUINT[PP2];
+                    C2Paper = ZXColorsUINT[paper2];
+                    C2Ink = ZXColorsUINT[ink2];
 
-                    int II3 = II;
-                    if (II3 == 0x08) II3 = 0x00;
-                    int PP3 = PP;
-                    if (PP3 == 0x08) PP3 = 0x00;
+                    int paperKey = paper;
+                    if (paperKey == 0x08) paperKey = 0x00;
+                    int inkKey = ink;
+                    if (inkKey == 0x08) inkKey = 0x00;
 
-                    if (KeyLayerIndex == II3) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP3) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paperKey) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == inkKey) C1Ink &= 0x00FFFFFF;
 
                 }
             }
@@ -4371,12 +4370,12 @@ namespace LordeNo
         {
             if (Save_DelkaHrany > 2300)
             {
-                TzxDef B = new TzxDef();
-                B.DataBlock = Hrany2Data();
-                if (B.DataBlock != null)
+                TzxDef block = new TzxDef();
+                block.DataBlock = Hrany2Data();
+                if (block.DataBlock != null)
                 {
-                    B.TzxBlockID=0x10;
-                    SaveRecord = SaveDialogs.SaveData.TzxAdd(SaveRecord, B);
+                    block.TzxBlockID=0x10;
+                    SaveRecord = SaveDialogs.SaveData.TzxAdd(SaveRecord, block);
                     Z80.RecordChanged = true;
                 }
                 else
@@ -4400,44 +4399,44 @@ namespace LordeNo
         /// </summary>
         private static byte[] Hrany2Data()
         {
-            int ls = 0;
+            int pos = 0;
             if (RecordedData.Count == 0)
                 return null;
-            while (RecordedData[ls] >= 2300)
+            while (RecordedData[pos] >= 2300)
             {
-                ls++;
-                if (RecordedData.Count == ls) return null;
+                pos++;
+                if (RecordedData.Count == pos) return null;
             }
 
             try
             {
                 //najdi hranu s dobou 2168 us
-                while ((RecordedData[ls] < 2136) || (RecordedData[ls] > 2200))
+                while ((RecordedData[pos] < 2136) || (RecordedData[pos] > 2200))
                 {
-                    ls++;
-                    if (RecordedData.Count == ls) return null;
+                    pos++;
+                    if (RecordedData.Count == pos) return null;
                 }
 
                 //preskakuj vsechny hrany s delkou od 2168 us
-                while ((RecordedData[ls] >= 2136) && (RecordedData[ls] <= 2200))
+                while ((RecordedData[pos] >= 2136) && (RecordedData[pos] <= 2200))
                 {
-                    ls++;
-                    if (RecordedData.Count == ls) return null;
+                    pos++;
+                    if (RecordedData.Count == pos) return null;
                 }
 
                 //test prvni hrany '1'
-                if ((RecordedData[ls] < 635) || (RecordedData[ls] > 767)) return null;
-                ls++;
+                if ((RecordedData[pos] < 635) || (RecordedData[pos] > 767)) return null;
+                pos++;
 
-                if ((RecordedData[ls] < 703) || (RecordedData[ls] > 980)) return null;
-                ls++;
+                if ((RecordedData[pos] < 703) || (RecordedData[pos] > 980)) return null;
+                pos++;
 
                 //test posledni hrany '1'
-                if ((RecordedData[RecordedData.Count - 1 - ls] < 916) && (RecordedData[RecordedData.Count - 1 - ls] > 980)) return null;
+                if ((RecordedData[RecordedData.Count - 1 - pos] < 916) && (RecordedData[RecordedData.Count - 1 - pos] > 980)) return null;
 
                 // Each bit uses two edges, so a byte uses 16. Example: 161 remaining entries give
                 // 160 and then 10 bytes.
-                int BufSize = (RecordedData.Count - ls) - 1;
+                int BufSize = (RecordedData.Count - pos) - 1;
                 if ((BufSize & 1) == 1) BufSize++;//make even
                 byte[] data = new byte[BufSize / 16];
 
@@ -4452,7 +4451,7 @@ namespace LordeNo
                     IsOk = false;
                     // A pair of edges both within 1300-1900 is a 1 bit; both within 700-1000 is a
                     // 0 bit. Bits fill each byte from bit 7 down.
-                    if ((RecordedData[ls] >= 1300) && (RecordedData[ls] <= 1900) && (RecordedData[ls + 1] >= 1300) && (RecordedData[ls + 1] <= 1900))//1710
+                    if ((RecordedData[pos] >= 1300) && (RecordedData[pos] <= 1900) && (RecordedData[pos + 1] >= 1300) && (RecordedData[pos + 1] <= 1900))//1710
                     {
                         IsOk = true;
                         data[lastpos] |= onebit;
@@ -4464,7 +4463,7 @@ namespace LordeNo
                         }
                     }
 
-                    if ((RecordedData[ls] >= 700) && (RecordedData[ls] <= 1000) && (RecordedData[ls + 1] >= 700) && (RecordedData[ls + 1] <= 1000))//0
+                    if ((RecordedData[pos] >= 700) && (RecordedData[pos] <= 1000) && (RecordedData[pos + 1] >= 700) && (RecordedData[pos + 1] <= 1000))//0
                     {
                         IsOk = true;                       
                         onebit>>=1;
@@ -4476,7 +4475,7 @@ namespace LordeNo
                     }
 
                     if (IsOk)
-                        ls += 2;
+                        pos += 2;
                     else
                         return null;
                 }
@@ -4933,12 +4932,12 @@ namespace LordeNo
             if (adress < 6144)//Pixmaps
             {
                 int pos = adress & 0x1F;
-                int p2 = pos << 3;
+                int pixelX = pos << 3;
 
-                int tmp = (LineTable[adress >> 5]);
+                int line = (LineTable[adress >> 5]);
 
                 /* calculate the offset on the Video RAM */
-                int Voffset = ((tmp & 248) << 2) + pos + 6144;
+                int Voffset = ((line & 248) << 2) + pos + 6144;
                 byte inkcolor = (byte)(Z80.RAM[Voffset, VideoPage] & 0x07);
                 byte papcolor = (byte)((Z80.RAM[Voffset, VideoPage] & 0x38) >> 3);
                 byte attrFlasch = (byte)(Z80.RAM[Voffset, VideoPage] & 0x80);
@@ -4951,7 +4950,7 @@ namespace LordeNo
                 int sAdress;
 
 
-                sAdress = (tmp * 640) + 15360 + 64 + (p2 << 1);
+                sAdress = (line * 640) + 15360 + 64 + (pixelX << 1);
 
 
                 if (attrFlasch == 0x80)
@@ -5000,15 +4999,15 @@ namespace LordeNo
 
 
                 int pos = adress & 0x1F;
-                int p2 = pos << 3;                
-                int tmp = adress >> 5;
-                int tmp2 = tmp << 3;
+                int pixelX = pos << 3;                
+                int row = adress >> 5;
+                int line = row << 3;
                 int ScreenAdress = 0;
                 // Converts an attribute row to its bitmap address. Each third of 8 rows starts
                 // 2048 bytes further on; row 9, column 3 gives 2048 + 32 + 3 = 2083. CharacterLine
                 // << 8 then steps through the 8 lines of the cell.
-                while (tmp > 7) { tmp -= 8; ScreenAdress += 2048; }
-                ScreenAdress += (tmp << 5) + pos;
+                while (row > 7) { row -= 8; ScreenAdress += 2048; }
+                ScreenAdress += (row << 5) + pos;
 
                 byte inkcolor = (byte)(value & 0x07);
                 byte papcolor = (byte)((value & 0x38) >> 3);
@@ -5027,12 +5026,12 @@ namespace LordeNo
 
                     for (byte CharacterLine = 0; CharacterLine < 8; CharacterLine++)
                     {
-                        byte MBT1 = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];
+                        byte bitmap = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];
 
-                        sAdress = (tmp2 * 640) + 15360 + 64 + (p2 << 1) + (640 * CharacterLine);
+                        sAdress = (line * 640) + 15360 + 64 + (pixelX << 1) + (640 * CharacterLine);
                         for (int i = 0; i < 16; i += 2)
                         {
-                            if ((MBT1 & 0x80) == 0) //papir
+                            if ((bitmap & 0x80) == 0) //papir
                             {                                
                                 XNA.colorData[sAdress + i] = ZXColorsUINT[papcolor];
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[papcolor];
@@ -5043,7 +5042,7 @@ namespace LordeNo
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[inkcolor];
                             }
 
-                            MBT1 <<= 1;
+                            bitmap <<= 1;
                         }
                     }
 
@@ -5053,11 +5052,11 @@ namespace LordeNo
                 {
                     for (byte CharacterLine = 0; CharacterLine < 8; CharacterLine++)
                     {
-                        byte MBT = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];                        
-                        sAdress = (tmp2 * 640) + 15360 + 64 + (p2 << 1) + (640 * CharacterLine);
+                        byte bitmap = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];                        
+                        sAdress = (line * 640) + 15360 + 64 + (pixelX << 1) + (640 * CharacterLine);
                         for (int i = 0; i < 16; i += 2)
                         {
-                            if ((MBT & 0x80) == 0) //papir
+                            if ((bitmap & 0x80) == 0) //papir
                             {
                                 XNA.colorData[sAdress + i] = ZXColorsUINT[papcolor];
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[papcolor];
@@ -5068,7 +5067,7 @@ namespace LordeNo
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[inkcolor];
                             }
 
-                            MBT <<= 1;
+                            bitmap <<= 1;
                         }
                     }
 
