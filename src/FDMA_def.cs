@@ -2,7 +2,7 @@ namespace LordeNo
 {
     class FDMA_def
     {
-        public bool FLDIR_Actived;
+        public bool FLDIR_24b;
 
         public int FLDIR_LengthT;
         public int FLDIR_S_Adr16T;
@@ -34,20 +34,20 @@ namespace LordeNo
         public int FLDIR_Prefs2;
 
         /// <summary>
-        /// Reads and writes go to the 24-bit field when FLDIR_Actived is set, otherwise to the
+        /// Reads and writes go to the 24-bit field when FLDIR_24b is set, otherwise to the
         /// 16-bit one, so flipping the flag switches fields and keeps both values.
         /// </summary>
         public int FLDIR_S_AdrT
         {
             get
             {
-                if (!FLDIR_Actived)
+                if (!FLDIR_24b)
                     return FLDIR_S_Adr16T;
                 return FLDIR_S_Adr24T;
             }
             set
             {
-                if (FLDIR_Actived)
+                if (FLDIR_24b)
                     FLDIR_S_Adr24T = value;
                 else
                     FLDIR_S_Adr16T = value & 0xffff;
@@ -62,13 +62,13 @@ namespace LordeNo
         {
             get
             {
-                if (!FLDIR_Actived)
+                if (!FLDIR_24b)
                     return FLDIR_D_Adr16T;
                 return FLDIR_D_Adr24T;
             }
             set
             {
-                if (FLDIR_Actived)
+                if (FLDIR_24b)
                     FLDIR_D_Adr24T = value;
                 else
                     FLDIR_D_Adr16T = value & 0xffff;

@@ -4228,16 +4228,16 @@ namespace LordeNo
                 case 0:
                     FLDIR_Prefs = Value;
                     FDMA24_active = (dma.FLDIR_Prefs2 & 1) != 0;
-                    dma.FLDIR_Actived = FDMA24_active;
+                    dma.FLDIR_24b = FDMA24_active;
                     if ((FLDIR_Prefs & 1) == 0)
                     {
-                        if (dma.FLDIR_Actived) dma.FLDIR_S_Adr24T = dma.FLDIR_S_Adr24;
+                        if (dma.FLDIR_24b) dma.FLDIR_S_Adr24T = dma.FLDIR_S_Adr24;
                         else dma.FLDIR_S_Adr16T = dma.FLDIR_S_Adr16;
                         dma.FDMA_SfloatModeC = 0;
                     }
                     if ((FLDIR_Prefs & 2) == 0)
                     {
-                        if (dma.FLDIR_Actived) dma.FLDIR_D_Adr24T = dma.FLDIR_D_Adr24;
+                        if (dma.FLDIR_24b) dma.FLDIR_D_Adr24T = dma.FLDIR_D_Adr24;
                         else dma.FLDIR_D_Adr16T = dma.FLDIR_D_Adr16;
                         dma.FDMA_DfloatModeC = 0;
                     }
