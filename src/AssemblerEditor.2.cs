@@ -333,7 +333,7 @@ namespace LordeNo
         private void SW_Start()
         {
             LnxCompiler.StopCompiler = true;
-            ULA.MinReset();
+            ULA.HGFX_Reset();
             ERT.HighLight_reset();
             ERT.Refresh();
             LnxCompiler.ProgramCompiledOK = false;

@@ -4339,11 +4339,6 @@ namespace LordeNo
             return adr;
         }
 
-        public static void MinReset()
-        {
-            HGFX_Reset();
-        }
-                
         public static void RecordSave_Start()
         {
             // Starting and stopping both empty the edge list and the pending gap.
