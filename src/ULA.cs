@@ -65,8 +65,7 @@ namespace LordeNo
         public const float HGFX_MT_PlanarSpeed = 0.400f;
 
         /// <summary>
-        /// Model IDs are distinct powers of two; ChangeHW switches on the same values written in
-        /// hex.
+        /// Model IDs are distinct powers of two.
         /// </summary>
         public const int ModelSpectrum48 = 1;
         public const int ModelSpectrum128 = 2;
@@ -235,7 +234,7 @@ namespace LordeNo
         /// <summary>
         /// 720 × 576 bytes. Mode 8 uses the start as two 103680-byte pages.
         /// </summary>
-        public static byte[] HGFXVideoPAL = new byte[414720];
+        public static byte[] HGFXVideoPAL = new byte[PAL_TotalPixels];
         public static uint[] HGFX_IndexColors = new uint[256];
         public static int HGFX_enable_Version = 0;//0=ne, 1=originální HGFX, 2=MB03 interní HGFX
         public static int HGFX_ZXPort = 0xFFE3;
@@ -289,7 +288,7 @@ namespace LordeNo
         public static bool FDMA24_active = false;
         public static int VR5 = 5;
         public static int HGFX_PlanarMaskTemp = 0xFF;
-        public static FDMA_def[] FDMA_reg = new FDMA_def[4];
+        public static FDMA_def[] FDMA_reg = new FDMA_def[FDMA_Chans];
         public static int FDMA_Sada = 0;
 
         public static int FDMA_ActiveChans = 1;
@@ -375,7 +374,7 @@ namespace LordeNo
 
         public static int TapeBlockPosition = 0;
         private static byte TapeSendByte = 0;
-        private static int TapeBites = 0;
+        private static int TapeBits = 0;
         public static int TapeTimer;
         public static DateTime LoadTime;
 
@@ -423,7 +422,7 @@ namespace LordeNo
 
         static uint HAMclr = 0;
         static int FILLclr = 0x01;
-        static float Takts2 = 0;
+        static float TaktsToDraw = 0;
 
         public static int TimingMachine = 0;
         /// <summary>
@@ -501,7 +500,7 @@ namespace LordeNo
         /// </summary>
         public static long GetTimeCounter()
         {
-            return TimeCounterAcc + ((Z80.CycleAll - TimeCounterCycleMark) * (long)TimeCounterDivider((int)Z80.Hz_multiplierX));
+            return TimeCounterAcc + ((Z80.CycleAll - TimeCounterCycleMark) * TimeCounterDivider(Z80.Hz_multiplierX));
         }
 
         public static void ChangeHZ(int Multiplier)
@@ -967,12 +966,12 @@ namespace LordeNo
                     {
                         // Bit 4 selects RAM page 8 or 9, the two ROM images ZX128ROMa and
                         // ZX128ROMb. On Element it also sets the flash area while that is below 5.
-                        Z80.RamMap[0] = 8;
+                        Z80.RamMap[0] = ZX128ROMa;
                         if (Element.eZXI_Ports[0] != 0 && Element.FlashArea < 5) Element.FlashArea = 0;
                     }
                     else
                     {
-                        Z80.RamMap[0] = 9;
+                        Z80.RamMap[0] = ZX128ROMb;
                         if (Element.eZXI_Ports[0] != 0 && Element.FlashArea < 5) Element.FlashArea = 1;
                     }
 
@@ -1319,18 +1318,18 @@ namespace LordeNo
         }
 
         /// <summary>
-        /// Models 8 and 64 have no name here and return "unknown".
+        /// Didaktik Gama 192 and Sparrow have no name here and return "unknown".
         /// </summary>
         public static string ModelName(int Model)
         {
             switch (Model)
             {
-                case 4: return "Didaktik Gama";
-                case 2: return "ZX Spectrum 128K";
-                case 1: return "ZX Spectrum 48K";
-                case 16: return "ZX Spectrum Lamač 528";
-                case 32: return "ZX Spectrum Troller 80K";
-                case 128: return "eLeMeNt ZX";
+                case ModelDidaktikGama: return "Didaktik Gama";
+                case ModelSpectrum128: return "ZX Spectrum 128K";
+                case ModelSpectrum48: return "ZX Spectrum 48K";
+                case ModelSpectrumLamac528: return "ZX Spectrum Lamač 528";
+                case ModelSpectrumTroller80: return "ZX Spectrum Troller 80K";
+                case ModelElement: return "eLeMeNt ZX";
             }
             return "unknown";
         }
@@ -1369,15 +1368,15 @@ namespace LordeNo
                     // Window of 11 calls. At 3,500,000 Hz, 12,000 counted reads give 291, inside
                     // 251-301. portCheck restarts at 1, so the division never sees zero.
                     int b = Get_Hz() / portCheckA;
-                    bool p = false;
+                    bool inLoadingRange = false;
                     if (b > 250 && b < 302)
                     {
-                        if (TapeState == 0)
+                        if (TapeState == TapeStop)
                         {                            
-                            p = true;
+                            inLoadingRange = true;
                         }
                     }
-                    if (p)
+                    if (inLoadingRange)
                     {
                         SecTimC++;
                         if (SecTimC > 1)
@@ -1399,7 +1398,7 @@ namespace LordeNo
                     // Window of 61 calls with its own range of 44-49. Both windows share SecTimC,
                     // so a miss in either resets the count.
                     int b = Get_Hz() / portCheckB;
-                    if (b > 43 && b < 50 && TapeState == 0)
+                    if (b > 43 && b < 50 && TapeState == TapeStop)
                     {
                         SecTimC++;
                         if (SecTimC > 1)
@@ -1511,15 +1510,15 @@ namespace LordeNo
                     MicChangeD(TapeBlocks[TapeBlockNo].SyncPulse2);
                     TapeWaveGen++;
                     TapeSendByte = TapeBlocks[TapeBlockNo].DataBlock[TapeBlockPosition]; TapeBlockPosition++;
-                    // TapeBites starts at 9 because state 6 decrements it before each bit. That
+                    // TapeBits starts at 9 because state 6 decrements it before each bit. That
                     // gives 8 bits, then state 10.
-                    TapeBites = 9;
+                    TapeBits = 9;
                     break;
 
 
                 case 6:
-                    TapeBites--;
-                    if (TapeBites == 0)
+                    TapeBits--;
+                    if (TapeBits == 0)
                     {
                         TapeWaveGen = 10;
                     }
@@ -1546,12 +1545,12 @@ namespace LordeNo
                 case 10:
                     if (TapeBlockPosition < TapeBlocks[TapeBlockNo].DataBlock.Length)
                     {
-                        double o = TapeBlocks[TapeBlockNo].DataBlock.Length;
+                        double length = TapeBlocks[TapeBlockNo].DataBlock.Length;
                         // Progress in percent: 150 of 600 bytes gives 25.
-                        TapeBlockProcent = TapeBlockPosition / (o / 100d);
+                        TapeBlockProcent = TapeBlockPosition / (length / 100d);
 
                         TapeSendByte = TapeBlocks[TapeBlockNo].DataBlock[TapeBlockPosition]; TapeBlockPosition++;
-                        TapeBites = 9;
+                        TapeBits = 9;
                         TapeWaveGen = 6;
                         if (FastLoadingEnabled) Z80.MegaTurbo = true;
                     }
@@ -1606,7 +1605,7 @@ namespace LordeNo
             BeamX = 0;
             BeamY = 0;
 
-            Takts2 = 0;
+            TaktsToDraw = 0;
 
             PAL_PixelsWritten = 0;
             PAL_BeamX = 0;
@@ -1749,7 +1748,7 @@ namespace LordeNo
 
             // Tacts accumulate and are drawn 4 at a time while more than 16 remain, so up to 16
             // tacts carry into the next call.
-            Takts2 += Takts;            
+            TaktsToDraw += Takts;            
             Takts = 0;
             
 
@@ -1802,7 +1801,7 @@ namespace LordeNo
 
 #endregion
 
-            while (Takts2 > 16)
+            while (TaktsToDraw > 16)
             {
                 // (mode & 6) == 6 covers Timex modes 6 and 7, drawn from two bitmaps at full
                 // horizontal resolution.
@@ -1862,7 +1861,7 @@ namespace LordeNo
                             }
                         }
                     }
-                    Takts2 -= 4;
+                    TaktsToDraw -= 4;
                     BeamX += 4;
                     BeamCounter += 4;
                   
@@ -1981,7 +1980,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2078,7 +2077,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2152,7 +2151,7 @@ namespace LordeNo
                                     }
                                     LastByteUlaReading = 255;
                                 }
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2206,7 +2205,7 @@ namespace LordeNo
                                     LastByteUlaReading = 255;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
                                 if (BeamX >= 176)
@@ -2235,26 +2234,26 @@ namespace LordeNo
                             bool ham = GraphicsModeEmul && HGFX_HAM != 0;
                             while (PAL_PixelsWritten < PxCounter)
                             {
-                                byte Hfreq = HGFXVideoPAL[PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[PAL_PixelsWritten];
                                 uint E;
                                 if (ham)
                                 {
                                     if (HGFX_HAM == 1)
                                     {
-                                        int FillPart = Hfreq & HGFX_FillMask;
-                                        int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                        int FillPart = pixel & HGFX_FillMask;
+                                        int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                         if (FillPart != 0)
                                             FILLclr = FillPart;
                                         E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                     }
                                     else
                                     {
-                                        E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                        E = HGFX_HAM8_ColorFromByte(pixel);
                                     }
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PAL_PixelsWritten] = E;
@@ -2264,7 +2263,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 720);
                             PAL_BeamY = (int)(PxCounter / 720);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2288,26 +2287,26 @@ namespace LordeNo
                             bool ham = GraphicsModeEmul && HGFX_HAM != 0;
                             while (PAL_PixelsWritten < PxCounter)
                             {
-                                byte Hfreq = HGFXVideoPAL[PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[PAL_PixelsWritten];
                                 uint E;
                                 if (ham)
                                 {
                                     if (HGFX_HAM == 1)
                                     {
-                                        int FillPart = Hfreq & HGFX_FillMask;
-                                        int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                        int FillPart = pixel & HGFX_FillMask;
+                                        int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                         if (FillPart != 0)
                                             FILLclr = FillPart;
                                         E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                     }
                                     else
                                     {
-                                        E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                        E = HGFX_HAM8_ColorFromByte(pixel);
                                     }
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PAL_PixelsWritten] = E;
@@ -2317,7 +2316,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 720);
                             PAL_BeamY = (int)(PxCounter / 720);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2350,23 +2349,23 @@ namespace LordeNo
                             {
                                 int PixelY = PAL_PixelsWritten / 360;
                                 int PixelX = PAL_PixelsWritten % 360;
-                                byte Hfreq = HGFXVideoPAL[BufOffset + PAL_PixelsWritten];
+                                byte pixel = HGFXVideoPAL[BufOffset + PAL_PixelsWritten];
                                 uint E;
                                 if (HAM1)
                                 {
-                                    int FillPart = Hfreq & HGFX_FillMask;
-                                    int ColorPart = Hfreq & (HGFX_FillMask ^ 0xFF);
+                                    int FillPart = pixel & HGFX_FillMask;
+                                    int ColorPart = pixel & (HGFX_FillMask ^ 0xFF);
                                     if (FillPart != 0)
                                         FILLclr = FillPart;
                                     E = ColorPart != 0 ? HGFX_IndexColors[ColorPart] : HGFX_IndexColors[FILLclr];
                                 }
                                 else if (HAM2)
                                 {
-                                    E = HGFX_HAM8_ColorFromByte(Hfreq);
+                                    E = HGFX_HAM8_ColorFromByte(pixel);
                                 }
                                 else
                                 {
-                                    E = HGFX_IndexColors[Hfreq];
+                                    E = HGFX_IndexColors[pixel];
                                 }
                                 E |= 0xFF000000;
                                 XNA.colorDataPALtemp[PixelY * 720 + PixelX] = E;
@@ -2375,7 +2374,7 @@ namespace LordeNo
                             PAL_BeamX = (int)(PxCounter % 360);
                             PAL_BeamY = (int)(PxCounter / 360);
 
-                            Takts2 -= 4;
+                            TaktsToDraw -= 4;
                             BeamX += 4;
                             BeamCounter += 4;
 
@@ -2597,7 +2596,7 @@ namespace LordeNo
                                     // the previous line's colour.
                                     HAMclr = 0xFF000000;
                                 }
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2782,7 +2781,7 @@ namespace LordeNo
                                     HAMclr = 0xFF000000;
                                 }
 
-                                Takts2 -= 4;
+                                TaktsToDraw -= 4;
                                 BeamX += 4;
                                 BeamCounter += 4;
 
@@ -2799,9 +2798,9 @@ namespace LordeNo
             }
         }
 
-        private static uint HGFX_HAM8_Color(int FD0)
+        private static uint HGFX_HAM8_Color(int offset)
         {
-            return HGFX_HAM8_ColorFromByte(HGFXVideo[HGFX_VisibleVideoram, FD0]);
+            return HGFX_HAM8_ColorFromByte(HGFXVideo[HGFX_VisibleVideoram, offset]);
         }
 
         /// <summary>
@@ -2860,9 +2859,9 @@ namespace LordeNo
             R *= 1.1383928f;
             G *= 1.1383928f;
             B *= 1.1383928f;
-            int cR;
+            int rgb;
 
-            if (SelectedColorMode == 2)
+            if (SelectedColorMode == ColorModeMonochrome)
             {
                 // Colour mode 2 puts one grey value into all three bytes, weighted as the
                 // standard colours' grey: the top field is green, the middle one red.
@@ -2870,15 +2869,15 @@ namespace LordeNo
                 G *= 0.30f;
                 B *= 0.11f;
                 R += (G+B);
-                cR = ((int)R << 16) | ((int)R << 8) | ((int)R);
+                rgb = ((int)R << 16) | ((int)R << 8) | ((int)R);
             }
             else
             {
-                cR = ((int)B << 16) | ((int)R << 8) | ((int)G);
+                rgb = ((int)B << 16) | ((int)R << 8) | ((int)G);
 
             }
 
-            return (uint)(cR | 0xFF000000L);
+            return (uint)(rgb | 0xFF000000L);
 
         }
 
@@ -2888,10 +2887,9 @@ namespace LordeNo
         /// Colour of one ZX pixel from RAM at VideoPage. Bits 6-7 of the attribute select the ULA+
         /// group; without ULA+, bright adds 8 and flash swaps ink and paper.
         /// </summary>
-        private static uint VideoSync3(int pX, int pY)
+        private static uint PixelColor(int pX, int pY)
         {
-            int ScreenAdress = 0;
-            ScreenAdress = VideoAdressTable[pY] + (pX >> 3);
+            int ScreenAdress = VideoAdressTable[pY] + (pX >> 3);
             int AttribAdress = 6144 + ((pY >> 3) * 32) + (pX >> 3);
 
             byte B = Z80.RAM[ScreenAdress, VideoPage];
@@ -2911,31 +2909,31 @@ namespace LordeNo
                 return UlaPlusColorB2UINT(CLR);
             }
 
-            int inkpaper=0,papink=0;
+            int color=0,flashColor=0;
 
             if ((V & B) == 0)            
             {           
-                inkpaper =(A & 0x38) >> 3;             
-                papink=A & 0x07;
+                color =(A & 0x38) >> 3;             
+                flashColor=A & 0x07;
             }
             else
             {                
-                inkpaper =A & 0x07;
-                papink=(A & 0x38) >> 3;               
+                color =A & 0x07;
+                flashColor=(A & 0x38) >> 3;               
             }
 
             if((A & 0x40) == 0x40)//Bright flag
             {
-                inkpaper+=8;
-                papink+=8;
+                color+=8;
+                flashColor+=8;
             }
 
             if ((A & 0x80) == 0x80 && XNA.Flash)//Flash flag
             {
-                return ZXColorsUINT[papink];
+                return ZXColorsUINT[flashColor];
             }
 
-            return ZXColorsUINT[inkpaper];
+            return ZXColorsUINT[color];
         }
 
         private static byte GetVideoByte(int pX, int pY)
@@ -2974,69 +2972,69 @@ namespace LordeNo
                 return;
             }
 
-            int II;
-            int PP;
+            int paper;
+            int ink;
 
             if ((ZXattr & 0x80) == 0x80 && XNA.Flash)//Flash flag
             {
-                PP = (ZXattr & 0x38) >> 3;
-                II = ZXattr & 0x07;
+                ink = (ZXattr & 0x38) >> 3;
+                paper = ZXattr & 0x07;
             }
             else
             {
-                II = (ZXattr & 0x38) >> 3;
-                PP = ZXattr & 0x07;
+                paper = (ZXattr & 0x38) >> 3;
+                ink = ZXattr & 0x07;
             }
 
             if ((ZXattr & 0x40) == 0x40)//Bright flag
             {
-                PP |=0x08;
-                II |=0x08;
+                ink |=0x08;
+                paper |=0x08;
             }
 
-            C1Paper = ZXColorsUINT[II];
-            C1Ink = ZXColorsUINT[PP];
+            C1Paper = ZXColorsUINT[paper];
+            C1Ink = ZXColorsUINT[ink];
 
             //------------------- KeyLayer Overkey -------------------
             if (LMN128 && KeyLayerEnable)
             {
-                int PP2 = 0;
-                int II2 = 0;
+                int ink2 = 0;
+                int paper2 = 0;
                 byte ZXattr_2 = Z80.VRAM[VideoPageTmp ^ 1][AttribAdress];
 
                 if ((ZXattr_2 & 0x80) == 0x80 && XNA.Flash)//Flash flag
                 {
-                    PP2 = (ZXattr_2 & 0x38) >> 3;
-                    II2 = ZXattr_2 & 0x07;
+                    ink2 = (ZXattr_2 & 0x38) >> 3;
+                    paper2 = ZXattr_2 & 0x07;
                 }
                 else
                 {
-                    II2 = (ZXattr_2 & 0x38) >> 3;
-                    PP2 = ZXattr_2 & 0x07;
+                    paper2 = (ZXattr_2 & 0x38) >> 3;
+                    ink2 = ZXattr_2 & 0x07;
                 }
                 if ((ZXattr_2 & 0x40) == 0x40)//Bright flag
                 {
-                    PP2 |= 0x08;
-                    II2 |= 0x08;
+                    ink2 |= 0x08;
+                    paper2 |= 0x08;
                 }
 
-                C2Paper = ZXColorsUINT[II2];
-                C2Ink = ZXColorsUINT[PP2];
+                C2Paper = ZXColorsUINT[paper2];
+                C2Ink = ZXColorsUINT[ink2];
 
                 // Bright black (8) compares as 0, so KeyLayerIndex 0 keys both blacks. Clearing
                 // the alpha byte makes the draw loops fall through to the other page's colours.
-                if (II == 0x08) II = 0x00;
-                if (PP == 0x08) PP = 0x00;
+                if (paper == 0x08) paper = 0x00;
+                if (ink == 0x08) ink = 0x00;
 
                 if (VideoPageTmp == 0)
                 {
-                    if (KeyLayerIndex == II) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paper) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == ink) C1Ink &= 0x00FFFFFF;
                 }
                 else
                 {
-                    if (KeyLayerIndex == II) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paper) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == ink) C1Ink &= 0x00FFFFFF;
                 }
             }
         }
@@ -3052,62 +3050,62 @@ namespace LordeNo
 
             if (GraphicsMode == 1)
             {
-                int II;
-                int PP;
+                int paper;
+                int ink;
                 if ((ZXattr & 0x80) == 0x80 && XNA.Flash)//Flash flag
                 {
-                    PP = (ZXattr & 0x38) >> 3;
-                    II = ZXattr & 0x07;
+                    ink = (ZXattr & 0x38) >> 3;
+                    paper = ZXattr & 0x07;
                 }
                 else
                 {
-                    II = (ZXattr & 0x38) >> 3;
-                    PP = ZXattr & 0x07;
+                    paper = (ZXattr & 0x38) >> 3;
+                    ink = ZXattr & 0x07;
                 }
 
                 if ((ZXattr & 0x40) == 0x40)//Bright flag
                 {
-                    PP += 8;
-                    II += 8;
+                    ink += 8;
+                    paper += 8;
                 }
 
-                C1Paper = ZXColorsUINT[II];
-                C1Ink = ZXColorsUINT[PP];
+                C1Paper = ZXColorsUINT[paper];
+                C1Ink = ZXColorsUINT[ink];
 
                 //------------------- KeyLayer Overkey -------------------
                 if (KeyLayerEnable)
                 {
-                    int PP2;
-                    int II2;
+                    int ink2;
+                    int paper2;
                     byte ZXattr_2 = Z80.VRAM[VideoPageTmp ^ 1][AtAdress];
 
                     if ((ZXattr_2 & 0x80) == 0x80 && XNA.Flash)//Flash flag
                     {
-                        PP2 = (ZXattr_2 & 0x38) >> 3;
-                        II2 = ZXattr_2 & 0x07;
+                        ink2 = (ZXattr_2 & 0x38) >> 3;
+                        paper2 = ZXattr_2 & 0x07;
                     }
                     else
                     {
-                        II2 = (ZXattr_2 & 0x38) >> 3;
-                        PP2 = ZXattr_2 & 0x07;
+                        paper2 = (ZXattr_2 & 0x38) >> 3;
+                        ink2 = ZXattr_2 & 0x07;
                     }
 
                     if ((ZXattr_2 & 0x40) == 0x40)//Bright flag
                     {
-                        PP2 += 8;
-                        II2 += 8;
+                        ink2 += 8;
+                        paper2 += 8;
                     }
 
-                    C2Paper = ZXColorsUINT[II2];
-                    C2Ink = ZXColorsUINT[PP2];
+                    C2Paper = ZXColorsUINT[paper2];
+                    C2Ink = ZXColorsUINT[ink2];
 
-                    int II3 = II;
-                    if (II3 == 0x08) II3 = 0x00;
-                    int PP3 = PP;
-                    if (PP3 == 0x08) PP3 = 0x00;
+                    int paperKey = paper;
+                    if (paperKey == 0x08) paperKey = 0x00;
+                    int inkKey = ink;
+                    if (inkKey == 0x08) inkKey = 0x00;
 
-                    if (KeyLayerIndex == II3) C1Paper &= 0x00FFFFFF;
-                    if (KeyLayerIndex == PP3) C1Ink &= 0x00FFFFFF;
+                    if (KeyLayerIndex == paperKey) C1Paper &= 0x00FFFFFF;
+                    if (KeyLayerIndex == inkKey) C1Ink &= 0x00FFFFFF;
 
                 }
             }
@@ -3821,7 +3819,7 @@ namespace LordeNo
             {
                 switch (Offset)
                 {
-                    case 0:
+                    case HGFX_R_Mode:
                         HGFX_Mode = Value & 3;
                         // Register 0: bits 0-1 mode, bit 2 clear for AdvPos00, bit 3 border write,
                         // bit 4 line mode.
@@ -3830,11 +3828,11 @@ namespace LordeNo
                         HGFX_LineMode = (Value & 16) != 0;
                         return;
 
-                    case 1:
+                    case HGFX_R_SelectIndexColor:
                         HGFX_SelIndexColor = Value;
                         return;
 
-                    case 2:
+                    case HGFX_R_Color:
                         // A value with bits 5-7 clear starts fast mode (bits 0-1) and restarts the
                         // buffer reset. ReadPort reports 1 until HGFX_ResetBuffer_Pos reaches the
                         // current mode's bound.
@@ -3888,11 +3886,11 @@ namespace LordeNo
                         }
                         return;
 
-                    case 3:
+                    case HGFX_R_PlanarMask:
                         HGFX_PlanarMask = GraphicsMode == 5 ? Value & 0x0F : Value;
                         return;
 
-                    case 4:
+                    case HGFX_R_OffsetXL:
                         HGFX_OffsetX &= 0xFF00;
                         HGFX_OffsetX |= Value & 0xFF;
                         // HGFX_LockCopyPos is captured only while unlocked. With the lock set,
@@ -3900,7 +3898,7 @@ namespace LordeNo
                         if (!HGFX_LockCopyPos) HGFX_LockCopyPosX = HGFX_OffsetX;
                         return;
 
-                    case 5:
+                    case HGFX_R_Advanced:
                         // Register 5 is multiplexed by its high bits. 0-3 are the offset X high
                         // bits, 100x xxxx sets the read offset and lock, 0100 xxxx selects pages,
                         // and 1100 xxxx sets display flags. Other values are ignored.
@@ -3934,13 +3932,13 @@ namespace LordeNo
                         }
                         return;
 
-                    case 6:
+                    case HGFX_R_OffsetY:
                         HGFX_OffsetY &= 0xFF00;
                         HGFX_OffsetY |= Value & 0xFF;
                         if (!HGFX_LockCopyPos) HGFX_LockCopyPosY = HGFX_OffsetY;
                         return;
 
-                    case 7:
+                    case HGFX_R_CMODE:
                         HGFX_CopyMode = Value;
                         // Register 7: bit 6 clear reloads the working source address and bit 5
                         // clear the destination; length and modulos always reload. A working
@@ -3961,66 +3959,66 @@ namespace LordeNo
                         HGFX_CopyModTT = HGFX_CopyModT;
                         return;
 
-                    case 8:
+                    case HGFX_R_C_F:
                         HGFX_CopyFrom &= 0xFF00;
                         HGFX_CopyFrom |= Value;
                         HGFX_CopyFromT = (ushort)HGFX_CopyFrom;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 9:
+                    case HGFX_R_C_F + 1:
                         HGFX_CopyFrom &= 0xFF;
                         HGFX_CopyFrom |= Value << 8;
                         HGFX_CopyFromT = (ushort)HGFX_CopyFrom;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 10:
+                    case HGFX_R_C_T:
                         HGFX_CopyTo &= 0xFF00;
                         HGFX_CopyTo |= Value;
                         HGFX_CopyToT = (ushort)HGFX_CopyTo;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
 
-                    case 11:
+                    case HGFX_R_C_T + 1:
                         HGFX_CopyTo &= 0xFF;
                         HGFX_CopyTo |= Value << 8;
                         HGFX_CopyToT = (ushort)HGFX_CopyTo;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
 
-                    case 12:
+                    case HGFX_R_C_Len:
                         HGFX_CopyLen &= 0xFF00;
                         HGFX_CopyLen |= Value;
                         return;
 
-                    case 13:
+                    case HGFX_R_C_Len + 1:
                         HGFX_CopyLen &= 0xFF;
                         HGFX_CopyLen |= Value << 8;
                         return;
 
-                    case 14:
+                    case HGFX_R_C_ModF:
                         HGFX_CopyModF = Value;
                         return;
 
-                    case 15:
+                    case HGFX_R_C_OffF:
                         HGFX_CopyOffF = Value;
                         return;
 
-                    case 16:
+                    case HGFX_R_C_ModT:
                         HGFX_CopyModT = Value;
                         return;
 
-                    case 17:
+                    case HGFX_R_C_OffT:
                         HGFX_CopyOffT = Value;
                         return;
 
-                    case 18:
+                    case HGFX_R_MB03_MEM_From:
                         MB03_WideRAM_From = (byte)Value;
                         Z80.MB03_AbRAM_FromT = (MB03_WideRAM_From << 16) | HGFX_CopyFrom;
                         return;
 
-                    case 19:
+                    case HGFX_R_MB03_MEM_To:
                         MB03_WideRAM_To = (byte)Value;
                         Z80.MB03_AbRAM_ToT = (MB03_WideRAM_To << 16) | HGFX_CopyTo;
                         return;
@@ -4230,16 +4228,16 @@ namespace LordeNo
                 case 0:
                     FLDIR_Prefs = Value;
                     FDMA24_active = (dma.FLDIR_Prefs2 & 1) != 0;
-                    dma.FLDIR_Actived = FDMA24_active;
+                    dma.FLDIR_24b = FDMA24_active;
                     if ((FLDIR_Prefs & 1) == 0)
                     {
-                        if (dma.FLDIR_Actived) dma.FLDIR_S_Adr24T = dma.FLDIR_S_Adr24;
+                        if (dma.FLDIR_24b) dma.FLDIR_S_Adr24T = dma.FLDIR_S_Adr24;
                         else dma.FLDIR_S_Adr16T = dma.FLDIR_S_Adr16;
                         dma.FDMA_SfloatModeC = 0;
                     }
                     if ((FLDIR_Prefs & 2) == 0)
                     {
-                        if (dma.FLDIR_Actived) dma.FLDIR_D_Adr24T = dma.FLDIR_D_Adr24;
+                        if (dma.FLDIR_24b) dma.FLDIR_D_Adr24T = dma.FLDIR_D_Adr24;
                         else dma.FLDIR_D_Adr16T = dma.FLDIR_D_Adr16;
                         dma.FDMA_DfloatModeC = 0;
                     }
@@ -4341,11 +4339,6 @@ namespace LordeNo
             return adr;
         }
 
-        public static void MinReset()
-        {
-            HGFX_Reset();
-        }
-                
         public static void RecordSave_Start()
         {
             // Starting and stopping both empty the edge list and the pending gap.
@@ -4372,12 +4365,12 @@ namespace LordeNo
         {
             if (Save_DelkaHrany > 2300)
             {
-                TzxDef B = new TzxDef();
-                B.DataBlock = Hrany2Data();
-                if (B.DataBlock != null)
+                TzxDef block = new TzxDef();
+                block.DataBlock = Hrany2Data();
+                if (block.DataBlock != null)
                 {
-                    B.TzxBlockID=0x10;
-                    SaveRecord = SaveDialogs.SaveData.TzxAdd(SaveRecord, B);
+                    block.TzxBlockID=0x10;
+                    SaveRecord = SaveDialogs.SaveData.TzxAdd(SaveRecord, block);
                     Z80.RecordChanged = true;
                 }
                 else
@@ -4387,7 +4380,7 @@ namespace LordeNo
             }
             else
             {
-               RecordedData.Add((int)Save_DelkaHrany);
+               RecordedData.Add(Save_DelkaHrany);
             }
             Save_DelkaHrany = 0;
                                  
@@ -4401,44 +4394,44 @@ namespace LordeNo
         /// </summary>
         private static byte[] Hrany2Data()
         {
-            int ls = 0;
+            int pos = 0;
             if (RecordedData.Count == 0)
                 return null;
-            while (RecordedData[ls] >= 2300)
+            while (RecordedData[pos] >= 2300)
             {
-                ls++;
-                if (RecordedData.Count == ls) return null;
+                pos++;
+                if (RecordedData.Count == pos) return null;
             }
 
             try
             {
                 //najdi hranu s dobou 2168 us
-                while ((RecordedData[ls] < 2136) || (RecordedData[ls] > 2200))
+                while ((RecordedData[pos] < 2136) || (RecordedData[pos] > 2200))
                 {
-                    ls++;
-                    if (RecordedData.Count == ls) return null;
+                    pos++;
+                    if (RecordedData.Count == pos) return null;
                 }
 
                 //preskakuj vsechny hrany s delkou od 2168 us
-                while ((RecordedData[ls] >= 2136) && (RecordedData[ls] <= 2200))
+                while ((RecordedData[pos] >= 2136) && (RecordedData[pos] <= 2200))
                 {
-                    ls++;
-                    if (RecordedData.Count == ls) return null;
+                    pos++;
+                    if (RecordedData.Count == pos) return null;
                 }
 
                 //test prvni hrany '1'
-                if ((RecordedData[ls] < 635) || (RecordedData[ls] > 767)) return null;
-                ls++;
+                if ((RecordedData[pos] < 635) || (RecordedData[pos] > 767)) return null;
+                pos++;
 
-                if ((RecordedData[ls] < 703) || (RecordedData[ls] > 980)) return null;
-                ls++;
+                if ((RecordedData[pos] < 703) || (RecordedData[pos] > 980)) return null;
+                pos++;
 
                 //test posledni hrany '1'
-                if ((RecordedData[RecordedData.Count - 1 - ls] < 916) && (RecordedData[RecordedData.Count - 1 - ls] > 980)) return null;
+                if ((RecordedData[RecordedData.Count - 1 - pos] < 916) && (RecordedData[RecordedData.Count - 1 - pos] > 980)) return null;
 
                 // Each bit uses two edges, so a byte uses 16. Example: 161 remaining entries give
                 // 160 and then 10 bytes.
-                int BufSize = (RecordedData.Count - ls) - 1;
+                int BufSize = (RecordedData.Count - pos) - 1;
                 if ((BufSize & 1) == 1) BufSize++;//make even
                 byte[] data = new byte[BufSize / 16];
 
@@ -4453,7 +4446,7 @@ namespace LordeNo
                     IsOk = false;
                     // A pair of edges both within 1300-1900 is a 1 bit; both within 700-1000 is a
                     // 0 bit. Bits fill each byte from bit 7 down.
-                    if ((RecordedData[ls] >= 1300) && (RecordedData[ls] <= 1900) && (RecordedData[ls + 1] >= 1300) && (RecordedData[ls + 1] <= 1900))//1710
+                    if ((RecordedData[pos] >= 1300) && (RecordedData[pos] <= 1900) && (RecordedData[pos + 1] >= 1300) && (RecordedData[pos + 1] <= 1900))//1710
                     {
                         IsOk = true;
                         data[lastpos] |= onebit;
@@ -4465,7 +4458,7 @@ namespace LordeNo
                         }
                     }
 
-                    if ((RecordedData[ls] >= 700) && (RecordedData[ls] <= 1000) && (RecordedData[ls + 1] >= 700) && (RecordedData[ls + 1] <= 1000))//0
+                    if ((RecordedData[pos] >= 700) && (RecordedData[pos] <= 1000) && (RecordedData[pos + 1] >= 700) && (RecordedData[pos + 1] <= 1000))//0
                     {
                         IsOk = true;                       
                         onebit>>=1;
@@ -4477,7 +4470,7 @@ namespace LordeNo
                     }
 
                     if (IsOk)
-                        ls += 2;
+                        pos += 2;
                     else
                         return null;
                 }
@@ -4550,7 +4543,7 @@ namespace LordeNo
             {
                 case ULA.ModelSpectrum128:
                 case ULA.ModelElement:
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
@@ -4569,7 +4562,7 @@ namespace LordeNo
                     break;
 
                 case ULA.ModelDidaktikGama192:
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
@@ -4747,7 +4740,7 @@ namespace LordeNo
 
             switch (Model)
             {
-                case 0x01://48        
+                case ModelSpectrum48:
 
                     ChangeHZ(1);
                     // 48K: 4 pages, ROM in page 0, screen in page 1.
@@ -4763,7 +4756,7 @@ namespace LordeNo
                     VideoPage = 0x01;
                     break;
 
-                case 0x02://128    
+                case ModelSpectrum128:
 
                     ChangeHZ(1);
                     // 128K: pages 0-7 are RAM and 8-9 hold the two ROMs.
@@ -4781,7 +4774,7 @@ namespace LordeNo
                     RamPage128Blocked = false;
                     break;
 
-                case 0x04://Didaktik Gama    
+                case ModelDidaktikGama:
 
                     ChangeHZ(1);
                     RAMpagesTotal = 0x06;
@@ -4796,7 +4789,7 @@ namespace LordeNo
                     VideoPage = 0x01;
                     break;
 
-                case 0x08://Didaktik Gama 192
+                case ModelDidaktikGama192:
 
                     ChangeHZ(1);
                     // Gama 192: 14 pages. Pages 10-13 and 11 serve the port 255 bank in WritePort.
@@ -4814,7 +4807,7 @@ namespace LordeNo
                     RamPage128Blocked = false;
                     break;
 
-                case 0x10://Lamač 528   
+                case ModelSpectrumLamac528:
 
                     ChangeHZ(1);
                     // Lamač: 34 pages, with ROM in page 33 and the screen in page 32.
@@ -4830,7 +4823,7 @@ namespace LordeNo
                     VideoPage = 32;
                     break;
 
-                case 0x20://Troller    
+                case ModelSpectrumTroller80:
 
                     ChangeHZ(1);
                     RAMpagesTotal = 0x06;
@@ -4845,7 +4838,7 @@ namespace LordeNo
                     VideoPage = 1;
                     break;
 
-                case 0x40://Sparrow48    
+                case ModelSpectrumSparrow48:
 
                     ChangeHZ(1);
                     // Sparrow: pages 0-7 hold the ROM_Sparrow images and 8-10 RAM; the screen is
@@ -4865,7 +4858,7 @@ namespace LordeNo
                     VideoPage = 8;
                     break;
 
-                case 0x80:// eLeMeNt ZX
+                case ModelElement:
 
                     // Element does not call ChangeHZ, so the current multiplier stays.
                     RAMpagesTotal = 64;
@@ -4873,7 +4866,7 @@ namespace LordeNo
                     RNDfill();
                     Element.LoadROMs();
                     
-                    Z80.RamMap[0] = 8;
+                    Z80.RamMap[0] = ZX128ROMa;
                     Z80.RamMap[1] = 5;
                     Z80.RamMap[2] = 2;
                     Z80.RamMap[3] = 0;
@@ -4934,12 +4927,12 @@ namespace LordeNo
             if (adress < 6144)//Pixmaps
             {
                 int pos = adress & 0x1F;
-                int p2 = pos << 3;
+                int pixelX = pos << 3;
 
-                int tmp = (LineTable[adress >> 5]);
+                int line = (LineTable[adress >> 5]);
 
                 /* calculate the offset on the Video RAM */
-                int Voffset = ((tmp & 248) << 2) + pos + 6144;
+                int Voffset = ((line & 248) << 2) + pos + 6144;
                 byte inkcolor = (byte)(Z80.RAM[Voffset, VideoPage] & 0x07);
                 byte papcolor = (byte)((Z80.RAM[Voffset, VideoPage] & 0x38) >> 3);
                 byte attrFlasch = (byte)(Z80.RAM[Voffset, VideoPage] & 0x80);
@@ -4952,7 +4945,7 @@ namespace LordeNo
                 int sAdress;
 
 
-                sAdress = (tmp * 640) + 15360 + 64 + (p2 << 1);
+                sAdress = (line * 640) + 15360 + 64 + (pixelX << 1);
 
 
                 if (attrFlasch == 0x80)
@@ -5001,15 +4994,15 @@ namespace LordeNo
 
 
                 int pos = adress & 0x1F;
-                int p2 = pos << 3;                
-                int tmp = adress >> 5;
-                int tmp2 = tmp << 3;
+                int pixelX = pos << 3;                
+                int row = adress >> 5;
+                int line = row << 3;
                 int ScreenAdress = 0;
                 // Converts an attribute row to its bitmap address. Each third of 8 rows starts
                 // 2048 bytes further on; row 9, column 3 gives 2048 + 32 + 3 = 2083. CharacterLine
                 // << 8 then steps through the 8 lines of the cell.
-                while (tmp > 7) { tmp -= 8; ScreenAdress += 2048; }
-                ScreenAdress += (tmp << 5) + pos;
+                while (row > 7) { row -= 8; ScreenAdress += 2048; }
+                ScreenAdress += (row << 5) + pos;
 
                 byte inkcolor = (byte)(value & 0x07);
                 byte papcolor = (byte)((value & 0x38) >> 3);
@@ -5028,12 +5021,12 @@ namespace LordeNo
 
                     for (byte CharacterLine = 0; CharacterLine < 8; CharacterLine++)
                     {
-                        byte MBT1 = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];
+                        byte bitmap = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];
 
-                        sAdress = (tmp2 * 640) + 15360 + 64 + (p2 << 1) + (640 * CharacterLine);
+                        sAdress = (line * 640) + 15360 + 64 + (pixelX << 1) + (640 * CharacterLine);
                         for (int i = 0; i < 16; i += 2)
                         {
-                            if ((MBT1 & 0x80) == 0) //papir
+                            if ((bitmap & 0x80) == 0) //papir
                             {                                
                                 XNA.colorData[sAdress + i] = ZXColorsUINT[papcolor];
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[papcolor];
@@ -5044,7 +5037,7 @@ namespace LordeNo
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[inkcolor];
                             }
 
-                            MBT1 <<= 1;
+                            bitmap <<= 1;
                         }
                     }
 
@@ -5054,11 +5047,11 @@ namespace LordeNo
                 {
                     for (byte CharacterLine = 0; CharacterLine < 8; CharacterLine++)
                     {
-                        byte MBT = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];                        
-                        sAdress = (tmp2 * 640) + 15360 + 64 + (p2 << 1) + (640 * CharacterLine);
+                        byte bitmap = Z80.RAM[ScreenAdress + (CharacterLine << 8), VideoPage];                        
+                        sAdress = (line * 640) + 15360 + 64 + (pixelX << 1) + (640 * CharacterLine);
                         for (int i = 0; i < 16; i += 2)
                         {
-                            if ((MBT & 0x80) == 0) //papir
+                            if ((bitmap & 0x80) == 0) //papir
                             {
                                 XNA.colorData[sAdress + i] = ZXColorsUINT[papcolor];
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[papcolor];
@@ -5069,7 +5062,7 @@ namespace LordeNo
                                 XNA.colorData[sAdress + i + 1] = ZXColorsUINT[inkcolor];
                             }
 
-                            MBT <<= 1;
+                            bitmap <<= 1;
                         }
                     }
 
