@@ -630,7 +630,7 @@ namespace LordeNo
 
             #region EleMEM ROM/RAM
 
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 if (ElementaRampage)
                 {
@@ -778,12 +778,12 @@ namespace LordeNo
 
             switch (AsmForModel)
             {
-                case 1:
+                case ULA.ModelSpectrum48:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule,"RAM page"+AsmRamPage+" don't exist"); StopCompiler = true;  return; }
                     break;
-                case 2:
-                case 8:
-                case 128:
+                case ULA.ModelSpectrum128:
+                case ULA.ModelDidaktikGama192:
+                case ULA.ModelElement:
                     if (AsmRamPage > 7) { AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
@@ -794,29 +794,29 @@ namespace LordeNo
                         case 3: RamSeg=AsmRamPage; break;
                     }
                     break;
-                case 4:
+                case ULA.ModelDidaktikGama:
                     if (AsmRamPage > 1) { AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
                         case 0: RamSeg= 0; break;
                         case 1: RamSeg= 1; break;
-                        // Model 4 puts the upper 32K on pages 2-3 or 4-5 by RAM page.
+                        // The Didaktik Gama puts the upper 32K on pages 2-3 or 4-5 by RAM page.
                         case 2: RamSeg= 2 + AsmRamPage*2; break;
                         case 3: RamSeg= 3 + AsmRamPage*2; break;
                     }
                     break;
-                case 16:
+                case ULA.ModelSpectrumLamac528:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule, "Lamač RAM not supported"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
-                        // Model 16 uses a fixed page order for its four segments.
+                        // The Lamač 528 uses a fixed page order for its four segments.
                         case 0: RamSeg=33; break;
                         case 1: RamSeg=32; break;
                         case 2: RamSeg=30; break;
                         case 3: RamSeg=31; break;
                     }
                     break;
-                case 32:
+                case ULA.ModelSpectrumTroller80:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule, "Troller RAM not supported"); StopCompiler = true; return; }
                     break;
             }
@@ -1537,7 +1537,7 @@ namespace LordeNo
                     return "";
                 return Divide_RAMinfo[ModdedAdr, adr - 0x2000].InstrUseLabel;
             }
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 bool isErom;
                 int AbsAdr = Element.GetAbsAdr(adr, out isErom);
@@ -1617,7 +1617,7 @@ namespace LordeNo
                 MB03_RAMinfo = null;
                 MB03_TopMemUse_OldVal = -1;
             }
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 ELEM_RAMinfo = null;
                 ELEM_ROMinfo = null;
@@ -1633,7 +1633,7 @@ namespace LordeNo
                 Divide_RAMinfo = null;
             if (MB03.Enable)
                 MB03_RAMinfo = null;
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 ELEM_RAMinfo = null;
                 ELEM_ROMinfo = null;
@@ -1900,7 +1900,7 @@ namespace LordeNo
                     // Before jumping to ENT on model 128, the saved external memory mapping is
                     // programmed into the Element ports zone by zone. There are two areas per zone
                     // and up to four zones, and the GID goes in HL.
-                    if (ULA.SelectedModel == 128 && ExtMemRun != null && ExtMemRun.Zone != -1)
+                    if (ULA.SelectedModel == ULA.ModelElement && ExtMemRun != null && ExtMemRun.Zone != -1)
                     {
                         ExtMem_def EXT = ExtMemRun.Clone();
                         Element.WritePort(124, 59, 16);
@@ -2042,8 +2042,8 @@ namespace LordeNo
 
                 switch (ULA.TimingMachine)
                 {
-                    case 2:
-                    case 128:
+                    case ULA.ModelSpectrum128:
+                    case ULA.ModelElement:
                         for (int i = 0; i < 8; i++)
                         {
                             // Each 128K page is saved from its first to last written byte. The
@@ -2084,7 +2084,7 @@ namespace LordeNo
                         }
                     }
                 }
-                if (ULA.SelectedModel == 128)
+                if (ULA.SelectedModel == ULA.ModelElement)
                 {
                     for (int eRampg = 0; eRampg < Element.eSRAM.Length / 0x2000; eRampg++)
                     {
@@ -3281,7 +3281,7 @@ namespace LordeNo
                     return -1;
                 return Divide_RAMinfo[ModdedAdr, adr - 0x2000].type;
             }
-            else if (ULA.SelectedModel == 128)
+            else if (ULA.SelectedModel == ULA.ModelElement)
             {
                 bool isErom;
                 int AbsAdr = Element.GetAbsAdr(adr, out isErom);

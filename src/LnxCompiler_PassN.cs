@@ -446,13 +446,13 @@ namespace LordeNo
             }
             switch (AsmForModel)
             {
-                case 2:
-                case 8:
-                case 128:
+                case ULA.ModelSpectrum128:
+                case ULA.ModelDidaktikGama192:
+                case ULA.ModelElement:
                     return seg == 0 ? (AsmRomPage == 0 ? 8 : 9) : seg == 1 ? 5 : seg == 3 ? AsmRamPage : 2;
-                case 4:
+                case ULA.ModelDidaktikGama:
                     return seg < 2 ? seg : seg + AsmRamPage * 2;
-                case 16:
+                case ULA.ModelSpectrumLamac528:
                     return new[] { 33, 32, 30, 31 }[seg];
             }
             return seg;
