@@ -107,7 +107,7 @@ namespace LordeNo
                 int ppp = -1;
                 // Only the 128 model passes a RAM page to the label lookup. Otherwise the page is
                 // -1 and the lookup is called with mode 0.
-                if (ULA.SelectedModel == 128)
+                if (ULA.SelectedModel == ULA.ModelElement)
                 {
                     ppp = Element.GetAbsRamPage(Address);
                 }
@@ -123,8 +123,8 @@ namespace LordeNo
             {
                 switch (PageNrInfo)
                 {
-                    case 128:
-                    case 130:
+                    case LnxCompiler.isDEFB:
+                    case LnxCompiler.isDEFWb:
                         string label = LnxCompiler.LabelUsedIn(i);
 
                         // DEFB  IFBYTE
@@ -137,7 +137,7 @@ namespace LordeNo
                         disas.InstrukceDisassebled = disas.Instrukce;
                         return disas;
 
-                    case 131:
+                    case LnxCompiler.isText:
                         i++;
                         i &= 65535;
                         AllInstr = HexNehex2(ifbyte);
@@ -156,7 +156,7 @@ namespace LordeNo
                         disas.InstrukceDisassebled = disas.Instrukce;
                         return disas;
 
-                    case 129:
+                    case LnxCompiler.isDEFWa:
                         string label1 = LnxCompiler.LabelUsedIn(i);
 
                         // DEFW IFBYTE + (ifbyte2d*256)
@@ -358,9 +358,9 @@ namespace LordeNo
                 {
                     usmsg = LnxCompiler.LabelUsedIn(Address);
                     if (usmsg == null) usmsg = "";
-                    // A result of 9000000 from NavestiHodnotuVvyhledat makes the code fall back to
-                    // looking up a label name for the operand value itself.
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == 9000000) // GetValue
+                    // A result of ERR_BezHodnoty from NavestiHodnotuVvyhledat makes the code fall back
+                    // to looking up a label name for the operand value itself.
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == LnxCompiler.ERR_BezHodnoty)
                     {
                         usmsg = LnxCompiler.NavestiVvyhledatJmeno(intpeek, false, false, -1, -1);
                     }
@@ -391,7 +391,7 @@ namespace LordeNo
                 {
                     lbl1 = LnxCompiler.LabelUsedIn(Address);
                     if (lbl1 == null) lbl1 = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == LnxCompiler.ERR_BezHodnoty)
                         lbl1 = HexNehex2(ifbyte2n);
 
                 }
@@ -640,7 +640,7 @@ namespace LordeNo
                 {
                     usmsg = LnxCompiler.LabelUsedIn(Address);
                     if (usmsg == null) usmsg = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == LnxCompiler.ERR_BezHodnoty)
                     {
                         usmsg = LnxCompiler.NavestiVvyhledatJmeno(intpeek, false, false, -1, -1);
                     }
@@ -665,7 +665,7 @@ namespace LordeNo
                 {
                     lbl1 = LnxCompiler.LabelUsedIn(Address);
                     if (lbl1 == null) lbl1 = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == LnxCompiler.ERR_BezHodnoty)
                         lbl1 = HexNehex2(ifbyte2n);
 
                 }

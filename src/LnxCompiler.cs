@@ -725,10 +725,10 @@ namespace LordeNo
                     default:
                         if (AsmDivideRamPage > 3) ok = false;
                         break;
-                    case 1:
+                    case DivIDE.KB128:
                         if (AsmDivideRamPage > 0xF) ok = false;
                         break;
-                    case 2:
+                    case DivIDE.KB512:
                         if (AsmDivideRamPage > 0x3F) ok = false;
                         break;
                 }
@@ -1526,10 +1526,10 @@ namespace LordeNo
                     default: //plné Mapovani
                         ModdedAdr = DivIDE.ControlRegister & 63;
                         break;
-                    case 1: //Ninja Mapovani
+                    case DivIDE.KB128: //Ninja Mapovani
                         ModdedAdr = DivIDE.ControlRegister & 15;
                         break;
-                    case 0: //Jednoducha Romka
+                    case DivIDE.KB32: //Jednoducha Romka
                         ModdedAdr = DivIDE.ControlRegister & 3;
                         break;
                 }
@@ -1601,13 +1601,13 @@ namespace LordeNo
             {
                 switch (DivIDE.MemoryMapping)
                 {
-                    case 0:
+                    case DivIDE.KB32:
                         Divide_RAMinfo = new RamInfoDef[0x4, 0x2000];
                         break;
-                    case 1:
+                    case DivIDE.KB128:
                         Divide_RAMinfo = new RamInfoDef[0x10, 0x2000];
                         break;
-                    case 2:
+                    case DivIDE.KB512:
                         Divide_RAMinfo = new RamInfoDef[0x40, 0x2000];
                         break;
                 }
@@ -3270,10 +3270,10 @@ namespace LordeNo
                     default:
                         ModdedAdr = DivIDE.ControlRegister & 63;
                         break;
-                    case 1:
+                    case DivIDE.KB128:
                         ModdedAdr = DivIDE.ControlRegister & 15;
                         break;
-                    case 0:
+                    case DivIDE.KB32:
                         ModdedAdr = DivIDE.ControlRegister & 3;
                         break;
                 }
