@@ -98,7 +98,7 @@ namespace LordeNo
             // 6-FDCB
             int i = Address;
             int BytesCount = 1;
-            int ifbyte = (int)Z80.peekB_Fast(i);
+            int ifbyte = Z80.peekB_Fast(i);
             Disassembly disas = new Disassembly();
 
             disas.AdresaInstrukce = Address;
@@ -191,7 +191,7 @@ namespace LordeNo
                 RR = 5;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 // A DD or FD prefix followed by another DD or FD prefix is shown as a one-byte
                 // "nop". The next address points at the second prefix, so that prefix is decoded
                 // on the next call.
@@ -209,7 +209,7 @@ namespace LordeNo
                     RR = 6;
                     i++;
                     i &= 65535;
-                    ifbyte = (int)Z80.peekB_Fast(i);
+                    ifbyte = Z80.peekB_Fast(i);
                     AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -222,7 +222,7 @@ namespace LordeNo
                 RR = 2;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -237,7 +237,7 @@ namespace LordeNo
                     RR = 3;
                     i++;
                     i &= 65535;
-                    ifbyte = (int)Z80.peekB_Fast(i);
+                    ifbyte = Z80.peekB_Fast(i);
                     AllInstr += (HexNehex2(ifbyte)) + " ";
                     BytesCount++;
                 }
@@ -247,7 +247,7 @@ namespace LordeNo
                 RR = 1;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte)) + " ";
                 BytesCount++;
             }
@@ -256,7 +256,7 @@ namespace LordeNo
                 RR = 4;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte)) + " ";
                 BytesCount++;
             }
@@ -271,7 +271,7 @@ namespace LordeNo
                 d = ifbyte;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 iff = ifbyte.ToString("X");
             }
             // The key is the opcode in hex without leading zero followed by a tab. The instruction
@@ -318,7 +318,7 @@ namespace LordeNo
                         BytesCount++;
                         break;
                     default:
-                        int ifbyte2d = (int)Z80.peekB_Fast(i);
+                        int ifbyte2d = Z80.peekB_Fast(i);
                         AllInstr += (HexNehex2(ifbyte2d)) + " ";
                         i++;
                         i &= 65535;
@@ -344,11 +344,11 @@ namespace LordeNo
             if (m != -1)
             {
                 string usmsg = "";
-                int intpeek = (int)Z80.peekB_Fast(i);
+                int intpeek = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(intpeek)) + " ";
                 i++;
                 i &= 0xFFFF;
-                int intpeek2 = (int)Z80.peekB_Fast(i);
+                int intpeek2 = Z80.peekB_Fast(i);
                 intpeek = intpeek + (intpeek2 << 8);
                 AllInstr += (HexNehex2(intpeek2)) + " ";
                 i++;
@@ -381,7 +381,7 @@ namespace LordeNo
             // second time as an 8-bit value.
             if (m != -1 && !waschanged)
             {
-                int ifbyte2n = (int)Z80.peekB_Fast(i);
+                int ifbyte2n = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -407,7 +407,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("PC+e");
             if (m != -1)
             {
-                int ifbyte2n = (int)Z80.peekB_Fast(i);
+                int ifbyte2n = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -477,7 +477,7 @@ namespace LordeNo
             // 6-FDCB
             int i = Address;
             int BytesCount = 1;
-            int ifbyte = (int)GS_Z80.peekb_debug(i);
+            int ifbyte = GS_Z80.peekb_debug(i);
             Disassembly disas = new Disassembly();
 
             disas.AdresaInstrukce = Address;
@@ -488,7 +488,7 @@ namespace LordeNo
                 RR = 5;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -503,7 +503,7 @@ namespace LordeNo
                     RR = 6;
                     i++;
                     i &= 0xFFFF;
-                    ifbyte = (int)GS_Z80.peekb_debug(i);
+                    ifbyte = GS_Z80.peekb_debug(i);
                     GS_AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -513,7 +513,7 @@ namespace LordeNo
                 RR = 2;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -528,7 +528,7 @@ namespace LordeNo
                     RR = 3;
                     i++;
                     i &= 0xFFFF;
-                    ifbyte = (int)GS_Z80.peekb_debug(i);
+                    ifbyte = GS_Z80.peekb_debug(i);
                     GS_AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -538,7 +538,7 @@ namespace LordeNo
                 RR = 1;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 GS_AllInstr += HexNehex2(ifbyte) + " ";
                 BytesCount++;
             }
@@ -547,7 +547,7 @@ namespace LordeNo
                 RR = 4;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 GS_AllInstr += HexNehex2(ifbyte) + " ";
                 BytesCount++;
             }
@@ -560,7 +560,7 @@ namespace LordeNo
                 d = ifbyte;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 iff = ifbyte.ToString("X");
             }
 
@@ -602,7 +602,7 @@ namespace LordeNo
                         BytesCount++;
                         break;
                     default:
-                        int ifbyte2d = (int)GS_Z80.peekb_debug(i);
+                        int ifbyte2d = GS_Z80.peekb_debug(i);
                         GS_AllInstr += (HexNehex2(ifbyte2d)) + " ";
                         i++;
                         i &= 0xFFFF;
@@ -625,11 +625,11 @@ namespace LordeNo
             if (m != -1)
             {
                 string usmsg = "";
-                int intpeek = (int)GS_Z80.peekb_debug(i);
+                int intpeek = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(intpeek)) + " ";
                 i++;
                 i &= 0xFFFF;
-                int intpeek2 = (int)GS_Z80.peekb_debug(i);
+                int intpeek2 = GS_Z80.peekb_debug(i);
                 intpeek = intpeek + (intpeek2 << 8);
                 GS_AllInstr += (HexNehex2(intpeek2)) + " ";
                 i++;
@@ -656,7 +656,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("n");
             if (m != -1 && !waschanged)
             {
-                int ifbyte2n = (int)GS_Z80.peekb_debug(i);
+                int ifbyte2n = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -679,7 +679,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("PC+e");
             if (m != -1)
             {
-                int ifbyte2n = (int)GS_Z80.peekb_debug(i);
+                int ifbyte2n = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;

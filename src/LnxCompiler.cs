@@ -235,27 +235,27 @@ namespace LordeNo
                     // forms also set IXIYminus, which the encoder turns into a negative byte.
                     if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "ix+")
                     {
-                        IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                        IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                         return IsIx;
                     }
                     else
                     {
                         if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "iy+")
                         {
-                            IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                            IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                             return IsIy;
                         }
                         else
                         {
                             if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "ix-")
                             {
-                                IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                                IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                                 IXIYminus = true;
                                 return IsIx;
                             }
                             else if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "iy-")
                             {
-                                IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                                IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                                 IXIYminus = true;
                                 return IsIy;
                             }
@@ -263,8 +263,7 @@ namespace LordeNo
                             {
                                 // Any operand that is not a register, condition, index form or
                                 // instruction keyword is evaluated as an expression into NN.
-                                int ciselko = DecodeNN(Value,ErrorLine,ErrorModule);        //13-2-2012: Už to nemusí být s [],  stačí písmo. ENTer nebude brát label, ale iba [ENT]
-                                NN = ciselko;
+                                NN = DecodeNN(Value,ErrorLine,ErrorModule);        //13-2-2012: Už to nemusí být s [],  stačí písmo. ENTer nebude brát label, ale iba [ENT]
                                 return IsNumber;
                             }
                         }
@@ -852,9 +851,8 @@ namespace LordeNo
                 // so both ends of the collision are shown.
                 if (RAMinfo[vzdalenostOdLinky0, RamSeg].type != 0 && RAMinfo[vzdalenostOdLinky0, RamSeg].Protected)
                 {
-                    int x = Address;
                     AddWarning(RAMinfo[vzdalenostOdLinky0, RamSeg].LineInAsm, RAMinfo[vzdalenostOdLinky0, RamSeg].Module, "(collision with original code in " + RAMinfo[vzdalenostOdLinky0, RamSeg].Module + ")", 1);
-                    AddError(ErrorLine, ErrorModule, "Memory address overlap at " + x.ToString()+" ("+x.ToString("X4")+"h)");
+                    AddError(ErrorLine, ErrorModule, "Memory address overlap at " + Address.ToString()+" ("+Address.ToString("X4")+"h)");
                     StopCompiler = true;
                     return;
                 }
@@ -1316,13 +1314,10 @@ namespace LordeNo
                 StopCompiler = true;
                 return null;
             }
-            string s;
             // The module open in the editor is taken from the unsaved editor text instead of disk.
             if (EditedModule == Module.ToLower())
             {
-                s = EditedCode;
-
-                return s;
+                return EditedCode;
             }
 
             // Binary extensions are turned into defb source text, so they assemble like ordinary
@@ -1982,9 +1977,7 @@ namespace LordeNo
             Line = Line.Replace("=", " = ");
             Line = Line.Replace("(", " ( ");
             Line = Line.Replace(")", " ) ");
-            string[] result = Line.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
-
-            return result;
+            return Line.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
         }
         static void Compiler_Cancel()
         {
@@ -2902,7 +2895,6 @@ namespace LordeNo
             // parsing. Any quote pair not exactly one character apart yields "no value".
             while (r != -1)
             {
-                int CislenyZK;
                 int r2 = Text.IndexOf("\"", r + 1);
                 if ((r2 - r) != 2)
                 {
@@ -2910,8 +2902,7 @@ namespace LordeNo
                 }
                 string Text2 = Text.Substring(0, r);
                 byte[] zxdata = LnxCompiler.GetZXAscii(Text.Substring(r + 1, 1));
-                CislenyZK = zxdata[0];
-                Text2 += CislenyZK.ToString();
+                Text2 += zxdata[0].ToString();
                 Text2 += Text.Substring(r2 + 1);
                 Text = Text2;
                 r = Text.IndexOf("\"");
