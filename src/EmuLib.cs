@@ -66,7 +66,7 @@ namespace LordeNo
         /// One entry per 64K address. 0 marks a byte where a decoded instruction starts, and 255
         /// marks the bytes after it that belong to the same instruction.
         /// </summary>
-        public static int[] InstructionTable = new int[0x10000];
+        public static int[] InstructionStarts = new int[0x10000];
         public static string AllInstr = "";
 
         /// <summary>
@@ -276,13 +276,13 @@ namespace LordeNo
             }
             // The key is the opcode in hex without leading zero followed by a tab. The instruction
             // text runs up to the next "\r" in the table string.
-            int m = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
+            int m = InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
             int m2;
             if (m >= 0)
             {
                 m = m + 2;
-                m2 = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
-                disas.Instrukce = LordeNo.InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
+                m2 = InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
+                disas.Instrukce = InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
                 disas.InstrukceDisassebled = disas.Instrukce;
                 // Index 1 means the table text has one leading character (a tab) before RST. In
                 // hex mode the operand is rebuilt from bits 3 to 5 of the opcode. Opcode FFh gives
@@ -430,12 +430,12 @@ namespace LordeNo
             // Marks this instruction's first byte as a start and its remaining BytesCount-1 bytes
             // as continuation. The marking wraps past FFFF like the reads do.
             int ccount = BytesCount-1;
-            InstructionTable[Address] = 0;
+            InstructionStarts[Address] = 0;
             for (; ccount > 0; ccount--)
             {
                 Address++;
                 Address &= 0xFFFF;
-                InstructionTable[Address] = 255;
+                InstructionStarts[Address] = 255;
             }
             // Removes the tab characters that came from the instruction table.
             disas.InstrukceDisassebled = disas.InstrukceDisassebled.Replace("	", "");
@@ -461,7 +461,7 @@ namespace LordeNo
         /// <summary>
         /// Same decoding as Decode, except for these differences: bytes are read through
         /// GS_Z80.peekb_debug, hex bytes go to GS_AllInstr, there are no data directives, and no
-        /// RAM page is used for labels. It always sets HEX and writes to the same InstructionTable.
+        /// RAM page is used for labels. It always sets HEX and writes to the same InstructionStarts.
         /// </summary>
         public static Disassembly GS_Decode(int Address, bool AsHEX)
         {
@@ -566,13 +566,13 @@ namespace LordeNo
 
 
 
-            int m = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
+            int m = InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
             int m2;
             if (m >= 0)
             {
                 m = m + 2;
-                m2 = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
-                disas.Instrukce = LordeNo.InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
+                m2 = InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
+                disas.Instrukce = InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
                 disas.InstrukceDisassebled = disas.Instrukce;
                 if (HEX && disas.Instrukce.IndexOf("RST") == 1)
                 {
@@ -697,12 +697,12 @@ namespace LordeNo
                 BytesCount++;
             }
             int ccount = BytesCount - 1;
-            InstructionTable[Address] = 0;
+            InstructionStarts[Address] = 0;
             for (; ccount > 0; ccount--)
             {
                 Address++;
                 Address &= 0xFFFF;
-                InstructionTable[Address] = 255;
+                InstructionStarts[Address] = 255;
             }
 
             disas.InstrukceDisassebled = disas.InstrukceDisassebled.Replace("	", "");
