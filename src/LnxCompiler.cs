@@ -1041,8 +1041,8 @@ namespace LordeNo
             // With compression, each plane of a sprite is collected here, compressed and then
             // appended. The buffer is reallocated after each plane because compression replaces
             // it.
-            byte[] iii = new byte[INP.CompressBpl ? (INP.SpriteW / 8) * INP.SpriteH : 0];
-            int no_iii = 0;
+            byte[] buf = new byte[INP.CompressBpl ? (INP.SpriteW / 8) * INP.SpriteH : 0];
+            int no_buf = 0;
             int no_output = 0;
             // Sprites are cut in rows of SpriteH and columns of SpriteW. The bitmap size is
             // expected to be a multiple of both.
@@ -1071,19 +1071,19 @@ namespace LordeNo
                                     d = (byte)(d >> 1);
                                 }
                                 if (INP.CompressBpl)
-                                    iii[no_iii++] = b;
+                                    buf[no_buf++] = b;
                                 else
                                     output[no_output++] = b;
                             }
                         }
                         if (INP.CompressBpl)
                         {
-                            int istL = iii.Length;
-                            iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                            for (int i = 0; i < iii.Length; i++)
-                                output[no_output++] = iii[i];
-                            iii = new byte[istL];
-                            no_iii = 0;
+                            int istL = buf.Length;
+                            buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                            for (int i = 0; i < buf.Length; i++)
+                                output[no_output++] = buf[i];
+                            buf = new byte[istL];
+                            no_buf = 0;
                         }
                     }
                     #region BPL
@@ -1111,19 +1111,19 @@ namespace LordeNo
                                         d = (byte)(d >> 1);
                                     }
                                     if (INP.CompressBpl)
-                                        iii[no_iii++] = b;
+                                        buf[no_buf++] = b;
                                     else
                                         output[no_output++] = b;
                                 }
                             }
                             if (INP.CompressBpl)
                             {
-                                int istL = iii.Length;
-                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                                for (int i = 0; i < iii.Length; i++)
-                                    output[no_output++] = iii[i];
-                                iii = new byte[istL];
-                                no_iii = 0;
+                                int istL = buf.Length;
+                                buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                                for (int i = 0; i < buf.Length; i++)
+                                    output[no_output++] = buf[i];
+                                buf = new byte[istL];
+                                no_buf = 0;
                             }
                         }
                     }
@@ -1148,19 +1148,19 @@ namespace LordeNo
                                         d = (byte)(d >> 1);
                                     }
                                     if (INP.CompressBpl)
-                                        iii[no_iii++] = b;
+                                        buf[no_buf++] = b;
                                     else
                                         output[no_output++] = b;
                                 }
                             }
                             if (INP.CompressBpl)
                             {
-                                int istL = iii.Length;
-                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                                for (int i = 0; i < iii.Length; i++)
-                                    output[no_output++] = iii[i];
-                                iii = new byte[istL];
-                                no_iii = 0;
+                                int istL = buf.Length;
+                                buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                                for (int i = 0; i < buf.Length; i++)
+                                    output[no_output++] = buf[i];
+                                buf = new byte[istL];
+                                no_buf = 0;
                             }
                         }
                     }
@@ -1175,10 +1175,10 @@ namespace LordeNo
             // returned.
             if (INP.CompressBpl)
             {
-                iii = new byte[no_output];
-                for (int i = 0; i < iii.Length; i++)
-                    iii[i] = output[i];
-                return iii;
+                buf = new byte[no_output];
+                for (int i = 0; i < buf.Length; i++)
+                    buf[i] = output[i];
+                return buf;
             }
             return output;
         }
@@ -1515,22 +1515,22 @@ namespace LordeNo
             // mapping mode: 4, 16 or 64 banks.
             if (DivIDE.Enable && adr >= 0x2000 && adr < 0x4000 && (DivIDE.ControlRegister & 128) == 128)
             {
-                int ModdedAdr;
+                int Bank;
                 switch (DivIDE.MemoryMapping)
                 {
                     default: //plné Mapovani
-                        ModdedAdr = DivIDE.ControlRegister & 63;
+                        Bank = DivIDE.ControlRegister & 63;
                         break;
                     case DivIDE.KB128: //Ninja Mapovani
-                        ModdedAdr = DivIDE.ControlRegister & 15;
+                        Bank = DivIDE.ControlRegister & 15;
                         break;
                     case DivIDE.KB32: //Jednoducha Romka
-                        ModdedAdr = DivIDE.ControlRegister & 3;
+                        Bank = DivIDE.ControlRegister & 3;
                         break;
                 }
-                if (Divide_RAMinfo == null || Divide_RAMinfo[ModdedAdr, adr - 0x2000].type == 255)
+                if (Divide_RAMinfo == null || Divide_RAMinfo[Bank, adr - 0x2000].type == 255)
                     return "";
-                return Divide_RAMinfo[ModdedAdr, adr - 0x2000].InstrUseLabel;
+                return Divide_RAMinfo[Bank, adr - 0x2000].InstrUseLabel;
             }
             if (ULA.SelectedModel == ULA.ModelElement)
             {
@@ -2221,8 +2221,8 @@ namespace LordeNo
             if (XP == -1)
                 XP = 0;
             else XP++;
-            string insA10 = (InstructionTable.SeznamInstrukci[PrefiX].Substring(XP, 2));
-            int insA1 = int.Parse(insA10, System.Globalization.NumberStyles.HexNumber);	//převede text z HEXA ascii na možná-kladné číslo
+            string OpcodeHex = (InstructionTable.SeznamInstrukci[PrefiX].Substring(XP, 2));
+            int Opcode = int.Parse(OpcodeHex, System.Globalization.NumberStyles.HexNumber);	//převede text z HEXA ascii na možná-kladné číslo
             if (NN == ERR_NedefinovanyLabel)
             {
                 AddError(ErrorLine, ErrorModule, "label \"" + LabelByUsed + "\" not defined");  //nedefinovný label
@@ -2272,17 +2272,17 @@ namespace LordeNo
                 }
             }
             #region Tabulka
-            int ForeshadowedNN;
+            int JumpTarget;
             ErrorDef prejumpovani;
             int i;
             switch (PrefiX)
             {
                 case 0:
-                    Strojak[0] = insA1;
+                    Strojak[0] = Opcode;
                     if (IsRelative)         //relativní skok jR - znaménkový...
                     {
 
-                        ForeshadowedNN = NN;
+                        JumpTarget = NN;
                         // Relative offset is measured from the byte after the two-byte JR/DJNZ.
                         // For example, ORG 0x8000 and a target of 0x8010 give 0x10 - 2 = 14.
                         NN = NN - ORG - 2;
@@ -2315,9 +2315,9 @@ namespace LordeNo
                             }
                             // The absolute target is emitted here instead of the offset, so the
                             // byte count matches the JP that the next pass will assemble.
-                            Strojak[1] = ForeshadowedNN & 255;
+                            Strojak[1] = JumpTarget & 255;
                             if (IsWord)
-                                Strojak[2] = ForeshadowedNN >> 8;
+                                Strojak[2] = JumpTarget >> 8;
                             break;
                         }
                         else
@@ -2340,12 +2340,12 @@ namespace LordeNo
                     // later checks do not emit a data byte.
                     NN = ERR_BezHodnoty;
                     Strojak[0] = 0xCB;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     break;
                 case 2:
                     if (IXIYnumber != -1) IsWord = false;
                     Strojak[0] = 0xDD;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2398,7 +2398,7 @@ namespace LordeNo
                     Strojak[1] = 0xCB;
                     // DD CB d op layout: the displacement sits in byte 2 and the opcode in byte 3,
                     // which is the reverse of the other prefixes.
-                    Strojak[3] = insA1;
+                    Strojak[3] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2436,7 +2436,7 @@ namespace LordeNo
                     break;
                 case 4:
                     Strojak[0] = 0xED;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (NN != ERR_Ignoruj)
                     {
                         Strojak[2] = NN & 255;          //15-2-2016 musí být automaticky. 16 bitů na 8bitové instrukci
@@ -2448,7 +2448,7 @@ namespace LordeNo
                 case 5:
                     if (IXIYnumber != -1) IsWord = false;
                     Strojak[0] = 0xFD;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2493,7 +2493,7 @@ namespace LordeNo
                     Strojak[0] = 0xFD;
                     Strojak[1] = 0xCB;
                     // FD CB d op layout: displacement in byte 2, opcode last.
-                    Strojak[3] = insA1;
+                    Strojak[3] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2571,7 +2571,7 @@ namespace LordeNo
             IsWord = false;
             // Third try: "nn" read as a relative target "PC+e". That form marks the instruction
             // relative, and it keeps IsWord set until the offset is checked.
-            string ret = Vyraz.Replace("nn", "PC+e");
+            string RelVyraz = Vyraz.Replace("nn", "PC+e");
             Vyraz = Vyraz.Replace("nn", "n");
 
             PrefiX = 0;
@@ -2595,7 +2595,7 @@ namespace LordeNo
 
             while (PrefiX < 7)
             {
-                Ppos = InstructionTable.SeznamInstrukci[PrefiX].IndexOf("\t" + ret);
+                Ppos = InstructionTable.SeznamInstrukci[PrefiX].IndexOf("\t" + RelVyraz);
                 if (Ppos != -1)
                 {
                     Ppos++;
@@ -2604,7 +2604,7 @@ namespace LordeNo
                         Zkouska = InstructionTable.SeznamInstrukci[PrefiX].Substring(Ppos);
                     else
                         Zkouska = InstructionTable.SeznamInstrukci[PrefiX].Substring(Ppos, Tabpos - Ppos);
-                    if (Zkouska == ret)
+                    if (Zkouska == RelVyraz)
                     {
                         IsWord = true;
                         IsRelative = true;
@@ -2789,9 +2789,9 @@ namespace LordeNo
                 priority = true;
                 Navesti = Navesti.Substring(1);
             }
-            string sss2 = Navesti.ToUpper();
+            string NameUp = Navesti.ToUpper();
 			// Register and common mnemonic names are refused with code 1.
-			switch (sss2)
+			switch (NameUp)
 			{
 				case "HL":
 				case "DE":
@@ -2827,13 +2827,13 @@ namespace LordeNo
 			}
 
             // A label must start with a letter (code 2). An empty name throws here.
-            char ss2 = sss2[0];
-            if (ss2 < 'A' || ss2 > 'Z')	//první znak je nečíslo 0..9
+            char FirstChar = NameUp[0];
+            if (FirstChar < 'A' || FirstChar > 'Z')	//první znak je nečíslo 0..9
                 return 2;	//chyba
             int nepouzit;
             // A name of at most 5 chars that reads as a hex number with an H suffix is refused
             // with code 3. For example, "FFH" is refused, because it would decode as a number.
-            if (sss2.Length < 6 && sss2.Right(1) == "H" && int.TryParse(sss2.Left(sss2.Length - 1), System.Globalization.NumberStyles.HexNumber, null, out nepouzit))
+            if (NameUp.Length < 6 && NameUp.Right(1) == "H" && int.TryParse(NameUp.Left(NameUp.Length - 1), System.Globalization.NumberStyles.HexNumber, null, out nepouzit))
                 return 3;	//chyba
             NavestiDef N = new NavestiDef
             {
@@ -3250,7 +3250,7 @@ namespace LordeNo
 
         public static int TypePeekRamInfo(int adr)
         {
-            int ModdedAdr;
+            int Bank;
             // Uses the same bank selection as LabelUsedIn. Returns -1 for bytes that were never
             // written.
             bool DivCond = DivIDE.Enable && adr >= 0x2000 && adr < 0x4000 && (DivIDE.ControlRegister & 128) == 128;
@@ -3259,18 +3259,18 @@ namespace LordeNo
                 switch (DivIDE.MemoryMapping)
                 {
                     default:
-                        ModdedAdr = DivIDE.ControlRegister & 63;
+                        Bank = DivIDE.ControlRegister & 63;
                         break;
                     case DivIDE.KB128:
-                        ModdedAdr = DivIDE.ControlRegister & 15;
+                        Bank = DivIDE.ControlRegister & 15;
                         break;
                     case DivIDE.KB32:
-                        ModdedAdr = DivIDE.ControlRegister & 3;
+                        Bank = DivIDE.ControlRegister & 3;
                         break;
                 }
-                if (Divide_RAMinfo == null || Divide_RAMinfo[ModdedAdr, adr - 0x2000].type == 255)
+                if (Divide_RAMinfo == null || Divide_RAMinfo[Bank, adr - 0x2000].type == 255)
                     return -1;
-                return Divide_RAMinfo[ModdedAdr, adr - 0x2000].type;
+                return Divide_RAMinfo[Bank, adr - 0x2000].type;
             }
             else if (ULA.SelectedModel == ULA.ModelElement)
             {
