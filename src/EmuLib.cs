@@ -16,9 +16,9 @@ namespace LordeNo
         {
             int a = 0; // Index in text
             int i = 0; // Index in chars
-            byte[] tds;
+            byte[] data;
 
-            tds = new byte[Len];
+            data = new byte[Len];
             while(i < Len)
             {
                 byte x = 0;
@@ -57,9 +57,9 @@ namespace LordeNo
                     x = (byte)Txt[a];
                     a++;
                 }
-                tds[i++] = x;
+                data[i++] = x;
             }
-            return tds;
+            return data;
         }
 
         /// <summary>
@@ -104,24 +104,24 @@ namespace LordeNo
             disas.AdresaInstrukce = Address;
             if (showUsedLabels)
             {
-                int ppp = -1;
-                // Only the 128 model passes a RAM page to the label lookup. Otherwise the page is
-                // -1 and the lookup is called with mode 0.
+                int ramPage = -1;
+                // Only the eLeMeNt passes a RAM page, with device 2, to the label lookup. Otherwise the
+                // page is -1 and the lookup asks for device 0.
                 if (ULA.SelectedModel == ULA.ModelElement)
                 {
-                    ppp = Element.GetAbsRamPage(Address);
+                    ramPage = Element.GetAbsRamPage(Address);
                 }
-                disas.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, ppp==-1?0:2, ppp);
+                disas.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, ramPage==-1?0:2, ramPage);
             }
 
-            int PageNrInfo = LnxCompiler.TypePeekRamInfo(i);
+            int RamInfoType = LnxCompiler.TypePeekRamInfo(i);
 
             // When the address is marked as data, it is shown as a directive and no opcode
             // decoding is done. Value 129 means a word, 131 means a character, and 128 or 130 mean
             // a byte.
             if (ShowDEFB)
             {
-                switch (PageNrInfo)
+                switch (RamInfoType)
                 {
                     case LnxCompiler.isDEFB:
                     case LnxCompiler.isDEFWb:
