@@ -16,9 +16,9 @@ namespace LordeNo
         {
             int a = 0; // Index in text
             int i = 0; // Index in chars
-            byte[] tds;
+            byte[] data;
 
-            tds = new byte[Len];
+            data = new byte[Len];
             while(i < Len)
             {
                 byte x = 0;
@@ -57,16 +57,16 @@ namespace LordeNo
                     x = (byte)Txt[a];
                     a++;
                 }
-                tds[i++] = x;
+                data[i++] = x;
             }
-            return tds;
+            return data;
         }
 
         /// <summary>
         /// One entry per 64K address. 0 marks a byte where a decoded instruction starts, and 255
         /// marks the bytes after it that belong to the same instruction.
         /// </summary>
-        public static int[] InstructionTable = new int[0x10000];
+        public static int[] InstructionStarts = new int[0x10000];
         public static string AllInstr = "";
 
         /// <summary>
@@ -98,33 +98,33 @@ namespace LordeNo
             // 6-FDCB
             int i = Address;
             int BytesCount = 1;
-            int ifbyte = (int)Z80.peekB_Fast(i);
+            int ifbyte = Z80.peekB_Fast(i);
             Disassembly disas = new Disassembly();
 
             disas.AdresaInstrukce = Address;
             if (showUsedLabels)
             {
-                int ppp = -1;
-                // Only the 128 model passes a RAM page to the label lookup. Otherwise the page is
-                // -1 and the lookup is called with mode 0.
-                if (ULA.SelectedModel == 128)
+                int ramPage = -1;
+                // Only the eLeMeNt passes a RAM page, with device 2, to the label lookup. Otherwise the
+                // page is -1 and the lookup asks for device 0.
+                if (ULA.SelectedModel == ULA.ModelElement)
                 {
-                    ppp = Element.GetAbsRamPage(Address);
+                    ramPage = Element.GetAbsRamPage(Address);
                 }
-                disas.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, ppp==-1?0:2, ppp);
+                disas.Navesti = LnxCompiler.NavestiVvyhledatJmeno(Address, false, true, ramPage==-1?0:2, ramPage);
             }
 
-            int PageNrInfo = LnxCompiler.TypePeekRamInfo(i);
+            int RamInfoType = LnxCompiler.TypePeekRamInfo(i);
 
             // When the address is marked as data, it is shown as a directive and no opcode
             // decoding is done. Value 129 means a word, 131 means a character, and 128 or 130 mean
             // a byte.
             if (ShowDEFB)
             {
-                switch (PageNrInfo)
+                switch (RamInfoType)
                 {
-                    case 128:
-                    case 130:
+                    case LnxCompiler.isDEFB:
+                    case LnxCompiler.isDEFWb:
                         string label = LnxCompiler.LabelUsedIn(i);
 
                         // DEFB  IFBYTE
@@ -137,7 +137,7 @@ namespace LordeNo
                         disas.InstrukceDisassebled = disas.Instrukce;
                         return disas;
 
-                    case 131:
+                    case LnxCompiler.isText:
                         i++;
                         i &= 65535;
                         AllInstr = HexNehex2(ifbyte);
@@ -156,7 +156,7 @@ namespace LordeNo
                         disas.InstrukceDisassebled = disas.Instrukce;
                         return disas;
 
-                    case 129:
+                    case LnxCompiler.isDEFWa:
                         string label1 = LnxCompiler.LabelUsedIn(i);
 
                         // DEFW IFBYTE + (ifbyte2d*256)
@@ -191,7 +191,7 @@ namespace LordeNo
                 RR = 5;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 // A DD or FD prefix followed by another DD or FD prefix is shown as a one-byte
                 // "nop". The next address points at the second prefix, so that prefix is decoded
                 // on the next call.
@@ -209,7 +209,7 @@ namespace LordeNo
                     RR = 6;
                     i++;
                     i &= 65535;
-                    ifbyte = (int)Z80.peekB_Fast(i);
+                    ifbyte = Z80.peekB_Fast(i);
                     AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -222,7 +222,7 @@ namespace LordeNo
                 RR = 2;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -237,7 +237,7 @@ namespace LordeNo
                     RR = 3;
                     i++;
                     i &= 65535;
-                    ifbyte = (int)Z80.peekB_Fast(i);
+                    ifbyte = Z80.peekB_Fast(i);
                     AllInstr += (HexNehex2(ifbyte)) + " ";
                     BytesCount++;
                 }
@@ -247,7 +247,7 @@ namespace LordeNo
                 RR = 1;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte)) + " ";
                 BytesCount++;
             }
@@ -256,7 +256,7 @@ namespace LordeNo
                 RR = 4;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte)) + " ";
                 BytesCount++;
             }
@@ -271,18 +271,18 @@ namespace LordeNo
                 d = ifbyte;
                 i++;
                 i &= 65535;
-                ifbyte = (int)Z80.peekB_Fast(i);
+                ifbyte = Z80.peekB_Fast(i);
                 iff = ifbyte.ToString("X");
             }
             // The key is the opcode in hex without leading zero followed by a tab. The instruction
             // text runs up to the next "\r" in the table string.
-            int m = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
+            int m = InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
             int m2;
             if (m >= 0)
             {
                 m = m + 2;
-                m2 = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
-                disas.Instrukce = LordeNo.InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
+                m2 = InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
+                disas.Instrukce = InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
                 disas.InstrukceDisassebled = disas.Instrukce;
                 // Index 1 means the table text has one leading character (a tab) before RST. In
                 // hex mode the operand is rebuilt from bits 3 to 5 of the opcode. Opcode FFh gives
@@ -318,7 +318,7 @@ namespace LordeNo
                         BytesCount++;
                         break;
                     default:
-                        int ifbyte2d = (int)Z80.peekB_Fast(i);
+                        int ifbyte2d = Z80.peekB_Fast(i);
                         AllInstr += (HexNehex2(ifbyte2d)) + " ";
                         i++;
                         i &= 65535;
@@ -344,11 +344,11 @@ namespace LordeNo
             if (m != -1)
             {
                 string usmsg = "";
-                int intpeek = (int)Z80.peekB_Fast(i);
+                int intpeek = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(intpeek)) + " ";
                 i++;
                 i &= 0xFFFF;
-                int intpeek2 = (int)Z80.peekB_Fast(i);
+                int intpeek2 = Z80.peekB_Fast(i);
                 intpeek = intpeek + (intpeek2 << 8);
                 AllInstr += (HexNehex2(intpeek2)) + " ";
                 i++;
@@ -358,9 +358,9 @@ namespace LordeNo
                 {
                     usmsg = LnxCompiler.LabelUsedIn(Address);
                     if (usmsg == null) usmsg = "";
-                    // A result of 9000000 from NavestiHodnotuVvyhledat makes the code fall back to
-                    // looking up a label name for the operand value itself.
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == 9000000) // GetValue
+                    // A result of ERR_BezHodnoty from NavestiHodnotuVvyhledat makes the code fall back
+                    // to looking up a label name for the operand value itself.
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == LnxCompiler.ERR_BezHodnoty)
                     {
                         usmsg = LnxCompiler.NavestiVvyhledatJmeno(intpeek, false, false, -1, -1);
                     }
@@ -381,7 +381,7 @@ namespace LordeNo
             // second time as an 8-bit value.
             if (m != -1 && !waschanged)
             {
-                int ifbyte2n = (int)Z80.peekB_Fast(i);
+                int ifbyte2n = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -391,7 +391,7 @@ namespace LordeNo
                 {
                     lbl1 = LnxCompiler.LabelUsedIn(Address);
                     if (lbl1 == null) lbl1 = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == LnxCompiler.ERR_BezHodnoty)
                         lbl1 = HexNehex2(ifbyte2n);
 
                 }
@@ -407,7 +407,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("PC+e");
             if (m != -1)
             {
-                int ifbyte2n = (int)Z80.peekB_Fast(i);
+                int ifbyte2n = Z80.peekB_Fast(i);
                 AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -430,12 +430,12 @@ namespace LordeNo
             // Marks this instruction's first byte as a start and its remaining BytesCount-1 bytes
             // as continuation. The marking wraps past FFFF like the reads do.
             int ccount = BytesCount-1;
-            InstructionTable[Address] = 0;
+            InstructionStarts[Address] = 0;
             for (; ccount > 0; ccount--)
             {
                 Address++;
                 Address &= 0xFFFF;
-                InstructionTable[Address] = 255;
+                InstructionStarts[Address] = 255;
             }
             // Removes the tab characters that came from the instruction table.
             disas.InstrukceDisassebled = disas.InstrukceDisassebled.Replace("	", "");
@@ -461,7 +461,7 @@ namespace LordeNo
         /// <summary>
         /// Same decoding as Decode, except for these differences: bytes are read through
         /// GS_Z80.peekb_debug, hex bytes go to GS_AllInstr, there are no data directives, and no
-        /// RAM page is used for labels. It always sets HEX and writes to the same InstructionTable.
+        /// RAM page is used for labels. It always sets HEX and writes to the same InstructionStarts.
         /// </summary>
         public static Disassembly GS_Decode(int Address, bool AsHEX)
         {
@@ -477,7 +477,7 @@ namespace LordeNo
             // 6-FDCB
             int i = Address;
             int BytesCount = 1;
-            int ifbyte = (int)GS_Z80.peekb_debug(i);
+            int ifbyte = GS_Z80.peekb_debug(i);
             Disassembly disas = new Disassembly();
 
             disas.AdresaInstrukce = Address;
@@ -488,7 +488,7 @@ namespace LordeNo
                 RR = 5;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -503,7 +503,7 @@ namespace LordeNo
                     RR = 6;
                     i++;
                     i &= 0xFFFF;
-                    ifbyte = (int)GS_Z80.peekb_debug(i);
+                    ifbyte = GS_Z80.peekb_debug(i);
                     GS_AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -513,7 +513,7 @@ namespace LordeNo
                 RR = 2;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 if (ifbyte == 0xDD || ifbyte == 0xFD)
                 {
                     disas.Instrukce = "nop";
@@ -528,7 +528,7 @@ namespace LordeNo
                     RR = 3;
                     i++;
                     i &= 0xFFFF;
-                    ifbyte = (int)GS_Z80.peekb_debug(i);
+                    ifbyte = GS_Z80.peekb_debug(i);
                     GS_AllInstr += HexNehex2(ifbyte) + " ";
                     BytesCount++;
                 }
@@ -538,7 +538,7 @@ namespace LordeNo
                 RR = 1;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 GS_AllInstr += HexNehex2(ifbyte) + " ";
                 BytesCount++;
             }
@@ -547,7 +547,7 @@ namespace LordeNo
                 RR = 4;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 GS_AllInstr += HexNehex2(ifbyte) + " ";
                 BytesCount++;
             }
@@ -560,19 +560,19 @@ namespace LordeNo
                 d = ifbyte;
                 i++;
                 i &= 0xFFFF;
-                ifbyte = (int)GS_Z80.peekb_debug(i);
+                ifbyte = GS_Z80.peekb_debug(i);
                 iff = ifbyte.ToString("X");
             }
 
 
 
-            int m = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
+            int m = InstructionTable.SeznamInstrukci[RR].IndexOf(iff + "\t");
             int m2;
             if (m >= 0)
             {
                 m = m + 2;
-                m2 = LordeNo.InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
-                disas.Instrukce = LordeNo.InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
+                m2 = InstructionTable.SeznamInstrukci[RR].IndexOf("\r", m);
+                disas.Instrukce = InstructionTable.SeznamInstrukci[RR].Substring(m, m2 - m);
                 disas.InstrukceDisassebled = disas.Instrukce;
                 if (HEX && disas.Instrukce.IndexOf("RST") == 1)
                 {
@@ -602,7 +602,7 @@ namespace LordeNo
                         BytesCount++;
                         break;
                     default:
-                        int ifbyte2d = (int)GS_Z80.peekb_debug(i);
+                        int ifbyte2d = GS_Z80.peekb_debug(i);
                         GS_AllInstr += (HexNehex2(ifbyte2d)) + " ";
                         i++;
                         i &= 0xFFFF;
@@ -625,11 +625,11 @@ namespace LordeNo
             if (m != -1)
             {
                 string usmsg = "";
-                int intpeek = (int)GS_Z80.peekb_debug(i);
+                int intpeek = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(intpeek)) + " ";
                 i++;
                 i &= 0xFFFF;
-                int intpeek2 = (int)GS_Z80.peekb_debug(i);
+                int intpeek2 = GS_Z80.peekb_debug(i);
                 intpeek = intpeek + (intpeek2 << 8);
                 GS_AllInstr += (HexNehex2(intpeek2)) + " ";
                 i++;
@@ -640,7 +640,7 @@ namespace LordeNo
                 {
                     usmsg = LnxCompiler.LabelUsedIn(Address);
                     if (usmsg == null) usmsg = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(usmsg) == LnxCompiler.ERR_BezHodnoty)
                     {
                         usmsg = LnxCompiler.NavestiVvyhledatJmeno(intpeek, false, false, -1, -1);
                     }
@@ -656,7 +656,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("n");
             if (m != -1 && !waschanged)
             {
-                int ifbyte2n = (int)GS_Z80.peekb_debug(i);
+                int ifbyte2n = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -665,7 +665,7 @@ namespace LordeNo
                 {
                     lbl1 = LnxCompiler.LabelUsedIn(Address);
                     if (lbl1 == null) lbl1 = "";
-                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == 9000000) // GetValue
+                    if (LnxCompiler.NavestiHodnotuVvyhledat(lbl1) == LnxCompiler.ERR_BezHodnoty)
                         lbl1 = HexNehex2(ifbyte2n);
 
                 }
@@ -679,7 +679,7 @@ namespace LordeNo
             m = disas.Instrukce.IndexOf("PC+e");
             if (m != -1)
             {
-                int ifbyte2n = (int)GS_Z80.peekb_debug(i);
+                int ifbyte2n = GS_Z80.peekb_debug(i);
                 GS_AllInstr += (HexNehex2(ifbyte2n)) + " ";
                 i++;
                 i &= 0xFFFF;
@@ -697,12 +697,12 @@ namespace LordeNo
                 BytesCount++;
             }
             int ccount = BytesCount - 1;
-            InstructionTable[Address] = 0;
+            InstructionStarts[Address] = 0;
             for (; ccount > 0; ccount--)
             {
                 Address++;
                 Address &= 0xFFFF;
-                InstructionTable[Address] = 255;
+                InstructionStarts[Address] = 255;
             }
 
             disas.InstrukceDisassebled = disas.InstrukceDisassebled.Replace("	", "");

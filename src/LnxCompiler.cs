@@ -235,27 +235,27 @@ namespace LordeNo
                     // forms also set IXIYminus, which the encoder turns into a negative byte.
                     if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "ix+")
                     {
-                        IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                        IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                         return IsIx;
                     }
                     else
                     {
                         if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "iy+")
                         {
-                            IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                            IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                             return IsIy;
                         }
                         else
                         {
                             if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "ix-")
                             {
-                                IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                                IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                                 IXIYminus = true;
                                 return IsIx;
                             }
                             else if (Value.Length > 3 && Value.Substring(0, 3).ToLower() == "iy-")
                             {
-                                IXIYnumber = (int)DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
+                                IXIYnumber = DecodeNN(Value.Substring(3), ErrorLine, ErrorModule);
                                 IXIYminus = true;
                                 return IsIy;
                             }
@@ -263,8 +263,7 @@ namespace LordeNo
                             {
                                 // Any operand that is not a register, condition, index form or
                                 // instruction keyword is evaluated as an expression into NN.
-                                int ciselko = DecodeNN(Value,ErrorLine,ErrorModule);        //13-2-2012: Už to nemusí být s [],  stačí písmo. ENTer nebude brát label, ale iba [ENT]
-                                NN = ciselko;
+                                NN = DecodeNN(Value,ErrorLine,ErrorModule);        //13-2-2012: Už to nemusí být s [],  stačí písmo. ENTer nebude brát label, ale iba [ENT]
                                 return IsNumber;
                             }
                         }
@@ -630,7 +629,7 @@ namespace LordeNo
 
             #region EleMEM ROM/RAM
 
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 if (ElementaRampage)
                 {
@@ -725,10 +724,10 @@ namespace LordeNo
                     default:
                         if (AsmDivideRamPage > 3) ok = false;
                         break;
-                    case 1:
+                    case DivIDE.KB128:
                         if (AsmDivideRamPage > 0xF) ok = false;
                         break;
-                    case 2:
+                    case DivIDE.KB512:
                         if (AsmDivideRamPage > 0x3F) ok = false;
                         break;
                 }
@@ -778,12 +777,12 @@ namespace LordeNo
 
             switch (AsmForModel)
             {
-                case 1:
+                case ULA.ModelSpectrum48:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule,"RAM page"+AsmRamPage+" don't exist"); StopCompiler = true;  return; }
                     break;
-                case 2:
-                case 8:
-                case 128:
+                case ULA.ModelSpectrum128:
+                case ULA.ModelDidaktikGama192:
+                case ULA.ModelElement:
                     if (AsmRamPage > 7) { AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
@@ -794,29 +793,29 @@ namespace LordeNo
                         case 3: RamSeg=AsmRamPage; break;
                     }
                     break;
-                case 4:
+                case ULA.ModelDidaktikGama:
                     if (AsmRamPage > 1) { AddError(ErrorLine, ErrorModule, "RAM page" + AsmRamPage + " don't exist"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
                         case 0: RamSeg= 0; break;
                         case 1: RamSeg= 1; break;
-                        // Model 4 puts the upper 32K on pages 2-3 or 4-5 by RAM page.
+                        // The Didaktik Gama puts the upper 32K on pages 2-3 or 4-5 by RAM page.
                         case 2: RamSeg= 2 + AsmRamPage*2; break;
                         case 3: RamSeg= 3 + AsmRamPage*2; break;
                     }
                     break;
-                case 16:
+                case ULA.ModelSpectrumLamac528:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule, "Lamač RAM not supported"); StopCompiler = true; return; }
                     switch (RamSeg)
                     {
-                        // Model 16 uses a fixed page order for its four segments.
+                        // The Lamač 528 uses a fixed page order for its four segments.
                         case 0: RamSeg=33; break;
                         case 1: RamSeg=32; break;
                         case 2: RamSeg=30; break;
                         case 3: RamSeg=31; break;
                     }
                     break;
-                case 32:
+                case ULA.ModelSpectrumTroller80:
                     if (AsmRamPage > 0) { AddError(ErrorLine, ErrorModule, "Troller RAM not supported"); StopCompiler = true; return; }
                     break;
             }
@@ -852,9 +851,8 @@ namespace LordeNo
                 // so both ends of the collision are shown.
                 if (RAMinfo[vzdalenostOdLinky0, RamSeg].type != 0 && RAMinfo[vzdalenostOdLinky0, RamSeg].Protected)
                 {
-                    int x = Address;
                     AddWarning(RAMinfo[vzdalenostOdLinky0, RamSeg].LineInAsm, RAMinfo[vzdalenostOdLinky0, RamSeg].Module, "(collision with original code in " + RAMinfo[vzdalenostOdLinky0, RamSeg].Module + ")", 1);
-                    AddError(ErrorLine, ErrorModule, "Memory address overlap at " + x.ToString()+" ("+x.ToString("X4")+"h)");
+                    AddError(ErrorLine, ErrorModule, "Memory address overlap at " + Address.ToString()+" ("+Address.ToString("X4")+"h)");
                     StopCompiler = true;
                     return;
                 }
@@ -1043,8 +1041,8 @@ namespace LordeNo
             // With compression, each plane of a sprite is collected here, compressed and then
             // appended. The buffer is reallocated after each plane because compression replaces
             // it.
-            byte[] iii = new byte[INP.CompressBpl ? (INP.SpriteW / 8) * INP.SpriteH : 0];
-            int no_iii = 0;
+            byte[] buf = new byte[INP.CompressBpl ? (INP.SpriteW / 8) * INP.SpriteH : 0];
+            int no_buf = 0;
             int no_output = 0;
             // Sprites are cut in rows of SpriteH and columns of SpriteW. The bitmap size is
             // expected to be a multiple of both.
@@ -1073,19 +1071,19 @@ namespace LordeNo
                                     d = (byte)(d >> 1);
                                 }
                                 if (INP.CompressBpl)
-                                    iii[no_iii++] = b;
+                                    buf[no_buf++] = b;
                                 else
                                     output[no_output++] = b;
                             }
                         }
                         if (INP.CompressBpl)
                         {
-                            int istL = iii.Length;
-                            iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                            for (int i = 0; i < iii.Length; i++)
-                                output[no_output++] = iii[i];
-                            iii = new byte[istL];
-                            no_iii = 0;
+                            int istL = buf.Length;
+                            buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                            for (int i = 0; i < buf.Length; i++)
+                                output[no_output++] = buf[i];
+                            buf = new byte[istL];
+                            no_buf = 0;
                         }
                     }
                     #region BPL
@@ -1113,19 +1111,19 @@ namespace LordeNo
                                         d = (byte)(d >> 1);
                                     }
                                     if (INP.CompressBpl)
-                                        iii[no_iii++] = b;
+                                        buf[no_buf++] = b;
                                     else
                                         output[no_output++] = b;
                                 }
                             }
                             if (INP.CompressBpl)
                             {
-                                int istL = iii.Length;
-                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                                for (int i = 0; i < iii.Length; i++)
-                                    output[no_output++] = iii[i];
-                                iii = new byte[istL];
-                                no_iii = 0;
+                                int istL = buf.Length;
+                                buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                                for (int i = 0; i < buf.Length; i++)
+                                    output[no_output++] = buf[i];
+                                buf = new byte[istL];
+                                no_buf = 0;
                             }
                         }
                     }
@@ -1150,19 +1148,19 @@ namespace LordeNo
                                         d = (byte)(d >> 1);
                                     }
                                     if (INP.CompressBpl)
-                                        iii[no_iii++] = b;
+                                        buf[no_buf++] = b;
                                     else
                                         output[no_output++] = b;
                                 }
                             }
                             if (INP.CompressBpl)
                             {
-                                int istL = iii.Length;
-                                iii = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(iii);
-                                for (int i = 0; i < iii.Length; i++)
-                                    output[no_output++] = iii[i];
-                                iii = new byte[istL];
-                                no_iii = 0;
+                                int istL = buf.Length;
+                                buf = MeldaRex.NorvinoCompressor.NorvinoZxCompressV3(buf);
+                                for (int i = 0; i < buf.Length; i++)
+                                    output[no_output++] = buf[i];
+                                buf = new byte[istL];
+                                no_buf = 0;
                             }
                         }
                     }
@@ -1177,10 +1175,10 @@ namespace LordeNo
             // returned.
             if (INP.CompressBpl)
             {
-                iii = new byte[no_output];
-                for (int i = 0; i < iii.Length; i++)
-                    iii[i] = output[i];
-                return iii;
+                buf = new byte[no_output];
+                for (int i = 0; i < buf.Length; i++)
+                    buf[i] = output[i];
+                return buf;
             }
             return output;
         }
@@ -1316,13 +1314,10 @@ namespace LordeNo
                 StopCompiler = true;
                 return null;
             }
-            string s;
             // The module open in the editor is taken from the unsaved editor text instead of disk.
             if (EditedModule == Module.ToLower())
             {
-                s = EditedCode;
-
-                return s;
+                return EditedCode;
             }
 
             // Binary extensions are turned into defb source text, so they assemble like ordinary
@@ -1520,24 +1515,24 @@ namespace LordeNo
             // mapping mode: 4, 16 or 64 banks.
             if (DivIDE.Enable && adr >= 0x2000 && adr < 0x4000 && (DivIDE.ControlRegister & 128) == 128)
             {
-                int ModdedAdr;
+                int Bank;
                 switch (DivIDE.MemoryMapping)
                 {
                     default: //plné Mapovani
-                        ModdedAdr = DivIDE.ControlRegister & 63;
+                        Bank = DivIDE.ControlRegister & 63;
                         break;
-                    case 1: //Ninja Mapovani
-                        ModdedAdr = DivIDE.ControlRegister & 15;
+                    case DivIDE.KB128: //Ninja Mapovani
+                        Bank = DivIDE.ControlRegister & 15;
                         break;
-                    case 0: //Jednoducha Romka
-                        ModdedAdr = DivIDE.ControlRegister & 3;
+                    case DivIDE.KB32: //Jednoducha Romka
+                        Bank = DivIDE.ControlRegister & 3;
                         break;
                 }
-                if (Divide_RAMinfo == null || Divide_RAMinfo[ModdedAdr, adr - 0x2000].type == 255)
+                if (Divide_RAMinfo == null || Divide_RAMinfo[Bank, adr - 0x2000].type == 255)
                     return "";
-                return Divide_RAMinfo[ModdedAdr, adr - 0x2000].InstrUseLabel;
+                return Divide_RAMinfo[Bank, adr - 0x2000].InstrUseLabel;
             }
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 bool isErom;
                 int AbsAdr = Element.GetAbsAdr(adr, out isErom);
@@ -1601,13 +1596,13 @@ namespace LordeNo
             {
                 switch (DivIDE.MemoryMapping)
                 {
-                    case 0:
+                    case DivIDE.KB32:
                         Divide_RAMinfo = new RamInfoDef[0x4, 0x2000];
                         break;
-                    case 1:
+                    case DivIDE.KB128:
                         Divide_RAMinfo = new RamInfoDef[0x10, 0x2000];
                         break;
-                    case 2:
+                    case DivIDE.KB512:
                         Divide_RAMinfo = new RamInfoDef[0x40, 0x2000];
                         break;
                 }
@@ -1617,7 +1612,7 @@ namespace LordeNo
                 MB03_RAMinfo = null;
                 MB03_TopMemUse_OldVal = -1;
             }
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 ELEM_RAMinfo = null;
                 ELEM_ROMinfo = null;
@@ -1633,7 +1628,7 @@ namespace LordeNo
                 Divide_RAMinfo = null;
             if (MB03.Enable)
                 MB03_RAMinfo = null;
-            if (ULA.SelectedModel == 128)
+            if (ULA.SelectedModel == ULA.ModelElement)
             {
                 ELEM_RAMinfo = null;
                 ELEM_ROMinfo = null;
@@ -1900,7 +1895,7 @@ namespace LordeNo
                     // Before jumping to ENT on model 128, the saved external memory mapping is
                     // programmed into the Element ports zone by zone. There are two areas per zone
                     // and up to four zones, and the GID goes in HL.
-                    if (ULA.SelectedModel == 128 && ExtMemRun != null && ExtMemRun.Zone != -1)
+                    if (ULA.SelectedModel == ULA.ModelElement && ExtMemRun != null && ExtMemRun.Zone != -1)
                     {
                         ExtMem_def EXT = ExtMemRun.Clone();
                         Element.WritePort(124, 59, 16);
@@ -1982,9 +1977,7 @@ namespace LordeNo
             Line = Line.Replace("=", " = ");
             Line = Line.Replace("(", " ( ");
             Line = Line.Replace(")", " ) ");
-            string[] result = Line.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
-
-            return result;
+            return Line.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
         }
         static void Compiler_Cancel()
         {
@@ -2042,8 +2035,8 @@ namespace LordeNo
 
                 switch (ULA.TimingMachine)
                 {
-                    case 2:
-                    case 128:
+                    case ULA.ModelSpectrum128:
+                    case ULA.ModelElement:
                         for (int i = 0; i < 8; i++)
                         {
                             // Each 128K page is saved from its first to last written byte. The
@@ -2084,7 +2077,7 @@ namespace LordeNo
                         }
                     }
                 }
-                if (ULA.SelectedModel == 128)
+                if (ULA.SelectedModel == ULA.ModelElement)
                 {
                     for (int eRampg = 0; eRampg < Element.eSRAM.Length / 0x2000; eRampg++)
                     {
@@ -2228,8 +2221,8 @@ namespace LordeNo
             if (XP == -1)
                 XP = 0;
             else XP++;
-            string insA10 = (InstructionTable.SeznamInstrukci[PrefiX].Substring(XP, 2));
-            int insA1 = int.Parse(insA10, System.Globalization.NumberStyles.HexNumber);	//převede text z HEXA ascii na možná-kladné číslo
+            string OpcodeHex = (InstructionTable.SeznamInstrukci[PrefiX].Substring(XP, 2));
+            int Opcode = int.Parse(OpcodeHex, System.Globalization.NumberStyles.HexNumber);	//převede text z HEXA ascii na možná-kladné číslo
             if (NN == ERR_NedefinovanyLabel)
             {
                 AddError(ErrorLine, ErrorModule, "label \"" + LabelByUsed + "\" not defined");  //nedefinovný label
@@ -2279,17 +2272,17 @@ namespace LordeNo
                 }
             }
             #region Tabulka
-            int ForeshadowedNN;
+            int JumpTarget;
             ErrorDef prejumpovani;
             int i;
             switch (PrefiX)
             {
                 case 0:
-                    Strojak[0] = insA1;
+                    Strojak[0] = Opcode;
                     if (IsRelative)         //relativní skok jR - znaménkový...
                     {
 
-                        ForeshadowedNN = NN;
+                        JumpTarget = NN;
                         // Relative offset is measured from the byte after the two-byte JR/DJNZ.
                         // For example, ORG 0x8000 and a target of 0x8010 give 0x10 - 2 = 14.
                         NN = NN - ORG - 2;
@@ -2322,9 +2315,9 @@ namespace LordeNo
                             }
                             // The absolute target is emitted here instead of the offset, so the
                             // byte count matches the JP that the next pass will assemble.
-                            Strojak[1] = ForeshadowedNN & 255;
+                            Strojak[1] = JumpTarget & 255;
                             if (IsWord)
-                                Strojak[2] = ForeshadowedNN >> 8;
+                                Strojak[2] = JumpTarget >> 8;
                             break;
                         }
                         else
@@ -2347,12 +2340,12 @@ namespace LordeNo
                     // later checks do not emit a data byte.
                     NN = ERR_BezHodnoty;
                     Strojak[0] = 0xCB;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     break;
                 case 2:
                     if (IXIYnumber != -1) IsWord = false;
                     Strojak[0] = 0xDD;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2405,7 +2398,7 @@ namespace LordeNo
                     Strojak[1] = 0xCB;
                     // DD CB d op layout: the displacement sits in byte 2 and the opcode in byte 3,
                     // which is the reverse of the other prefixes.
-                    Strojak[3] = insA1;
+                    Strojak[3] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2443,7 +2436,7 @@ namespace LordeNo
                     break;
                 case 4:
                     Strojak[0] = 0xED;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (NN != ERR_Ignoruj)
                     {
                         Strojak[2] = NN & 255;          //15-2-2016 musí být automaticky. 16 bitů na 8bitové instrukci
@@ -2455,7 +2448,7 @@ namespace LordeNo
                 case 5:
                     if (IXIYnumber != -1) IsWord = false;
                     Strojak[0] = 0xFD;
-                    Strojak[1] = insA1;
+                    Strojak[1] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2500,7 +2493,7 @@ namespace LordeNo
                     Strojak[0] = 0xFD;
                     Strojak[1] = 0xCB;
                     // FD CB d op layout: displacement in byte 2, opcode last.
-                    Strojak[3] = insA1;
+                    Strojak[3] = Opcode;
                     if (IXIYnumber != -1)
                     {
                         if (IXIYminus && IXIYnumber != 0)
@@ -2578,7 +2571,7 @@ namespace LordeNo
             IsWord = false;
             // Third try: "nn" read as a relative target "PC+e". That form marks the instruction
             // relative, and it keeps IsWord set until the offset is checked.
-            string ret = Vyraz.Replace("nn", "PC+e");
+            string RelVyraz = Vyraz.Replace("nn", "PC+e");
             Vyraz = Vyraz.Replace("nn", "n");
 
             PrefiX = 0;
@@ -2602,7 +2595,7 @@ namespace LordeNo
 
             while (PrefiX < 7)
             {
-                Ppos = InstructionTable.SeznamInstrukci[PrefiX].IndexOf("\t" + ret);
+                Ppos = InstructionTable.SeznamInstrukci[PrefiX].IndexOf("\t" + RelVyraz);
                 if (Ppos != -1)
                 {
                     Ppos++;
@@ -2611,7 +2604,7 @@ namespace LordeNo
                         Zkouska = InstructionTable.SeznamInstrukci[PrefiX].Substring(Ppos);
                     else
                         Zkouska = InstructionTable.SeznamInstrukci[PrefiX].Substring(Ppos, Tabpos - Ppos);
-                    if (Zkouska == ret)
+                    if (Zkouska == RelVyraz)
                     {
                         IsWord = true;
                         IsRelative = true;
@@ -2796,9 +2789,9 @@ namespace LordeNo
                 priority = true;
                 Navesti = Navesti.Substring(1);
             }
-            string sss2 = Navesti.ToUpper();
+            string NameUp = Navesti.ToUpper();
 			// Register and common mnemonic names are refused with code 1.
-			switch (sss2)
+			switch (NameUp)
 			{
 				case "HL":
 				case "DE":
@@ -2834,13 +2827,13 @@ namespace LordeNo
 			}
 
             // A label must start with a letter (code 2). An empty name throws here.
-            char ss2 = sss2[0];
-            if (ss2 < 'A' || ss2 > 'Z')	//první znak je nečíslo 0..9
+            char FirstChar = NameUp[0];
+            if (FirstChar < 'A' || FirstChar > 'Z')	//první znak je nečíslo 0..9
                 return 2;	//chyba
             int nepouzit;
             // A name of at most 5 chars that reads as a hex number with an H suffix is refused
             // with code 3. For example, "FFH" is refused, because it would decode as a number.
-            if (sss2.Length < 6 && sss2.Right(1) == "H" && int.TryParse(sss2.Left(sss2.Length - 1), System.Globalization.NumberStyles.HexNumber, null, out nepouzit))
+            if (NameUp.Length < 6 && NameUp.Right(1) == "H" && int.TryParse(NameUp.Left(NameUp.Length - 1), System.Globalization.NumberStyles.HexNumber, null, out nepouzit))
                 return 3;	//chyba
             NavestiDef N = new NavestiDef
             {
@@ -2902,7 +2895,6 @@ namespace LordeNo
             // parsing. Any quote pair not exactly one character apart yields "no value".
             while (r != -1)
             {
-                int CislenyZK;
                 int r2 = Text.IndexOf("\"", r + 1);
                 if ((r2 - r) != 2)
                 {
@@ -2910,8 +2902,7 @@ namespace LordeNo
                 }
                 string Text2 = Text.Substring(0, r);
                 byte[] zxdata = LnxCompiler.GetZXAscii(Text.Substring(r + 1, 1));
-                CislenyZK = zxdata[0];
-                Text2 += CislenyZK.ToString();
+                Text2 += zxdata[0].ToString();
                 Text2 += Text.Substring(r2 + 1);
                 Text = Text2;
                 r = Text.IndexOf("\"");
@@ -3259,7 +3250,7 @@ namespace LordeNo
 
         public static int TypePeekRamInfo(int adr)
         {
-            int ModdedAdr;
+            int Bank;
             // Uses the same bank selection as LabelUsedIn. Returns -1 for bytes that were never
             // written.
             bool DivCond = DivIDE.Enable && adr >= 0x2000 && adr < 0x4000 && (DivIDE.ControlRegister & 128) == 128;
@@ -3268,20 +3259,20 @@ namespace LordeNo
                 switch (DivIDE.MemoryMapping)
                 {
                     default:
-                        ModdedAdr = DivIDE.ControlRegister & 63;
+                        Bank = DivIDE.ControlRegister & 63;
                         break;
-                    case 1:
-                        ModdedAdr = DivIDE.ControlRegister & 15;
+                    case DivIDE.KB128:
+                        Bank = DivIDE.ControlRegister & 15;
                         break;
-                    case 0:
-                        ModdedAdr = DivIDE.ControlRegister & 3;
+                    case DivIDE.KB32:
+                        Bank = DivIDE.ControlRegister & 3;
                         break;
                 }
-                if (Divide_RAMinfo == null || Divide_RAMinfo[ModdedAdr, adr - 0x2000].type == 255)
+                if (Divide_RAMinfo == null || Divide_RAMinfo[Bank, adr - 0x2000].type == 255)
                     return -1;
-                return Divide_RAMinfo[ModdedAdr, adr - 0x2000].type;
+                return Divide_RAMinfo[Bank, adr - 0x2000].type;
             }
-            else if (ULA.SelectedModel == 128)
+            else if (ULA.SelectedModel == ULA.ModelElement)
             {
                 bool isErom;
                 int AbsAdr = Element.GetAbsAdr(adr, out isErom);
