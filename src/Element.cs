@@ -1379,7 +1379,7 @@ namespace LordeNo
                 case 8:
                     {
                         Adr &= 0x3fff;
-                        int num = Adr;
+                        int OffAdr = Adr;
                         ULA.HGFX_MT_byteRead = 0.097f;    // 16 bit, 4.7W
 
                         if (ULA.GraphicsMode == 5)
@@ -1387,49 +1387,49 @@ namespace LordeNo
                             // Mode 5: each 256-byte row alternates between the two planes. Row 3
                             // gives plane 1 and line 1 + 12 = 13. Each byte packs two 4-bit
                             // pixels.
-                            num >>= 8;          // radek
-                            num += ULA.HGFX_ReadOffsetY;
+                            OffAdr >>= 8;          // radek
+                            OffAdr += ULA.HGFX_ReadOffsetY;
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 24;
-                            int PlaneAdr = num & 0x01;
-                            num >>= 1;
-                            num += 12;
-                            num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                OffAdr += 24;
+                            int PlaneAdr = OffAdr & 0x01;
+                            OffAdr >>= 1;
+                            OffAdr += 12;
+                            OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 64;
-                            num += (Adr & 0xff) << 1;     // sloupec
+                                OffAdr += 64;
+                            OffAdr += (Adr & 0xff) << 1;     // sloupec
 
-                            if (!ULA.HGFX_BorderWrite && num >= 216 * 640)
+                            if (!ULA.HGFX_BorderWrite && OffAdr >= 216 * 640)
                                 return true;
 
-                            // The last valid index is one below the frame end because num + 1 is
+                            // The last valid index is one below the frame end because OffAdr + 1 is
                             // also read.
-                            if (num < 240 * 640 - 1)
-                                Value = (byte)(((ULA.HGFXVideo[PlaneAdr, num] & 0xf) << 4) | (ULA.HGFXVideo[PlaneAdr, num+1] & 0xf));
+                            if (OffAdr < 240 * 640 - 1)
+                                Value = (byte)(((ULA.HGFXVideo[PlaneAdr, OffAdr] & 0xf) << 4) | (ULA.HGFXVideo[PlaneAdr, OffAdr+1] & 0xf));
                         }
                         else if (ULA.GraphicsMode == 6 || ULA.GraphicsMode == 7)
                         {
                             if (ULA.GraphicsModeEmul)
                             {
-                                num += ULA.HGFX_ReadOffsetY * 720;
+                                OffAdr += ULA.HGFX_ReadOffsetY * 720;
 
-                                if (num >= 0 && num < ULA.HGFXVideoPAL.Length)
-                                    Value = ULA.HGFXVideoPAL[num];
+                                if (OffAdr >= 0 && OffAdr < ULA.HGFXVideoPAL.Length)
+                                    Value = ULA.HGFXVideoPAL[OffAdr];
                             }
                             else
                             {
                                 // Without emulation each byte packs four 2-bit pixels, the first
                                 // pixel in the top bits. Pixels outside the buffer contribute 0.
-                                num = num << 2;
-                                num += ULA.HGFX_ReadOffsetY * 720;
+                                OffAdr = OffAdr << 2;
+                                OffAdr += ULA.HGFX_ReadOffsetY * 720;
 
                                 Value = 0;
 
                                 for (int k = 0; k < 4; k++)
                                 {
                                     Value <<= 2;
-                                    if (num + k >= 0 && num + k < ULA.HGFXVideoPAL.Length)
-                                        Value |= (byte)(ULA.HGFXVideoPAL[num + k] & 3);
+                                    if (OffAdr + k >= 0 && OffAdr + k < ULA.HGFXVideoPAL.Length)
+                                        Value |= (byte)(ULA.HGFXVideoPAL[OffAdr + k] & 3);
                                 }
                             }
                         }
@@ -1444,23 +1444,23 @@ namespace LordeNo
 
                             if (png_indexing)
                             {
-                                num += plnadr + ULA.HGFX_ReadOffsetY * 360;
-                                if(num >= plnadr && num < plnfar)
-                                    Value = ULA.HGFXVideoPAL[num];
+                                OffAdr += plnadr + ULA.HGFX_ReadOffsetY * 360;
+                                if(OffAdr >= plnadr && OffAdr < plnfar)
+                                    Value = ULA.HGFXVideoPAL[OffAdr];
                             }
                             else
                             {
                                 // Two 4-bit pixels per byte, high nibble first.
-                                num = num << 1;
-                                num += plnadr + ULA.HGFX_ReadOffsetY * 360;
+                                OffAdr = OffAdr << 1;
+                                OffAdr += plnadr + ULA.HGFX_ReadOffsetY * 360;
 
                                 Value = 0;
 
                                 for (int k = 0; k < 2; k++)
                                 {
                                     Value <<= 4;
-                                    if (num + k >= plnadr && num + k < plnfar)
-                                        Value |= (byte)(ULA.HGFXVideoPAL[num + k] & 15);
+                                    if (OffAdr + k >= plnadr && OffAdr + k < plnfar)
+                                        Value |= (byte)(ULA.HGFXVideoPAL[OffAdr + k] & 15);
                                 }
                             }
                         }
@@ -1471,29 +1471,29 @@ namespace LordeNo
                                 // Hi-res rows are 512 bytes of one byte per pixel. Low-res rows
                                 // are 256 bytes and each byte is read from the first of two
                                 // pixels.
-                                num >>= 9;          // radek
-                                num += ULA.HGFX_ReadOffsetY;
+                                OffAdr >>= 9;          // radek
+                                OffAdr += ULA.HGFX_ReadOffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += Adr & 511;      // sloupec         
+                                    OffAdr += 64;
+                                OffAdr += Adr & 511;      // sloupec         
                             }
                             else
                             {
-                                num >>= 8;          // radek
-                                num += ULA.HGFX_ReadOffsetY;
+                                OffAdr >>= 8;          // radek
+                                OffAdr += ULA.HGFX_ReadOffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += (Adr & 0xff) << 1;     // sloupec
+                                    OffAdr += 64;
+                                OffAdr += (Adr & 0xff) << 1;     // sloupec
                             }
 
-                            if (num < 240 * 640 )
-                                Value = ULA.HGFXVideo[ULA.HGFX_SourceVideoram, num];
+                            if (OffAdr < 240 * 640 )
+                                Value = ULA.HGFXVideo[ULA.HGFX_SourceVideoram, OffAdr];
                         }
 
                         return true;
@@ -1526,49 +1526,49 @@ namespace LordeNo
                         Adr &= 0x3fff;
                         // Area 1 window offsets are relative to 0x2000, so the same pixel
                         // arithmetic as the 16 KB window applies.
-                        int num = Adr - 8192;
+                        int OffAdr = Adr - 8192;
 
                         if (ULA.GraphicsMode == 5)
                         {
-                            num >>= 8;          // radek
-                            num += ULA.HGFX_ReadOffsetY;
+                            OffAdr >>= 8;          // radek
+                            OffAdr += ULA.HGFX_ReadOffsetY;
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 24;
-                            int PlaneAdr = num & 0x01;
-                            num >>= 1;
-                            num += 12;
-                            num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                OffAdr += 24;
+                            int PlaneAdr = OffAdr & 0x01;
+                            OffAdr >>= 1;
+                            OffAdr += 12;
+                            OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 64;
-                            num += (Adr & 0xff) << 1;     // sloupec
+                                OffAdr += 64;
+                            OffAdr += (Adr & 0xff) << 1;     // sloupec
 
-                            if (!ULA.HGFX_BorderWrite && num >= 216 * 640)
+                            if (!ULA.HGFX_BorderWrite && OffAdr >= 216 * 640)
                                 return true;
 
-                            if (num < 240 * 640 - 1)
-                                Value = (byte)(((ULA.HGFXVideo[PlaneAdr, num] & 0xf) << 4) | (ULA.HGFXVideo[PlaneAdr, num+1] & 0xf));
+                            if (OffAdr < 240 * 640 - 1)
+                                Value = (byte)(((ULA.HGFXVideo[PlaneAdr, OffAdr] & 0xf) << 4) | (ULA.HGFXVideo[PlaneAdr, OffAdr+1] & 0xf));
                         }
                         else if (ULA.GraphicsMode == 6 || ULA.GraphicsMode == 7)
                         {
                             if (ULA.GraphicsModeEmul)
                             {
-                                num += ULA.HGFX_ReadOffsetY * 720;
+                                OffAdr += ULA.HGFX_ReadOffsetY * 720;
 
-                                if (num >= 0 && num < ULA.HGFXVideoPAL.Length)
-                                    Value = ULA.HGFXVideoPAL[num];
+                                if (OffAdr >= 0 && OffAdr < ULA.HGFXVideoPAL.Length)
+                                    Value = ULA.HGFXVideoPAL[OffAdr];
                             }
                             else
                             {
-                                num = num << 2;
-                                num += ULA.HGFX_ReadOffsetY * 720;
+                                OffAdr = OffAdr << 2;
+                                OffAdr += ULA.HGFX_ReadOffsetY * 720;
 
                                 Value = 0;
 
                                 for (int k = 0; k < 4; k++)
                                 {
                                     Value <<= 2;
-                                    if (num + k >= 0 && num + k < ULA.HGFXVideoPAL.Length)
-                                        Value |= (byte)(ULA.HGFXVideoPAL[num + k] & 3);
+                                    if (OffAdr + k >= 0 && OffAdr + k < ULA.HGFXVideoPAL.Length)
+                                        Value |= (byte)(ULA.HGFXVideoPAL[OffAdr + k] & 3);
                                 }
                             }
                         }
@@ -1580,22 +1580,22 @@ namespace LordeNo
 
                             if (png_indexing)
                             {
-                                num += plnadr + ULA.HGFX_ReadOffsetY * 360;
-                                if(num >= plnadr && num < plnfar)
-                                    Value = ULA.HGFXVideoPAL[num];
+                                OffAdr += plnadr + ULA.HGFX_ReadOffsetY * 360;
+                                if(OffAdr >= plnadr && OffAdr < plnfar)
+                                    Value = ULA.HGFXVideoPAL[OffAdr];
                             }
                             else
                             {
-                                num = num << 1;
-                                num += plnadr + ULA.HGFX_ReadOffsetY * 360;
+                                OffAdr = OffAdr << 1;
+                                OffAdr += plnadr + ULA.HGFX_ReadOffsetY * 360;
 
                                 Value = 0;
 
                                 for (int k = 0; k < 2; k++)
                                 {
                                     Value <<= 4;
-                                    if (num + k >= plnadr && num + k < plnfar)
-                                        Value |= (byte)(ULA.HGFXVideoPAL[num + k] & 15);
+                                    if (OffAdr + k >= plnadr && OffAdr + k < plnfar)
+                                        Value |= (byte)(ULA.HGFXVideoPAL[OffAdr + k] & 15);
                                 }
                             }
                         }
@@ -1603,28 +1603,28 @@ namespace LordeNo
                         {
                             if (ULA.HGFX_HiRes)
                             {
-                                num >>= 9;          // radek
-                                num += ULA.HGFX_ReadOffsetY;
+                                OffAdr >>= 9;          // radek
+                                OffAdr += ULA.HGFX_ReadOffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += Adr & 511;      // sloupec         
+                                    OffAdr += 64;
+                                OffAdr += Adr & 511;      // sloupec         
                             }
                             else
                             {
-                                num >>= 8;          // radek
-                                num += ULA.HGFX_ReadOffsetY;
+                                OffAdr >>= 8;          // radek
+                                OffAdr += ULA.HGFX_ReadOffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += (Adr & 0xff) << 1;     // sloupec
+                                    OffAdr += 64;
+                                OffAdr += (Adr & 0xff) << 1;     // sloupec
                             }
-                            if (num < 240 * 640)
-                                Value = ULA.HGFXVideo[ULA.HGFX_SourceVideoram, num];
+                            if (OffAdr < 240 * 640)
+                                Value = ULA.HGFXVideo[ULA.HGFX_SourceVideoram, OffAdr];
                         }
                         return true;
                     }
@@ -1819,7 +1819,7 @@ namespace LordeNo
 
                     case 8:     //HGFX buffer 16KB
                         Adr &= 0x3fff;
-                        int num = Adr;
+                        int OffAdr = Adr;
                         ULA.HGFX_MT_byteWrite = 0.097f;    // 16 bit, 4.7W
 
                         // With chunky transparency a zero byte leaves the pixels unchanged.
@@ -1827,40 +1827,40 @@ namespace LordeNo
                         
                         if (ULA.GraphicsMode == 5)
                         {
-                            num >>= 8;          // radek
-                            num += ULA.HGFX_OffsetY;
+                            OffAdr >>= 8;          // radek
+                            OffAdr += ULA.HGFX_OffsetY;
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 24;
-                            int Plane = num & 0x01;
-                            num >>= 1;
-                            num += 12;
-                            num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                OffAdr += 24;
+                            int Plane = OffAdr & 0x01;
+                            OffAdr >>= 1;
+                            OffAdr += 12;
+                            OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 64;
-                            num += (Adr & 0xff) << 1;     // sloupec
+                                OffAdr += 64;
+                            OffAdr += (Adr & 0xff) << 1;     // sloupec
 
-                            if (!ULA.HGFX_BorderWrite && num >= 216 * 640)
+                            if (!ULA.HGFX_BorderWrite && OffAdr >= 216 * 640)
                                 return true;
 
-                            if (num < 240 * 640 - 1)
+                            if (OffAdr < 240 * 640 - 1)
                             {
                                 // Only bits set in HGFX_PlanarMask change and the others keep
                                 // their value. Mode 5 puts the high nibble into the first pixel.
-                                ULA.HGFXVideo[Plane, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                ULA.HGFXVideo[Plane, num] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
-                                ULA.HGFXVideo[Plane, num+1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                ULA.HGFXVideo[Plane, num+1] |= (byte)((Value & 0xf) & ULA.HGFX_PlanarMask);
+                                ULA.HGFXVideo[Plane, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                ULA.HGFXVideo[Plane, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
+                                ULA.HGFXVideo[Plane, OffAdr+1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                ULA.HGFXVideo[Plane, OffAdr+1] |= (byte)((Value & 0xf) & ULA.HGFX_PlanarMask);
                             }
                         }
                         else if (ULA.GraphicsMode == 6 || ULA.GraphicsMode == 7)
                         {
                             if (ULA.GraphicsModeEmul)
                             {
-                                num += ULA.HGFX_OffsetY * 720;
-                                if (num >= 0 && num < ULA.HGFXVideoPAL.Length)
+                                OffAdr += ULA.HGFX_OffsetY * 720;
+                                if (OffAdr >= 0 && OffAdr < ULA.HGFXVideoPAL.Length)
                                 {
-                                    ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideoPAL[num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideoPAL[OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
@@ -1868,17 +1868,17 @@ namespace LordeNo
                                 // The four 2-bit pixels are filled from the last one backwards,
                                 // taking the low bits first, so the top bits land in the first
                                 // pixel as on read.
-                                num = num << 2;
-                                num += ULA.HGFX_OffsetY * 720 + 3;
-                                if (num >= 0)
+                                OffAdr = OffAdr << 2;
+                                OffAdr += ULA.HGFX_OffsetY * 720 + 3;
+                                if (OffAdr >= 0)
                                     for (int k = 3; k >= 0; k--)
                                     {
-                                        if (num < ULA.HGFXVideoPAL.Length)
+                                        if (OffAdr < ULA.HGFXVideoPAL.Length)
                                         {
-                                            ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                            ULA.HGFXVideoPAL[num] |= (byte)((Value & 3) & ULA.HGFX_PlanarMask);
+                                            ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                            ULA.HGFXVideoPAL[OffAdr] |= (byte)((Value & 3) & ULA.HGFX_PlanarMask);
                                             Value >>= 2;
-                                            num--;
+                                            OffAdr--;
                                         }
                                     }
                             }
@@ -1891,27 +1891,27 @@ namespace LordeNo
 
                             if (png_indexing)
                             {
-                                num += plnadr + ULA.HGFX_OffsetY * 360;
-                                if (num >= plnadr && num < plnfar)
+                                OffAdr += plnadr + ULA.HGFX_OffsetY * 360;
+                                if (OffAdr >= plnadr && OffAdr < plnfar)
                                 {
-                                    ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideoPAL[num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideoPAL[OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
                             {
-                                num = num << 1;
+                                OffAdr = OffAdr << 1;
                                 // The two nibbles are filled from the second pixel backwards, so
                                 // the high nibble lands in the first pixel.
-                                num += plnadr + ULA.HGFX_OffsetY * 360 + 1;
+                                OffAdr += plnadr + ULA.HGFX_OffsetY * 360 + 1;
                                 for (int k = 1; k >= 0; k--)
                                 {
-                                    if (num >= plnadr && num < plnfar)
+                                    if (OffAdr >= plnadr && OffAdr < plnfar)
                                     {
-                                        ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                        ULA.HGFXVideoPAL[num] |= (byte)((Value&15) & ULA.HGFX_PlanarMask);
+                                        ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                        ULA.HGFXVideoPAL[OffAdr] |= (byte)((Value&15) & ULA.HGFX_PlanarMask);
                                         Value >>= 4;
-                                        num--;
+                                        OffAdr--;
                                     }
                                 }
                             }
@@ -1920,44 +1920,44 @@ namespace LordeNo
                         {
                             if (ULA.HGFX_HiRes)
                             {
-                                num >>= 9;          // radek
-                                num += ULA.HGFX_OffsetY;
+                                OffAdr >>= 9;          // radek
+                                OffAdr += ULA.HGFX_OffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += Adr & 511;      // sloupec     
+                                    OffAdr += 64;
+                                OffAdr += Adr & 511;      // sloupec     
     
-                                if (num < 240 * 640)
+                                if (OffAdr < 240 * 640)
                                 {
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
                             {
-                                num >>= 8;          // radek
-                                num += ULA.HGFX_OffsetY;
+                                OffAdr >>= 8;          // radek
+                                OffAdr += ULA.HGFX_OffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += (Adr & 0xff) << 1;     // sloupec
+                                    OffAdr += 64;
+                                OffAdr += (Adr & 0xff) << 1;     // sloupec
 
-                                if (!ULA.HGFX_BorderWrite && num >= 216 * 640)
+                                if (!ULA.HGFX_BorderWrite && OffAdr >= 216 * 640)
                                     return true;
 
-                                if (num < 240 * 640 - 1)
+                                if (OffAdr < 240 * 640 - 1)
                                 {
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
 
                                     // In low-res mode the byte is written to both pixels of the
                                     // pair.
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num + 1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num + 1] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr + 1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr + 1] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
 
@@ -1987,57 +1987,57 @@ namespace LordeNo
 
                         if (ULA.HGFX_ChunkyTransparency &&Value==0) return true;
 
-                        num = Adr - 8192;
+                        OffAdr = Adr - 8192;
 
                         if (ULA.GraphicsMode == 5)
                         {
-                            num >>= 8;          // radek
-                            num += ULA.HGFX_OffsetY;
+                            OffAdr >>= 8;          // radek
+                            OffAdr += ULA.HGFX_OffsetY;
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 24;
-                            int Plane = num & 0x01;
-                            num >>= 1;
-                            num += 12;
-                            num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                OffAdr += 24;
+                            int Plane = OffAdr & 0x01;
+                            OffAdr >>= 1;
+                            OffAdr += 12;
+                            OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                             if (ULA.HGFX_AdvPos00)  //advanced offset
-                                num += 64;
-                            num += (Adr & 0xff) << 1;     // sloupec
+                                OffAdr += 64;
+                            OffAdr += (Adr & 0xff) << 1;     // sloupec
 
-                            if (!ULA.HGFX_BorderWrite && num >= 216 * 640)
+                            if (!ULA.HGFX_BorderWrite && OffAdr >= 216 * 640)
                                 return true;
 
-                            if (num < 240 * 640 - 1)
+                            if (OffAdr < 240 * 640 - 1)
                             {
-                                ULA.HGFXVideo[Plane, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                ULA.HGFXVideo[Plane, num] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
-                                ULA.HGFXVideo[Plane, num+1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                ULA.HGFXVideo[Plane, num+1] |= (byte)((Value & 0xf) & ULA.HGFX_PlanarMask);
+                                ULA.HGFXVideo[Plane, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                ULA.HGFXVideo[Plane, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
+                                ULA.HGFXVideo[Plane, OffAdr+1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                ULA.HGFXVideo[Plane, OffAdr+1] |= (byte)((Value & 0xf) & ULA.HGFX_PlanarMask);
                             }
                         }
                         else if (ULA.GraphicsMode == 6 || ULA.GraphicsMode == 7)
                         {
                             if (ULA.GraphicsModeEmul)
                             {
-                                num += ULA.HGFX_OffsetY * 720;
-                                if (num >= 0 && num < ULA.HGFXVideoPAL.Length)
+                                OffAdr += ULA.HGFX_OffsetY * 720;
+                                if (OffAdr >= 0 && OffAdr < ULA.HGFXVideoPAL.Length)
                                 {
-                                    ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideoPAL[num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideoPAL[OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
                             {
-                                num = num << 2;
-                                num += ULA.HGFX_OffsetY * 720 + 3;
-                                if (num >= 0)
+                                OffAdr = OffAdr << 2;
+                                OffAdr += ULA.HGFX_OffsetY * 720 + 3;
+                                if (OffAdr >= 0)
                                     for (int k = 3; k >= 0; k--)
                                     {
-                                        if (num < ULA.HGFXVideoPAL.Length)
+                                        if (OffAdr < ULA.HGFXVideoPAL.Length)
                                         {
-                                            ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                            ULA.HGFXVideoPAL[num] |= (byte)((Value & 3) & ULA.HGFX_PlanarMask);
+                                            ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                            ULA.HGFXVideoPAL[OffAdr] |= (byte)((Value & 3) & ULA.HGFX_PlanarMask);
                                             Value >>= 2;
-                                            num--;
+                                            OffAdr--;
                                         }
                                     }
                             }
@@ -2050,25 +2050,25 @@ namespace LordeNo
 
                             if (png_indexing)
                             {
-                                num += plnadr + ULA.HGFX_OffsetY * 360;
-                                if (num >= plnadr && num < plnfar)
+                                OffAdr += plnadr + ULA.HGFX_OffsetY * 360;
+                                if (OffAdr >= plnadr && OffAdr < plnfar)
                                 {
-                                    ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideoPAL[num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideoPAL[OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
                             {
-                                num = num << 1;
-                                num += plnadr + ULA.HGFX_OffsetY * 360 + 1;
+                                OffAdr = OffAdr << 1;
+                                OffAdr += plnadr + ULA.HGFX_OffsetY * 360 + 1;
                                 for (int k = 1; k >= 0; k--)
                                 {
-                                    if (num >= plnadr && num < plnfar)
+                                    if (OffAdr >= plnadr && OffAdr < plnfar)
                                     {
-                                        ULA.HGFXVideoPAL[num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                        ULA.HGFXVideoPAL[num] |= (byte)((Value&15) & ULA.HGFX_PlanarMask);
+                                        ULA.HGFXVideoPAL[OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                        ULA.HGFXVideoPAL[OffAdr] |= (byte)((Value&15) & ULA.HGFX_PlanarMask);
                                         Value >>= 4;
-                                        num--;
+                                        OffAdr--;
                                     }
                                 }
                             }
@@ -2077,39 +2077,39 @@ namespace LordeNo
                         {
                             if (ULA.HGFX_HiRes)
                             {
-                                num >>= 9;          // radek
-                                num += ULA.HGFX_OffsetY;
+                                OffAdr >>= 9;          // radek
+                                OffAdr += ULA.HGFX_OffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += Adr & 511;      // sloupec     
+                                    OffAdr += 64;
+                                OffAdr += Adr & 511;      // sloupec     
     
-                                if (num < 240 * 640)
+                                if (OffAdr < 240 * 640)
                                 {
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                             else
                             {
-                                num >>= 8;          // radek
-                                num += ULA.HGFX_OffsetY;
+                                OffAdr >>= 8;          // radek
+                                OffAdr += ULA.HGFX_OffsetY;
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 24;
-                                num *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
+                                    OffAdr += 24;
+                                OffAdr *= 640;               // (128 + 32) * 2 + 384 neviditelnych nahoře
                                 if (ULA.HGFX_AdvPos00)  //advanced offset
-                                    num += 64;
-                                num += (Adr & 0xff) << 1;     // sloupec    
+                                    OffAdr += 64;
+                                OffAdr += (Adr & 0xff) << 1;     // sloupec    
 
-                                if (num < 240 * 640 - 1)
+                                if (OffAdr < 240 * 640 - 1)
                                 {
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr] |= (byte)(Value & ULA.HGFX_PlanarMask);
 
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num + 1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
-                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, num + 1] |= (byte)(Value & ULA.HGFX_PlanarMask);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr + 1] &= (byte)(ULA.HGFX_PlanarMask ^ 255);
+                                    ULA.HGFXVideo[ULA.HGFX_WriteVideoram, OffAdr + 1] |= (byte)(Value & ULA.HGFX_PlanarMask);
                                 }
                             }
                         }
