@@ -610,7 +610,7 @@ namespace LordeNo
                             Trapped = true;
                     }
                 }
-                else if (PC >= FRAM_NMI && PC < 0x2000)
+                else if (PC >= 0x1FF8 && PC < 0x2000)
                     Trapped = false;
             }
         }
@@ -646,7 +646,7 @@ namespace LordeNo
             }
 
             if (Z80.RamCheckDT)
-                Z80.RamCheck[ramCadr] = (byte)Value;
+                Z80.RamCheck[ramCadr] = Value;
 
             Z80.BandWidthRamRT++;
         }
@@ -1771,7 +1771,7 @@ namespace LordeNo
                     Z80.RamCheck[ramCadr + 2] = (byte)PortColors.Write;
 
                 if (Z80.RamCheckDT)
-                    Z80.RamCheck[ramCadr] = (byte)Value;
+                    Z80.RamCheck[ramCadr] = Value;
 
                 Z80.BandWidthRamWT++;
             }
