@@ -326,7 +326,7 @@ namespace LordeNo
                 eZXI_Ports[0xff] = 0xe1;
                 // 0xE1 matches the fixed value Read_eZxi serves for register 0xFF.
                 eZXI_Ports[0x04] = 0x04;
-                ULA.gZxi0Device = 1;
+                ULA.gZxi0Device = ULA.SelDevElement;
                 ULA.gZXI_Ports[0x01] = 0;
                 ULA.gZXI_Ports[0x02] = 0;
                 ULA.HGFX_RGB_palette = false;
@@ -953,7 +953,7 @@ namespace LordeNo
                                 if (MB03.Enable)
                                     ULA.gZxi0Device = (byte)Value;
                                 else
-                                    ULA.gZxi0Device = 1;
+                                    ULA.gZxi0Device = ULA.SelDevElement;
                                 break;
 
                             case 0x01:
@@ -2596,7 +2596,7 @@ namespace LordeNo
                 }
 
                 text += "\nMemMode: " + ULA.gZXI_Ports[0x10] + ", Device: ";
-                if (ULA.gZxi0Device == 0)
+                if (ULA.gZxi0Device == ULA.SelDevMB03)
                     text += "0 External (MB03)";
                 else
                     text += "1 Internal (Element)";

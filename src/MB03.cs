@@ -313,7 +313,7 @@ namespace LordeNo
                 WriteFRAM_int(8180, powerons);
 
                 
-                if(ULA.SelectedModel != RAMe_1MB)
+                if(ULA.SelectedModel != ULA.ModelElement)
                 {
                     //Inser Default Disks
                     InsertDefaultDisks();
@@ -336,9 +336,9 @@ namespace LordeNo
 
                 ULA.KeyLayerEnable = false;                                     //mPort2(2)
 
-                // Device 1, the internal Element device, only for the RAMe_1MB model; every other
+                // Device 1, the internal Element device, only for the Element model; every other
                 // model uses the external board.
-                ULA.gZxi0Device = ULA.SelectedModel == RAMe_1MB ? 1 : 0;
+                ULA.gZxi0Device = ULA.SelectedModel == ULA.ModelElement ? ULA.SelDevElement : ULA.SelDevMB03;
 
                 ULA.gZXI_Ports[0x02] &= 0xFE;                                   //mPort2
 
@@ -439,7 +439,7 @@ namespace LordeNo
                             break;
                     }
                     txt += "\nMemMode: " + ULA.gZXI_Ports[0x10] + ", Device: ";
-                    if (ULA.gZxi0Device == 0)
+                    if (ULA.gZxi0Device == ULA.SelDevMB03)
                         txt += "0 External (MB03)";
                     else
                         txt += "1 Internal (Element)";
@@ -616,7 +616,7 @@ namespace LordeNo
                     Enable = Reset(true);
 
 
-                    // Reset already inserts the disks unless the model is RAMe_1MB, so for other
+                    // Reset already inserts the disks unless the model is Element, so for other
                     // models they are inserted twice here.
                     InsertDefaultDisks();
                 }
@@ -657,7 +657,7 @@ namespace LordeNo
 
             // Only the external device can take over with the h53 paging, and only while both the
             // memory mode and the h53 mode are non-zero.
-            if ((ULA.gZxi0Device == 0 ) &&
+            if ((ULA.gZxi0Device == ULA.SelDevMB03 ) &&
                 (ULA.gZXI_Ports[0x10] != 0 && h53_Memory != 0 ))                               //h53
                     Machinealtera = 255;
 
@@ -1211,7 +1211,7 @@ namespace LordeNo
                     switch (Line)
                     {
                         case 0:
-                            if (ULA.SelectedModel == 2)
+                            if (ULA.SelectedModel == ULA.ModelSpectrum128)
                                 return (byte)ULA.Last7FFD;
                             return 0;
                         case 2:                                 //DivMMC control register
@@ -1219,7 +1219,7 @@ namespace LordeNo
                         case 3:
                             return (byte)MB02_23_Port;
                         case 7:                                 //RAM Pages (Mask)
-                            if (ULA.SelectedModel == 2)
+                            if (ULA.SelectedModel == ULA.ModelSpectrum128)
                                 return (byte)(0x80 >> (ULA.RAMpage & 7));   
                             return 0;
                         default:
@@ -1336,7 +1336,7 @@ namespace LordeNo
         {
             int Machinealtera = Machine;
 
-            if ((ULA.gZxi0Device == 0) &&
+            if ((ULA.gZxi0Device == ULA.SelDevMB03) &&
               (ULA.gZXI_Ports[0x10] != 0 && h53_Memory != 0))                               //h53
                 Machinealtera = 255;
 
@@ -1746,7 +1746,7 @@ namespace LordeNo
         /// </summary>
         public static bool ReadMemory(int Adr, bool M1, out byte Value) {
             Value = 0;
-            if (ULA.gZxi0Device == 0   //OK
+            if (ULA.gZxi0Device == ULA.SelDevMB03   //OK
                 && Adr < 0x4000 &&
                 ReadMem(h53_Memory, Adr, out Value))
                 return true;
@@ -1758,7 +1758,7 @@ namespace LordeNo
             Value = 0;
             // Used for reads that must not trigger traps, like the debugger's. It also allows
             // reads while CONMEM or a trap is active.
-            if ( (ULA.gZxi0Device == 0 && ULA.gZXI_Ports[0x10] != 0) ||   //OK
+            if ( (ULA.gZxi0Device == ULA.SelDevMB03 && ULA.gZXI_Ports[0x10] != 0) ||   //OK
                  ((Div_ControlRegister & 0x80) != 0 || Trapped)
               )
                 {
@@ -1934,7 +1934,7 @@ namespace LordeNo
                             switch (ZXI_gPortSelect)
                             {
                                 case 0:     //Modo Ampliado GigaScreen, behaviors >= 2 not in memory
-                                    if (ULA.SelectedModel == RAMe_1MB)      //Only for MB03
+                                    if (ULA.SelectedModel == ULA.ModelElement)      //Only for MB03
                                         ULA.gZxi0Device = (byte)Value;
                                     break;
 
@@ -2401,9 +2401,9 @@ namespace LordeNo
                                     case 1:
                                         // Reports the memory size in 8 KB pages: 1 MB is 128
                                         // pages, high byte 0.
-                                        return ULA.gZxi0Device == 0 ? 8 : 1;
+                                        return ULA.gZxi0Device == ULA.SelDevMB03 ? 8 : 1;
                                     case 2:
-                                        return ULA.gZxi0Device == 0 ? 7 : ElementMemSize >> 8;
+                                        return ULA.gZxi0Device == ULA.SelDevMB03 ? 7 : ElementMemSize >> 8;
                                     default:
                                         return 0;
                                 }
