@@ -70,11 +70,6 @@ namespace LordeNo
         public const int RAM_2MB = 256;
         public const int RAM_8MB = 1024;
         public const int RAM_16MB = 2048;
-        /// <summary>
-        /// 0x10000 sets bit 16. FastDMA_PortAdr values above 0xFFFF read back as fast DMA off, as
-        /// gPort 64 shows.
-        /// </summary>
-        public const int RAM_512MB = 0x10000;
 
         /// <summary>
         /// Active mapping personality: 1 BSDos, 2 and 3 the MMC or IDE trap mapper, 255 the h53
@@ -178,7 +173,7 @@ namespace LordeNo
                                     for (int i = 8192; i < DataEEprom.Length; i++)
                                         SRAM[i - 8192] = DataEEprom[i];
                                 }
-                                else if (DataEEprom.Length == ((MemorySize / 2 + 1) * 8192) + RAM_2MB)
+                                else if (DataEEprom.Length == ((MemorySize / 2 + 1) * 8192) + DS3234SRAM.Length)
                                 {
                                     int adr = 0;
                                     for (int i = 0; i < 8192; i++)
@@ -187,7 +182,7 @@ namespace LordeNo
                                     for (int i = 0; i < 8192 * 1024; i++)
                                         SRAM[i] = DataEEprom[adr++];
 
-                                    for (int i = 0; i < RAM_2MB; i++)
+                                    for (int i = 0; i < DS3234SRAM.Length; i++)
                                         DS3234SRAM[i] = DataEEprom[adr++];
                                 }
                             }
@@ -347,7 +342,9 @@ namespace LordeNo
                 ULA.uKeyStat = 0;
                 ULA.uScanCode = 0;
 
-                ULA.FastDMA_PortAdr = RAM_512MB;                                //0x10000;
+                // 0x10000 sets bit 16. FastDMA_PortAdr values above 0xFFFF read back as fast DMA
+                // off, as gPort 64 shows.
+                ULA.FastDMA_PortAdr = 0x10000;
 
                 ZXspectrumForm.ExtKeyUsed = false;
 
@@ -559,7 +556,7 @@ namespace LordeNo
                 for (int i = 0; i < 8192 * 1024; i++)
                     DataEEprom[adr++] = SRAM[i];
 
-                for (int i = 0; i < RAM_2MB; i++)
+                for (int i = 0; i < DS3234SRAM.Length; i++)
                     DataEEprom[adr++] = DS3234SRAM[i];
 
                 if (!Directory.Exists(ZXspectrumForm.AppDataPath + "MB03"))
