@@ -1380,7 +1380,7 @@ namespace LordeNo
                     {
                         Adr &= 0x3fff;
                         int OffAdr = Adr;
-                        ULA.HGFX_MT_byteRead = 0.097f;    // 16 bit, 4.7W
+                        ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;    // 16 bit, 4.7W
 
                         if (ULA.GraphicsMode == 5)
                         {
@@ -1522,7 +1522,7 @@ namespace LordeNo
                         }
 
 
-                        ULA.HGFX_MT_byteRead = 0.097f;    // 16 bit, 4.7W   
+                        ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;    // 16 bit, 4.7W   
                         Adr &= 0x3fff;
                         // Area 1 window offsets are relative to 0x2000, so the same pixel
                         // arithmetic as the 16 KB window applies.
@@ -1820,7 +1820,7 @@ namespace LordeNo
                     case 8:     //HGFX buffer 16KB
                         Adr &= 0x3fff;
                         int OffAdr = Adr;
-                        ULA.HGFX_MT_byteWrite = 0.097f;    // 16 bit, 4.7W
+                        ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;    // 16 bit, 4.7W
 
                         // With chunky transparency a zero byte leaves the pixels unchanged.
                         if (ULA.HGFX_ChunkyTransparency &&Value==0) return true;
@@ -1983,7 +1983,7 @@ namespace LordeNo
                             return true;
                         }
 
-                        ULA.HGFX_MT_byteWrite = 0.097f;    // 16 bit, 4.7W  
+                        ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;    // 16 bit, 4.7W  
 
                         if (ULA.HGFX_ChunkyTransparency &&Value==0) return true;
 

@@ -793,7 +793,7 @@ namespace LordeNo
                         case 8:     //HGFX Chunky 0-15, Sinclair 16
                             int OffAdr = Adr;
 
-                            ULA.HGFX_MT_byteRead = 0.097f;
+                            ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;
 
                             // Mode 5 packs two pixels per byte. Rows alternate between the two
                             // video buffers, and row pairs start 12 lines down. Each line is 640
@@ -885,7 +885,7 @@ namespace LordeNo
                             // one. The address is rebased to 0.
                             OffAdr = Adr - 8192;
 
-                            ULA.HGFX_MT_byteRead = 0.097f;
+                            ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;
 
                             if (ULA.GraphicsMode == 5)
                             {
@@ -1393,7 +1393,7 @@ namespace LordeNo
 
                             int OffAdr = Adr;
 
-                            ULA.HGFX_MT_byteWrite = 0.097f;
+                            ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;
 
                             if (ULA.GraphicsMode == 5)
                             {
@@ -1492,7 +1492,7 @@ namespace LordeNo
                                 return true;
                             }
 
-                            ULA.HGFX_MT_byteWrite = 0.097f;
+                            ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;
 
                             OffAdr = Adr - 8192;
                             if (ULA.GraphicsMode == 5)
