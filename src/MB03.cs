@@ -383,11 +383,11 @@ namespace LordeNo
         /// </summary>
         private static uint ReadFRAM_int(int Adr)
         {
-            uint ReadFRAM_int = (uint)FRAM[Adr++];
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 8);
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 16);
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 24);
-            return ReadFRAM_int;
+            uint value = FRAM[Adr++];
+            value += ((uint)FRAM[Adr++] << 8);
+            value += ((uint)FRAM[Adr++] << 16);
+            value += ((uint)FRAM[Adr++] << 24);
+            return value;
         }
 
         /// <summary>
@@ -947,7 +947,7 @@ namespace LordeNo
 
                         case 10:    //LCU, SRAM Default
                             if (Adr < 0x2000)
-                                Value = LCU_read((int)Adr);
+                                Value = LCU_read(Adr);
                             else
                             {
                                 if (memArea1 >= MemoryTotalPages) return true;
@@ -1021,22 +1021,22 @@ namespace LordeNo
         {
             if (Z80.MemMonitor == 2)
             {
-                int tmp = (Adr >> MB03.MemoryMonitorDivider) * 3;
+                int ramCadr = (Adr >> MB03.MemoryMonitorDivider) * 3;
 
                 // 196608 is 65536 cells of 3 bytes. Addresses beyond the map are ignored.
-                if (tmp >= 196608)
+                if (ramCadr >= 196608)
                     return;
 
                 if (Z80.MemMonitorShowData)
                 {
-                    Z80.RamCheck[tmp + 1] = 0xfe;
+                    Z80.RamCheck[ramCadr + 1] = (byte)PortColors.Read;
 
                     if (Z80.M1)
-                        Z80.RamCheck[tmp + 2] = 0xfe;
+                        Z80.RamCheck[ramCadr + 2] = (byte)PortColors.Read;
                 }
 
                 if (Z80.RamCheckDT)
-                    Z80.RamCheck[tmp] = Value;
+                    Z80.RamCheck[ramCadr] = Value;
 
                 Z80.BandWidthRamRT++;
             }
@@ -1048,16 +1048,16 @@ namespace LordeNo
         {
             if (Z80.MemMonitor == 2)
             {
-                int tmp = (Adr >> MemoryMonitorDivider) * 3;
+                int ramCadr = (Adr >> MemoryMonitorDivider) * 3;
 
-                if (tmp >= 196608)
+                if (ramCadr >= 196608)
                     return;
 
                 if (Z80.MemMonitorShowData)
-                    Z80.RamCheck[tmp + 2] = 0xfe;
+                    Z80.RamCheck[ramCadr + 2] = (byte)PortColors.Write;
 
                 if (Z80.RamCheckDT)
-                    Z80.RamCheck[tmp] = Value;
+                    Z80.RamCheck[ramCadr] = Value;
 
                 Z80.BandWidthRamWT++;
             }
@@ -1421,9 +1421,9 @@ namespace LordeNo
                                 if (OffAdr < 153599)
                                 {
                                     ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
                                     ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)(Value & 0x0f & ULA.HGFX_PlanarMask);
                                 }
                                 return true;
                             }
@@ -1520,9 +1520,9 @@ namespace LordeNo
                                 if (OffAdr < 153599)
                                 {
                                     ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
                                     ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)(Value & 0x0f & ULA.HGFX_PlanarMask);
                                 }
                                 return true;
                             }
@@ -1578,7 +1578,7 @@ namespace LordeNo
                                 // Compares bit 0 with 1, which works only because
                                 // h53_EnableWriteArea0 is 1.
                                 if ((h53_register & h53_EnableWriteArea0) == 1)       //If WriteEnable area 0 = true
-                                    LCU_Write((int)Adr, Value);
+                                    LCU_Write(Adr, Value);
                             }
                             else
                             {
