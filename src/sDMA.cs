@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom;
-using System.Windows.Forms;
 
 namespace LordeNo
 {
@@ -259,19 +257,19 @@ namespace LordeNo
                     }
                     if (ChanDMA[chan].SampleStereo)
                     {
-                        int Cahnnel = SampleRam[ActAdr++];
+                        int Sample = SampleRam[ActAdr++];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
-                            Element.MemMonitorRead(ActAdr - 1, (byte)Cahnnel, true);
+                            Element.MemMonitorRead(ActAdr - 1, (byte)Sample, true);
 
                         // Flipping the top bit turns signed bytes into offset form, so subtracting
                         // 128 centres both formats on zero.
-                        if (ChanDMA[chan].SignedData) Cahnnel ^= 0x80;
-                        ChanDMA[chan].SampleLastValL = (Cahnnel - 128) * VChanL;
-                        Cahnnel = SampleRam[ActAdr];
+                        if (ChanDMA[chan].SignedData) Sample ^= 0x80;
+                        ChanDMA[chan].SampleLastValL = (Sample - 128) * VChanL;
+                        Sample = SampleRam[ActAdr];
 
-                        if (ChanDMA[chan].SignedData) Cahnnel ^= 0x80;
-                        ChanDMA[chan].SampleLastValR = (Cahnnel - 128) * VChanR;
+                        if (ChanDMA[chan].SignedData) Sample ^= 0x80;
+                        ChanDMA[chan].SampleLastValR = (Sample - 128) * VChanR;
                         ChanDMA[chan].SampleActualAdr += 2;
                     }
                     else if (ChanDMA[chan].s16bit)
@@ -289,14 +287,14 @@ namespace LordeNo
                     }
                     else //Mono
                     {
-                        int Cahnnel = SampleRam[ActAdr];
+                        int Sample = SampleRam[ActAdr];
                         TactsNavic += 4;
                         if (Z80.MemMonitor == 1)
-                            Element.MemMonitorRead(ActAdr, (byte)Cahnnel, true);
+                            Element.MemMonitorRead(ActAdr, (byte)Sample, true);
 
-                        if (ChanDMA[chan].SignedData) Cahnnel ^= 0x80;
-                        ChanDMA[chan].SampleLastValL = (Cahnnel - 128) * VChanL;
-                        ChanDMA[chan].SampleLastValR = (Cahnnel - 128) * VChanR;
+                        if (ChanDMA[chan].SignedData) Sample ^= 0x80;
+                        ChanDMA[chan].SampleLastValL = (Sample - 128) * VChanL;
+                        ChanDMA[chan].SampleLastValR = (Sample - 128) * VChanR;
                         ChanDMA[chan].SampleActualAdr++;
                     }
                 } //---
