@@ -281,14 +281,10 @@ namespace LordeNo
                 for (int n = 0; n < 0x100; n++)
                     Write_eZXI(n, eFRAM[n]);
 
-                int cycleLocal = Z80.cycle / Z80.Hz_multiplierX;
-
                 // nové 40.5
                 if (!Directory.Exists(ElementRomsPath))
                     Directory.CreateDirectory(ElementRomsPath);
 
-                DirectoryInfo DirInfo = new DirectoryInfo(ElementRomsPath);
-                FileInfo[] Files = DirInfo.GetFiles();
                 // The ROM files are reread on every reset, so replaced files take effect without a
                 // restart.
                 LoadROMs();
@@ -794,7 +790,7 @@ namespace LordeNo
         /// </summary>
         public static int Read_gZxi(int Port)
         {
-            int temp;
+            int hgfxFlags;
             switch (Port)
             {
                 case 0x00: return ULA.gZxi0Device;
@@ -812,12 +808,12 @@ namespace LordeNo
                 case 0x1f: return (ULA.BeamY >> 8) & 0xff;
 
                 case 0x20:
-                    temp = ULA.HGFX_LineMode ? 1 : 0;
-                    temp |= ULA.HGFX_BorderInColorIndex0 ? 2 : 0;
+                    hgfxFlags = ULA.HGFX_LineMode ? 1 : 0;
+                    hgfxFlags |= ULA.HGFX_BorderInColorIndex0 ? 2 : 0;
                     // Bit 2 is inverted compared with the flag, matching the write handler for
                     // register 0x20.
-                    temp |= ULA.HGFX_ZX2Index0 ? 0 : 4;
-                    return temp;
+                    hgfxFlags |= ULA.HGFX_ZX2Index0 ? 0 : 4;
+                    return hgfxFlags;
                 case 0x21: return (ULA.HGFX_VidAdr >> 8);
                 case 0x22: return (ULA.HGFX_RegAdr >> 8);
                 case 0x23: return (ULA.HGFX_IndexesAdr >> 8);
