@@ -70,11 +70,6 @@ namespace LordeNo
         public const int RAM_2MB = 256;
         public const int RAM_8MB = 1024;
         public const int RAM_16MB = 2048;
-        /// <summary>
-        /// 0x10000 sets bit 16. FastDMA_PortAdr values above 0xFFFF read back as fast DMA off, as
-        /// gPort 64 shows.
-        /// </summary>
-        public const int RAM_512MB = 0x10000;
 
         /// <summary>
         /// Active mapping personality: 1 BSDos, 2 and 3 the MMC or IDE trap mapper, 255 the h53
@@ -178,7 +173,7 @@ namespace LordeNo
                                     for (int i = 8192; i < DataEEprom.Length; i++)
                                         SRAM[i - 8192] = DataEEprom[i];
                                 }
-                                else if (DataEEprom.Length == ((MemorySize / 2 + 1) * 8192) + RAM_2MB)
+                                else if (DataEEprom.Length == ((MemorySize / 2 + 1) * 8192) + DS3234SRAM.Length)
                                 {
                                     int adr = 0;
                                     for (int i = 0; i < 8192; i++)
@@ -187,7 +182,7 @@ namespace LordeNo
                                     for (int i = 0; i < 8192 * 1024; i++)
                                         SRAM[i] = DataEEprom[adr++];
 
-                                    for (int i = 0; i < RAM_2MB; i++)
+                                    for (int i = 0; i < DS3234SRAM.Length; i++)
                                         DS3234SRAM[i] = DataEEprom[adr++];
                                 }
                             }
@@ -313,7 +308,7 @@ namespace LordeNo
                 WriteFRAM_int(8180, powerons);
 
                 
-                if(ULA.SelectedModel != RAMe_1MB)
+                if(ULA.SelectedModel != ULA.ModelElement)
                 {
                     //Inser Default Disks
                     InsertDefaultDisks();
@@ -336,9 +331,9 @@ namespace LordeNo
 
                 ULA.KeyLayerEnable = false;                                     //mPort2(2)
 
-                // Device 1, the internal Element device, only for the RAMe_1MB model; every other
+                // Device 1, the internal Element device, only for the Element model; every other
                 // model uses the external board.
-                ULA.gZxi0Device = ULA.SelectedModel == RAMe_1MB ? 1 : 0;
+                ULA.gZxi0Device = ULA.SelectedModel == ULA.ModelElement ? ULA.SelDevElement : ULA.SelDevMB03;
 
                 ULA.gZXI_Ports[0x02] &= 0xFE;                                   //mPort2
 
@@ -347,7 +342,9 @@ namespace LordeNo
                 ULA.uKeyStat = 0;
                 ULA.uScanCode = 0;
 
-                ULA.FastDMA_PortAdr = RAM_512MB;                                //0x10000;
+                // 0x10000 sets bit 16. FastDMA_PortAdr values above 0xFFFF read back as fast DMA
+                // off, as gPort 64 shows.
+                ULA.FastDMA_PortAdr = 0x10000;
 
                 ZXspectrumForm.ExtKeyUsed = false;
 
@@ -386,11 +383,11 @@ namespace LordeNo
         /// </summary>
         private static uint ReadFRAM_int(int Adr)
         {
-            uint ReadFRAM_int = (uint)FRAM[Adr++];
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 8);
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 16);
-            ReadFRAM_int += ((uint)FRAM[Adr++] << 24);
-            return ReadFRAM_int;
+            uint value = FRAM[Adr++];
+            value += ((uint)FRAM[Adr++] << 8);
+            value += ((uint)FRAM[Adr++] << 16);
+            value += ((uint)FRAM[Adr++] << 24);
+            return value;
         }
 
         /// <summary>
@@ -439,7 +436,7 @@ namespace LordeNo
                             break;
                     }
                     txt += "\nMemMode: " + ULA.gZXI_Ports[0x10] + ", Device: ";
-                    if (ULA.gZxi0Device == 0)
+                    if (ULA.gZxi0Device == ULA.SelDevMB03)
                         txt += "0 External (MB03)";
                     else
                         txt += "1 Internal (Element)";
@@ -559,7 +556,7 @@ namespace LordeNo
                 for (int i = 0; i < 8192 * 1024; i++)
                     DataEEprom[adr++] = SRAM[i];
 
-                for (int i = 0; i < RAM_2MB; i++)
+                for (int i = 0; i < DS3234SRAM.Length; i++)
                     DataEEprom[adr++] = DS3234SRAM[i];
 
                 if (!Directory.Exists(ZXspectrumForm.AppDataPath + "MB03"))
@@ -616,7 +613,7 @@ namespace LordeNo
                     Enable = Reset(true);
 
 
-                    // Reset already inserts the disks unless the model is RAMe_1MB, so for other
+                    // Reset already inserts the disks unless the model is Element, so for other
                     // models they are inserted twice here.
                     InsertDefaultDisks();
                 }
@@ -657,7 +654,7 @@ namespace LordeNo
 
             // Only the external device can take over with the h53 paging, and only while both the
             // memory mode and the h53 mode are non-zero.
-            if ((ULA.gZxi0Device == 0 ) &&
+            if ((ULA.gZxi0Device == ULA.SelDevMB03 ) &&
                 (ULA.gZXI_Ports[0x10] != 0 && h53_Memory != 0 ))                               //h53
                     Machinealtera = 255;
 
@@ -796,7 +793,7 @@ namespace LordeNo
                         case 8:     //HGFX Chunky 0-15, Sinclair 16
                             int OffAdr = Adr;
 
-                            ULA.HGFX_MT_byteRead = 0.097f;
+                            ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;
 
                             // Mode 5 packs two pixels per byte. Rows alternate between the two
                             // video buffers, and row pairs start 12 lines down. Each line is 640
@@ -888,7 +885,7 @@ namespace LordeNo
                             // one. The address is rebased to 0.
                             OffAdr = Adr - 8192;
 
-                            ULA.HGFX_MT_byteRead = 0.097f;
+                            ULA.HGFX_MT_byteRead = ULA.HGFX_MT_ChunkySpeed;
 
                             if (ULA.GraphicsMode == 5)
                             {
@@ -950,7 +947,7 @@ namespace LordeNo
 
                         case 10:    //LCU, SRAM Default
                             if (Adr < 0x2000)
-                                Value = LCU_read((int)Adr);
+                                Value = LCU_read(Adr);
                             else
                             {
                                 if (memArea1 >= MemoryTotalPages) return true;
@@ -1024,22 +1021,22 @@ namespace LordeNo
         {
             if (Z80.MemMonitor == 2)
             {
-                int tmp = (Adr >> MB03.MemoryMonitorDivider) * 3;
+                int ramCadr = (Adr >> MB03.MemoryMonitorDivider) * 3;
 
                 // 196608 is 65536 cells of 3 bytes. Addresses beyond the map are ignored.
-                if (tmp >= 196608)
+                if (ramCadr >= 196608)
                     return;
 
                 if (Z80.MemMonitorShowData)
                 {
-                    Z80.RamCheck[tmp + 1] = 0xfe;
+                    Z80.RamCheck[ramCadr + 1] = (byte)PortColors.Read;
 
                     if (Z80.M1)
-                        Z80.RamCheck[tmp + 2] = 0xfe;
+                        Z80.RamCheck[ramCadr + 2] = (byte)PortColors.Read;
                 }
 
                 if (Z80.RamCheckDT)
-                    Z80.RamCheck[tmp] = Value;
+                    Z80.RamCheck[ramCadr] = Value;
 
                 Z80.BandWidthRamRT++;
             }
@@ -1051,16 +1048,16 @@ namespace LordeNo
         {
             if (Z80.MemMonitor == 2)
             {
-                int tmp = (Adr >> MemoryMonitorDivider) * 3;
+                int ramCadr = (Adr >> MemoryMonitorDivider) * 3;
 
-                if (tmp >= 196608)
+                if (ramCadr >= 196608)
                     return;
 
                 if (Z80.MemMonitorShowData)
-                    Z80.RamCheck[tmp + 2] = 0xfe;
+                    Z80.RamCheck[ramCadr + 2] = (byte)PortColors.Write;
 
                 if (Z80.RamCheckDT)
-                    Z80.RamCheck[tmp] = Value;
+                    Z80.RamCheck[ramCadr] = Value;
 
                 Z80.BandWidthRamWT++;
             }
@@ -1211,7 +1208,7 @@ namespace LordeNo
                     switch (Line)
                     {
                         case 0:
-                            if (ULA.SelectedModel == 2)
+                            if (ULA.SelectedModel == ULA.ModelSpectrum128)
                                 return (byte)ULA.Last7FFD;
                             return 0;
                         case 2:                                 //DivMMC control register
@@ -1219,7 +1216,7 @@ namespace LordeNo
                         case 3:
                             return (byte)MB02_23_Port;
                         case 7:                                 //RAM Pages (Mask)
-                            if (ULA.SelectedModel == 2)
+                            if (ULA.SelectedModel == ULA.ModelSpectrum128)
                                 return (byte)(0x80 >> (ULA.RAMpage & 7));   
                             return 0;
                         default:
@@ -1336,7 +1333,7 @@ namespace LordeNo
         {
             int Machinealtera = Machine;
 
-            if ((ULA.gZxi0Device == 0) &&
+            if ((ULA.gZxi0Device == ULA.SelDevMB03) &&
               (ULA.gZXI_Ports[0x10] != 0 && h53_Memory != 0))                               //h53
                 Machinealtera = 255;
 
@@ -1396,7 +1393,7 @@ namespace LordeNo
 
                             int OffAdr = Adr;
 
-                            ULA.HGFX_MT_byteWrite = 0.097f;
+                            ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;
 
                             if (ULA.GraphicsMode == 5)
                             {
@@ -1424,9 +1421,9 @@ namespace LordeNo
                                 if (OffAdr < 153599)
                                 {
                                     ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
                                     ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)(Value & 0x0f & ULA.HGFX_PlanarMask);
                                 }
                                 return true;
                             }
@@ -1495,7 +1492,7 @@ namespace LordeNo
                                 return true;
                             }
 
-                            ULA.HGFX_MT_byteWrite = 0.097f;
+                            ULA.HGFX_MT_byteWrite = ULA.HGFX_MT_ChunkySpeed;
 
                             OffAdr = Adr - 8192;
                             if (ULA.GraphicsMode == 5)
@@ -1523,9 +1520,9 @@ namespace LordeNo
                                 if (OffAdr < 153599)
                                 {
                                     ULA.HGFXVideo[selVid, OffAdr] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((byte)((Value >> 4) & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr] |= (byte)((Value >> 4) & ULA.HGFX_PlanarMask);
                                     ULA.HGFXVideo[selVid, OffAdr + 1] &= (byte)~ULA.HGFX_PlanarMask;
-                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)((byte)(Value & 0x0f & ULA.HGFX_PlanarMask));
+                                    ULA.HGFXVideo[selVid, OffAdr + 1] |= (byte)(Value & 0x0f & ULA.HGFX_PlanarMask);
                                 }
                                 return true;
                             }
@@ -1581,7 +1578,7 @@ namespace LordeNo
                                 // Compares bit 0 with 1, which works only because
                                 // h53_EnableWriteArea0 is 1.
                                 if ((h53_register & h53_EnableWriteArea0) == 1)       //If WriteEnable area 0 = true
-                                    LCU_Write((int)Adr, Value);
+                                    LCU_Write(Adr, Value);
                             }
                             else
                             {
@@ -1746,7 +1743,7 @@ namespace LordeNo
         /// </summary>
         public static bool ReadMemory(int Adr, bool M1, out byte Value) {
             Value = 0;
-            if (ULA.gZxi0Device == 0   //OK
+            if (ULA.gZxi0Device == ULA.SelDevMB03   //OK
                 && Adr < 0x4000 &&
                 ReadMem(h53_Memory, Adr, out Value))
                 return true;
@@ -1758,7 +1755,7 @@ namespace LordeNo
             Value = 0;
             // Used for reads that must not trigger traps, like the debugger's. It also allows
             // reads while CONMEM or a trap is active.
-            if ( (ULA.gZxi0Device == 0 && ULA.gZXI_Ports[0x10] != 0) ||   //OK
+            if ( (ULA.gZxi0Device == ULA.SelDevMB03 && ULA.gZXI_Ports[0x10] != 0) ||   //OK
                  ((Div_ControlRegister & 0x80) != 0 || Trapped)
               )
                 {
@@ -1934,7 +1931,7 @@ namespace LordeNo
                             switch (ZXI_gPortSelect)
                             {
                                 case 0:     //Modo Ampliado GigaScreen, behaviors >= 2 not in memory
-                                    if (ULA.SelectedModel == RAMe_1MB)      //Only for MB03
+                                    if (ULA.SelectedModel == ULA.ModelElement)      //Only for MB03
                                         ULA.gZxi0Device = (byte)Value;
                                     break;
 
@@ -2401,9 +2398,9 @@ namespace LordeNo
                                     case 1:
                                         // Reports the memory size in 8 KB pages: 1 MB is 128
                                         // pages, high byte 0.
-                                        return ULA.gZxi0Device == 0 ? 8 : 1;
+                                        return ULA.gZxi0Device == ULA.SelDevMB03 ? 8 : 1;
                                     case 2:
-                                        return ULA.gZxi0Device == 0 ? 7 : ElementMemSize >> 8;
+                                        return ULA.gZxi0Device == ULA.SelDevMB03 ? 7 : ElementMemSize >> 8;
                                     default:
                                         return 0;
                                 }
