@@ -47,10 +47,10 @@ namespace LordeNo
 
         static void SendToFirst(string text)
         {
-            TcpClient client = new TcpClient("localhost", 16384);
+            TcpClient client = new TcpClient("localhost", RemoteServer.port);
             NetworkStream cs = client.GetStream();
-            byte[] implicatedData = System.Text.Encoding.UTF8.GetBytes(text);
-            cs.Write(implicatedData, 0, implicatedData.Length);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+            cs.Write(data, 0, data.Length);
             cs.Close();
             client.Close();
         }
