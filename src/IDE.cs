@@ -367,7 +367,7 @@ namespace LordeNo {
 
         if (Disk[DeviceSelect].DRQ_pos == 512) {
           long xa = getLBA();
-          ZXspectrumForm.EmuDebugWriteLnOff((xa / 512).ToString(), 5);
+          ZXspectrumForm.EmuDebugWriteLn((xa / 512).ToString(), 5);
           Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + xa;
           // On a write-protected drive the data is dropped, but Count and the address still
           // advance, so the guest sees a normal transfer.
@@ -781,7 +781,7 @@ namespace LordeNo {
               c <<= 8; c |= SD_Command[2];
               c <<= 8; c |= SD_Command[3];
               c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC" + (SD_DeviceSelect) + " " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 17 Read Single Block " + c, 0);
+              ZXspectrumForm.EmuDebugWriteLn(Z80.PC + " MMC" + (SD_DeviceSelect) + " " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 17 Read Single Block " + c, 0);
               SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
@@ -799,7 +799,7 @@ namespace LordeNo {
               c <<= 8; c |= SD_Command[2];
               c <<= 8; c |= SD_Command[3];
               c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231&1)==0x00?0:1) + " Command 18 Read Multiple Block " + c, 0);
+              ZXspectrumForm.EmuDebugWriteLn(Z80.PC + " MMC " + ((MMC_Port_231&1)==0x00?0:1) + " Command 18 Read Multiple Block " + c, 0);
               SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
@@ -815,7 +815,7 @@ namespace LordeNo {
               c <<= 8; c |= SD_Command[2];
               c <<= 8; c |= SD_Command[3];
               c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 24 Write Single Block " + c, 0);
+              ZXspectrumForm.EmuDebugWriteLn(Z80.PC + " MMC " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 24 Write Single Block " + c, 0);
               SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
               SD[SD_DeviceSelect].Command = 0x18;
               break;
@@ -835,7 +835,7 @@ namespace LordeNo {
               break;
 
             default:
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC unknown Command " + a, 0);
+              ZXspectrumForm.EmuDebugWriteLn(Z80.PC + " MMC unknown Command " + a, 0);
               break;
           }
           break;

@@ -292,7 +292,7 @@ namespace LordeNo
         void Surface_MouseUp(object sender, MouseEventArgs e) { ULA.KempstonMouseButtons |= MouseButtonBit(e.Button); }
 
         /// <summary>The debug log (DebugMode 1): a text file in the user's data folder.</summary>
-        public static void EmuDebugWriteLnOff(string text, int level)
+        public static void EmuDebugWriteLn(string text, int level)
         {
             if (DebugMode == 1) File.AppendAllText(AppDataPath + "debug.log", level + " " + text + Environment.NewLine);
         }
