@@ -61,39 +61,39 @@ public class SID
     for (int index = 0; index < 3; ++index)
     {
       // Each voice uses seven registers: voice 0 at 0-6, voice 1 at 7-13, voice 2 at 14-20.
-      ushort baseReg = (ushort) (index * 7);
-      this.Channels[index].frequency = (ushort) ((int) this._SID_Port[(int) baseReg] | (int) this._SID_Port[(int) baseReg + 1] << 8);
-      this.Channels[index].pulse = (ushort) ((int) this._SID_Port[(int) baseReg + 2] | (int) this._SID_Port[(int) baseReg + 3] << 8);
-      this.Channels[index].waveform = this._SID_Port[(int) baseReg + 4];
-      this.Channels[index].ad = this._SID_Port[(int) baseReg + 5];
-      this.Channels[index].sr = this._SID_Port[(int) baseReg + 6];
+      int baseReg = index * 7;
+      this.Channels[index].frequency = (ushort) (this._SID_Port[baseReg] | this._SID_Port[baseReg + 1] << 8);
+      this.Channels[index].pulse = (ushort) (this._SID_Port[baseReg + 2] | this._SID_Port[baseReg + 3] << 8);
+      this.Channels[index].waveform = this._SID_Port[baseReg + 4];
+      this.Channels[index].ad = this._SID_Port[baseReg + 5];
+      this.Channels[index].sr = this._SID_Port[baseReg + 6];
     }
-    float volume = (float) ((int) this._SID_Port[24] & 15) / 22.5f;
-    byte filterMode = (byte) ((uint) this._SID_Port[24] & 112U);
-    bool voice3Off = ((int) this._SID_Port[24] & 128) != 0;
+    float volume = (float) (this._SID_Port[24] & 15) / 22.5f;
+    byte filterMode = (byte) (this._SID_Port[24] & 112);
+    bool voice3Off = (this._SID_Port[24] & 128) != 0;
     byte filterRouting = this._SID_Port[23];
     // The sine curve maps register 22 onto 0.05 to 0.9: 0 gives 0.05, 255 gives 0.9.
     float cutoffBase = 0.05f + 0.85f * ((float) Math.Sin((this._SID_Port[22] / 255f - 0.5f) * Math.PI) * 0.5f + 0.5f);
-    float cutoff = (float) Math.Pow((double) cutoffBase, 1.29999995231628);
+    float cutoff = (float) Math.Pow(cutoffBase, 1.29999995231628);
     // Resonance is 7 divided by the top nibble of register 23, so values 64 and above give 7/4
     // down to 7/15; lower values use 7/4 and never divide by zero.
-    float resonance = this._SID_Port[23] > (byte) 63 ? 7f / (float) ((int) this._SID_Port[23] >> 4) : 7f / 4f;
+    float resonance = this._SID_Port[23] > 63 ? 7f / (this._SID_Port[23] >> 4) : 7f / 4f;
     while (cyclesLeft > 0)
     {
       // Steps stop at the next sample boundary, so a sample is taken every 22.29 chip cycles
       // however the cycles are split across calls.
-      int step = Math.Min(cyclesLeft, (int) Math.Ceiling((double) (this._cyclesPerSample - this._cycleAccumulator)));
+      int step = Math.Min(cyclesLeft, (int) Math.Ceiling(this._cyclesPerSample - this._cycleAccumulator));
       for (int index = 0; index < 3; ++index)
         this.Channels[index].Clock(step);
       for (int index = 0; index < 3; ++index)
       {
         // Sync resets run after all voices clock, so each voice's sync flag reflects the same
         // step.
-        if (this.Channels[index].doSync && ((int) this.Channels[index].syncTarget.waveform & 2) != 0)
+        if (this.Channels[index].doSync && (this.Channels[index].syncTarget.waveform & 2) != 0)
           this.Channels[index].syncTarget.ResetAccumulator();
       }
-      this._cycleAccumulator += (float) step;
-      if ((double) this._cycleAccumulator >= (double) this._cyclesPerSample)
+      this._cycleAccumulator += step;
+      if (this._cycleAccumulator >= this._cyclesPerSample)
       {
         // Subtracting instead of zeroing carries the fraction, so sample spacing averages exactly
         // 22.29 cycles.
@@ -101,21 +101,21 @@ public class SID
         float left = 0.0f;
         float right = 0.0f;
         float filterInput = 0.0f;
-        if (((int) filterRouting & 1) == 0)
+        if ((filterRouting & 1) == 0)
         {
           left += this.Channels[0].GetOutput();
           right += this.Channels[0].GetOutput() * 0.45f;
         }
         else
           filterInput += this.Channels[0].GetOutput();
-        if (((int) filterRouting & 2) == 0)
+        if ((filterRouting & 2) == 0)
         {
           left += this.Channels[1].GetOutput();
           right += this.Channels[1].GetOutput();
         }
         else
           filterInput += this.Channels[1].GetOutput();
-        if (((int) filterRouting & 4) == 0)
+        if ((filterRouting & 4) == 0)
         {
           // Bit 7 of register 24 mutes voice 3 only on the direct path; when routed through the
           // filter it still sounds.
@@ -130,29 +130,29 @@ public class SID
         // The high-pass uses the previous band and low values, so the filter state must persist
         // between calls.
         float highPass = filterInput + this._prevBandPass * resonance + this._prevLowPass;
-        if (((int) filterMode & 64) != 0)
+        if ((filterMode & 64) != 0)
         {
           left -= highPass;
           right -= highPass * 0.45f;
         }
-        float bandPass = (float) Math.Tanh((double) (this._prevBandPass - highPass * cutoff));
+        float bandPass = (float) Math.Tanh(this._prevBandPass - highPass * cutoff);
         this._prevBandPass = bandPass;
-        if (((int) filterMode & 32) != 0)
+        if ((filterMode & 32) != 0)
         {
           left -= bandPass;
           right -= bandPass;
         }
-        float lowPass = (float) Math.Tanh((double) (this._prevLowPass + bandPass * cutoff));
+        float lowPass = (float) Math.Tanh(this._prevLowPass + bandPass * cutoff);
         this._prevLowPass = lowPass;
-        if (((int) filterMode & 16) != 0)
+        if ((filterMode & 16) != 0)
         {
           right += lowPass;
           left += lowPass * 0.45f;
         }
         float scaledLeft = left * volume;
         float scaledRight = right * volume;
-        float shapedLeft = (float) Math.Tanh((double) scaledLeft);
-        float shapedRight = (float) Math.Tanh((double) scaledRight);
+        float shapedLeft = (float) Math.Tanh(scaledLeft);
+        float shapedRight = (float) Math.Tanh(scaledRight);
         // Alpha 0.69 gives a light low-pass; alpha 0.00041 tracks DC slowly so subtracting it
         // removes offset.
         this._extLowpassL += this._extLowpassAlpha * (shapedLeft - this._extLowpassL);
@@ -170,8 +170,8 @@ public class SID
     // With no boundary crossed the raw sample stays zero.
     if (sampleCount > 0)
     {
-      this.RAWsampleL /= (float) sampleCount;
-      this.RAWsampleR /= (float) sampleCount;
+      this.RAWsampleL /= sampleCount;
+      this.RAWsampleR /= sampleCount;
     }
   }
 
@@ -180,9 +180,9 @@ public class SID
   /// </summary>
   public void ShutUp()
   {
-    this._SID_Port[24] = (byte) 0;
-    this.Channels[0].volumeLevel = (byte) 0;
-    this.Channels[1].volumeLevel = (byte) 0;
-    this.Channels[2].volumeLevel = (byte) 0;
+    this._SID_Port[24] = 0;
+    this.Channels[0].volumeLevel = 0;
+    this.Channels[1].volumeLevel = 0;
+    this.Channels[2].volumeLevel = 0;
   }
 }
