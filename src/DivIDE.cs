@@ -8,7 +8,7 @@ namespace LordeNo
     public class DivIDE
     {
         /// <summary>
-        /// DEV is both the drive-select bit in RegW_187 and the page count for the 128 KB layout.
+        /// DEV is the drive-select bit in RegW_187.
         /// </summary>
         private const int DEV = 0x10;
 
@@ -49,7 +49,7 @@ namespace LordeNo
             {
                 // The page masks mirror those used in ReadMemory and WriteMemory, so the shown
                 // page matches the one in use.
-                int pg = (int)ControlRegister;
+                int pg = ControlRegister;
                 string lab = (MAPRAM ? "\n(MAPRAM) " : "\n");
 
                 if ((ControlRegister & 0x80) == 0x80 || Trapped)
@@ -122,7 +122,7 @@ namespace LordeNo
                     RAM = new byte[4, 8192];
                     break;
                 case KB128:
-                    RAM = new byte[DEV, 8192];
+                    RAM = new byte[16, 8192];
                     break;
                 case KB512:
                     RAM = new byte[64, 8192];
@@ -528,7 +528,7 @@ namespace LordeNo
                 return 0;
             }
 
-            UInt32 cp8 = Disk[DeviceSelect].DRQbuff[Disk[DeviceSelect].DRQ_pos++];
+            UInt32 data = Disk[DeviceSelect].DRQbuff[Disk[DeviceSelect].DRQ_pos++];
             // After the last byte of a sector, the next sector is read ahead here, so the
             // following data-port read can continue without a new command.
             if (Disk[DeviceSelect].DRQ_pos == Disk[DeviceSelect].DRQbuff.Length)
@@ -560,7 +560,7 @@ namespace LordeNo
                 }
             }
 
-            return (byte)(cp8 & 0xff);
+            return (byte)(data & 0xff);
         }
 
         /// <summary>
@@ -614,7 +614,7 @@ namespace LordeNo
                 return 0;
 
             lichyPristup = true;
-            return (byte)Disk[DeviceSelect].Sector;
+            return Disk[DeviceSelect].Sector;
         }
 
         public static byte RegR_179()
@@ -641,7 +641,7 @@ namespace LordeNo
                 return 0;
 
             lichyPristup = true;
-            return (byte)Disk[DeviceSelect].PortDriveHeads;
+            return Disk[DeviceSelect].PortDriveHeads;
         }
 
         public static byte RegR_191()
@@ -664,7 +664,7 @@ namespace LordeNo
             string path = ZXspectrumForm.AppPath + @"Content\Roms\esxide089.rom";
             if (Properties.Settings.Default.DivIDE)
             {
-                ULA.HW_Enable(0x2711);
+                ULA.HW_Enable(ULA.HW_Divide);
             }
             else
             {
@@ -723,8 +723,8 @@ namespace LordeNo
                 return false;
             }
 
-            byte Headmask = 0;
-            int LastCluster = -1;
+            byte flags = 0;
+            int dataStart = -1;
             int IdeInfo = -1;
 
             Disk[Master ? 0 : 1].HDF.Position = 0;
@@ -758,17 +758,17 @@ namespace LordeNo
 
             // Header byte 8 is stored as Flags. Bytes 9 and 10 form a little-endian offset where
             // the sector data starts.
-            Headmask = Buf[0];
-            LastCluster = Buf[2] << 8 | Buf[1];
+            flags = Buf[0];
+            dataStart = Buf[2] << 8 | Buf[1];
 
             // After the 11 header bytes the position is 11, so the identity block starts at offset
             // 22.
             IdeInfo = (int)Disk[Master ? 0 : 1].HDF.Position + 11;
             #endregion
 
-            Disk[Master ? 0 : 1].Flags = Headmask;
+            Disk[Master ? 0 : 1].Flags = flags;
             Disk[Master ? 0 : 1].DeviceIdent = IdeInfo;
-            Disk[Master ? 0 : 1].StartData = LastCluster;
+            Disk[Master ? 0 : 1].StartData = dataStart;
 
             if (SavePrefs)
             {
@@ -808,12 +808,7 @@ namespace LordeNo
         /// <returns></returns>
         public static byte[] CreateDiskIdentity()
         {
-            // This buffer is replaced by the file contents, so the returned length is that of the
-            // file.
-            byte[] ret = new byte[512];
-
-            ret = System.IO.File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\hd.lnx");
-            return ret;
+            return System.IO.File.ReadAllBytes(ZXspectrumForm.AppPath + @"Content\hd.lnx");
         }
 
         /// <summary>
