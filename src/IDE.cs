@@ -129,13 +129,13 @@ namespace LordeNo {
           SD[Master ? 0 : 1].HDF.Read(v3, 0, 2);
           if (v3[0] != 0x1a) { Remove_SD(Master); return false; }
 
-          long LBA1 = -1;
+          long dataStart = -1;
           byte[] tmp = new byte[3];
           SD[Master ? 0 : 1].HDF.Read(tmp, 0, 3);
           // The header's 16-bit little-endian data offset at bytes 9 and 10. For example, bytes
           // 0x16 0x02 give StartData = 0x0216 = 534.
-          LBA1 = (tmp[2] << 8) | (tmp[1]);
-          SD[Master ? 0 : 1].StartData = LBA1;
+          dataStart = (tmp[2] << 8) | (tmp[1]);
+          SD[Master ? 0 : 1].StartData = dataStart;
 
           return true;
         // RAW IMG soubory
@@ -180,9 +180,9 @@ namespace LordeNo {
       }
 
 
-      byte v1 = 0;
-      long LBA1 = -1;
-      int C1 = -1;
+      byte flags = 0;
+      long dataStart = -1;
+      int identOffset = -1;
 
       Disk[Master ? 0 : 1].HDF.Position = 0;
       byte[] RS = new byte[6];
@@ -201,15 +201,15 @@ namespace LordeNo {
       Disk[Master ? 0 : 1].HDF.Read(tmp, 0, 3);
       // The HDF header holds six signature bytes, then 0x1a and one more byte, then a flags byte
       // and the little-endian data offset. That makes 11 bytes, so Position is 11 at this point.
-      v1 = tmp[0];
-      LBA1 = (tmp[2] << 8) | (tmp[1]);
+      flags = tmp[0];
+      dataStart = (tmp[2] << 8) | (tmp[1]);
       // 11 + 11 puts the identify block at byte 22 of the file. Identify Drive serves 512 bytes
       // from here.
-      C1 = (int)Disk[Master ? 0 : 1].HDF.Position + 11;
+      identOffset = (int)Disk[Master ? 0 : 1].HDF.Position + 11;
 
-      Disk[Master ? 0 : 1].Flags = v1;
-      Disk[Master ? 0 : 1].DeviceIdent = C1;
-      Disk[Master ? 0 : 1].StartData = LBA1;
+      Disk[Master ? 0 : 1].Flags = flags;
+      Disk[Master ? 0 : 1].DeviceIdent = identOffset;
+      Disk[Master ? 0 : 1].StartData = dataStart;
 
 
       byte[] VH3 = new byte[2];
@@ -252,7 +252,7 @@ namespace LordeNo {
       // StartRDB = StartVBR + RDBBlocksLo + 256 * RDBBlocksHi
       StartVBR += (Sektor[0x0E] | (Sektor[0x0F] << 8));
       // PartCyl
-      int PCYL = Sektor[DEV];
+      int PCYL = Sektor[0x10];
       // HeadsPerCylinder
       int CPHEAD = (Sektor[0x16] | (Sektor[0x17] << 8));
       // LBA of beginning of parition containing RDB
@@ -279,7 +279,7 @@ namespace LordeNo {
       firstMBD = Sektor[tempoffset + 26] - 2;
       firstMBD *= NumberOfSectors;
       firstMBD += StartVBR;
-      firstMBD += (PartitionBlockList / DEV);
+      firstMBD += (PartitionBlockList / 16);
 
       ZXspectrumForm.Refreshni_ZaskrtnutiVsehoMoznyho = true;
 
@@ -332,9 +332,7 @@ namespace LordeNo {
     public static long firstMBD = -1;
 
     public static byte[] CreateDiskIdentity() {
-      byte[] data = new byte[512];
-      data = File.ReadAllBytes(ZXspectrumForm.AppPath + "Content\\hd.norvino");
-      return data;
+      return File.ReadAllBytes(ZXspectrumForm.AppPath + "Content\\hd.norvino");
     }
 
     /// <summary>
@@ -366,9 +364,9 @@ namespace LordeNo {
         Disk[DeviceSelect].DRQbuff[Disk[DeviceSelect].DRQ_pos++] = value;
 
         if (Disk[DeviceSelect].DRQ_pos == 512) {
-          long xa = getLBA();
-          ZXspectrumForm.EmuDebugWriteLnOff((xa / 512).ToString(), 5);
-          Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + xa;
+          long offset = getLBA();
+          ZXspectrumForm.EmuDebugWriteLnOff((offset / 512).ToString(), 5);
+          Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + offset;
           // On a write-protected drive the data is dropped, but Count and the address still
           // advance, so the guest sees a normal transfer.
           if (!Disk[DeviceSelect].WriteProtected) {
@@ -462,7 +460,7 @@ namespace LordeNo {
       lichyPristup = true;
       // Calculated before the switch from the registers as they stand, so the guest must set the
       // address before issuing the command.
-      long xa = getLBA();
+      long offset = getLBA();
 
       switch (value) {
         // Identify Drive
@@ -489,7 +487,7 @@ namespace LordeNo {
           Disk[DeviceSelect].DRQbuff = new byte[] { };
           if (Disk[DeviceSelect] != null) {
             Disk[DeviceSelect].DRQbuff = new byte[512];
-            Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + xa;
+            Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + offset;
             Disk[DeviceSelect].HDF.Read(Disk[DeviceSelect].DRQbuff, 0, 512);
           }
 
@@ -509,7 +507,7 @@ namespace LordeNo {
           if (Disk[DeviceSelect] != null) {
             Disk[DeviceSelect].DRQ_pos = 0;
             Disk[DeviceSelect].DRQbuff = new byte[512];
-            Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + xa;
+            Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + offset;
           }
 
           Disk[DeviceSelect].Status = 0x48;
@@ -555,8 +553,8 @@ namespace LordeNo {
           }
 
 
-          long xa = getLBA();
-          Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + xa;
+          long offset = getLBA();
+          Disk[DeviceSelect].HDF.Position = Disk[DeviceSelect].StartData + offset;
           Disk[DeviceSelect].HDF.Read(Disk[DeviceSelect].DRQbuff, 0, 512);
         }
       }
@@ -654,8 +652,8 @@ namespace LordeNo {
       if ((MMC_Port_231 & 3) == 0x00) return;
       XNA.indicatorTimer_SDr = 2;
 
-      int a, b;
-      long c;
+      int cmd, pos;
+      long block;
 
       // A CMD 24 data phase takes precedence over command parsing. Byte 0 (the start token) is
       // skipped, bytes 1 to 512 fill the buffer, and byte 513 is skipped. The next byte commits
@@ -701,7 +699,7 @@ namespace LordeNo {
         case 0x05:
           MMC_Pos = 0;
           // Only the low six bits are the command index, so the 0x40 start bits are ignored.
-          switch (a = SD_Command[0] & 0x3f) {
+          switch (cmd = SD_Command[0] & 0x3f) {
 
             // CMD 0
             case 0x00:
@@ -729,9 +727,9 @@ namespace LordeNo {
               SD[SD_DeviceSelect].DRQbuff = new byte[20];
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
-              b = 2;
-              foreach (byte a8 in CSD)
-                SD[SD_DeviceSelect].DRQbuff[b++] = a8;
+              pos = 2;
+              foreach (byte csdByte in CSD)
+                SD[SD_DeviceSelect].DRQbuff[pos++] = csdByte;
               SD[SD_DeviceSelect].Command = 0x09;
               break;
 
@@ -751,9 +749,9 @@ namespace LordeNo {
               SD[SD_DeviceSelect].DRQbuff = new byte[20];
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
-              b = 2;
-              foreach (byte a9 in CID)
-                SD[SD_DeviceSelect].DRQbuff[b++] = a9;
+              pos = 2;
+              foreach (byte cidByte in CID)
+                SD[SD_DeviceSelect].DRQbuff[pos++] = cidByte;
               SD[SD_DeviceSelect].Command = 0x0a;
               break;
 
@@ -772,17 +770,17 @@ namespace LordeNo {
 
             // CMD 17
             case 0x11:
-              // The card address is a block number, so the file offset is StartData + c * 512.
+              // The card address is a block number, so the file offset is StartData + block * 512.
               if (SD[SD_DeviceSelect].StartData < 0) break;
               SD[SD_DeviceSelect].DRQ_pos = 0;
               // 2 + 512 bytes: the 0x00 response and 0xfe token come first, then the data.
               SD[SD_DeviceSelect].DRQbuff = new byte[0x202];
-              c = SD_Command[1];
-              c <<= 8; c |= SD_Command[2];
-              c <<= 8; c |= SD_Command[3];
-              c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC" + (SD_DeviceSelect) + " " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 17 Read Single Block " + c, 0);
-              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
+              block = SD_Command[1];
+              block <<= 8; block |= SD_Command[2];
+              block <<= 8; block |= SD_Command[3];
+              block <<= 8; block |= SD_Command[4];
+              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC" + (SD_DeviceSelect) + " " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 17 Read Single Block " + block, 0);
+              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (block * 0x200);
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
               SD[SD_DeviceSelect].HDF.Read(SD[SD_DeviceSelect].DRQbuff, 2, 512);
@@ -795,12 +793,12 @@ namespace LordeNo {
               // Two bytes longer than CMD 17. After the first block, RegR_235_MMC loads each
               // following block.
               SD[SD_DeviceSelect].DRQbuff = new byte[0x204];
-              c = SD_Command[1];
-              c <<= 8; c |= SD_Command[2];
-              c <<= 8; c |= SD_Command[3];
-              c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231&1)==0x00?0:1) + " Command 18 Read Multiple Block " + c, 0);
-              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
+              block = SD_Command[1];
+              block <<= 8; block |= SD_Command[2];
+              block <<= 8; block |= SD_Command[3];
+              block <<= 8; block |= SD_Command[4];
+              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231&1)==0x00?0:1) + " Command 18 Read Multiple Block " + block, 0);
+              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (block * 0x200);
               SD[SD_DeviceSelect].DRQbuff[0] = 0x00;
               SD[SD_DeviceSelect].DRQbuff[1] = 0xfe;
               SD[SD_DeviceSelect].HDF.Read(SD[SD_DeviceSelect].DRQbuff, 2, 512);
@@ -811,12 +809,12 @@ namespace LordeNo {
             case 0x18:
               SD[SD_DeviceSelect].DRQ_pos = 0;
               SD[SD_DeviceSelect].DRQbuff = new byte[0x200];
-              c = SD_Command[1];
-              c <<= 8; c |= SD_Command[2];
-              c <<= 8; c |= SD_Command[3];
-              c <<= 8; c |= SD_Command[4];
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 24 Write Single Block " + c, 0);
-              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (c * 0x200);
+              block = SD_Command[1];
+              block <<= 8; block |= SD_Command[2];
+              block <<= 8; block |= SD_Command[3];
+              block <<= 8; block |= SD_Command[4];
+              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC " + ((MMC_Port_231 & 1) == 0x00?0:1) + " Command 24 Write Single Block " + block, 0);
+              SD[SD_DeviceSelect].HDF.Position = SD[SD_DeviceSelect].StartData + (block * 0x200);
               SD[SD_DeviceSelect].Command = 0x18;
               break;
 
@@ -835,7 +833,7 @@ namespace LordeNo {
               break;
 
             default:
-              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC unknown Command " + a, 0);
+              ZXspectrumForm.EmuDebugWriteLnOff(Z80.PC + " MMC unknown Command " + cmd, 0);
               break;
           }
           break;
