@@ -14,8 +14,8 @@ namespace LordeNo
             MEM = new byte[0x4000];
             // Bytes past the end of d80.rom keep the ROM_DivIDE contents.
             ULA.ROM_DivIDE.CopyTo(MEM, 0);
-            byte[] File = System.IO.File.ReadAllBytes(ZXspectrumForm.AppPath + "Content\\Roms\\d80.rom");
-            File.CopyTo(MEM, 0);
+            byte[] rom = System.IO.File.ReadAllBytes(ZXspectrumForm.AppPath + "Content\\Roms\\d80.rom");
+            rom.CopyTo(MEM, 0);
         }
 
         public static void Memory_dispose()

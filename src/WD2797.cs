@@ -111,7 +111,7 @@ namespace LordeNo
         private static void SetDRQ()
         {
             // Bit 0x02 is DRQ. When enabled, each request also raises a Z80 NMI.
-            Reg_Status |= 0x02;
+            Reg_Status |= DRQ;
             if (NMI_enable)
                 Z80.Nmi();
         }
@@ -189,14 +189,14 @@ namespace LordeNo
                     WaitTacts = DefaultWait;
                     // DRQ is still set, so the host has not read status yet. The state is kept and
                     // checked again after another 100 tacts.
-                    if ((Reg_Status & 0x02) != 0)
+                    if ((Reg_Status & DRQ) != 0)
                         break;
                     SetDRQ();
                     Stav++;
                     break;
                 case 0x04://puvodni stav 0x07
                     WaitTacts = DefaultWait;
-                    if ((Reg_Status & 0x02) != 0)
+                    if ((Reg_Status & DRQ) != 0)
                         break;
                     SetDRQ();
                     // The third DRQ ends the sequence and Stav 0 leaves the controller idle.
