@@ -111,12 +111,12 @@ namespace LordeNo
         public static int PortIn(int Port)
         {
             Aktualizace();
-            int a;
+            int value;
             switch (Port)
             {
-                case 0x3F: a=ULA.MHB_B; break;
-                case 0x5F: a=ULA.MHB_C; break;
-                default:   a=ULA.MHB_A; break;
+                case 0x3F: value=ULA.MHB_B; break;
+                case 0x5F: value=ULA.MHB_C; break;
+                default:   value=ULA.MHB_A; break;
             }
             int MaskIn=0xFF;
 	        // XOR is used instead of AND-NOT, so if two sensors share a mask bit on one port they
@@ -125,15 +125,15 @@ namespace LordeNo
 	        if (Port == In_Sn_PosuvPapiru)  MaskIn ^= In_Sn_PosuvPapiru_Mask;
             if (Port == In_Sn_Souradnice)   MaskIn ^= In_Sn_Souradnice_Mask;
             if (Port == In_Sn_SyncTisku)    MaskIn ^= In_Sn_SyncTisku_Mask;
-            a = a & MaskIn;
-            if (Port == In_Sn_DorazVoziku)  a = a | (SyncDoraz ?    In_Sn_DorazVoziku_Mask  :0);
-            if (Port == In_Sn_PosuvPapiru)  a = a | (SyncPapir ?    In_Sn_PosuvPapiru_Mask  :0);
+            value = value & MaskIn;
+            if (Port == In_Sn_DorazVoziku)  value = value | (SyncDoraz ?    In_Sn_DorazVoziku_Mask  :0);
+            if (Port == In_Sn_PosuvPapiru)  value = value | (SyncPapir ?    In_Sn_PosuvPapiru_Mask  :0);
             // These two sensors are active-low. The bit reads 1 when the head is between dot
             // positions.
-            if (Port == In_Sn_Souradnice)   a = a | (!SyncTisk80  ?   In_Sn_Souradnice_Mask  :0);
-            if (Port == In_Sn_SyncTisku)    a = a | (!SyncTisk4  ?   In_Sn_SyncTisku_Mask  :0);
+            if (Port == In_Sn_Souradnice)   value = value | (!SyncTisk80  ?   In_Sn_Souradnice_Mask  :0);
+            if (Port == In_Sn_SyncTisku)    value = value | (!SyncTisk4  ?   In_Sn_SyncTisku_Mask  :0);
 
-	        return a;
+	        return value;
         }
 
         public static void NewPaper()
@@ -201,7 +201,7 @@ namespace LordeNo
             float tmp_Ink_red = (Ink.R / 255f);
             float tmp_Ink_green = (Ink.G / 255f);
             float tmp_Ink_blue = (Ink.B / 255f);
-            float black = (float)Math.Min(1f - tmp_Ink_red, 1f - tmp_Ink_green);
+            float black = Math.Min(1f - tmp_Ink_red, 1f - tmp_Ink_green);
           
             black = Math.Min(black, 1f - tmp_Ink_blue);
             // Returning early here also avoids dividing by zero in (1 - black).
@@ -212,8 +212,8 @@ namespace LordeNo
             float mInk = (1f - tmp_Ink_green - black) / (1f - black);
             float yInk = (1f - tmp_Ink_blue - black) / (1f - black);
 
-            float black1 = (float)Math.Min(1f - rK, 1f - gK);
-            black1 = (float)Math.Min(black1, 1f - bK);
+            float black1 = Math.Min(1f - rK, 1f - gK);
+            black1 = Math.Min(black1, 1f - bK);
 
             if (black1 == 1)
                 return Color.Black;
@@ -243,7 +243,7 @@ namespace LordeNo
         /// </summary>
         public static void Aktualizace()
         {
-	        int k1, k2,ee;
+	        int dotX, dotY, retry;
             AktualTact = Z80.CycleAll - Tact;
             Tact = Z80.CycleAll;
 
@@ -278,12 +278,12 @@ namespace LordeNo
                 if (Tukanec == false)
                 {
                     Tukanec = true;
-                    ee = 1;
+                    retry = 1;
 			        do {
                         // On the return stroke the dot is shifted 21 pixels left.
-                        if (VozikRight) k1 = PaperOffsetX + (VozXt / TactPerPixH);
-                            else k1 = PaperOffsetX + (VozXt / TactPerPixH) + ZpetnyTiskOffset;
-                        k2 = PaperOffsetY + (VozY / TactPerPixV);
+                        if (VozikRight) dotX = PaperOffsetX + (VozXt / TactPerPixH);
+                            else dotX = PaperOffsetX + (VozXt / TactPerPixH) + ZpetnyTiskOffset;
+                        dotY = PaperOffsetY + (VozY / TactPerPixV);
 
                         try
                         {
@@ -291,25 +291,25 @@ namespace LordeNo
                             {
                                 if (CmykMultiple_enable)
                                 {
-                                    Color pix = ULA.PrinterPaper.GetPixel(k1, k2);
+                                    Color pix = ULA.PrinterPaper.GetPixel(dotX, dotY);
                                     pix = CMYK_Multiply(pix, Color_Ink);
-                                    ULA.PrinterPaper.SetPixel(k1, k2, pix);
+                                    ULA.PrinterPaper.SetPixel(dotX, dotY, pix);
                                 }
-                                else ULA.PrinterPaper.SetPixel(k1, k2, Color_Ink);
+                                else ULA.PrinterPaper.SetPixel(dotX, dotY, Color_Ink);
 
-                                ee = 0;
+                                retry = 0;
                             } 
                             else 
-                                ee = 0;
+                                retry = 0;
                         }
                         catch (ArgumentException)
                         {
-                            ee = 0;
+                            retry = 0;
                         }
                         catch
                         {
                         }
-			        } while (ee==1);
+			        } while (retry==1);
                 }
 	        } else Tukanec=false;
 
